@@ -1,0 +1,12 @@
+namespace BestHTTP
+{
+    /// <summary>
+    /// IsClosed tells the caller when polling HandleEvents can stop.
+    /// </summary>
+    public interface IProtocol
+    {
+        bool IsClosed { get; }
+
+        void HandleEvents();
+    }
+}

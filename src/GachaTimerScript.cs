@@ -1,0 +1,10 @@
+/// <summary>
+/// Each interval, this refreshes the prize-draw notification.
+/// </summary>
+public class GachaTimerScript : TimedScript {
+    
+    public override void TriggerAtInterval()
+    {
+        BuildUi.Instance.UpdateGachaNotification();
+    }
+}
