@@ -141,6 +141,14 @@ namespace ExtensionMethods
             return result.ToString();
         }
 
+        /// <summary>
+        /// Seconds from 1970-01-01 UTC to the time, read as UTC.
+        /// </summary>
+        public static double TotalSeconds(this DateTime time)
+        {
+            return (time - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
+        }
+
         public static float NumericSin(float x)
         {
             return (float)Math.Sin(x);
