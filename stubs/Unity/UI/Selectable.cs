@@ -14,9 +14,9 @@ namespace UnityEngine.UI
 
     public class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler
     {
-        public bool interactable { get; set; } = true;
-        public ColorBlock colors { get; set; }
-        public Graphic targetGraphic { get; set; }
+        [field: SerializeField] public bool interactable { get; set; } = true;
+        [field: SerializeField] public ColorBlock colors { get; set; }
+        [field: SerializeField] public Graphic targetGraphic { get; set; }
         public Image image { get { return targetGraphic as Image; } set { targetGraphic = value; } }
 
         protected override void Awake()
@@ -45,7 +45,7 @@ namespace UnityEngine.UI
         [Serializable]
         public class ButtonClickedEvent : UnityEvent { }
 
-        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
+        [field: SerializeField] public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
 
         public virtual void OnPointerClick(PointerEventData eventData)
         {
@@ -129,5 +129,6 @@ namespace UnityEngine.UI
     public class InputField : Selectable
     {
         public string text { get; set; } = string.Empty;
+        public bool wasCanceled { get; }
     }
 }
