@@ -5,8 +5,15 @@ namespace UnityEngine.UI
 {
     public abstract class Graphic : UIBehaviour
     {
+        private static Material defaultMaterial;
+        private Material m_Material;
+
         public Color color { get; set; } = Color.white;
-        public virtual Material material { get; set; }
+        public Material material
+        {
+            get { return m_Material != null ? m_Material : defaultMaterial ?? (defaultMaterial = new Material { name = "Default UI Material" }); }
+            set { m_Material = value; }
+        }
         public RectTransform rectTransform { get { return (RectTransform)transform; } }
     }
 
