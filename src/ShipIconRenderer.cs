@@ -64,7 +64,11 @@ public class ShipIconRenderer : MonoBehaviour
     public void RenderShipIcons()
     {
         Ship ship = SceneController.Instance.PlayerShip;
-        ShipSkin skin = ship.model.GetComponent<ShipSkin>();
+        ShipSkin skin = ship.model != null ? ship.model.GetComponent<ShipSkin>() : null;
+        if (skin == null)
+        {
+            return;
+        }
         for (int i = 0; i < IconCount; i++)
         {
             if (i == DefaultIcon)
