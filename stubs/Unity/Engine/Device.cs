@@ -1,4 +1,4 @@
-// Stand-in for Unity's device and input types (Input, KeyCode, Screen, SleepTimeout, SystemInfo, NetworkReachability, Space, RectTransformUtility, UnityException): no keys, no touches, a fixed 1920x1080 screen.
+// Stand-in for Unity's device and input types (Input, KeyCode, Screen, SleepTimeout, SystemInfo, RectTransformUtility, UnityException): no keys, no touches, a fixed 1920x1080 screen.
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
@@ -8,10 +8,6 @@ using System.Text;
 namespace UnityEngine
 {
 	public enum KeyCode { Escape = 27, Alpha1 = 49, Alpha2 = 50, R = 114 }
-
-	public enum Space { Self = 1 }
-
-	public enum NetworkReachability { NotReachable, ReachableViaCarrierDataNetwork, ReachableViaLocalAreaNetwork }
 
 	public static class Input
 	{
