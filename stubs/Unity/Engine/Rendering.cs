@@ -3,189 +3,189 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-	public enum FilterMode { Point = 0, Bilinear = 1 }
+    public enum FilterMode { Point = 0, Bilinear = 1 }
 
-	public enum TextureFormat { RGB24 = 3 }
+    public enum TextureFormat { RGB24 = 3 }
 
-	public class Texture : Object
-	{
-		public virtual int width { get; set; }
-		public virtual int height { get; set; }
-		public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-	}
+    public class Texture : Object
+    {
+        public virtual int width { get; set; }
+        public virtual int height { get; set; }
+        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+    }
 
-	public class Texture2D : Texture
-	{
-		Color[] pixels;
+    public class Texture2D : Texture
+    {
+        Color[] pixels;
 
-		internal Texture2D() : this(1, 1) { }
+        internal Texture2D() : this(1, 1) { }
 
-		public Texture2D(int width, int height) : this(width, height, TextureFormat.RGB24, true) { }
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGB24, true) { }
 
-		public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
-		{
-			this.width = width;
-			this.height = height;
-			pixels = new Color[width * height];
-		}
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
+        {
+            this.width = width;
+            this.height = height;
+            pixels = new Color[width * height];
+        }
 
-		public Color GetPixel(int x, int y)
-		{
-			if (pixels.Length == 0) return new Color(0, 0, 0, 0);
-			return pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-		}
+        public Color GetPixel(int x, int y)
+        {
+            if (pixels.Length == 0) return new Color(0, 0, 0, 0);
+            return pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
+        }
 
-		public void SetPixel(int x, int y, Color color)
-		{
-			if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color;
-		}
+        public void SetPixel(int x, int y, Color color)
+        {
+            if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color;
+        }
 
-		public void ReadPixels(Rect source, int destX, int destY)
-		{
-			for (int y = 0; y < (int)source.height; y++)
-				for (int x = 0; x < (int)source.width; x++)
-					SetPixel(destX + x, destY + y, new Color(0, 0, 0, 0));
-		}
+        public void ReadPixels(Rect source, int destX, int destY)
+        {
+            for (int y = 0; y < (int)source.height; y++)
+                for (int x = 0; x < (int)source.width; x++)
+                    SetPixel(destX + x, destY + y, new Color(0, 0, 0, 0));
+        }
 
-		public void Apply() { }
-	}
+        public void Apply() { }
+    }
 
-	public class RenderTexture : Texture
-	{
-		public static RenderTexture active { get; set; }
-	}
+    public class RenderTexture : Texture
+    {
+        public static RenderTexture active { get; set; }
+    }
 
-	public class Sprite : Object
-	{
-		Texture2D placeholder;
+    public class Sprite : Object
+    {
+        Texture2D placeholder;
 
-		internal Sprite() { }
+        internal Sprite() { }
 
-		public Texture2D texture { get { return placeholder ?? (placeholder = new Texture2D(1, 1) { name = name }); } }
-		public Rect rect { get { return new Rect(0, 0, texture.width, texture.height); } }
-	}
+        public Texture2D texture { get { return placeholder ?? (placeholder = new Texture2D(1, 1) { name = name }); } }
+        public Rect rect { get { return new Rect(0, 0, texture.width, texture.height); } }
+    }
 
-	public class Material : Object
-	{
-		internal Material() { }
+    public class Material : Object
+    {
+        internal Material() { }
 
-		public Material(Material source)
-		{
-			name = source.name;
-			color = source.color;
-			mainTexture = source.mainTexture;
-			renderQueue = source.renderQueue;
-		}
+        public Material(Material source)
+        {
+            name = source.name;
+            color = source.color;
+            mainTexture = source.mainTexture;
+            renderQueue = source.renderQueue;
+        }
 
-		public Color color { get; set; } = new Color(1, 1, 1, 1);
-		public Texture mainTexture { get; set; }
-		public int renderQueue { get; set; } = 2000;
+        public Color color { get; set; } = new Color(1, 1, 1, 1);
+        public Texture mainTexture { get; set; }
+        public int renderQueue { get; set; } = 2000;
 
-		public void SetTexture(string name, Texture value)
-		{
-			if (name == "_MainTex") mainTexture = value;
-		}
-	}
+        public void SetTexture(string name, Texture value)
+        {
+            if (name == "_MainTex") mainTexture = value;
+        }
+    }
 
-	public sealed class MaterialPropertyBlock
-	{
-		internal readonly Dictionary<string, object> values = new Dictionary<string, object>();
+    public sealed class MaterialPropertyBlock
+    {
+        internal readonly Dictionary<string, object> values = new Dictionary<string, object>();
 
-		public void SetFloat(string name, float value) { values[name] = value; }
-		public void SetColor(string name, Color value) { values[name] = new Vector4(value.r, value.g, value.b, value.a); }
-		public void SetTexture(string name, Texture value) { values[name] = value; }
+        public void SetFloat(string name, float value) { values[name] = value; }
+        public void SetColor(string name, Color value) { values[name] = new Vector4(value.r, value.g, value.b, value.a); }
+        public void SetTexture(string name, Texture value) { values[name] = value; }
 
-		public Vector4 GetVector(string name)
-		{
-			return values.TryGetValue(name, out object value) && value is Vector4 vector ? vector : new Vector4(0, 0, 0, 0);
-		}
-	}
+        public Vector4 GetVector(string name)
+        {
+            return values.TryGetValue(name, out object value) && value is Vector4 vector ? vector : new Vector4(0, 0, 0, 0);
+        }
+    }
 
-	public class Mesh : Object
-	{
-		Vector3[] points = new Vector3[0];
+    public class Mesh : Object
+    {
+        Vector3[] points = new Vector3[0];
 
-		public Vector3[] vertices
-		{
-			get { return (Vector3[])points.Clone(); }
-			set
-			{
-				points = (Vector3[])value.Clone();
-				if (points.Length == 0) { bounds = new Bounds(Vector3.zero, Vector3.zero); return; }
-				Vector3 min = points[0], max = points[0];
-				foreach (Vector3 p in points)
-				{
-					min = new Vector3(Mathf.Min(min.x, p.x), Mathf.Min(min.y, p.y), Mathf.Min(min.z, p.z));
-					max = new Vector3(Mathf.Max(max.x, p.x), Mathf.Max(max.y, p.y), Mathf.Max(max.z, p.z));
-				}
-				bounds = new Bounds((min + max) * 0.5f, max - min);
-			}
-		}
+        public Vector3[] vertices
+        {
+            get { return (Vector3[])points.Clone(); }
+            set
+            {
+                points = (Vector3[])value.Clone();
+                if (points.Length == 0) { bounds = new Bounds(Vector3.zero, Vector3.zero); return; }
+                Vector3 min = points[0], max = points[0];
+                foreach (Vector3 p in points)
+                {
+                    min = new Vector3(Mathf.Min(min.x, p.x), Mathf.Min(min.y, p.y), Mathf.Min(min.z, p.z));
+                    max = new Vector3(Mathf.Max(max.x, p.x), Mathf.Max(max.y, p.y), Mathf.Max(max.z, p.z));
+                }
+                bounds = new Bounds((min + max) * 0.5f, max - min);
+            }
+        }
 
-		public Vector2[] uv { get; set; } = new Vector2[0];
-		public int[] triangles { get; set; } = new int[0];
-		public Bounds bounds { get; set; }
-	}
+        public Vector2[] uv { get; set; } = new Vector2[0];
+        public int[] triangles { get; set; } = new int[0];
+        public Bounds bounds { get; set; }
+    }
 
-	public class MeshFilter : Component
-	{
-		Mesh shared;
+    public class MeshFilter : Component
+    {
+        Mesh shared;
 
-		public Mesh mesh { get { return shared ?? (shared = new Mesh { name = name }); } set { shared = value; } }
-	}
+        public Mesh mesh { get { return shared ?? (shared = new Mesh { name = name }); } set { shared = value; } }
+    }
 
-	public class Renderer : Component
-	{
-		Material shared;
-		bool instanced;
-		readonly MaterialPropertyBlock block = new MaterialPropertyBlock();
+    public class Renderer : Component
+    {
+        Material shared;
+        bool instanced;
+        readonly MaterialPropertyBlock block = new MaterialPropertyBlock();
 
-		public bool enabled { get; set; } = true;
+        public bool enabled { get; set; } = true;
 
-		public Material sharedMaterial { get { return shared; } set { shared = value; instanced = false; } }
+        public Material sharedMaterial { get { return shared; } set { shared = value; instanced = false; } }
 
-		public Material material
-		{
-			get
-			{
-				if (!instanced) { shared = shared != null ? new Material(shared) : new Material { name = "Default-Material" }; instanced = true; }
-				return shared;
-			}
-			set { shared = value; instanced = true; }
-		}
+        public Material material
+        {
+            get
+            {
+                if (!instanced) { shared = shared != null ? new Material(shared) : new Material { name = "Default-Material" }; instanced = true; }
+                return shared;
+            }
+            set { shared = value; instanced = true; }
+        }
 
-		public Bounds bounds
-		{
-			get
-			{
-				MeshFilter filter = GetComponent<MeshFilter>();
-				if (filter == null) return new Bounds(transform.position, Vector3.zero);
-				Bounds local = filter.mesh.bounds;
-				return new Bounds(transform.TransformPoint(local.center), Vector3.Scale(local.size, transform.lossyScale));
-			}
-		}
+        public Bounds bounds
+        {
+            get
+            {
+                MeshFilter filter = GetComponent<MeshFilter>();
+                if (filter == null) return new Bounds(transform.position, Vector3.zero);
+                Bounds local = filter.mesh.bounds;
+                return new Bounds(transform.TransformPoint(local.center), Vector3.Scale(local.size, transform.lossyScale));
+            }
+        }
 
-		public void GetPropertyBlock(MaterialPropertyBlock properties)
-		{
-			properties.values.Clear();
-			foreach (var pair in block.values) properties.values[pair.Key] = pair.Value;
-		}
+        public void GetPropertyBlock(MaterialPropertyBlock properties)
+        {
+            properties.values.Clear();
+            foreach (var pair in block.values) properties.values[pair.Key] = pair.Value;
+        }
 
-		public void SetPropertyBlock(MaterialPropertyBlock properties)
-		{
-			block.values.Clear();
-			if (properties != null) foreach (var pair in properties.values) block.values[pair.Key] = pair.Value;
-		}
-	}
+        public void SetPropertyBlock(MaterialPropertyBlock properties)
+        {
+            block.values.Clear();
+            if (properties != null) foreach (var pair in properties.values) block.values[pair.Key] = pair.Value;
+        }
+    }
 
-	public class MeshRenderer : Renderer { }
+    public class MeshRenderer : Renderer { }
 
-	public class SkinnedMeshRenderer : Renderer { }
+    public class SkinnedMeshRenderer : Renderer { }
 
-	public class LineRenderer : Renderer
-	{
-		public void SetPosition(int index, Vector3 position) { }
+    public class LineRenderer : Renderer
+    {
+        public void SetPosition(int index, Vector3 position) { }
 
-		public void SetWidth(float start, float end) { }
-	}
+        public void SetWidth(float start, float end) { }
+    }
 }

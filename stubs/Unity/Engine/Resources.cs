@@ -5,58 +5,58 @@ using System.IO;
 
 namespace UnityEngine
 {
-	public class TextAsset : Object
-	{
-		public string text { get; internal set; }
-		public byte[] bytes { get; internal set; }
-	}
+    public class TextAsset : Object
+    {
+        public string text { get; internal set; }
+        public byte[] bytes { get; internal set; }
+    }
 
-	public static class Resources
-	{
-		static readonly Dictionary<(string, Type), Object> loaded = new Dictionary<(string, Type), Object>();
+    public static class Resources
+    {
+        static readonly Dictionary<(string, Type), Object> loaded = new Dictionary<(string, Type), Object>();
 
-		public static T Load<T>(string path) where T : Object { return Load(path, typeof(T)) as T; }
+        public static T Load<T>(string path) where T : Object { return Load(path, typeof(T)) as T; }
 
-		public static Object Load(string path) { return Load(path, typeof(Object)); }
+        public static Object Load(string path) { return Load(path, typeof(Object)); }
 
-		public static Object Load(string path, Type systemTypeInstance)
-		{
-			var key = (path, systemTypeInstance);
-			if (loaded.TryGetValue(key, out Object asset) && asset != null) return asset;
-			string name = path.Substring(path.LastIndexOf('/') + 1);
-			if (systemTypeInstance.IsAssignableFrom(typeof(TextAsset))) asset = LoadText(path, name);
-			else asset = Placeholder(systemTypeInstance, name);
-			if (asset != null) loaded[key] = asset;
-			return asset;
-		}
+        public static Object Load(string path, Type systemTypeInstance)
+        {
+            var key = (path, systemTypeInstance);
+            if (loaded.TryGetValue(key, out Object asset) && asset != null) return asset;
+            string name = path.Substring(path.LastIndexOf('/') + 1);
+            if (systemTypeInstance.IsAssignableFrom(typeof(TextAsset))) asset = LoadText(path, name);
+            else asset = Placeholder(systemTypeInstance, name);
+            if (asset != null) loaded[key] = asset;
+            return asset;
+        }
 
-		static TextAsset LoadText(string path, string name)
-		{
-			string file = Path.Combine(AppContext.BaseDirectory, "Resources", path.Replace('/', Path.DirectorySeparatorChar));
-			string dir = Path.GetDirectoryName(file);
-			if (!Directory.Exists(dir)) return null;
-			foreach (string candidate in Directory.GetFiles(dir))
-			{
-				if (candidate.EndsWith(".meta", StringComparison.OrdinalIgnoreCase)) continue;
-				if (!string.Equals(Path.GetFileNameWithoutExtension(candidate), name, StringComparison.OrdinalIgnoreCase)) continue;
-				return new TextAsset { name = name, text = File.ReadAllText(candidate), bytes = File.ReadAllBytes(candidate) };
-			}
-			return null;
-		}
+        static TextAsset LoadText(string path, string name)
+        {
+            string file = Path.Combine(AppContext.BaseDirectory, "Resources", path.Replace('/', Path.DirectorySeparatorChar));
+            string dir = Path.GetDirectoryName(file);
+            if (!Directory.Exists(dir)) return null;
+            foreach (string candidate in Directory.GetFiles(dir))
+            {
+                if (candidate.EndsWith(".meta", StringComparison.OrdinalIgnoreCase)) continue;
+                if (!string.Equals(Path.GetFileNameWithoutExtension(candidate), name, StringComparison.OrdinalIgnoreCase)) continue;
+                return new TextAsset { name = name, text = File.ReadAllText(candidate), bytes = File.ReadAllBytes(candidate) };
+            }
+            return null;
+        }
 
-		internal static Object Placeholder(Type type, string name)
-		{
-			if (type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type))
-			{
-				var go = new GameObject(name);
-				go.isAsset = true;
-				if (type == typeof(GameObject)) return go;
-				return go.GetComponent(type) ?? go.AddComponent(type);
-			}
-			if (type.IsAbstract || type == typeof(Object)) return null;
-			var asset = (Object)Activator.CreateInstance(type, true);
-			asset.name = name;
-			return asset;
-		}
-	}
+        internal static Object Placeholder(Type type, string name)
+        {
+            if (type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type))
+            {
+                var go = new GameObject(name);
+                go.isAsset = true;
+                if (type == typeof(GameObject)) return go;
+                return go.GetComponent(type) ?? go.AddComponent(type);
+            }
+            if (type.IsAbstract || type == typeof(Object)) return null;
+            var asset = (Object)Activator.CreateInstance(type, true);
+            asset.name = name;
+            return asset;
+        }
+    }
 }

@@ -1,185 +1,163 @@
-// Stand-in for Unity IAP (UnityEngine.Purchasing): the store initializes, but every purchase answers unpaid (failed) on the next frame; only a test's call to UnityPurchasing.TestCompletePendingPurchaseAsPaid makes one paid.
+// Stand-in for Unity IAP (UnityEngine.Purchasing): the store initializes, but every purchase answers unpaid (failed) at the next frame; only a test's call to UnityPurchasing.TestCompletePendingPurchaseAsPaid makes one paid.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
 namespace UnityEngine.Purchasing
 {
-	public enum ProductType { Consumable, NonConsumable, Subscription }
+    public enum ProductType { Consumable, NonConsumable, Subscription }
 
-	public enum PurchaseProcessingResult { Complete, Pending }
+    public enum PurchaseProcessingResult { Complete, Pending }
 
-	public enum PurchaseFailureReason { PurchasingUnavailable, ExistingPurchasePending, ProductUnavailable, SignatureInvalid, UserCancelled, PaymentDeclined, DuplicateTransaction, Unknown }
+    public enum PurchaseFailureReason { PurchasingUnavailable, ExistingPurchasePending, ProductUnavailable, SignatureInvalid, UserCancelled, PaymentDeclined, DuplicateTransaction, Unknown }
 
-	public enum InitializationFailureReason { PurchasingUnavailable, NoProductsAvailable, AppNotKnown }
+    public enum InitializationFailureReason { PurchasingUnavailable, NoProductsAvailable, AppNotKnown }
 
-	public class ProductDefinition
-	{
-		public ProductDefinition(string id, ProductType type)
-		{
-			this.id = id;
-			storeSpecificId = id;
-			this.type = type;
-		}
+    public class ProductDefinition
+    {
+        public ProductDefinition(string id, ProductType type)
+        {
+            this.id = id;
+            storeSpecificId = id;
+            this.type = type;
+        }
 
-		public string id { get; }
-		public string storeSpecificId { get; }
-		public ProductType type { get; }
-	}
+        public string id { get; }
+        public string storeSpecificId { get; }
+        public ProductType type { get; }
+    }
 
-	public class ProductMetadata
-	{
-		public string localizedPriceString { get; } = "";
-		public string localizedTitle { get; } = "";
-		public string localizedDescription { get; } = "";
-		public string isoCurrencyCode { get; } = "";
-		public decimal localizedPrice { get; }
-	}
+    public class ProductMetadata
+    {
+        public string localizedPriceString { get; } = "";
+        public string localizedTitle { get; } = "";
+        public string localizedDescription { get; } = "";
+        public string isoCurrencyCode { get; } = "";
+        public decimal localizedPrice { get; }
+    }
 
-	public class Product
-	{
-		internal Product(ProductDefinition definition) { this.definition = definition; }
+    public class Product
+    {
+        internal Product(ProductDefinition definition) { this.definition = definition; }
 
-		public ProductDefinition definition { get; }
-		public ProductMetadata metadata { get; } = new ProductMetadata();
-		public bool availableToPurchase { get { return true; } }
-		public string transactionID { get; internal set; }
-		public string receipt { get; internal set; }
-		public bool hasReceipt { get { return receipt != null; } }
-	}
+        public ProductDefinition definition { get; }
+        public ProductMetadata metadata { get; } = new ProductMetadata();
+        public bool availableToPurchase { get { return true; } }
+        public string transactionID { get; internal set; }
+        public string receipt { get; internal set; }
+        public bool hasReceipt { get { return receipt != null; } }
+    }
 
-	public class ProductCollection
-	{
-		internal ProductCollection(Product[] all) { this.all = all; }
+    public class ProductCollection
+    {
+        internal ProductCollection(Product[] all) { this.all = all; }
 
-		public Product[] all { get; }
+        public Product[] all { get; }
 
-		public Product WithID(string id) { return all.FirstOrDefault(p => p.definition.id == id); }
+        public Product WithID(string id) { return all.FirstOrDefault(p => p.definition.id == id); }
 
-		public Product WithStoreSpecificID(string id) { return all.FirstOrDefault(p => p.definition.storeSpecificId == id); }
-	}
+        public Product WithStoreSpecificID(string id) { return all.FirstOrDefault(p => p.definition.storeSpecificId == id); }
+    }
 
-	public class PurchaseEventArgs
-	{
-		internal PurchaseEventArgs(Product purchasedProduct) { this.purchasedProduct = purchasedProduct; }
+    public class PurchaseEventArgs
+    {
+        internal PurchaseEventArgs(Product purchasedProduct) { this.purchasedProduct = purchasedProduct; }
 
-		public Product purchasedProduct { get; }
-	}
+        public Product purchasedProduct { get; }
+    }
 
-	public interface IExtensionProvider { }
+    public interface IExtensionProvider { }
 
-	public interface IStoreController
-	{
-		ProductCollection products { get; }
-		void InitiatePurchase(Product product);
-		void InitiatePurchase(string productId);
-		void ConfirmPendingPurchase(Product product);
-	}
+    public interface IStoreController
+    {
+        ProductCollection products { get; }
+        void InitiatePurchase(Product product);
+        void InitiatePurchase(string productId);
+        void ConfirmPendingPurchase(Product product);
+    }
 
-	public interface IStoreListener
-	{
-		void OnInitializeFailed(InitializationFailureReason error);
-		PurchaseProcessingResult ProcessPurchase(PurchaseEventArgs e);
-		void OnPurchaseFailed(Product i, PurchaseFailureReason p);
-		void OnInitialized(IStoreController controller, IExtensionProvider extensions);
-	}
+    public interface IStoreListener
+    {
+        void OnInitializeFailed(InitializationFailureReason error);
+        PurchaseProcessingResult ProcessPurchase(PurchaseEventArgs e);
+        void OnPurchaseFailed(Product i, PurchaseFailureReason p);
+        void OnInitialized(IStoreController controller, IExtensionProvider extensions);
+    }
 
-	public class StandardPurchasingModule
-	{
-		static readonly StandardPurchasingModule instance = new StandardPurchasingModule();
+    public class StandardPurchasingModule
+    {
+        static readonly StandardPurchasingModule instance = new StandardPurchasingModule();
 
-		public static StandardPurchasingModule Instance() { return instance; }
-	}
+        public static StandardPurchasingModule Instance() { return instance; }
+    }
 
-	public class ConfigurationBuilder
-	{
-		internal readonly List<ProductDefinition> definitions = new List<ProductDefinition>();
+    public class ConfigurationBuilder
+    {
+        internal readonly List<ProductDefinition> definitions = new List<ProductDefinition>();
 
-		public static ConfigurationBuilder Instance(StandardPurchasingModule module) { return new ConfigurationBuilder(); }
+        public static ConfigurationBuilder Instance(StandardPurchasingModule module) { return new ConfigurationBuilder(); }
 
-		public ConfigurationBuilder AddProduct(string id, ProductType type)
-		{
-			definitions.Add(new ProductDefinition(id, type));
-			return this;
-		}
-	}
+        public ConfigurationBuilder AddProduct(string id, ProductType type)
+        {
+            definitions.Add(new ProductDefinition(id, type));
+            return this;
+        }
+    }
 
-	public static class UnityPurchasing
-	{
-		static IStoreListener listener;
-		static Store store;
-		static Product pending;
-		static bool initializing;
-		static StoreFrames frames;
+    public static class UnityPurchasing
+    {
+        static IStoreListener listener;
+        static Product pending;
 
-		public static void Initialize(IStoreListener storeListener, ConfigurationBuilder builder)
-		{
-			listener = storeListener;
-			store = new Store(new ProductCollection(builder.definitions.Select(d => new Product(d)).ToArray()));
-			pending = null;
-			initializing = true;
-			Frames();
-		}
+        public static void Initialize(IStoreListener storeListener, ConfigurationBuilder builder)
+        {
+            listener = storeListener;
+            pending = null;
+            var store = new Store(new ProductCollection(builder.definitions.Select(d => new Product(d)).ToArray()));
+            EngineHost.AtNextFrameStart(() => listener.OnInitialized(store, store));
+        }
 
-		// For tests only: the store answers the pending purchase as paid, as a real store would after payment.
-		public static bool TestCompletePendingPurchaseAsPaid()
-		{
-			if (pending == null) return false;
-			Product product = pending;
-			pending = null;
-			product.transactionID = Guid.NewGuid().ToString();
-			product.receipt = "{\"Store\":\"stand-in\",\"TransactionID\":\"" + product.transactionID + "\"}";
-			listener.ProcessPurchase(new PurchaseEventArgs(product));
-			return true;
-		}
+        // For tests only: the store answers the pending purchase as paid, as a real store would after payment.
+        public static bool TestCompletePendingPurchaseAsPaid()
+        {
+            if (pending == null) return false;
+            Product product = pending;
+            pending = null;
+            product.transactionID = Guid.NewGuid().ToString();
+            product.receipt = "{\"Store\":\"stand-in\",\"TransactionID\":\"" + product.transactionID + "\"}";
+            listener.ProcessPurchase(new PurchaseEventArgs(product));
+            return true;
+        }
 
-		static void Frames()
-		{
-			if (frames != null) return;
-			var go = new GameObject("Purchasing stand-in");
-			Object.DontDestroyOnLoad(go);
-			frames = go.AddComponent<StoreFrames>();
-		}
+        // Unless a test paid it first, the pending purchase fails at the next frame, as a store answers later.
+        static void AnswerUnpaid()
+        {
+            if (pending == null) return;
+            Product product = pending;
+            pending = null;
+            listener.OnPurchaseFailed(product, PurchaseFailureReason.PaymentDeclined);
+        }
 
-		// Answers on the frame after a call, as a store answers later.
-		class StoreFrames : MonoBehaviour
-		{
-			void Update()
-			{
-				if (initializing)
-				{
-					initializing = false;
-					listener.OnInitialized(store, store);
-				}
-				if (pending != null)
-				{
-					Product product = pending;
-					pending = null;
-					listener.OnPurchaseFailed(product, PurchaseFailureReason.PaymentDeclined);
-				}
-			}
-		}
+        class Store : IStoreController, IExtensionProvider
+        {
+            public Store(ProductCollection products) { this.products = products; }
 
-		class Store : IStoreController, IExtensionProvider
-		{
-			public Store(ProductCollection products) { this.products = products; }
+            public ProductCollection products { get; }
 
-			public ProductCollection products { get; }
+            public void InitiatePurchase(Product product)
+            {
+                if (product == null || products.WithID(product.definition.id) == null) listener.OnPurchaseFailed(product, PurchaseFailureReason.ProductUnavailable);
+                else if (pending != null) listener.OnPurchaseFailed(product, PurchaseFailureReason.ExistingPurchasePending);
+                else
+                {
+                    pending = product;
+                    EngineHost.AtNextFrameStart(AnswerUnpaid);
+                }
+            }
 
-			public void InitiatePurchase(Product product)
-			{
-				if (product == null || products.WithID(product.definition.id) == null) listener.OnPurchaseFailed(product, PurchaseFailureReason.ProductUnavailable);
-				else if (pending != null) listener.OnPurchaseFailed(product, PurchaseFailureReason.ExistingPurchasePending);
-				else
-				{
-					pending = product;
-					Frames();
-				}
-			}
+            public void InitiatePurchase(string productId) { InitiatePurchase(products.WithID(productId)); }
 
-			public void InitiatePurchase(string productId) { InitiatePurchase(products.WithID(productId)); }
-
-			public void ConfirmPendingPurchase(Product product) { }
-		}
-	}
+            public void ConfirmPendingPurchase(Product product) { }
+        }
+    }
 }
