@@ -7,7 +7,7 @@ namespace UnityEngine
 
     public class AnimationClip : Object
     {
-        public float length { get; set; }
+        public float length { get; internal set; }
     }
 
     public class AnimationState

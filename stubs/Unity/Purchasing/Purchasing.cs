@@ -18,20 +18,16 @@ namespace UnityEngine.Purchasing
         public ProductDefinition(string id, ProductType type)
         {
             this.id = id;
-            storeSpecificId = id;
             this.type = type;
         }
 
         public string id { get; }
-        public string storeSpecificId { get; }
         public ProductType type { get; }
     }
 
     public class ProductMetadata
     {
         public string localizedPriceString { get; } = "";
-        public string localizedTitle { get; } = "";
-        public string localizedDescription { get; } = "";
         public string isoCurrencyCode { get; } = "";
         public decimal localizedPrice { get; }
     }
@@ -45,7 +41,6 @@ namespace UnityEngine.Purchasing
         public bool availableToPurchase { get { return true; } }
         public string transactionID { get; internal set; }
         public string receipt { get; internal set; }
-        public bool hasReceipt { get { return receipt != null; } }
     }
 
     public class ProductCollection
@@ -55,8 +50,6 @@ namespace UnityEngine.Purchasing
         public Product[] all { get; }
 
         public Product WithID(string id) { return all.FirstOrDefault(p => p.definition.id == id); }
-
-        public Product WithStoreSpecificID(string id) { return all.FirstOrDefault(p => p.definition.storeSpecificId == id); }
     }
 
     public class PurchaseEventArgs
