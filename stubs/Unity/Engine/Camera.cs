@@ -9,6 +9,10 @@ namespace UnityEngine
         static float Height { get { return Screen.currentResolution.height; } }
         static float HalfHeight { get { return Mathf.Tan(FieldOfView * 0.5f * Mathf.Deg2Rad); } }
 
+        public RenderTexture targetTexture { get; set; }
+
+        public void Render() { }
+
         public Vector3 WorldToViewportPoint(Vector3 position)
         {
             Vector3 local = Quaternion.Inverse(transform.rotation) * (position - transform.position);

@@ -1,4 +1,4 @@
-// Stand-in for Unity's rendering types (Renderer, Material, MaterialPropertyBlock, Mesh, textures, Sprite): state holders, nothing is drawn.
+// Stand-in for Unity's rendering types (Renderer, Material, MaterialPropertyBlock, Mesh, CombineInstance, textures, Sprite): state holders, nothing is drawn.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -52,6 +52,14 @@ namespace UnityEngine
 
     public class RenderTexture : Texture
     {
+        internal RenderTexture() { }
+
+        public RenderTexture(int width, int height, int depth)
+        {
+            this.width = width;
+            this.height = height;
+        }
+
         public static RenderTexture active { get; set; }
     }
 
@@ -103,7 +111,7 @@ namespace UnityEngine
 
     public class Mesh : Object
     {
-        Vector3[] points = new Vector3[0];
+        internal Vector3[] points = new Vector3[0];
 
         public Vector3[] vertices
         {
@@ -125,13 +133,37 @@ namespace UnityEngine
         public Vector2[] uv { get; set; } = new Vector2[0];
         public int[] triangles { get; set; } = new int[0];
         public Bounds bounds { get; set; }
+
+        // One sub-mesh only: the parts' vertices (moved by their matrices), uvs and triangles are appended.
+        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes, bool useMatrices)
+        {
+            var newVertices = new List<Vector3>();
+            var newUv = new List<Vector2>();
+            var newTriangles = new List<int>();
+            foreach (CombineInstance part in combine)
+            {
+                if (part.mesh == null) continue;
+                int offset = newVertices.Count;
+                foreach (Vector3 v in part.mesh.points) newVertices.Add(useMatrices ? part.transform.MultiplyPoint3x4(v) : v);
+                newUv.AddRange(part.mesh.uv);
+                foreach (int t in part.mesh.triangles) newTriangles.Add(t + offset);
+            }
+            vertices = newVertices.ToArray();
+            uv = newUv.ToArray();
+            triangles = newTriangles.ToArray();
+        }
+    }
+
+    public struct CombineInstance
+    {
+        public Mesh mesh { get; set; }
+        public Matrix4x4 transform { get; set; }
     }
 
     public class MeshFilter : Component
     {
-        Mesh shared;
-
-        public Mesh mesh { get { return shared ?? (shared = new Mesh { name = name }); } set { shared = value; } }
+        public Mesh sharedMesh { get; set; }
+        public Mesh mesh { get { return sharedMesh ?? (sharedMesh = new Mesh { name = name }); } set { sharedMesh = value; } }
     }
 
     public class Renderer : Component

@@ -41,6 +41,7 @@ namespace UnityEngine.Purchasing
         public bool availableToPurchase { get { return true; } }
         public string transactionID { get; internal set; }
         public string receipt { get; internal set; }
+        public bool hasReceipt { get { return receipt != null; } }
     }
 
     public class ProductCollection
