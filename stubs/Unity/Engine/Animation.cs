@@ -12,7 +12,6 @@ namespace UnityEngine
 
     public class AnimationState
     {
-        public string name { get; internal set; }
         public float length { get; internal set; }
         public float speed { get; set; } = 1f;
         public float time { get; set; }
@@ -31,7 +30,7 @@ namespace UnityEngine
             get
             {
                 if (!states.TryGetValue(name, out AnimationState state))
-                    states[name] = state = new AnimationState { name = name, length = clip != null && clip.name == name ? clip.length : 0f };
+                    states[name] = state = new AnimationState { length = clip != null && clip.name == name ? clip.length : 0f };
                 return state;
             }
         }
@@ -69,24 +68,17 @@ namespace UnityEngine
 
     public class ParticleSystem : Component
     {
-        public bool isPlaying { get; private set; }
         public bool playOnAwake { get; set; } = true;
         public float duration { get; set; } = 5f;
         public float startDelay { get; set; }
         public float startSize { get; set; } = 1f;
 
-        public void Play(bool withChildren = true) { ForEach(withChildren, p => p.isPlaying = true); }
+        public void Play(bool withChildren = true) { }
 
-        public void Stop(bool withChildren = true) { ForEach(withChildren, p => p.isPlaying = false); }
+        public void Stop(bool withChildren = true) { }
 
-        public void Pause() { ForEach(true, p => p.isPlaying = false); }
+        public void Pause() { }
 
         public void Clear() { }
-
-        void ForEach(bool withChildren, System.Action<ParticleSystem> action)
-        {
-            if (!withChildren) action(this);
-            else foreach (ParticleSystem p in GetComponentsInChildren<ParticleSystem>(true)) action(p);
-        }
     }
 }

@@ -30,8 +30,8 @@ namespace UnityEngine
 
     public struct RaycastHit
     {
-        public Collider collider { get; set; }
-        public Vector3 point { get; set; }
+        public Collider collider { get; }
+        public Vector3 point { get; }
     }
 
     public struct Ray
@@ -42,8 +42,8 @@ namespace UnityEngine
             this.direction = direction.normalized;
         }
 
-        public Vector3 origin { get; set; }
-        public Vector3 direction { get; set; }
+        public Vector3 origin { get; }
+        public Vector3 direction { get; }
 
         public Vector3 GetPoint(float distance) { return origin + direction * distance; }
     }
@@ -81,8 +81,8 @@ namespace UnityEngine
             extents = size * 0.5f;
         }
 
-        public Vector3 center { get; set; }
-        public Vector3 extents { get; set; }
+        public Vector3 center { get; }
+        public Vector3 extents { get; }
         public Vector3 size { get { return extents * 2f; } }
         public Vector3 min { get { return center - extents; } }
     }

@@ -8,26 +8,21 @@ namespace UnityEngine
     public class TextAsset : Object
     {
         public string text { get; internal set; }
-        public byte[] bytes { get; internal set; }
     }
 
     public static class Resources
     {
         static readonly Dictionary<(string, Type), Object> loaded = new Dictionary<(string, Type), Object>();
 
-        public static T Load<T>(string path) where T : Object { return Load(path, typeof(T)) as T; }
-
-        public static Object Load(string path) { return Load(path, typeof(Object)); }
-
-        public static Object Load(string path, Type systemTypeInstance)
+        // The same asset comes back for the same path and type, as Unity does; a missing text file gives null.
+        public static T Load<T>(string path) where T : Object
         {
-            var key = (path, systemTypeInstance);
-            if (loaded.TryGetValue(key, out Object asset) && asset != null) return asset;
+            var key = (path, typeof(T));
+            if (loaded.TryGetValue(key, out Object asset) && asset != null) return (T)asset;
             string name = path.Substring(path.LastIndexOf('/') + 1);
-            if (systemTypeInstance.IsAssignableFrom(typeof(TextAsset))) asset = LoadText(path, name);
-            else asset = Placeholder(systemTypeInstance, name);
+            asset = typeof(T).IsAssignableFrom(typeof(TextAsset)) ? LoadText(path, name) : Placeholder(typeof(T), name);
             if (asset != null) loaded[key] = asset;
-            return asset;
+            return asset as T;
         }
 
         static TextAsset LoadText(string path, string name)
@@ -39,19 +34,19 @@ namespace UnityEngine
             {
                 if (candidate.EndsWith(".meta", StringComparison.OrdinalIgnoreCase)) continue;
                 if (!string.Equals(Path.GetFileNameWithoutExtension(candidate), name, StringComparison.OrdinalIgnoreCase)) continue;
-                return new TextAsset { name = name, text = File.ReadAllText(candidate), bytes = File.ReadAllBytes(candidate) };
+                return new TextAsset { name = name, text = File.ReadAllText(candidate) };
             }
             return null;
         }
 
-        internal static Object Placeholder(Type type, string name)
+        static Object Placeholder(Type type, string name)
         {
             if (type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type))
             {
                 var go = new GameObject(name);
                 go.isAsset = true;
                 if (type == typeof(GameObject)) return go;
-                return go.GetComponent(type) ?? go.AddComponent(type);
+                return go.AddComponent(type);
             }
             if (type.IsAbstract || type == typeof(Object)) return null;
             var asset = (Object)Activator.CreateInstance(type, true);

@@ -5,13 +5,13 @@ using System.Linq;
 
 namespace UnityEngine.Purchasing
 {
-    public enum ProductType { Consumable, NonConsumable, Subscription }
+    public enum ProductType { Consumable }
 
     public enum PurchaseProcessingResult { Complete, Pending }
 
-    public enum PurchaseFailureReason { PurchasingUnavailable, ExistingPurchasePending, ProductUnavailable, SignatureInvalid, UserCancelled, PaymentDeclined, DuplicateTransaction, Unknown }
+    public enum PurchaseFailureReason { ExistingPurchasePending, ProductUnavailable, UserCancelled, PaymentDeclined }
 
-    public enum InitializationFailureReason { PurchasingUnavailable, NoProductsAvailable, AppNotKnown }
+    public enum InitializationFailureReason { PurchasingUnavailable }
 
     public class ProductDefinition
     {
@@ -38,7 +38,6 @@ namespace UnityEngine.Purchasing
 
         public ProductDefinition definition { get; }
         public ProductMetadata metadata { get; } = new ProductMetadata();
-        public bool availableToPurchase { get { return true; } }
         public string transactionID { get; internal set; }
         public string receipt { get; internal set; }
         public bool hasReceipt { get { return receipt != null; } }
@@ -50,7 +49,7 @@ namespace UnityEngine.Purchasing
 
         public Product[] all { get; }
 
-        public Product WithID(string id) { return all.FirstOrDefault(p => p.definition.id == id); }
+        internal Product WithID(string id) { return all.FirstOrDefault(p => p.definition.id == id); }
     }
 
     public class PurchaseEventArgs
@@ -65,7 +64,6 @@ namespace UnityEngine.Purchasing
     public interface IStoreController
     {
         ProductCollection products { get; }
-        void InitiatePurchase(Product product);
         void InitiatePurchase(string productId);
         void ConfirmPendingPurchase(Product product);
     }
@@ -138,9 +136,10 @@ namespace UnityEngine.Purchasing
 
             public ProductCollection products { get; }
 
-            public void InitiatePurchase(Product product)
+            public void InitiatePurchase(string productId)
             {
-                if (product == null || products.WithID(product.definition.id) == null) listener.OnPurchaseFailed(product, PurchaseFailureReason.ProductUnavailable);
+                Product product = products.WithID(productId);
+                if (product == null) listener.OnPurchaseFailed(null, PurchaseFailureReason.ProductUnavailable);
                 else if (pending != null) listener.OnPurchaseFailed(product, PurchaseFailureReason.ExistingPurchasePending);
                 else
                 {
@@ -148,8 +147,6 @@ namespace UnityEngine.Purchasing
                     EngineHost.AtNextFrameStart(AnswerUnpaid);
                 }
             }
-
-            public void InitiatePurchase(string productId) { InitiatePurchase(products.WithID(productId)); }
 
             public void ConfirmPendingPurchase(Product product) { }
         }
