@@ -12,7 +12,7 @@ namespace TMPro
 
     public abstract class TMP_Text : Graphic
     {
-        public string text { get; set; }
+        public string text { get; set; } = string.Empty;
         public float fontSize { get; set; } = 36f;
         public bool enableAutoSizing { get; set; }
         public TextAlignmentOptions alignment { get; set; }

@@ -34,6 +34,6 @@ namespace UnityEngine.UI
 
     public class Text : Graphic
     {
-        public string text { get; set; }
+        public string text { get; set; } = string.Empty;
     }
 }
