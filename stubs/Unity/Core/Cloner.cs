@@ -70,7 +70,7 @@ namespace UnityEngine
             {
                 foreach (FieldInfo f in t.GetFields(InstanceFields))
                 {
-                    if (!engineType && !IsSerializedField(f)) continue;
+                    if (engineType ? f.IsDefined(typeof(NonSerializedAttribute)) : !IsSerializedField(f)) continue;
                     object value = CopyValue(f.GetValue(from), f.FieldType, engineType, map, 0);
                     if (value != Skip) f.SetValue(to, value);
                 }
@@ -127,7 +127,7 @@ namespace UnityEngine
             {
                 foreach (FieldInfo f in bt.GetFields(InstanceFields))
                 {
-                    if (!engineClass && !IsSerializedField(f)) continue;
+                    if (engineClass ? f.IsDefined(typeof(NonSerializedAttribute)) : !IsSerializedField(f)) continue;
                     object fieldValue = CopyValue(f.GetValue(value), f.FieldType, engineClass, map, depth + 1);
                     if (fieldValue != Skip) f.SetValue(result, fieldValue);
                 }
