@@ -13,9 +13,12 @@ public class TimedScript : MonoBehaviour
 
     protected virtual void Update()
     {
-        if (Time.time - lastTriggered >= interval)
+        float elapsed = Time.time - lastTriggered;
+        if (elapsed >= interval)
         {
-            lastTriggered = Time.time;
+            // Steps by whole intervals so the pace does not drift with the frame rate; after a gap
+            // of more than one interval (created late, disabled a while) it starts again from now.
+            lastTriggered = elapsed < 2 * interval ? lastTriggered + interval : Time.time;
             TriggerAtInterval();
         }
     }
