@@ -1,9 +1,8 @@
 using System;
-using DataKeys;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using static UpgradeValue;
+using UpgradeValue;
 
 /// <summary>
 /// A crew ability button. Per-frame work shows charge, health and shake, and icon and background

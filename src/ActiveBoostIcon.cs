@@ -1,11 +1,9 @@
-using DataKeys;
 using ExtensionMethods;
-using static UpgradeValue;
+using UpgradeValue;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using TMPro;
-using DG.Tweening;
 
 /// <summary>
 /// A boost icon with no behaviour yet. Every method body is empty, so it draws nothing.

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Pathfinding;
-using SampleClassLibrary;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,7 +1,6 @@
 using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;
-using SampleClassLibrary;
 using TMPro;
 using ExtensionMethods;
 using UnityEngine.Events;

@@ -3,7 +3,6 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using TMPro;
-using Model;
 
 /// <summary>
 /// Routes pointer gestures between room dragging and camera control. A drag moves the selected room

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Assets.Scripts.Scout.Controller;
 using UnityEngine;
 using UnityEngine.EventSystems;
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Spaceteam.Maths;
 using UnityEngine;
 using Random = UnityEngine.Random;
 

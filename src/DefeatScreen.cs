@@ -1,6 +1,5 @@
 using System.Collections;
 using System.Collections.Generic;
-using DataKeys;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

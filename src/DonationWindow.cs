@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using ExtensionMethods;
 using TMPro;
-using Titan.Purchases.Stores;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

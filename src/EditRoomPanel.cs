@@ -1,10 +1,7 @@
 using System.Collections;
 using System.Linq;
-using DockableWindows;
 using ExtensionMethods;
-using Services;
 using TMPro;
-using Titanium;
 using UnityEngine;
 using UnityEngine.UI;
 using Random = UnityEngine.Random;

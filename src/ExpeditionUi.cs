@@ -1,4 +1,3 @@
-using SrvMsg.Expedition;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -8,16 +7,9 @@ using UnityEngine.Events;
 
 using TMPro;
 
-using SyraTix;
-using SimpleJSON;
 using ExtensionMethods;
-using Utils;
-using Com.Ootii.Messages;
-using Com.BeltaRa.Fortress.Localization;
 
 using Newtonsoft.Json;
-using TitanClient.Client.Network.Request;
-using StasisWars;
 
 
 public class ExpeditionUi : MonoBehaviour{

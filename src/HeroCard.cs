@@ -1,7 +1,6 @@
 using UnityEngine;
 using System.Collections;
 using UnityEngine.UI;
-using Assets.Scripts.Module.Heros;
 
 /// <summary>
 /// Controls the appearance of a hero card given a certain hero type.

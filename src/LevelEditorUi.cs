@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using ExtensionMethods;
-using FightDataTypes;
-using Fights;
 using Newtonsoft.Json;
 using TMPro;
 using UnityEngine;

@@ -1,6 +1,5 @@
 using System;
 using UnityEngine;
-using SimpleJSON;
 
 /// <summary>
 /// Display entry for one reward item: icon, amount, name, tooltip and the text shown. heroDisplay

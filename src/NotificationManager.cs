@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using Area730.Notifications;
-using Assets.SpaceEmpire.GameSettings;
 
 
 /// <summary>

@@ -6,8 +6,6 @@ using UnityEngine.Events;
 using UnityEngine.UI;
 using ExtensionMethods;
 using TMPro;
-using Stores;
-using SampleClassLibrary;
 using Newtonsoft.Json;
 
 /// <summary>

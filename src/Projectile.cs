@@ -1,6 +1,5 @@
 using System;
 
-using ExpeditionResults;
 using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Assets.Scripts.Core;
 using ExtensionMethods;
 using TMPro;
 using UnityEngine;

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Newtonsoft.Json;
-using SickDev.CommandSystem;
 using UnityEngine;
 using Newtonsoft.Json.Linq;
 

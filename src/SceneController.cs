@@ -6,9 +6,7 @@ using UnityEngine.SceneManagement;
 using System;
 using System.Net.Mail;
 using UnityEngine.UI;
-using Signalphire;
 using System.Linq;
-using SampleClassLibrary;
 using TMPro;
 using ExtensionMethods;
 

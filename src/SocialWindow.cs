@@ -6,7 +6,6 @@ using ExtensionMethods;
 using Facebook.Unity;
 using JetBrains.Annotations;
 using Newtonsoft.Json;
-using SampleClassLibrary;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;

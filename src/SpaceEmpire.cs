@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Assets.SpaceEmpire.GameSettings;
 using UnityEngine;
 
 [Serializable]

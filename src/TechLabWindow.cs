@@ -3,7 +3,6 @@ using ExtensionMethods;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using UnityLinqExtensions;
 
 /// <summary>
 /// Lab overlay with three mutually exclusive views (module grid, part fusing, module details); it

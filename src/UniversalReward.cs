@@ -1,5 +1,4 @@
 using System;
-using SimpleJSON;
 using System.Collections.Generic;
 using UnityEngine;
 
