@@ -243,7 +243,7 @@ public class AllianceButtons : MonoBehaviour
 		if (PlayerDataManager.Instance.Alliance != null)
 		{
 			// Only leaders see pending join requests in the badge count.
-			if (PlayerDataManager.Instance.Alliance.memberRequests != null && PlayerDataManager.Instance.AllianceRole == Role.LEADER)
+			if (PlayerDataManager.Instance.Alliance.memberRequests != null && PlayerDataManager.Instance.AllianceRole == AllianceMemberType.LEADER)
 			{
 				notificationCount = PlayerDataManager.Instance.Alliance.memberRequests.Length;
 			}
@@ -255,7 +255,7 @@ public class AllianceButtons : MonoBehaviour
 			// lookup before reading levelUpCost.
 			if (GameSettingsManager.Instance.GameSettings.allianceSettings.allianceProgression.Length > ((PlayerDataManager.Instance.Alliance.level) + 1)
 				&& PlayerDataManager.Instance.Alliance.treasury >= GameSettingsManager.Instance.GameSettings.allianceSettings.allianceProgression[(PlayerDataManager.Instance.Alliance.level) + 1].levelUpCost
-				&& PlayerDataManager.Instance.AllianceRole == Role.LEADER)
+				&& PlayerDataManager.Instance.AllianceRole == AllianceMemberType.LEADER)
 			{
 				notificationCount++;
 			}

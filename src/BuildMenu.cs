@@ -363,7 +363,7 @@ public class BuildMenu : MonoBehaviour, BuildConfirmReceiver
 		// The cost is that of the step after startingLevel; e.g. startingLevel 0 charges
 		// upgradeValues[1].
 		CurrencyBag bag = roomProperties.upgradeValues[startingLevel + 1].cost;
-		CurrencySink type2 = ((type.GetCategory() == RoomCategory.MODULE) ? CurrencySink.BUILD_UPGRADE_MODULE : CurrencySink.BUILD_UPGRADE_ROOM);
+		CurrencySink type2 = ((type.GetCategory() == RoomCategory.MODULE) ? CurrencySink.BUILD_MODULE : CurrencySink.BUILD_UPGRADE_ROOM);
 		CurrencyBag currencyBag = ((!usePremiumForRest) ? bag : PlayerDataManager.Instance.CurrencyBag.ConvertMissingToPremium(bag, type2));
 		// Payment is local only; the server request starts afterwards in NewRoomNetwork. Failure
 		// throws, so callers must check affordability or pass usePremiumForRest.

@@ -448,7 +448,7 @@ public class BuildRoom : TimedScript
 		}
 	}
 
-	public void UpdateStatusAfterUpgrade(bool checkConsistencyWithServer)
+	public void UpdateStatusAfterUpgrade(bool checkConsistencyWithServer = false)
 	{
 		if (room.data.roomType == RoomType.BRIDGE)
 		{

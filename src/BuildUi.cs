@@ -143,7 +143,7 @@ public class BuildUi : MonoBehaviour
             // panel when one is flagged.
             if (PlayerDataManager.Instance.UpdateMessages != null &&
                 PlayerDataManager.Instance.UpdateMessages.Length > 0 &&
-                PlayerDataManager.Instance.TutorialState >= TutorialState.TUTORIAL_STARMAP_SCENE)
+                PlayerDataManager.Instance.TutorialState >= TutorialController.TutorialState.SECOND_FIGHT)
             {
                 ShowNextUpdateMessage();
             }

@@ -139,7 +139,7 @@ public class Cargo : TimedScript {
 		}
 
 		// Outside the home scene the container keeps whatever state it already had.
-		if(SceneController.Instance.CurrentScene == SceneType.HOME) {
+		if(SceneController.Instance.CurrentScene == Scene.BUILD) {
 			this.container.SetActive(this.speed > 0);
 		}
 	}

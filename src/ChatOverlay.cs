@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using TMPro;
+using ExtensionMethods;
 using UnityEngine;
 using UnityEngine.UI;
 

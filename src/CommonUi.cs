@@ -154,7 +154,7 @@ public class CommonUi : MonoBehaviour
 		CloseAllOverlays();
 	}
 
-	public void DisplayNewSpecialOffer( bool forceMainOffer, bool queueAutoPopWindow )
+	public void DisplayNewSpecialOffer( bool forceMainOffer = false, bool queueAutoPopWindow = false )
 	{
 		StartCoroutine(displayNewSpecialOfferIntneral( forceMainOffer, queueAutoPopWindow) );
 	}
@@ -334,7 +334,7 @@ public class CommonUi : MonoBehaviour
 		Analytics.SpecialOfferAppears(offer.titanId);
 	}
 
-	public void ToggleServerRequestLoadingWheel(bool toggle, bool showFade = true, bool purchaseInProgress = false)
+	public void ToggleServerRequestLoadingWheel(bool toggle = true, bool showFade = true, bool purchaseInProgress = false)
 	{
 		// Only a change of state calls SwitchOverlay. SwitchOverlay toggles, so calling it again
 		// with the same state would flip the wheel off by mistake.
@@ -373,18 +373,18 @@ public class CommonUi : MonoBehaviour
 		}
 
 		// The seen flag is set as soon as the first question shows, whatever the player answers.
-		ConfirmWindow.Instance.Pop(LocalizationController.instance.Localize("Rating_Flow_Enjoying_Title"), LocalizationController.instance.Localize("Rating_Flow_Enjoying"), playerEnjoyingExperience, playerNotEnjoyingExperience, autoFadeOut: true);
+		ConfirmWindow.Instance.Pop(LocalizationController.instance.Localize("Rating_Flow_Enjoying_Title"), LocalizationController.instance.Localize("Rating_Flow_Enjoying"), playerEnjoyingExperience, playerNotEnjoyingExperience, overrideButtonsToYesNo: true);
 		PlayerPrefs.SetString(PLAYER_PREFS_KEY_RATE_APP_WINDOW_SEEN, "true");
 	}
 
 	private void playerEnjoyingExperience()
 	{
-		ConfirmWindow.Instance.Pop(LocalizationController.instance.Localize("Rating_Flow_RateUs_Title"), LocalizationController.instance.Localize("Rating_Flow_RateUs"), playerWantedToRate, playerDidNotWantToRate, autoFadeOut: true);
+		ConfirmWindow.Instance.Pop(LocalizationController.instance.Localize("Rating_Flow_RateUs_Title"), LocalizationController.instance.Localize("Rating_Flow_RateUs"), playerWantedToRate, playerDidNotWantToRate, overrideButtonsToYesNo: true);
 	}
 
 	private void playerNotEnjoyingExperience()
 	{
-		ConfirmWindow.Instance.Pop(LocalizationController.instance.Localize("Rating_Flow_Feedback_Title"), LocalizationController.instance.Localize("Rating_Flow_Feedback"), playerWantedToGiveFeedback, playerDidNotWantToGiveFeedback, autoFadeOut: true);
+		ConfirmWindow.Instance.Pop(LocalizationController.instance.Localize("Rating_Flow_Feedback_Title"), LocalizationController.instance.Localize("Rating_Flow_Feedback"), playerWantedToGiveFeedback, playerDidNotWantToGiveFeedback, overrideButtonsToYesNo: true);
 	}
 
 	private void playerWantedToRate()

@@ -42,7 +42,7 @@ public class TitanWWW
     public TitanWwwAnswer answer;
     public bool done;
 
-    public TitanWWW(string url, object postDataObject, bool isAnalytics = false, bool includesServerAddress = false, string cancelSameTagRequestsFromQueue = "")
+    public TitanWWW(string url, object postDataObject = null, bool isAnalytics = false, bool includesServerAddress = false, string cancelSameTagRequestsFromQueue = "")
     {
         request.url = url;
         request.postDataObject = postDataObject;

@@ -129,7 +129,7 @@ public class CrewHero : CrewMember
             WorldFloater.transform.position = transform.position + new Vector3(0f, 0.6f, 0f);
         }
 
-        if(SceneController.Instance.CurrentScene == Scene.LOBBY || SceneController.Instance.CurrentScene == Scene.FIGHT || SceneController.Instance.CurrentScene == Scene.SCOUT)
+        if(SceneController.Instance.CurrentScene == Scene.BUILD || SceneController.Instance.CurrentScene == Scene.FIGHT || SceneController.Instance.CurrentScene == Scene.SCOUT)
         {
             if(!SceneController.Instance.LoadingScene)
             {
@@ -172,7 +172,7 @@ public class CrewHero : CrewMember
                 Vector3 relativePosition = transform.position - ship.transform.position;
                 // Heroes never walk in the lobby; within 0.01 of the step target the next path
                 // node is taken.
-                if (Vector3.Distance(currentStepDestinationRelative, relativePosition) >= 0.01f && SceneController.Instance.CurrentScene != Scene.LOBBY)
+                if (Vector3.Distance(currentStepDestinationRelative, relativePosition) >= 0.01f && SceneController.Instance.CurrentScene != Scene.BUILD)
                 {
                     arrivedAtDestination = false;
                     Vector3 vector = currentStepDestinationRelative - relativePosition;
@@ -200,7 +200,7 @@ public class CrewHero : CrewMember
                 break;
             case CrewState.WAIT_AT_DESTINATION:
                 walkToNextRoomDelay -= Time.deltaTime;
-                if (walkToNextRoomDelay <= 0f && SceneController.Instance.CurrentScene == Scene.LOBBY)
+                if (walkToNextRoomDelay <= 0f && SceneController.Instance.CurrentScene == Scene.BUILD)
                 {
                     WalkBehaviour();
                 }

@@ -80,7 +80,7 @@ public class CrewPatroller : CrewMember
                 case CrewState.WAIT_AT_DESTINATION:
                     {
                         walkToNextRoomDelay -= Time.deltaTime;
-                        if (walkToNextRoomDelay <= 0f && SceneController.Instance.CurrentScene == Scene.LOBBY)
+                        if (walkToNextRoomDelay <= 0f && SceneController.Instance.CurrentScene == Scene.BUILD)
                         {
                             WalkBehaviour();
                         }
@@ -121,7 +121,7 @@ public class CrewPatroller : CrewMember
     /// </summary>
     internal void OnDisable()
 	{
-		if (SceneController.Instance.CurrentScene == Scene.LOBBY && currentState == CrewState.WALK_TO_TARGET)
+		if (SceneController.Instance.CurrentScene == Scene.BUILD && currentState == CrewState.WALK_TO_TARGET)
         {
 			animator.SetTrigger("Idle");
         }
@@ -129,7 +129,7 @@ public class CrewPatroller : CrewMember
 
 	internal void OnEnable()
 	{
-		if (SceneController.Instance.CurrentScene == Scene.LOBBY && currentState == CrewState.WALK_TO_TARGET)
+		if (SceneController.Instance.CurrentScene == Scene.BUILD && currentState == CrewState.WALK_TO_TARGET)
 		{
 			animator.SetTrigger("Walk");
 		}

@@ -59,7 +59,7 @@ public class DialogController : MonoBehaviour {
 	/// <summary>
 	/// Starts dialogue and assigns a callback function to be called when it is over.
 	/// </summary>
-	public void PlayDialogDynamic (string key, Callback onEndIn)
+	public void PlayDialogDynamic (string key, Callback onEndIn = null)
 	{
 		if (gameObject.activeSelf) {
 			Debug.LogError ("not playing dialog " + key + " because another dialog already in progress");
@@ -97,7 +97,7 @@ public class DialogController : MonoBehaviour {
 		startDialog();
 	}
 
-	public void PlayDialog (string key, Sprite characterSprite, Callback onEndIn, bool left, bool dontWaitForSceneLoadingToFinish=false) {
+	public void PlayDialog (string key, Sprite characterSprite, Callback onEndIn = null, bool left = true, bool dontWaitForSceneLoadingToFinish=false) {
 		if (gameObject.activeSelf) {
 			Debug.LogError ("not playing dialog " + key + " because another dialog already in progress");
 			return;

@@ -295,7 +295,7 @@ public class EditRoomPanel : UnityEngine.MonoBehaviour, ConfirmPremiumPanel.ICon
         SceneController.Instance.PlayerShip.ShipController.RemoveRoom(room.data);
         PlayerDataManager.Instance.GetConstructionCancelResources(room.data.roomId);
         // Deselect only in the main scene.
-        if (SceneController.Instance.CurrentScene == BaseScene.MAIN_SCENE)
+        if (SceneController.Instance.CurrentScene == Scene.BUILD)
             BuildUi.Instance.WorldInput.Deselect();
         SceneController.Instance.PlayerShip.UpdateCorridors(false);
         BuildMenu.Instance.UpdateBuildNotifications();

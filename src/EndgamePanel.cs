@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Facebook.Unity;
 using TMPro;
+using ExtensionMethods;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
@@ -81,7 +82,7 @@ public class EndgamePanel : MonoBehaviour
 		if (successful)
 		{
 			string url = string.Format(Properties.instance.urls.client.videoAdCallback, AdManager.AdType.TREASUREBOX.ToString().ToLower());
-			var titanWWW = new TitanWWW(url, null, retryForever: false, forceFailOnceOffline: false, debugMessage: string.Empty);
+			var titanWWW = new TitanWWW(url, null);
 			// The chest is granted only after the server accepts the video-ad callback. A failed
 			// request is handled the same way as an unwatched ad.
 			yield return SceneController.Instance.StartCoroutine(CommunicationUtils.Instance.WaitForRequest(titanWWW));

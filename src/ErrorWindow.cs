@@ -34,7 +34,7 @@ public class ErrorWindow : MonoBehaviour
         }
     }
 
-    public static void PopError(string message, int code)
+    public static void PopError(string message, int code = -1)
     {
         // The player UUID goes in front of the message when PlayerDataManager exists.
         message = ((PlayerDataManager.Instance != null) ? ("\nPlayer: " + PlayerDataManager.Instance.playerUUID + "\n") : string.Empty) + message; //append player uuid

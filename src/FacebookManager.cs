@@ -75,7 +75,7 @@ public class FacebookManager : MonoBehaviour {
         }
     }
 
-    public void GetFriendsListWithInstalledApp(GetFriendsListCallBack callback, bool syncWithServer) {
+    public void GetFriendsListWithInstalledApp(GetFriendsListCallBack callback = null, bool syncWithServer = false) {
 
         // The cache is used only when syncWithServer is false; otherwise Facebook and the server
         // are always queried again.
@@ -337,7 +337,7 @@ public class FacebookManager : MonoBehaviour {
             // The connect reward is granted once per player, before the server answer about an
             // existing player is checked.
             if (!PlayerDataManager.Instance.FacebookConnectRewardReceived) {
-                Analytics.DeltaTrackSocial("fbConnect");
+                Analytics.DeltaTrackSocial("fbConnect", 1);
                 PlayerDataManager.Instance.WinResourcesLocal(GameSettingsManager.Instance.GameSettings.connectToFacebookReward, CurrencySource.FACEBOOK_CONNECT_REWARD, false);
                 PlayerDataManager.Instance.FacebookConnectRewardReceived = true;
             }

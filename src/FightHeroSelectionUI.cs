@@ -264,7 +264,7 @@ public class FightHeroSelectionUI : MonoBehaviour, IHeroSelectionLineListener
                         
                         slotButton.Find("CostIcon").GetComponent<Image>().sprite = cost.icon;
                     } else {
-                        throw new TitanException("Combat Slot costs more than 1 currency!", ErrorId.NA);
+                        throw new TitanException("Combat Slot costs more than 1 currency!", -1);
                     }
                     // The lambda captures this loop's own combatSlot variable, which is declared
                     // inside the loop. Each button therefore buys its own slot.
@@ -346,7 +346,7 @@ public class FightHeroSelectionUI : MonoBehaviour, IHeroSelectionLineListener
 			// This undoes the local change before the exception ends the coroutine.
 			yield return SceneController.Instance.StartCoroutine(PlayerDataManager.Instance.SyncWithServer(false, false));
 			UpdateUI();
-			throw new TitanException("Failed to claim combat slot on server!", ErrorId.NA);
+			throw new TitanException("Failed to claim combat slot on server!", -1);
         }
 
         int slot;
@@ -511,7 +511,7 @@ public class FightHeroSelectionUI : MonoBehaviour, IHeroSelectionLineListener
         if (!www.answer.isSuccess)
         {
             MessageSystem.Instance.Message(LocalizationController.instance.Localize("MsgSystem_Fail_ActivatingHero"));
-            throw new TitanException("Could not activate hero " + newHero.GetHeroId() + " on server. Deactivating: " + (oldHero != null ? oldHero.GetHeroId() : "NULL"), ErrorId.NA);
+            throw new TitanException("Could not activate hero " + newHero.GetHeroId() + " on server. Deactivating: " + (oldHero != null ? oldHero.GetHeroId() : "NULL"), -1);
         }
     }
 
@@ -546,7 +546,7 @@ public class FightHeroSelectionUI : MonoBehaviour, IHeroSelectionLineListener
         shipToUse.FadeRoofAlpha(0f, 1f);
         shipToUse.FightShip.Init();
 
-        for (int i = 0; i < shipToUse.FightShip.Crew.Count; i++)
+        for (int i = 0; i < shipToUse.FightShip.Crew.Length; i++)
         {
             shipToUse.FightShip.Crew[i].gameObject.GetComponent<CrewMember>().enabled = true;
         }

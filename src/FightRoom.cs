@@ -996,7 +996,7 @@ public class FightRoom : TimedScript
 				switch (heroTypeRocket)
 				{
 					case TraitType.ROCKET:
-						float radius = RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.RocketRoomUpgradeValue>(Room.data.roomType, Room.data.upgradeLevel).radius;
+						float radius = (float)RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.RocketRoomUpgradeValue>(Room.data.roomType, Room.data.upgradeLevel).radius;
 						// The basic rocket passes a null target and hits by splash radius rather
 						// than by one room.
 						StartCoroutine(FireOneProjectile(destination, null, radius, 0, false, false, true, TraitType.ROCKET, charge));
@@ -1005,7 +1005,7 @@ public class FightRoom : TimedScript
 					case TraitType.ROCKETQUANTUMBARRAGE:
 					case TraitType.ROCKETSTRINGBARRAGE:
 						Trait rocketBarrage = crewHero.Hero.getSpecialAbilityTrait();
-						float rocketBarrageRadius = RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.RocketRoomUpgradeValue>(Room.data.roomType, Room.data.upgradeLevel).radius * rocketBarrage.values[2][crewHero.Hero.GetTraitLevels()[rocketBarrage.GetTraitIndex()] - 1];
+						float rocketBarrageRadius = (float)RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.RocketRoomUpgradeValue>(Room.data.roomType, Room.data.upgradeLevel).radius * rocketBarrage.values[2][crewHero.Hero.GetTraitLevels()[rocketBarrage.GetTraitIndex()] - 1];
 						float rocketBarrageMissileRadius = rocketBarrage.values[3][crewHero.Hero.GetTraitLevels()[rocketBarrage.GetTraitIndex()] - 1];
 						int QNumberOfMissiles = (int)rocketBarrage.values[1][crewHero.Hero.GetTraitLevels()[rocketBarrage.GetTraitIndex()] - 1];
 						for (int i = 0; i < QNumberOfMissiles; i++)
@@ -1035,7 +1035,7 @@ public class FightRoom : TimedScript
 						// The torpedo is aimed slightly above the point; it does damage over time
 						// and keeps its object after a hit.
 						Vector3 higher = new Vector3(0f, 0.3f, 0);
-						float DTradius = RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.RocketRoomUpgradeValue>(Room.data.roomType, Room.data.upgradeLevel).radius;
+						float DTradius = (float)RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.RocketRoomUpgradeValue>(Room.data.roomType, Room.data.upgradeLevel).radius;
 						StartCoroutine(FireOneProjectile(destination + higher, null, DTradius, 0, false, true, false, TraitType.ROCKETDISRUPTORTORPEDO, charge));
 						break;
 					default:
@@ -1047,12 +1047,12 @@ public class FightRoom : TimedScript
 				switch (heroTypeEmp)
 				{
 					case TraitType.EMP:
-						float empRadius = RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.EmpRoomUpgradeValue>(Room.data.roomType, Room.data.upgradeLevel).radius;
+						float empRadius = (float)RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.EmpRoomUpgradeValue>(Room.data.roomType, Room.data.upgradeLevel).radius;
 						StartCoroutine(FireOneProjectile(destination, null, empRadius, 0, false, false, true, TraitType.EMP, charge));
 
 						break;
 					case TraitType.EMPBLACKHOLE:
-						float empblackholeRadius = RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.EmpRoomUpgradeValue>(Room.data.roomType, Room.data.upgradeLevel).radius;
+						float empblackholeRadius = (float)RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.EmpRoomUpgradeValue>(Room.data.roomType, Room.data.upgradeLevel).radius;
 						StartCoroutine(FireOneProjectile(destination, null, empblackholeRadius, 0, false, true, true, TraitType.EMPBLACKHOLE, charge));
 						break;
 					default:
@@ -1066,7 +1066,7 @@ public class FightRoom : TimedScript
 				switch (heroTypePlasma)
 				{
 					case TraitType.PLASMA:
-						float radius = RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.PlasmaRoomUpgradeValue>(Room.data.roomType, Room.data.upgradeLevel).radius;
+						float radius = (float)RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.PlasmaRoomUpgradeValue>(Room.data.roomType, Room.data.upgradeLevel).radius;
 						int numberOfShots = RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.PlasmaRoomUpgradeValue>(Room.data.roomType, Room.data.upgradeLevel).numberOfShots;
 						for (int i = 0; i < numberOfShots; i++)
 						{
@@ -1089,7 +1089,7 @@ public class FightRoom : TimedScript
 						break;
 					case TraitType.PLASMASUPERNOVACANNON:
 					case TraitType.PLASMASHURIKEN:
-						float PSradius = RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.PlasmaRoomUpgradeValue>(Room.data.roomType, Room.data.upgradeLevel).radius;
+						float PSradius = (float)RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.PlasmaRoomUpgradeValue>(Room.data.roomType, Room.data.upgradeLevel).radius;
 						Trait plasmaSpecial = crewHero.Hero.getSpecialAbilityTrait();
 						int PSnumberOfShots = (int)plasmaSpecial.values[1][crewHero.Hero.GetTraitLevels()[plasmaSpecial.GetTraitIndex()] - 1];
 						// The shot count is the upgrade count plus the special trait's extra
@@ -1114,7 +1114,7 @@ public class FightRoom : TimedScript
 
 						break;
 					case TraitType.PLASMATACHYONBEAM:
-						float PTradius = RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.PlasmaRoomUpgradeValue>(Room.data.roomType, Room.data.upgradeLevel).radius;
+						float PTradius = (float)RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.PlasmaRoomUpgradeValue>(Room.data.roomType, Room.data.upgradeLevel).radius;
 						Trait PTplasmaSpecial = crewHero.Hero.getSpecialAbilityTrait();
 						float PTspecMultiplier = PTplasmaSpecial.values[2][crewHero.Hero.GetTraitLevels()[PTplasmaSpecial.GetTraitIndex()] - 1];
 						float PTspecRadius = PTradius * PTspecMultiplier;
@@ -1202,14 +1202,14 @@ public class FightRoom : TimedScript
 					targetedRoom = targetRoom.FightRoom;
 
 					UpgradeValue.RepairRoomUpgradeValue upgradeValue = RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.RepairRoomUpgradeValue>(Room.data.roomType, Room.data.upgradeLevel);
-					float duration = upgradeValue.repairDuration;
-					float amount = upgradeValue.repairAmount;
+					float duration = (float)upgradeValue.repairDuration;
+					float amount = (float)upgradeValue.repairAmount;
 
 					if (crewHero != null)
 					{
 						// A crew hero adds the flat commander factor to the repair amount; the
 						// skill is not used.
-						amount += upgradeValue.commander_damage_factor;
+						amount += (float)upgradeValue.commander_damage_factor;
 					}
 
 					targetedRoom.gameObject.AddComponent<RepairAbilityEffect>().Init(targetedRoom, duration, amount, false);

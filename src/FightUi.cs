@@ -388,7 +388,7 @@ public class FightUi : MonoBehaviour
 
     }
 
-    public void ShowGameEndPanel(bool victory, EndGameReason message, float delay)
+    public void ShowGameEndPanel(bool victory, EndGameReason message, float delay = 0f)
     {
         UnityEngine.Screen.sleepTimeout = SleepTimeout.SystemSetting;
         if(SceneController.Instance.CurrentScene != Scene.FIGHT)
@@ -426,9 +426,9 @@ public class FightUi : MonoBehaviour
     {
         while (PlayerDataManager.Instance.IsSyncing)
         {
-            CommonUi.Instance.ToggleServerRequestLoadingWheel(true, removeOnTimeout: false);
+            CommonUi.Instance.ToggleServerRequestLoadingWheel(true);
             yield return new WaitForSeconds(0.1f);
-            CommonUi.Instance.ToggleServerRequestLoadingWheel(false, removeOnTimeout: false);
+            CommonUi.Instance.ToggleServerRequestLoadingWheel(false);
         }
 
         if (SceneController.Instance.GoToBuildSceneAfterBattle)

@@ -37,7 +37,7 @@ public class Fog : MonoBehaviour
             }
         }
 
-        if (TutorialController.Instance == null && PlayerDataManager.Instance.TutorialState >= TutorialState.DecisionMade)
+        if (TutorialController.Instance == null && PlayerDataManager.Instance.TutorialState >= TutorialController.TutorialState.DONE)
         {
             if (SceneController.Instance.PlayerShip.GetRadarLevel() == 0 && PlayerDataManager.Instance.HasClearedMap())
             {

@@ -414,7 +414,7 @@ public class FusionTutorial : MonoBehaviour
 
         foreach (Hero h in HeroSelectionLine.Instance.HeroInventory)
         {
-            if (h.GetCategory() == Hero.HeroCategory.COMMANDER && h.GetLevel(Hero.HeroCategory.COMMANDER) < h.GetMaxLevel(Hero.HeroCategory.COMMANDER))
+            if (h.GetCategory() == HeroCategory.NORMAL_HERO && h.GetLevel() < h.GetMaxLevel())
             {
                 return true;
             }

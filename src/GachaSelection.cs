@@ -109,7 +109,7 @@ public class GachaSelection : TimedScript
 		}
 		else
 		{
-			HeroType heroType = GachaUi.Instance.GetHeroType(buttonImage, false);
+			Hero.HeroType heroType = GachaUi.Instance.GetHeroType(buttonImage, false);
 			buttonSprite = heroType.GetFullImage();
 			transform.Find("Grid/Normal/Hero").GetComponent<Image>().overrideSprite = buttonSprite;
 			transform.Find("Grid/Normal/Currency").gameObject.SetActive(false);
@@ -127,7 +127,7 @@ public class GachaSelection : TimedScript
 		}
 		else
 		{
-			HeroType heroType = GachaUi.Instance.GetHeroType(buttonImage, false);
+			Hero.HeroType heroType = GachaUi.Instance.GetHeroType(buttonImage, false);
 			buttonSprite = heroType.GetFullImage();
 			transform.Find("Grid/Premium/Hero").GetComponent<Image>().overrideSprite = buttonSprite;
 			transform.Find("Grid/Premium/Currency").gameObject.SetActive(false);
@@ -152,7 +152,7 @@ public class GachaSelection : TimedScript
 		}
 		else
 		{
-			HeroType heroType = GachaUi.Instance.GetHeroType(buttonImage, false);
+			Hero.HeroType heroType = GachaUi.Instance.GetHeroType(buttonImage, false);
 			buttonSprite = heroType.GetFullImage();
 			transform.Find("Grid/Event/Hero").GetComponent<Image>().overrideSprite = buttonSprite;
 			transform.Find("Grid/Event/Currency").gameObject.SetActive(false);

@@ -257,7 +257,7 @@ public class GachaUi : MonoBehaviour {
 	/// Entry point for one draw or a multi-draw. GetGachaCost also stamps the latest free-roll time
 	/// for FREE payments, so it must run once per real draw, not for previews of the price.
 	/// </summary>
-	public void Gacha(GachaType gachaType, GachaPayment payment, bool multi) {
+	public void Gacha(GachaType gachaType, GachaPayment payment, bool multi = false) {
 		CurrencyBag cost = GetGachaCost(gachaType, payment, multi);
 
 		// The cost is taken from the local balance before the server call so the displayed counts
@@ -302,7 +302,7 @@ public class GachaUi : MonoBehaviour {
 		// Tutorial overrides are applied in order, so a later matching tutorial replaces an
 		// earlier one; only the type sent in the URL changes, currentType keeps the player's
 		// choice.
-		if (TutorialController.Instance != null && PlayerDataManager.Instance.TutorialState < PlayerDataManager.TutorialStateType.MASS_COMBINE_OPEN) {
+		if (TutorialController.Instance != null && PlayerDataManager.Instance.TutorialState < TutorialController.TutorialState.DONE) {
 			typeString = GachaType.GENERAL_TUTO.ToString().ToLower();
 		}
 
@@ -634,7 +634,7 @@ public class GachaUi : MonoBehaviour {
 	/// roll time on the player data as a side effect. Shard draws ignore payment and multi.
 	/// Unsupported type/payment pairs throw.
 	/// </summary>
-	public static CurrencyBag GetGachaCost(GachaType gachaType, GachaPayment payment, bool multi) {
+	public static CurrencyBag GetGachaCost(GachaType gachaType, GachaPayment payment, bool multi = false) {
 		CurrencyBag result = new CurrencyBag();
 		
 		switch (gachaType) {

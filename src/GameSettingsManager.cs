@@ -83,7 +83,7 @@ public class GameSettingsManager : MonoBehaviour {
 		return price;
 	}
 
-	public int ConvertSecondsToPremium(int totalSeconds, int passedSeconds, bool eligibleForFreeFinish) {
+	public int ConvertSecondsToPremium(int totalSeconds, int passedSeconds = 0, bool eligibleForFreeFinish = false) {
 		if (totalSeconds == 0) {
 			return 0;
 		}

@@ -22,7 +22,7 @@ public class Hero
 
     public int lastXPGain = 0;
 
-    public Hero(HeroData data, Ship ship)
+    public Hero(HeroData data, Ship ship = null)
     {
         this.data = data;
         this.ship = ship;
@@ -453,7 +453,7 @@ public class Hero
             throw new TitanException("Hero is already at max star levels");
         }
 
-        Analytics.HeroEvolution(GetHeroType().heroTypeId, fromStarLevel: data.currentStars, cost: GetEvolutionCost());
+        Analytics.HeroEvolution(GetHeroType().heroTypeId, oldStars: data.currentStars, evolutionCost: GetEvolutionCost());
         data.currentStars++;
     }
 

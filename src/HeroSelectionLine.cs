@@ -267,7 +267,7 @@ public class HeroSelectionLine : MonoBehaviour, ConfirmPremiumPanel.IConfirmPrem
 			}
 
 			// Battle selection hides non-combat heroes entirely instead of only greying them.
-			if (selectionType == HeroSelectionType.BATTLE_SELECTION && hero.GetCategory() != HeroCategory.COMBAT)
+			if (selectionType == HeroSelectionType.BATTLE_SELECTION && hero.GetCategory() != HeroCategory.NORMAL_HERO)
 			{
 				t.gameObject.SetActive(false);
 			}
@@ -586,7 +586,7 @@ public class HeroSelectionLine : MonoBehaviour, ConfirmPremiumPanel.IConfirmPrem
 			{
 				case HeroSelectionType.BATTLE_SELECTION:
 				{
-					if (hero.GetCategory() != HeroCategory.COMBAT)
+					if (hero.GetCategory() != HeroCategory.NORMAL_HERO)
 					{
 						notSelectableErrorLocaKey = "HeroSelection_HeroUnusableForBattle";
 						return false;

@@ -76,7 +76,7 @@ public class HeroSelectionTutorial : MonoBehaviour
         StarmapUi.Instance.transform.Find("HomeButton").GetComponent<TitanButton>().SetInteractable(false);
         foreach (var location in starMapLocations)
         {
-            if (location.Floater != null && location.data.locationType == StarmapLocationType.ATTACKABLE &&
+            if (location.Floater != null && location.data.locationType == StarmapLocationType.AI &&
                 location.PlayerSpecificData.encounter.power < minimumPower)
             {
                 lowestPowerLocation = location;
@@ -351,7 +351,7 @@ public class HeroSelectionTutorial : MonoBehaviour
             var locations = StarmapUi.Instance.Locations;
             foreach (var location in locations)
             {
-                if (location.data.locationType == StarmapLocationType.ATTACKABLE && location.PlayerSpecificData != null && location.PlayerSpecificData.encounter != null)
+                if (location.data.locationType == StarmapLocationType.AI && location.PlayerSpecificData != null && location.PlayerSpecificData.encounter != null)
                 {
                     foundLocation = true;
                     break;

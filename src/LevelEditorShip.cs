@@ -47,7 +47,7 @@ public class LevelEditorShip : MonoBehaviour
 			if(RoomTypeExtensions.Size(room.data.roomType).x != 3)
 				continue;
 
-			switch (room.data.doorPlacement)
+			switch ((DoorPlacement)room.data.doorPlacement)
 			{
 				case DoorPlacement.BOTTOM_LEFT:
 				case DoorPlacement.BOTTOM_MIDDLE:
@@ -55,11 +55,11 @@ public class LevelEditorShip : MonoBehaviour
 				case DoorPlacement.NONE:
 					break;
 				// Any door placement outside the bottom row or NONE is forced to BOTTOM_LEFT, and
-				// the flag is set so a layout that then validates reports INVALID_DOORS rather
-				// than SUCCESS.
+				// the flag is set so a layout that then validates reports ROTATED rather
+				// than NONE.
 				default:
 					triedRoomConvert = true;
-					room.data.doorPlacement = DoorPlacement.BOTTOM_LEFT;
+					room.data.doorPlacement = (int)DoorPlacement.BOTTOM_LEFT;
 					room.ToggleDoor(false);
 					break;
 			}
@@ -68,20 +68,20 @@ public class LevelEditorShip : MonoBehaviour
 		// When validation passes after the door patch, no room is moved, so the tiers below run
 		// only for layouts that are still invalid.
 		if (Ship.ValidateAllRooms(true, true, false))
-			return triedRoomConvert?LevelEditorUi.FixType.INVALID_DOORS:LevelEditorUi.FixType.SUCCESS;
+			return triedRoomConvert?LevelEditorUi.FixType.ROTATED:LevelEditorUi.FixType.NONE;
 
 		foreach (var room in Ship.Rooms)
 		{
-			// On OMICRON ships the bridge and uranium reactor are put back at fixed grid cells
+			// On SCOUT ships the bridge and uranium reactor are put back at fixed grid cells
 			// before the per-room fitting runs.
-			if (Ship.ShipController.ShipData.shipType == ShipData.Ship_Type.OMICRON && room.data.roomType == RoomType.BRIDGE)
+			if (Ship.ShipController.ShipData.shipType == ShipType.SCOUT && room.data.roomType == RoomType.BRIDGE)
 			{
 				room.data.gridX = 16;
 				room.data.gridY = 13;
 				room.Init(room.data, Ship);
 			}
 
-			if (Ship.ShipController.ShipData.shipType == ShipData.Ship_Type.OMICRON && room.data.roomType == RoomType.URANIUM_REACTOR)
+			if (Ship.ShipController.ShipData.shipType == ShipType.SCOUT && room.data.roomType == RoomType.URANIUM_REACTOR)
 			{
 				room.data.gridX = 16;
 				room.data.gridY = 16;
@@ -147,8 +147,8 @@ public class LevelEditorShip : MonoBehaviour
 			{
 				if (RoomTypeExtensions.Size(room.data.roomType).x == 3)
 				{
-					if(!validDoorPlacments.Contains(room.data.doorPlacement))
-						room.data.doorPlacement = DoorPlacement.BOTTOM_LEFT;
+					if(!validDoorPlacments.Contains((DoorPlacement)room.data.doorPlacement))
+						room.data.doorPlacement = (int)DoorPlacement.BOTTOM_LEFT;
 
 					otherRoomDatas.Add(room.data);
 				}
@@ -163,8 +163,8 @@ public class LevelEditorShip : MonoBehaviour
 			else
 			{
 				//patch door placements (not working before, so we have to convert them)
-				if (!validDoorPlacments.Contains(room.data.doorPlacement))
-					room.data.doorPlacement = DoorPlacement.BOTTOM_LEFT;
+				if (!validDoorPlacments.Contains((DoorPlacement)room.data.doorPlacement))
+					room.data.doorPlacement = (int)DoorPlacement.BOTTOM_LEFT;
 
 				room.data.gridX = 16;
 				room.data.gridY = 16;

@@ -883,7 +883,7 @@ public class LevelEditorUi : MonoBehaviour
         yield return StartCoroutine(SaveShipToFile(fightPlayerShip.text, "EditorPlayerShip.json"));
         yield return StartCoroutine(SaveShipToFile(shipUuidInput.text, "EditorEnemyShip.json"));
 
-        SceneManager.LoadScene(Scenes.Common.ToString());
+        SceneManager.LoadScene("Common");
     }
 
     private IEnumerator SaveShipToFile(string shipId, string fileName)

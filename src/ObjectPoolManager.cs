@@ -91,7 +91,7 @@ public class ObjectPoolManager : MonoBehaviour
 		links[pooledInstance].ResetDelayed(pooledInstance, delay);
 	}
 
-	public void PreloadPool(GameObject prefab, int initialSize, bool allowAutoGrow)
+	public void PreloadPool(GameObject prefab, int initialSize, bool allowAutoGrow = false)
 	{
 		if (SceneController.ApplicationQuittingOrReloading) return;
 		// The first pool created for a prefab keeps its size and growth setting. If Get ran first,

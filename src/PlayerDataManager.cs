@@ -624,9 +624,9 @@ public class PlayerDataManager : MonoBehaviour {
 
         mapState = newMapState;
 
-        // Before the tutorial reaches WINNING, the tutorial controller adjusts the freshly
+        // Before the tutorial reaches SECOND_BUILD (the second fight won), the tutorial controller adjusts the freshly
         // received map.
-        if( TutorialController.Instance != null && TutorialState < TutorialController.TutorialState.WINNING ) {
+        if( TutorialController.Instance != null && TutorialState < TutorialController.TutorialState.SECOND_BUILD ) {
             TutorialController.Instance.ModifyMapstate();
         }
     }

@@ -258,7 +258,7 @@ public class PremiumShopMenu : TimedScript {
     /// The callback and the scene it was set in are remembered together. It fires only while the
     /// same scene is still current, either after a purchase or when the shop closes.
     /// </summary>
-    public void OpenTab(ShopTab tab, string origin, UnityAction callbackOnFinish = null) {
+    public void OpenTab(ShopTab tab, string origin = "organic", UnityAction callbackOnFinish = null) {
         if (callbackOnFinish != null) {
             callbackOnPurchaseFinish = callbackOnFinish;
             sceneWhenCallbackWasSet = SceneController.Instance.CurrentScene;
@@ -487,7 +487,7 @@ public class PremiumShopMenu : TimedScript {
 			}
 
 			int discountInPercent = 0;
-			if (offer.offerCategory == OfferCategory.GEMS || offer.offerCategory == OfferCategory.PACK_SMALL || offer.offerCategory == OfferCategory.PACK_LARGE) {
+			if (offer.offerCategory == OfferCategory.PACK || offer.offerCategory == OfferCategory.PACK_SMALL || offer.offerCategory == OfferCategory.PACK_LARGE) {
 				// For gem and pack offers, this shows how much cheaper the offer is than its
 				// worth. A worth factor of 2 shows 50%, and a factor of 1 shows 0%.
 				discountInPercent = (int)(100f - (100f / offer.originalWorthFactor));

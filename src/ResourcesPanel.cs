@@ -1,6 +1,7 @@
 using System.Collections;
 using System;
 using TMPro;
+using ExtensionMethods;
 using UnityEngine;
 using UnityEngine.UI;
 

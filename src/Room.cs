@@ -162,7 +162,7 @@ public class Room : MonoBehaviour
 		lastSuccessfulgridPosition = roomData.GetGridPositions();
 	}
 
-	public void UpdateFloaterPosition(bool uiPosition, bool worldPosition)
+	public void UpdateFloaterPosition(bool uiPosition = true, bool worldPosition = true)
 	{
 		if (UiFloater != null && uiPosition)
 		{

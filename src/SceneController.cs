@@ -335,7 +335,7 @@ public class SceneController : MonoBehaviour {
 
         // During the tutorial the second bundle set loads in the background so the first scene
         // appears sooner. Otherwise loading blocks until it is done.
-        if (TutorialController.Instance != null && PlayerDataManager.Instance.TutorialState < TutorialController.TutorialState.TUTORIAL_FINISHED)
+        if (TutorialController.Instance != null && PlayerDataManager.Instance.TutorialState < TutorialController.TutorialState.DONE)
         {
             StartCoroutine(AssetBundleLoader.Instance.LoadBundles(true));
         }
@@ -511,7 +511,7 @@ public class SceneController : MonoBehaviour {
         {
             // On the very first switch in the tutorial's opening state, the fade-in is skipped
             // because the initial loading screen is already showing.
-            if (PlayerDataManager.Instance.TutorialState != TutorialController.TutorialState.BEGIN_SCENE || !isInitialLoading)
+            if (PlayerDataManager.Instance.TutorialState != TutorialController.TutorialState.FIRST_FIGHT || !isInitialLoading)
             {
                 loadingScreenFade.FadeIn();
                 yield return new WaitForSeconds(loadingScreenFade.fadeTime);

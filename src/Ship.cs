@@ -194,7 +194,7 @@ public class Ship : MonoBehaviour
         hoverLoopOverTime = Time.time - 0.1f;
     }
 
-    public void DisableHover(bool flyBackToStart)
+    public void DisableHover(bool flyBackToStart = false)
     {
         hoverEnabled = false;
         if (currentHover != null)
@@ -614,13 +614,13 @@ public class Ship : MonoBehaviour
         if (isPlayer)
         {
             BuildShip.SetupBuildGrid();
-            if (ShipController.ShipType != ShipType.BASIC)
+            if (ShipController.ShipType != ShipType.SCOUT)
             {
                 ShipIconRenderer.Instance.RenderShipIcons();
             }
         }
 
-        if (ShipController.ShipType != ShipType.BASIC)
+        if (ShipController.ShipType != ShipType.SCOUT)
         {
             if (ShipController.ShipData.skinId == "default")
             {
@@ -1049,7 +1049,7 @@ public class Ship : MonoBehaviour
         return TileType.WALL;
     }
 
-    public void UpdateCorridors(bool quick)
+    public void UpdateCorridors(bool quick = false)
     {
         Dictionary<IntVector2, GraphNode> corridors = GetCorridorTiles(quick);
 
@@ -1611,7 +1611,7 @@ public class Ship : MonoBehaviour
 
         var roomProperties = RoomPropertiesManager.Instance.GetRoomProperties(newRoom.data.roomType);
         var cost = roomProperties.upgradeValues[newRoom.data.upgradeLevel + 1].cost;
-        var currencySink = newRoom.data.roomType.GetCategory() == RoomCategory.MODULE ? CurrencySink.ModuleBuildOrUpgrade : CurrencySink.RoomBuildOrUpgrade;
+        var currencySink = newRoom.data.roomType.GetCategory() == RoomCategory.MODULE ? CurrencySink.BUILD_MODULE : CurrencySink.BUILD_UPGRADE_ROOM;
         CurrencyBag paid;
         if (usePremiumForRest)
         {
@@ -2433,7 +2433,7 @@ public class Ship : MonoBehaviour
             {
                 roofRenderer.material.color = new Color(1,1,1, startAlpha + (newAlpha - startAlpha) * ((Time.time - startTime) / duration));
                 float currentAlpha = startAlpha + (newAlpha - startAlpha) * ((Time.time - startTime) / duration);
-                if (ShipController.ShipType == ShipType.BASIC)
+                if (ShipController.ShipType == ShipType.SCOUT)
                 {
                     roofRenderer.material.color = new Color(1, 1, 1, currentAlpha);
                 }

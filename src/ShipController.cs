@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using ExtensionMethods;
 using Newtonsoft.Json;
+using UnityEngine;
 using UpgradeValue;
 
 [Serializable]

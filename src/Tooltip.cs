@@ -52,7 +52,7 @@ public class Tooltip : MonoBehaviour
         this.transform.SetParent(CommonUi.Instance.transform);
     }
 
-    public void Show(RectTransform anchor, string localizedText, bool forceSide, Side side)
+    public void Show(RectTransform anchor, string localizedText, bool forceSide, Side side = Side.LEFT)
     {
         this.text1.text = localizedText;
         this.text2.text = this.text1.text;

@@ -79,6 +79,6 @@ namespace UnityEngine
 
         public void Pause() { }
 
-        public void Clear() { }
+        public void Clear(bool withChildren = true) { }
     }
 }
