@@ -60,7 +60,7 @@ public class AssetBundleLoader : MonoBehaviour
         }
         
         string platform = "android";
-        string url = string.Format(@"https://bundles.example/{1}/{2}_{3}", GameSettingsManager.Instance.GameSettings.assetBundleURL, platform, bundleParams.name, bundleParams.version);
+        string url = string.Format(@"{0}/{1}/{2}_{3}", GameSettingsManager.Instance.GameSettings.assetBundleURL, platform, bundleParams.name, bundleParams.version);
         Debug.Log ("loading asset from " + url);
         // The bundle version doubles as the cache version, so raising it forces a fresh download
         // instead of a cached copy.

@@ -1,0 +1,145 @@
+// Stand-in for the game's server: an HTTP server on 127.0.0.1 that answers each request path from
+// a JSON file under Data/answers (the path without the version prefix, plus ".json"). Sessions are
+// real: every call but authentication and the asset bundle downloads (paths under /bundles/, the
+// bundle store's) needs the cookie that authentication handed out, or it gets 401 as from the real
+// server. In a data file, {{ADDRESS}} stands for the server's address, and {{NOW}} and
+// {{NOW+seconds}} / {{NOW-seconds}} for its current UTC time. Nothing else is computed: the same path always gets the same
+// answer.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+
+namespace GameServer
+{
+    public sealed class Server : IDisposable
+    {
+        public const string VersionPrefix = "/v2";
+        public const string AuthenticatePath = "/client/authenticate";
+
+        private readonly HttpListener listener = new HttpListener();
+        private readonly HashSet<string> sessions = new HashSet<string>();
+        private readonly string answers;
+
+        public int Port { get; }
+        public string Address { get { return "http://127.0.0.1:" + Port; } }
+        /// <summary>Each call as "METHOD path", in the order received.</summary>
+        public List<string> Requests { get; } = new List<string>();
+
+        public static string DataDirectory { get { return Path.Combine(AppContext.BaseDirectory, "Data"); } }
+
+        public Server(int port, string dataDirectory = null)
+        {
+            Port = port;
+            answers = Path.Combine(dataDirectory ?? DataDirectory, "answers");
+            listener.Prefixes.Add(Address + "/");
+            listener.Start();
+            Task.Run(Serve);
+        }
+
+        public static int Main(string[] args)
+        {
+            int port = args.Length > 1 && args[0] == "--port" ? int.Parse(args[1]) : 8080;
+            using (Server server = new Server(port))
+            {
+                Console.WriteLine("Game server stand-in listening on " + server.Address);
+                Task.Delay(-1).Wait();
+            }
+            return 0;
+        }
+
+        private async Task Serve()
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext context;
+                try
+                {
+                    context = await listener.GetContextAsync();
+                }
+                catch (Exception)
+                {
+                    return;
+                }
+                try
+                {
+                    Answer(context);
+                }
+                catch (Exception e)
+                {
+                    Write(context.Response, 500, Error(e.Message, 500));
+                }
+            }
+        }
+
+        private void Answer(HttpListenerContext context)
+        {
+            HttpListenerRequest request = context.Request;
+            string path = request.Url.AbsolutePath;
+            if (path.StartsWith(VersionPrefix)) path = path.Substring(VersionPrefix.Length);
+            lock (Requests) Requests.Add(request.HttpMethod + " " + path);
+
+            if (path == AuthenticatePath)
+            {
+                string session = Guid.NewGuid().ToString("N");
+                lock (sessions) sessions.Add(session);
+                context.Response.Headers.Add("Set-Cookie", "SESSION=" + session + "; Path=/");
+                Write(context.Response, 200, Read(path));
+                return;
+            }
+            if (path.StartsWith("/bundles/"))
+            {
+                Write(context.Response, 200, Read(path));
+                return;
+            }
+            string cookie = request.Headers["Cookie"] ?? "";
+            Match m = Regex.Match(cookie, "SESSION=([0-9a-f]+)");
+            bool known;
+            lock (sessions) known = m.Success && sessions.Contains(m.Groups[1].Value);
+            if (!known)
+            {
+                Write(context.Response, 401, Error("not authenticated", 401));
+                return;
+            }
+            string answer = Read(path);
+            if (answer == null) Write(context.Response, 404, Error("no data for " + path, 404));
+            else Write(context.Response, 200, answer);
+        }
+
+        private string Read(string path)
+        {
+            string file = Path.GetFullPath(Path.Combine(answers, path.Trim('/') + ".json"));
+            if (!file.StartsWith(Path.GetFullPath(answers)) || !File.Exists(file)) return null;
+            string text = File.ReadAllText(file).Replace("{{ADDRESS}}", Address);
+            return Regex.Replace(text, @"\{\{NOW([+-]\d+)?\}\}", match =>
+            {
+                int seconds = match.Groups[1].Success ? int.Parse(match.Groups[1].Value) : 0;
+                return DateTime.UtcNow.AddSeconds(seconds).ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
+            });
+        }
+
+        private static string Error(string message, int status)
+        {
+            return "{\"message\":\"" + message.Replace("\"", "'") + "\",\"code\":" + status + ",\"status\":" + status + "}";
+        }
+
+        private static void Write(HttpListenerResponse response, int status, string body)
+        {
+            byte[] bytes = Encoding.UTF8.GetBytes(body ?? "");
+            response.StatusCode = status;
+            response.ContentType = "application/json";
+            response.ContentLength64 = bytes.Length;
+            response.OutputStream.Write(bytes, 0, bytes.Length);
+            response.Close();
+        }
+
+        public void Dispose()
+        {
+            listener.Stop();
+            listener.Close();
+        }
+    }
+}

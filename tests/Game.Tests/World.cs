@@ -1,0 +1,78 @@
+using System;
+using System.Diagnostics;
+using System.Threading;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// The tests' side of the engine stand-in: a fresh scene per test, frames on demand, and the game
+/// server stand-in on 127.0.0.1 for the jobs that talk to the server.
+/// </summary>
+public static class World
+{
+    private static GameServer.Server server;
+
+    public static GameServer.Server Server
+    {
+        get
+        {
+            if (server == null) server = new GameServer.Server(StartExample.FreePort());
+            return server;
+        }
+    }
+
+    /// <summary>Loads an empty scene: every object but those kept with DontDestroyOnLoad goes.</summary>
+    public static void Reset()
+    {
+        SceneManager.LoadScene("Test");
+        EngineHost.RunFrame();
+        PlayerPrefs.DeleteAll();
+        Time.timeScale = 1f;
+    }
+
+    public static void Frames(int count = 1, float deltaTime = 1f / 60f)
+    {
+        for (int i = 0; i < count; i++) EngineHost.RunFrame(deltaTime);
+    }
+
+    /// <summary>Runs frames until done holds, for at most the given real seconds.</summary>
+    public static void RunUntil(Func<bool> done, float seconds = 20f)
+    {
+        Stopwatch clock = Stopwatch.StartNew();
+        while (!done())
+        {
+            Assert.True(clock.Elapsed.TotalSeconds < seconds, "timed out waiting");
+            EngineHost.RunFrame();
+            Thread.Sleep(1);
+        }
+    }
+
+    /// <summary>The Common scene as the start example builds it, on the server stand-in.</summary>
+    public static GameObject Common(Scene startingScene = Scene.LEVELEDITOR)
+    {
+        return StartExample.CreateCommonScene(Server.Address, startingScene);
+    }
+
+    /// <summary>
+    /// The child at path under parent (made with its missing parents), with a T on it; the scene
+    /// would hold these objects.
+    /// </summary>
+    public static T Child<T>(GameObject parent, string path) where T : Component
+    {
+        Transform current = parent.transform;
+        foreach (string name in path.Split('/'))
+        {
+            Transform next = current.Find(name);
+            if (next == null)
+            {
+                next = new GameObject(name).transform;
+                next.SetParent(current, false);
+            }
+            current = next;
+        }
+        return current.GetComponent<T>() ?? current.gameObject.AddComponent<T>();
+    }
+}
