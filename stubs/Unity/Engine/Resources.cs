@@ -1,4 +1,5 @@
-// Stand-in for Unity's Resources and TextAsset: text assets are files under <app dir>/Resources, every other asset type a blank placeholder.
+// Stand-in for Unity's Resources and TextAsset: text assets are files under <app dir>/Resources, a texture
+// is read from a plain-text bitmap file there when one exists, every other asset is a blank placeholder.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -20,7 +21,8 @@ namespace UnityEngine
             var key = (path, typeof(T));
             if (loaded.TryGetValue(key, out Object asset) && asset != null) return (T)asset;
             string name = path.Substring(path.LastIndexOf('/') + 1);
-            asset = typeof(T).IsAssignableFrom(typeof(TextAsset)) ? LoadText(path, name) : Placeholder(typeof(T), name);
+            if (typeof(T).IsAssignableFrom(typeof(TextAsset))) asset = LoadText(path, name);
+            else asset = typeof(T) == typeof(Texture2D) && LoadText(path, name) is TextAsset bitmap ? Bitmap(bitmap.text, name) : Placeholder(typeof(T), name);
             if (asset != null) loaded[key] = asset;
             return asset as T;
         }
@@ -37,6 +39,17 @@ namespace UnityEngine
                 return new TextAsset { name = name, text = File.ReadAllText(candidate) };
             }
             return null;
+        }
+
+        // A plain portable bitmap ("P1", width, height, then a digit a pixel, 1 black), top row first.
+        static Texture2D Bitmap(string text, string name)
+        {
+            string[] parts = text.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+            int width = int.Parse(parts[1]), height = int.Parse(parts[2]);
+            string bits = string.Join("", parts, 3, parts.Length - 3);
+            var texture = new Texture2D(width, height) { name = name };
+            for (int i = 0; i < width * height; i++) texture.SetPixel(i % width, height - 1 - i / width, bits[i] == '1' ? Color.black : Color.white);
+            return texture;
         }
 
         static Object Placeholder(Type type, string name)
