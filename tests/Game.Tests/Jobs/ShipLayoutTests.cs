@@ -12,7 +12,7 @@ public class ShipLayoutTests
         Ship ship = LevelEditorTests.EditorScene();
         ship.LoadFromData(JsonConvert.DeserializeObject<ShipData>(@"{shipType:'SCOUT',rooms:[
             {roomType:'BRIDGE',gridX:8,gridY:8,doorPlacement:7,upgradeLevel:1,buildFinished:true},
-            {roomId:'L2',roomType:'LASER',gridX:13,gridY:12,doorPlacement:6,upgradeLevel:1,buildFinished:true},
+            {roomId:'L2',roomType:'LASER',gridX:13,gridY:12,doorPlacement:1,upgradeLevel:1,buildFinished:true},
             {roomId:'L1',roomType:'LASER',gridX:4,gridY:4,doorPlacement:2,upgradeLevel:1,buildFinished:true}]}"));
 
         Room laser = ship.GetRoomAtPosition(new IntVector2(5, 5));
@@ -20,7 +20,7 @@ public class ShipLayoutTests
         Assert.Equal(new Vector3(-6, 0, -6), laser.transform.position);
         // A door wall stands on the corridor tile in front of each room's door.
         Vector3[] doors = ship.CorridorContainer.transform.Find("Merged/Door").GetComponent<MeshFilter>().sharedMesh.vertices;
-        Assert.Equal(new[] { new Vector3(-4, 0, -5), new Vector3(-1, 0, -3), new Vector3(2, 0, 2) }, doors.OrderBy(v => v.x));
+        Assert.Equal(new[] { new Vector3(-4, 0, -5), new Vector3(-1, 0, -3), new Vector3(4, 0, 4) }, doors.OrderBy(v => v.x));
 
         var closest = new CrewPathfinder(ship).GetClosestRoomOfType(new IntVector2(9, 7), RoomType.LASER, false);
         Assert.Same(laser, closest.Key);
