@@ -82,6 +82,8 @@ public class LevelEditorTests
 
         Assert.Equal(LevelEditorUi.FixType.EASY, ship.GetComponent<LevelEditorShip>().Convert());
 
+        // The laser reached past the hull (column 19) and is fitted at the first valid cell; door 0 is
+        // no bottom slot, so it went to BOTTOM_LEFT (8) and then turned to the next valid one (W, 10).
         Assert.True(ship.ValidateAllRooms(false, true, false));
         RoomData laser = ship.ShipController.RoomDatas[2];
         Assert.Equal(new[] { 0, 0 }, new[] { laser.gridX, laser.gridY });
