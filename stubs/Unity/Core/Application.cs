@@ -42,9 +42,22 @@ namespace UnityEngine
             if (quitting != null) quitting();
         }
 
+        // A handler that throws does not stop the others or the caller of Debug.Log; the
+        // exception goes to the console only, so that logging cannot recurse.
         internal static void RaiseLog(string condition, string stackTrace, LogType type)
         {
-            if (logMessageReceived != null) logMessageReceived(condition, stackTrace, type);
+            if (logMessageReceived == null) return;
+            foreach (LogCallback handler in logMessageReceived.GetInvocationList())
+            {
+                try
+                {
+                    handler(condition, stackTrace, type);
+                }
+                catch (Exception e)
+                {
+                    Console.Error.WriteLine("Exception in a log handler: " + e);
+                }
+            }
         }
     }
 }
