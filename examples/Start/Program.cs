@@ -47,9 +47,10 @@ public static class StartExample
 
     /// <summary>
     /// The Common scene's objects that the start runs, their fields set as the Inspector sets them.
-    /// The scene's root stays inactive until everything is in place, so Awake runs as at a load.
+    /// The scene's root stays inactive until everything is in place, so Awake runs as at a load;
+    /// addMore adds the rest of the scene before that.
     /// </summary>
-    public static GameObject CreateCommonScene(string serverAddress, Scene startingScene)
+    public static GameObject CreateCommonScene(string serverAddress, Scene startingScene, Action<GameObject> addMore = null)
     {
         GameObject common = new GameObject("Common");
         common.SetActive(false);
@@ -87,6 +88,7 @@ public static class StartExample
         new GameObject("OverlayCameraModels").AddComponent<Camera>().transform.SetParent(common.transform);
         new GameObject("CameraTopOverlayUI").AddComponent<Camera>().transform.SetParent(common.transform);
 
+        addMore?.Invoke(common);
         common.SetActive(true);
         return common;
     }

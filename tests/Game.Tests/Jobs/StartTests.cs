@@ -16,3 +16,13 @@ public class StartTests
         Assert.Contains("POST /client/authenticate", World.Server.Requests);
     }
 }
+
+public class StartProbe
+{
+    [Fact]
+    public void Probe()
+    {
+        World.Reset();
+        LoadedGame.Load();
+    }
+}

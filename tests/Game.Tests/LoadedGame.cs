@@ -1,0 +1,262 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+/// <summary>
+/// A game loaded on its normal start (startingScene BUILD, SceneController.FirstLoad) from the
+/// game server stand-in: the Common scene with what the editor would have put in it, built from
+/// Layouts, then frames until SceneController.Loaded.
+/// </summary>
+public static class LoadedGame
+{
+    /// <summary>
+    /// Each object the scene or a prefab holds: "path:Component,Component" (path "." is the object
+    /// itself; "path@Name" adds the layout Name there; "-" saves a prefab inactive) and "field=value" for a field the Inspector sets on one of its components (a number,
+    /// true/false, [] for an empty array, @Name for the prefab of that name, else a path).
+    /// Fields named ...Prefab left unset get the prefab named after their type, or for an engine
+    /// type after the field (weeklyCalendarDayPrefab: WeeklyCalendarDay); asset fields (sprites,
+    /// materials, sounds) get Resources' placeholder.
+    /// </summary>
+    public static readonly Dictionary<string, string> Layouts = new Dictionary<string, string>
+    {
+        ["Common"] = ".:OnScreenLog Camera~UI:Camera ErrorCanvas:ErrorCanvas Managers:StarmapManager,AchievementsDataManager,Analytics,AdManager,NotificationManager,MusicManager,IapController,GooglePlayManager,ObjectPoolManager,MonetizationManager,ShipIconRenderer " +
+            "UiCanvas:Canvas,CommonUi,AudioSource UiCanvas/OverlayContainer UiCanvas/OverlayFadeOut:TitanButton UiCanvas/FloaterContainer UiCanvas/Messages:MessageSystem UiCanvas/Dialog@Dialog " +
+            "UiCanvas/LoadingScreen:LoadingScreenFade UiCanvas/LoadingScreen/LoadingBar:Slider UiCanvas/LoadingScreen/LoadingBar/Percentage:TMP UiCanvas/LoadingScreen/Tooltip/Text:TMP " +
+            "PlayerShip:Ship,BuildShip,FightShip PlayerShip/isPlayer=true EnemyShip:Ship,BuildShip,FightShip room=@Room corridor=@Corridor " +
+            "Managers/eventLocationID=EVENT_LOCATION Managers/eventRegionID=region-deep Managers/leagueFakeRegionID=region-home Managers/allianceWarFakeRegionID=region-home Managers/allianceWarFakeLocationID=WAR_LOCATION",
+        ["Dialog"] = ".:DialogController,Image,TitanButton CharacterLeft:Image CharacterRight:Image BubbleLeft/Text:TMP BubbleRight/Text:TMP",
+        ["LoadingAnimation"] = "Tooltip/Text:TMP",
+        ["FloatingTextEffect"] = ".:FloatingTextEffect,TMP Glow:Image",
+        ["Tooltip"] = ".:TMP Text:TMP Image:Image",
+        ["DialogLikeWindow"] = "CloseButton:TitanButton CharacterLeft:Image",
+        ["CostDisplayPanel"] = "Text:TMP Icon:Image text=Text icon=Icon clickable=. .:TitanClickable",
+        ["LootDisplayBox"] = ".:Image,TitanClickable Hero/WeaponType:Image Hero/Stars:StarContainer Hero/Portrait:Image Currency/Portrait:Image Currency/Bottom:TMP Currency/Top:TMP Elite Legendary " +
+            "HeroGameObject=Hero CurrencyGameObject=Currency weaponType=Hero/WeaponType starContainer=Hero/Stars heroPortrait=Hero/Portrait currencyPortrait=Currency/Portrait bottomText=Currency/Bottom topText=Currency/Top elite=Elite legendary=Legendary",
+        ["WeeklyCalendarDay"] = "CalendarImage/DayText:TMP TodaysRewardBanner:Image claimed:Image Checkmark_animation",
+        ["HealthBar"] = ".:ShipHealthBar FrontSlider:Slider Percentage:TMP PlayerName:TMP",
+        ["BuildUi"] = "- CommanderButton/Notification/Text:TMP MapButton/Notification:TMP GachaButton/TimerText:TMP GachaButton/Notification/Text:TMP BuildButton/Notification/Text:TMP World:BuildWorldInput",
+        ["BuildMenu"] = "Content/Ability Content/Operations Content/Resources TabLayout/AbilityTab/Notification/Text:TMP TabLayout/OperationsTab/Notification/Text:TMP TabLayout/ResourcesTab/Notification/Text:TMP TabLayout/ShopTab",
+        ["BuildRoomButton"] = ".:TitanButton Title:TMP Visual:Image BuildTimeText:TMP CostContainer:CostDisplay SizeText:TMP Description:TMP Notification/Text:TMP UpgradeBridgePanel/Text:TMP",
+        ["EditRoomPanel"] = "Text:TMP Buttons/FinishButton/Cost:TMP Buttons/UpgradeButton Buttons/CancelButton Buttons/ArmoryButton Buttons/HeroButton Buttons/TechLabButton Buttons/RotateButton Buttons/StardustButton Buttons/AllianceButton Buttons/SocialHelp Buttons/CollectResourceButton:TitanButton",
+        ["ArmoryWindow"] = "Window/ResearchDetails/Common/Visual:Image Window/ResearchDetails/Common/Level:TMP Window/ResearchDetails/Common/UpgradeValues Window/ResearchDetails/Info/Description:TMP Window/ResearchDetails/Upgrade/UpgradeImpossible/Text:TMP Window/ResearchDetails/Upgrade/UpgradePossible/CoinPanel/Text:TMP Window/ResearchDetails/Upgrade/UpgradePossible/PremiumCurrencyPanel/Text:TMP Window/ResearchDetails/Upgrade/UpgradePossible/UpgradeNormalButton/Text:TMP Window/ResearchGrid/Grid",
+        ["ArmoryButton"] = ".:TitanButton Icon:Image InfoButton:TitanButton",
+        ["TechLabWindow"] = "- Window/MainContainer/GridContainer/Grid Window/FuseContainer/FuseArrowContainer Window/MainContainer/GridContainer:ScrollRect Window/MainContainer/Text:TMP Window/MainContainer/StardustIcon/Amount:TMP Window/DetailsContainer/Description:TMP Window/DetailsContainer/ModuleName:TMP Window/DetailsContainer/Stats Window/DetailsContainer/ModuleIcon:Image",
+        ["RoomInfoPanel"] = "Window/Common/RoomType:TMP Window/Common/RoomLevel:TMP Window/Common/Visual:Image Window/Common/ArrowLeft Window/Common/ArrowRight Window/Upgrade/UpgradeValues Window/Upgrade/UpgradePossible/UpgradeNormalButton:TitanButton Window/Upgrade/UpgradePossible/UpgradeInstantButton:TitanButton Window/Upgrade/UpgradePossible/CostContainer:CostDisplay Window/Upgrade/UpgradePossible/InstantCostContainer:CostDisplay Window/Upgrade/UpgradeImpossible/Text:TMP Window/Info/Stats Window/Info/Description:TMP",
+        ["ChestsRewardWindow"] = "Window/GoToStarmapButton/Text:TMP Window/Title:TMP Window/GridContainer/Content/Rewards:LootDisplayContainer",
+        ["ConfirmPremiumPanel"] = ".:DialogLikeWindow BubbleLeft/GoToShopButton/Text:TMP BubbleLeft/Title:TMP BubbleLeft/TextContainer/Text:TMP BubbleLeft/PayPremiumButton/Image:Image BubbleLeft/PayPremiumButton/Text:TMP BubbleLeft/TextContainer/MissingResourcesContainer",
+        ["BusyBuilderPanel"] = "GoToShopButton/Text:TMP Title:TMP Text:TMP PayPremiumButton/Text:TMP BuyBuilderButton/Text:TMP",
+        ["HeroInfoPanel"] = "HeroName:TMP TabContainer/Info:Toggle TabContainer/Info/Text:TMP TabContainer/Fusion:Toggle,CanvasGroup TabContainer/Fusion/Text:TMP TabContainer/Fusion/Locked:TitanClickable TabContainer/Evolution:Toggle,CanvasGroup TabContainer/Evolution/Text:TMP TabContainer/Evolution/Locked:TitanClickable TabContainer/Sell:Toggle TabContainer/Sell/Text:TMP " +
+            "HeroContainer:AudioSource HeroContainer/HeroPortrait:Image HeroContainer/Elite HeroContainer/Legendary HeroContainer/HeroLevelBackground/HeroLevel:TMP HeroContainer/HeroWeaponIcon:Image,TitanClickable HeroContainer/StarContainer:StarContainer DescriptionContainer/Description:TMP DescriptionContainer/Label:TMP " +
+            "StatsContainer/Experience:TitanClickable StatsContainer/Experience/Label:TMP StatsContainer/Experience/SliderBackground/Text:TMP StatsContainer/Experience/SliderBackground/Slider:Slider StatsContainer/Experience/SliderBackground/PlusSlider:Slider StatsContainer/Strength/Label:TMP StatsContainer/Strength/Text:TMP StatsContainer/Strength/Text/PlusValue:TMP StatsContainer/Traits/Label:TMP StatsContainer/Traits/Label/PlusValue:TMP StatsContainer/Traits/TraitContainer " +
+            "FusionContainer:AudioSource FusionContainer/StartFusionButton:TitanButton FusionContainer/StartFusionButton/Text:TMP FusionContainer/CancelFusionButton:TitanButton FusionContainer/CancelFusionButton/Text:TMP FusionContainer/ConfirmFusionButton:TitanButton FusionContainer/ConfirmFusionButton/Text:TMP FusionContainer/ConfirmFusionButton/Cost:TMP FusionContainer/FusionInfoPanel/Text:TMP FusionContainer/CardContainer " +
+            "EvolutionContainer/Grid/MaxHeroLevel/BottomLabel:TMP EvolutionContainer/Grid/MaxHeroLevel/TopLabel:TMP EvolutionContainer/Grid/Strength/BottomLabel:TMP EvolutionContainer/Grid/Strength/TopLabel:TMP EvolutionContainer/Grid/MaxTraitLevel/BottomLabel:TMP EvolutionContainer/Grid/MaxTraitLevel/TopLabel:TMP EvolutionContainer/EvolutionButton:TitanButton EvolutionContainer/EvolutionButton/Text:TMP EvolutionContainer/EvolutionButton/Stars:StarContainer EvolutionContainer/Cost:CostDisplay " +
+            "SellContainer/Text:TMP SellContainer/Title:TMP SellContainer/ReturnTitle:TMP SellContainer/SellButton:TitanButton SellContainer/SellButton/Text:TMP SellContainer/RewardPanel/Content/Grid:LootDisplayContainer",
+        ["ChestUIWindow"] = "ChestUI/StandardUI/Text:TMP ChestUI/StandardUI/OpenButton/Text:TMP ChestUI/StandardUI/Image/Title:TMP ChestUI/StandardUI/Image/Text:TMP ChestUI/PremiumUI/Text:TMP ChestUI/PremiumUI/Image/Title:TMP ChestUI/PremiumUI/SkipButton/Text:TMP ChestUI/PremiumUI/OpenButtonGems/Content/Text:TMP ChestUI/PremiumUI/OpenButtonGems/Content/Cost/Amount:TMP RewardReveal",
+        ["FightUi"] = "- AbilityPanel PremiumAbilityPanel FightWorldInput PlayerHealthBar@HealthBar EnemyHealthBar@HealthBar PlayerShieldBar@HealthBar EnemyShieldBar@HealthBar TimerPanel:TMP PreparationPhaseCounter:TMP BattleStartsInText:TMP RetreatButton:TitanButton RetreatButton/Text:TMP",
+        ["EndgamePanel"] = ".:Animation VictoryHeader/Text:TMP DefeatTitle:TMP Other:TitanButton Other/RewardPanel/Content:LootDisplayContainer Other/CommanderPanel Other/OpenTreasureButton:TitanButton Other/OpenTreasureButton/Text:TMP Other/OpenTreasureButton/TimerText:TMP Other/OpenTreasureButton/WatchAdText:TMP Other/GoToStarmapButton:TitanButton Other/GoToStarmapButton/Text:TMP",
+        ["DefeatScreen"] = "Window/Title:TMP Window/GoToStarmapButton:TitanButton",
+        ["Tip"] = "Image:Image Title:TMP Text:TMP",
+        ["FightHeroSelectionUI"] = ".:CanvasGroup AttackButton:TitanButton AttackButton/Icon/Price:TMP Player/ExpeditionRulesContainer:ExpeditionRulesContainer Player/HeroGrid:GridLayoutGroup Player/NameText:TMP Player/Level:Image Player/Level/Text:TMP Player/PowerText:TMP Enemy/HeroGrid:GridLayoutGroup Enemy/NameText:TMP Enemy/Level:Image Enemy/Level/Text:TMP Enemy/PowerIcon/PowerText:TMP HomeButton/ShipIcon:RawImage StarmapButton",
+        ["StarmapUi"] = "HomeButton/ShipIcon:RawImage",
+        ["ExpeditionWindow"] = "Window/DefaultPanel Window/InfoPanel/Rules Window/Title:TMP",
+        ["Rule"] = "Text:TMP",
+        ["ExpeditionUi"] = "World:StarmapWorldInput FloaterContainer NormalUI/ButtonContainer/ResetButton:TitanButton NormalUI/ButtonContainer/RewindPanel/Text:TMP NormalUI/EventTimer/Text:TMP RewardPanel/RewardContainer EventRewardPanel/Title:TMP EventRewardPanel/TokenSlider/Slider:Slider EventRewardPanel/TokenSlider/Text:TMP",
+        ["ExpeditionResetWindow"] = "ScrollRect:ScrollRect ScrollRect/Content/Grid",
+        ["EventExpeditionRewardWindow"] = "Window/InfoPanel/Timer/Header:TMP Window/InfoPanel/Timer/TimerPanel/Text:TMP Window/InfoPanel/Description/Character:Image Window/ProgressPanel/Panel:Slider",
+        ["StageIndicator"] = ".:TitanButton ShipIcon:RawImage",
+        ["TreasureModelContainer"] = "TreasureChests:Animation TreasureChests/Lid",
+        ["RewardLine"] = "Icon:Image Value:TMP Bonus:TMP",
+        ["AllianceWarUi"] = "ScoreView Scoreboard/ScoreButton/ButtonText:TMP HomeButton/ShipIcon:RawImage World:AllianceWarWorldInput",
+        ["GachaUi"] = "PlayerTicketsPanel/NormalTickets/Text:TMP PlayerTicketsPanel/PremiumTickets/Text:TMP PlayerTicketsPanel/EventTickets/Text:TMP PremiumPanel/Text:TMP RewardRecap/Grid RewardRecap/MultiButton:TitanButton RewardRecap/MultiButton/GuaranteedText:TMP RewardRecap/MultiButton/Text:TMP RewardRecap/MultiCostPanel/Text:TMP RewardRecap/MultiCostPanel/Icon:Image AnimatedCard:GachaRewardPreviewCard SkipButton HomeButton/ShipIcon:RawImage HomeButton/Image:Image",
+        ["GachaSelection"] = "Grid/Normal/Text:TMP Grid/Normal/FreeGachaText:TMP Grid/Normal/Cost/Text:TMP Grid/Normal/Timer/Text:TMP Grid/Normal/Currency:Image Grid/Normal/Hero:Image Grid/Premium/Text:TMP Grid/Premium/FreeGachaText:TMP Grid/Premium/Cost/Text:TMP Grid/Premium/Cost/Icon:Image Grid/Premium/Timer/Text:TMP Grid/Premium/Currency:Image Grid/Premium/Hero:Image " +
+            "Grid/Event:Image,TitanButton Grid/Event/ComingSoon Grid/Event/Text:TMP Grid/Event/Cost/Text:TMP Grid/Event/Cost/Icon:Image Grid/Event/Timer/Text:TMP Grid/Event/Currency:Image Grid/Event/Hero:Image " +
+            "Grid/GachaShards/Gacha4/ProgressBar/FrontSlider:Slider Grid/GachaShards/Gacha4/ProgressBar/Percentage:TMP Grid/GachaShards/Gacha4/Stars:StarContainer Grid/GachaShards/Gacha4/claimHeroText:TMP Grid/GachaShards/Gacha4/guaranteedText:TMP Grid/GachaShards/Gacha5/ProgressBar/FrontSlider:Slider Grid/GachaShards/Gacha5/ProgressBar/Percentage:TMP Grid/GachaShards/Gacha5/Stars:StarContainer Grid/GachaShards/Gacha5/claimHeroText:TMP Grid/GachaShards/Gacha5/guaranteedText:TMP",
+        ["GachaPreviewWindow"] = "SingleCostPanel/Text:TMP SingleCostPanel/Icon:Image MultiCostPanel/Text:TMP MultiCostPanel/Icon:Image SingleButton:TitanButton SingleButton/Text:TMP MultiButton:TitanButton MultiButton/Text:TMP MultiButton/GuaranteedText:TMP Featured/StarContainer:StarContainer Featured/Hero:Image Featured/Elite Featured/Legendary Featured/Currency:Image Featured/Text:TMP Featured/Banner/Text:TMP ScrollView:ScrollRect ScrollView/Content/Grid:GridLayoutGroup",
+        ["ResourcesPanel"] = "VerticalAlignment/BasicResources/CoinsPanel/Text:TMP VerticalAlignment/BasicResources/CoinsPanel/Slider:Slider VerticalAlignment/BasicResources/UraniumPanel/Text:TMP VerticalAlignment/BasicResources/UraniumPanel/TextWithVideoAd:TMP VerticalAlignment/BasicResources/UraniumPanel/VideoAdButton:TitanButton VerticalAlignment/BasicResources/UraniumPanel/Slider:Slider " +
+            "VerticalAlignment/BasicResources/TitaniumPanel/Text:TMP VerticalAlignment/BasicResources/TitaniumPanel/Slider:Slider VerticalAlignment/BasicResources/BuilderPanel/Text:TMP VerticalAlignment/Premium/PremiumPanel/Text:TMP VerticalAlignment/Premium/LoyaltyCardClaimButton VerticalAlignment/Premium/LoyaltyCardTimer:TitanClickable VerticalAlignment/Premium/LoyaltyCardTimer/Text:TMP VerticalAlignment/SpecialOffer/TimeText:TMP " +
+            "VerticalAlignment/BasicResources/CoinsPanel/Text/text=0 VerticalAlignment/BasicResources/UraniumPanel/Text/text=0 VerticalAlignment/BasicResources/TitaniumPanel/Text/text=0 VerticalAlignment/BasicResources/BuilderPanel/Text/text=0 VerticalAlignment/Premium/PremiumPanel/Text/text=0",
+        ["PlayerAvatar"] = "Name:TMP Level/Text:TMP Score/Text:TMP XpSlider:Slider",
+        ["MiscButtons"] = "AchievementsButton/Notification/Text:TMP CalendarButton/Notification CalendarButton/DayText:TMP RankingButton/Notification/Text:TMP LeagueButton/Notification",
+        ["SettingsWindow"] = "CloseButton:TitanButton LanguageButton/Text:TMP MusicButton:Image MusicButton/Text:TMP SoundButton:Image SoundButton/Text:TMP Facebook:TitanButton Facebook/Text:TMP",
+        ["WeeklyCalendar"] = "Title:TMP WeeklyRewards:LootDisplayContainer FeaturedTab/FeaturedText:TMP FeaturedTab/FeaturedRewardContainer:LootDisplayContainer FeaturedTab/DaysLeftText:TMP BonusRewardTab/BonusRewardText:TMP BonusRewardTab/Slider:Slider BonusRewardTab/Slider/DaysLeftText:TMP BonusRewardTab/BonusRewardContainer:LootDisplayContainer CollectButton:TitanButton CollectButton/Text:TMP",
+        ["SocialWindow"] = "Tabs/FriendRankingsTab:Toggle Tabs/FriendRankingsTab/Notification/Text:TMP LoadingText:TMP PlayersContainer/HeaderHighscore/Name/PlayerName:TMP PlayersContainer/HeaderHighscore/Name/PlayerAlliance:TMP PlayersContainer/HeaderHighscore/PlayerLevel/PlayerLevelText:TMP PlayersContainer/HeaderHighscore/PlayerRankingPoints/PlayerRankingPointsText:TMP PlayersContainer/HeaderHighscore/PlayerPower/PlayerPowerText:TMP PlayersContainer/HeaderHighscore/AllianceLogo PlayersContainer/ScrollRect/Content/Grid " +
+            "AlliancesContainer/HeaderHighscore/Name/AllianceName:TMP AlliancesContainer/HeaderHighscore/PlayerRankingPoints/PlayerRankingPointsText:TMP AlliancesContainer/HeaderHighscore/PlayerPower/PlayerPowerText:TMP AlliancesContainer/HeaderHighscore/AllianceLogo AlliancesContainer/HeaderHighscore/AllianceLevel/Text:TMP AlliancesContainer/HeaderHighscore/RewardText AlliancesContainer/HeaderHighscoreNA AlliancesContainer/ScrollRect/Content/Grid FriendsContainerConnected/ScrollRect/Content/Grid FriendsContainerDisconnected/ConnectPanel/Bonus3/InvitePanelText:TMP",
+        ["LeagueRankingWindow"] = "ScrollRect/Content/Grid Timer/Text:TMP Title:TMP LeagueLogo:Image",
+        ["PlayerLine"] = "Rank:TMP Name:TMP Alliance:TMP HonorPoints:TMP Highlight ScoutButton:TitanButton",
+        ["LeagueInfoOnLoginWindow"] = "- BottomTextInvitation:TMP LetsGoButton/Text:TMP LeagueLogo:Image Image/Title:TMP TopText:TMP BottomText:TMP Reward/CostLabel:TMP",
+        ["AllianceButtons"] = "AllianceInfoButton/Notification/Text:TMP ChatButton/Notification/Text:TMP AllianceWarButton/Notification/Text:TMP",
+        ["AllianceWindow"] = "MembersContainer/ScrollRect/Content/Grid MembersContainer/EditMemberPanel InfoContainer/DonationBox/ProgressSlider InfoContainer/DonationBox/LevelUpSlider InfoContainer/EditAllianceButton:TitanButton",
+        ["EditAllianceWindow"] = "EditNamePanel/NameEntryBox:InputField EditOtherAllianceSettingsPanel/DescriptionEntryBox:InputField",
+        ["JoinAllianceWindow"] = "SearchPanel/SearchInput:InputField ScrollRect/Content/Grid",
+        ["DonationWindow"] = "Content/NormalWindowSize Content/LargeWindowSize",
+        ["BoostsWindow"] = "Window/GridContainer/Content/Boosts Window/ResourceBonusBox/ActiveBoostsPanel",
+        ["ChatOverlay"] = "ScrollRect/Grid MessageEntryBox:InputField",
+        ["PremiumShopMenu"] = "Content/Offers Content/Crew Content/Gems Navigation/ConstructionTab Navigation/Gems:Toggle Navigation/Gems/Inactive Navigation/Crew:Toggle Navigation/Crew/Inactive Navigation/Offers:Toggle Navigation/Offers/Inactive gemToggle=Navigation/Gems crewToggle=Navigation/Crew offersToggle=Navigation/Offers",
+        ["SpecialOfferWindow"] = "ScrollView/Content:LootDisplayContainer TimeLeftPanel/TimeLeftText:TMP BigIcon:Image BuyButton/Gems",
+        ["RefillEnergyWindow"] = ".:DialogLikeWindow",
+        ["ConfirmWindow"] = "BubbleLeft/Title:TMP BubbleLeft/Text:TMP",
+        ["GemMeterWindow"] = "-",
+        ["HeroSelectionLine"] = ".:ScrollRect Content/Grid/InventoryLimit",
+        ["SocialHelpWindow"] = "FriendsContainer/ScrollRect/Content/Grid",
+    };
+
+    private static readonly Dictionary<string, GameObject> prefabs = new Dictionary<string, GameObject>();
+    private static GameObject prefabHolder;
+
+    /// <summary>Call after World.Reset(); returns the Common scene's root once the game is loaded.</summary>
+    public static GameObject Load()
+    {
+        prefabs.Clear();
+        prefabHolder = new GameObject("Prefabs");
+        prefabHolder.SetActive(false);
+        List<string> errors = new List<string>();
+        Application.LogCallback log = (text, stack, type) => { if (type == LogType.Error || type == LogType.Exception) errors.Add(text + "\n" + stack); };
+        Application.logMessageReceived += log;
+        try
+        {
+            GameObject common = StartExample.CreateCommonScene(World.Server.Address, Scene.BUILD, root =>
+            {
+                Build(root, "Common");
+                SetInspectorValues(root);
+            });
+            World.RunUntil(() => SceneController.Instance.Loaded || ErrorWindow.Opened || errors.Count > 0, 30f);
+            Assert.True(SceneController.Instance.Loaded && errors.Count == 0, string.Join("\n", errors));
+            return common;
+        }
+        catch (Exception e) when (errors.Count > 0)
+        {
+            throw new Exception(string.Join("\n", errors), e);
+        }
+        finally
+        {
+            Application.logMessageReceived -= log;
+        }
+    }
+
+    // What the Inspector holds beyond the layouts' simple values.
+    private static void SetInspectorValues(GameObject common)
+    {
+        MusicManager music = common.GetComponentInChildren<MusicManager>(true);
+        music.battleSequences = music.otherSequences = new[] { new MusicSequence { sequence = new[] { Resources.Load<AudioClip>("Music") } } };
+        music.ambientSounds = new AudioClip[0];
+        music.fightIntro = Resources.Load<AudioClip>("FightIntro");
+        music.preparationIntro = Resources.Load<AudioClip>("Intro");
+        music.preparationLoop = Resources.Load<AudioClip>("Loop");
+        music.transitionClip = Resources.Load<AudioClip>("Transition");
+        music.gameplayAmbientSounds = Resources.Load<AudioClip>("Ambient");
+    }
+
+    /// <summary>The prefab of that name, made from its layout as an inactive template.</summary>
+    public static GameObject Prefab(string name, Type type = null)
+    {
+        if (prefabs.TryGetValue(name, out GameObject prefab)) return prefab;
+        prefab = new GameObject(name);
+        prefab.transform.SetParent(prefabHolder.transform, false);
+        prefabs[name] = prefab;
+        if (type != null && typeof(Component).IsAssignableFrom(type) && prefab.GetComponent(type) == null) prefab.AddComponent(type);
+        Build(prefab, name);
+        return prefab;
+    }
+
+    private static void Build(GameObject root, string layout)
+    {
+        List<string[]> fields = new List<string[]>();
+        if (Layouts.TryGetValue(layout, out string spec))
+        {
+            foreach (string entry in spec.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+            {
+                if (entry == "-")
+                {
+                    root.SetActive(false);
+                    continue;
+                }
+                int eq = entry.IndexOf('=');
+                if (eq > 0)
+                {
+                    fields.Add(new[] { entry.Substring(0, eq), entry.Substring(eq + 1) });
+                    continue;
+                }
+                string[] parts = entry.Split(':');
+                int at = parts[0].IndexOf('@');
+                GameObject go = Child(root, at < 0 ? parts[0] : parts[0].Substring(0, at));
+                if (at >= 0) Build(go, parts[0].Substring(at + 1));
+                if (parts.Length > 1)
+                {
+                    foreach (string typeName in parts[1].Split(','))
+                    {
+                        Type type = TypeNamed(typeName);
+                        if (go.GetComponent(type) != null) continue;
+                        Component c = go.AddComponent(type);
+                        if (c is Slider slider) slider.fillRect = (RectTransform)Child(go, "Fill Area/Fill").transform;
+                    }
+                }
+            }
+        }
+        foreach (string[] field in fields)
+        {
+            int slash = field[0].LastIndexOf('/');
+            GameObject go = slash < 0 ? root : Child(root, field[0].Substring(0, slash));
+            string name = field[0].Substring(slash + 1);
+            Component owner = go.GetComponents<Component>().FirstOrDefault(c => c.GetType().GetMember(name).Length > 0);
+            Assert.True(owner != null, layout + ": no component with a member " + field[0]);
+            if (owner.GetType().GetField(name) is FieldInfo f) f.SetValue(owner, Value(root, f.FieldType, field[1]));
+            else owner.GetType().GetProperty(name).SetValue(owner, Value(root, owner.GetType().GetProperty(name).PropertyType, field[1]));
+        }
+        foreach (MonoBehaviour b in root.GetComponentsInChildren<MonoBehaviour>(true))
+        {
+            if (b.GetType().Assembly != typeof(SceneController).Assembly) continue;
+            foreach (FieldInfo f in b.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
+            {
+                if (!typeof(UnityEngine.Object).IsAssignableFrom(f.FieldType) || !(f.GetValue(b) is null || f.GetValue(b).Equals(null))) continue;
+                bool scene = f.FieldType == typeof(GameObject) || typeof(Component).IsAssignableFrom(f.FieldType);
+                if (scene && !f.Name.EndsWith("Prefab", StringComparison.OrdinalIgnoreCase)) continue;
+                bool own = f.FieldType.Assembly == typeof(SceneController).Assembly;
+                f.SetValue(b, Value(root, f.FieldType, !scene ? f.Name : "@" + (own ? f.FieldType.Name : char.ToUpper(f.Name[0]) + f.Name.Substring(1, f.Name.Length - 7))));
+            }
+        }
+    }
+
+    private static object Value(GameObject root, Type type, string text)
+    {
+        if (text == "[]") return Array.CreateInstance(type.GetElementType(), 0);
+        if (type.IsPrimitive || type == typeof(string)) return Convert.ChangeType(text, type, System.Globalization.CultureInfo.InvariantCulture);
+        if (type != typeof(GameObject) && !typeof(Component).IsAssignableFrom(type)) return typeof(Resources).GetMethod("Load", new[] { typeof(string) }).MakeGenericMethod(type).Invoke(null, new object[] { text });
+        GameObject go = text.StartsWith("@") ? Prefab(text.Substring(1), type) : Child(root, text);
+        return type == typeof(GameObject) ? go : (object)go.GetComponent(type);
+    }
+
+    private static GameObject Child(GameObject root, string path)
+    {
+        Transform current = root.transform;
+        if (path == ".") return root;
+        foreach (string name in path.Replace('~', ' ').Split('/'))
+        {
+            Transform next = current.Find(name);
+            if (next == null)
+            {
+                next = new GameObject(name).transform;
+                next.SetParent(current, false);
+            }
+            current = next;
+        }
+        return current.gameObject;
+    }
+
+    private static readonly Dictionary<string, Type> types = new Dictionary<string, Type>();
+
+    private static Type TypeNamed(string name)
+    {
+        if (name == "TMP") name = "TextMeshProUGUI";
+        if (!types.TryGetValue(name, out Type type))
+        {
+            type = new[] { typeof(SceneController).Assembly, typeof(GameObject).Assembly }.SelectMany(a => a.GetTypes()).FirstOrDefault(t => t.Name == name && typeof(Component).IsAssignableFrom(t));
+            Assert.True(type != null, "no component type " + name);
+            types[name] = type;
+        }
+        return type;
+    }
+}
