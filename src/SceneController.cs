@@ -470,7 +470,7 @@ public class SceneController : MonoBehaviour {
         }
 
         // There is a dialog preventing scene switching
-        if (CurrentScene == Scene.NONE && !firstLoad && HeroSelectionLine.Instance.HeroInventory.Count > GameSettingsManager.Instance.GameSettings.heroSettings.inventorySlotProgression[PlayerDataManager.Instance.HeroInventorySlotLevel].numberOfSlots)
+        if (CurrentScene == Scene.BUILD && !firstLoad && HeroSelectionLine.Instance.HeroInventory.Count > GameSettingsManager.Instance.GameSettings.heroSettings.inventorySlotProgression[PlayerDataManager.Instance.HeroInventorySlotLevel].numberOfSlots)
         {
             BuildUi.Instance.ShowGeneralDialoguePanel(LocalizationController.instance.Localize("Heroes_InventoryFull_DialogueTitle"), LocalizationController.instance.Localize("Heroes_InventoryFull_DialogueMessage"), LocalizationController.instance.Localize("Heroes_InventoryFull_DialogueButton"), BuildUi.Instance.HeroButtonClicked);
             return;
@@ -495,10 +495,10 @@ public class SceneController : MonoBehaviour {
 		// After fight from starmap to starmap -> show explanation
 		StartCoroutine(SwitchSceneInternal(oldScene == Scene.FIGHT && CurrentScene == Scene.STARMAP, fightWasVictory));
 
-		if (oldScene == Scene.NONE && scene == Scene.STARMAP) {
+		if (oldScene == Scene.BUILD && scene == Scene.STARMAP) {
 			Analytics.ShipToStarMap ();
 		}
-		if (oldScene == Scene.STARMAP && scene == Scene.NONE) {
+		if (oldScene == Scene.STARMAP && scene == Scene.BUILD) {
 			Analytics.StarMapToShip ();
 		}
 	}
@@ -562,10 +562,10 @@ public class SceneController : MonoBehaviour {
 
         // Make sure that the playership is correctly switched on and off
         // also camera movement is done inside (since the CurrentScene is correctly set
-        PlayerShip.gameObject.SetActive(CurrentScene == Scene.NONE || CurrentScene == Scene.FIGHT || CurrentScene == Scene.LEVELEDITOR);
+        PlayerShip.gameObject.SetActive(CurrentScene == Scene.BUILD || CurrentScene == Scene.FIGHT || CurrentScene == Scene.LEVELEDITOR);
         // Rooms still under construction are checked every frame only in scenes where the player
         // ship is not the active view.
-        checkBuildStatesOfRooms = CurrentScene != Scene.NONE && CurrentScene != Scene.FIGHT;
+        checkBuildStatesOfRooms = CurrentScene != Scene.BUILD && CurrentScene != Scene.FIGHT;
 
         PlayerShip.SetupForScene();
         CommonUi.Instance.SwitchToScene(CurrentScene);
@@ -648,11 +648,11 @@ public class SceneController : MonoBehaviour {
             }
         }
 
-        if (CurrentScene == Scene.NONE && FusionTutorial.MustDoFusionTutorial())
+        if (CurrentScene == Scene.BUILD && FusionTutorial.MustDoFusionTutorial())
         {
             gameObject.AddComponent<FusionTutorial>().Init();
         }
-        if (CurrentScene == Scene.NONE && EvolutionTutorial.MustDoEvolutionTutorial())
+        if (CurrentScene == Scene.BUILD && EvolutionTutorial.MustDoEvolutionTutorial())
         {
             gameObject.AddComponent<EvolutionTutorial>().Init();
         }

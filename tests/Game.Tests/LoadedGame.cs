@@ -1,3 +1,4 @@
+using ExtensionMethods;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -15,7 +16,7 @@ public static class LoadedGame
 {
     /// <summary>
     /// Each object the scene or a prefab holds: "path:Component,Component" (path "." is the object
-    /// itself; "path@Name" adds the layout Name there; "-" saves a prefab inactive) and "field=value" for a field the Inspector sets on one of its components (a number,
+    /// itself; "path@Name" adds the layout Name there; "-" saves a prefab inactive) and "path/field=value" (or "path/Component.field=value") for a field the Inspector sets on one of its components (a number,
     /// true/false, [] for an empty array, @Name for the prefab of that name, else a path).
     /// Fields named ...Prefab left unset get the prefab named after their type, or for an engine
     /// type after the field (weeklyCalendarDayPrefab: WeeklyCalendarDay); asset fields (sprites,
@@ -23,12 +24,28 @@ public static class LoadedGame
     /// </summary>
     public static readonly Dictionary<string, string> Layouts = new Dictionary<string, string>
     {
-        ["Common"] = ".:OnScreenLog Camera~UI:Camera ErrorCanvas:ErrorCanvas Managers:StarmapManager,AchievementsDataManager,Analytics,AdManager,NotificationManager,MusicManager,IapController,GooglePlayManager,ObjectPoolManager,MonetizationManager,ShipIconRenderer " +
+        ["Common"] = ".:OnScreenLog Camera~UI:Camera ErrorCanvas:ErrorCanvas Managers:StarmapManager,AchievementsDataManager,Analytics,AdManager,NotificationManager,MusicManager,IapController,GooglePlayManager,ObjectPoolManager,MonetizationManager,ShipIconRenderer,Adjust Managers/adjust=Managers " +
             "UiCanvas:Canvas,CommonUi,AudioSource UiCanvas/OverlayContainer UiCanvas/OverlayFadeOut:TitanButton UiCanvas/FloaterContainer UiCanvas/Messages:MessageSystem UiCanvas/Dialog@Dialog " +
             "UiCanvas/LoadingScreen:LoadingScreenFade UiCanvas/LoadingScreen/LoadingBar:Slider UiCanvas/LoadingScreen/LoadingBar/Percentage:TMP UiCanvas/LoadingScreen/Tooltip/Text:TMP " +
-            "PlayerShip:Ship,BuildShip,FightShip PlayerShip/isPlayer=true EnemyShip:Ship,BuildShip,FightShip room=@Room corridor=@Corridor " +
+            "PlayerShip:Ship,BuildShip,FightShip PlayerShip/isPlayer=true PlayerShip/FightShip.enabled=false EnemyShip:Ship,BuildShip,FightShip EnemyShip/FightShip.enabled=false " +
+            "room=@Room corridor=@Corridor crewHero=@CrewHero crewPatroller=@CrewPatroller " +
             "Managers/eventLocationID=EVENT_LOCATION Managers/eventRegionID=region-deep Managers/leagueFakeRegionID=region-home Managers/allianceWarFakeRegionID=region-home Managers/allianceWarFakeLocationID=WAR_LOCATION",
         ["Dialog"] = ".:DialogController,Image,TitanButton CharacterLeft:Image CharacterRight:Image BubbleLeft/Text:TMP BubbleRight/Text:TMP",
+        ["build"] = "RampPosition CargoContainerCoins:Cargo,AudioSource CargoContainerCoins/CargoContainer CargoContainerCoins/type=COINS",
+        ["WorldFloater"] = "TitaniumFloater:Image UraniumFloater:Image CoinFloater:Image Container/Icon:Image Container/Mask/Portrait:Image Container/Elite Container/Legendary Glow:Image",
+        ["Worker"] = ".:SkinnedMeshRenderer,Animator",
+        ["CrewPatroller"] = "Glow:ParticleSystem,MeshRenderer",
+        ["CrewHero"] = "Glow:ParticleSystem,MeshRenderer",
+        ["ShipModel"] = ".:ShipSkin explosion:ParticleSystem Body:MeshRenderer Ship_Top/Roof:MeshRenderer Collision:MeshRenderer,MeshFilter Exhausts/NormalExhaust Exhausts/Exhaust_Damage Exhausts/Warp_grow Exhausts/Warp_Exhaust WeaponsC WeaponsL WeaponsR",
+        ["Model"] = ".:MeshRenderer",
+        ["CeilingTile"] = ".:MeshRenderer",
+        ["BuildGridTile"] = ".:MeshRenderer",
+        ["Room"] = ".:Room,BuildRoom,FightRoom,AudioSource Model BuildRoom.enabled=false FightRoom.enabled=false",
+        ["UiFloater"] = "Build/ProgressBar:Slider Build/UpgradeIcon Build/Icon:Image Build/TimerText:TMP Build/TextFloater:TextFloater Build/TextFloater/Text:TMP",
+        ["WorldFloaterBuild"] = "UpgradeFloater TitaniumFloater:Image CoinFloater:Image UraniumFloater:Image",
+        ["WorldFloaterFight"] = "HealthBar:Slider",
+        ["HeroCard"] = ".:TitanButton,Image Mask/Portrait:Image Level/Text:TMP WeaponType:Image Active FusionPreview SelectedForFusion Enemy StarContainer:StarContainer Elite Legendary Glow XPSlider/Slider:Slider",
+        ["Star"] = ".:Image Legendary/Glow",
         ["LoadingAnimation"] = "Tooltip/Text:TMP",
         ["FloatingTextEffect"] = ".:FloatingTextEffect,TMP Glow:Image",
         ["Tooltip"] = ".:TMP Text:TMP Image:Image",
@@ -76,8 +93,8 @@ public static class LoadedGame
             "Grid/Event:Image,TitanButton Grid/Event/ComingSoon Grid/Event/Text:TMP Grid/Event/Cost/Text:TMP Grid/Event/Cost/Icon:Image Grid/Event/Timer/Text:TMP Grid/Event/Currency:Image Grid/Event/Hero:Image " +
             "Grid/GachaShards/Gacha4/ProgressBar/FrontSlider:Slider Grid/GachaShards/Gacha4/ProgressBar/Percentage:TMP Grid/GachaShards/Gacha4/Stars:StarContainer Grid/GachaShards/Gacha4/claimHeroText:TMP Grid/GachaShards/Gacha4/guaranteedText:TMP Grid/GachaShards/Gacha5/ProgressBar/FrontSlider:Slider Grid/GachaShards/Gacha5/ProgressBar/Percentage:TMP Grid/GachaShards/Gacha5/Stars:StarContainer Grid/GachaShards/Gacha5/claimHeroText:TMP Grid/GachaShards/Gacha5/guaranteedText:TMP",
         ["GachaPreviewWindow"] = "SingleCostPanel/Text:TMP SingleCostPanel/Icon:Image MultiCostPanel/Text:TMP MultiCostPanel/Icon:Image SingleButton:TitanButton SingleButton/Text:TMP MultiButton:TitanButton MultiButton/Text:TMP MultiButton/GuaranteedText:TMP Featured/StarContainer:StarContainer Featured/Hero:Image Featured/Elite Featured/Legendary Featured/Currency:Image Featured/Text:TMP Featured/Banner/Text:TMP ScrollView:ScrollRect ScrollView/Content/Grid:GridLayoutGroup",
-        ["ResourcesPanel"] = "VerticalAlignment/BasicResources/CoinsPanel/Text:TMP VerticalAlignment/BasicResources/CoinsPanel/Slider:Slider VerticalAlignment/BasicResources/UraniumPanel/Text:TMP VerticalAlignment/BasicResources/UraniumPanel/TextWithVideoAd:TMP VerticalAlignment/BasicResources/UraniumPanel/VideoAdButton:TitanButton VerticalAlignment/BasicResources/UraniumPanel/Slider:Slider " +
-            "VerticalAlignment/BasicResources/TitaniumPanel/Text:TMP VerticalAlignment/BasicResources/TitaniumPanel/Slider:Slider VerticalAlignment/BasicResources/BuilderPanel/Text:TMP VerticalAlignment/Premium/PremiumPanel/Text:TMP VerticalAlignment/Premium/LoyaltyCardClaimButton VerticalAlignment/Premium/LoyaltyCardTimer:TitanClickable VerticalAlignment/Premium/LoyaltyCardTimer/Text:TMP VerticalAlignment/SpecialOffer/TimeText:TMP " +
+        ["ResourcesPanel"] = "VerticalAlignment/BasicResources/CoinsPanel:TitanClickable VerticalAlignment/BasicResources/UraniumPanel:TitanClickable VerticalAlignment/BasicResources/TitaniumPanel:TitanClickable VerticalAlignment/BasicResources/CoinsPanel/Text:TMP VerticalAlignment/BasicResources/CoinsPanel/Slider:Slider VerticalAlignment/BasicResources/UraniumPanel/Text:TMP VerticalAlignment/BasicResources/UraniumPanel/TextWithVideoAd:TMP VerticalAlignment/BasicResources/UraniumPanel/VideoAdButton:TitanButton VerticalAlignment/BasicResources/UraniumPanel/Slider:Slider " +
+            "VerticalAlignment/BasicResources/TitaniumPanel/Text:TMP VerticalAlignment/BasicResources/TitaniumPanel/Slider:Slider VerticalAlignment/BasicResources/BuilderPanel/Text:TMP VerticalAlignment/Premium/PremiumPanel/Text:TMP VerticalAlignment/Premium/LoyaltyCardClaimButton/CollectEffectPosition VerticalAlignment/Premium/LoyaltyCardTimer:TitanClickable VerticalAlignment/Premium/LoyaltyCardTimer/Text:TMP VerticalAlignment/SpecialOffer/TimeText:TMP " +
             "VerticalAlignment/BasicResources/CoinsPanel/Text/text=0 VerticalAlignment/BasicResources/UraniumPanel/Text/text=0 VerticalAlignment/BasicResources/TitaniumPanel/Text/text=0 VerticalAlignment/BasicResources/BuilderPanel/Text/text=0 VerticalAlignment/Premium/PremiumPanel/Text/text=0",
         ["PlayerAvatar"] = "Name:TMP Level/Text:TMP Score/Text:TMP XpSlider:Slider",
         ["MiscButtons"] = "AchievementsButton/Notification/Text:TMP CalendarButton/Notification CalendarButton/DayText:TMP RankingButton/Notification/Text:TMP LeagueButton/Notification",
@@ -100,7 +117,7 @@ public static class LoadedGame
         ["RefillEnergyWindow"] = ".:DialogLikeWindow",
         ["ConfirmWindow"] = "BubbleLeft/Title:TMP BubbleLeft/Text:TMP",
         ["GemMeterWindow"] = "-",
-        ["HeroSelectionLine"] = ".:ScrollRect Content/Grid/InventoryLimit",
+        ["HeroSelectionLine"] = ".:ScrollRect Content/Grid/InventoryLimit/SlotsText:TMP Content/Grid/InventoryLimit/AddSlotsButton/Text:TMP Content/Grid/InventoryLimit/CurrencyPanel:CostDisplay Content/Grid/InventoryLimitPlaceholder1 Content/Grid/InventoryLimitPlaceholder2",
         ["SocialHelpWindow"] = "FriendsContainer/ScrollRect/Content/Grid",
     };
 
@@ -110,6 +127,9 @@ public static class LoadedGame
     /// <summary>Call after World.Reset(); returns the Common scene's root once the game is loaded.</summary>
     public static GameObject Load()
     {
+        new GameObject("AutoLoad").AddComponent<AutoLoad>();
+        World.Frames(2);
+        AddAssets();
         prefabs.Clear();
         prefabHolder = new GameObject("Prefabs");
         prefabHolder.SetActive(false);
@@ -121,9 +141,11 @@ public static class LoadedGame
             GameObject common = StartExample.CreateCommonScene(World.Server.Address, Scene.BUILD, root =>
             {
                 Build(root, "Common");
+                root.AddComponent<SceneFiles>();
                 SetInspectorValues(root);
             });
-            World.RunUntil(() => SceneController.Instance.Loaded || ErrorWindow.Opened || errors.Count > 0, 30f);
+            World.RunUntil(() => SceneController.Instance.Loaded && !SceneController.Instance.LoadingScene || ErrorWindow.Opened || errors.Count > 0, 30f);
+            World.Frames(60);
             Assert.True(SceneController.Instance.Loaded && errors.Count == 0, string.Join("\n", errors));
             return common;
         }
@@ -137,9 +159,36 @@ public static class LoadedGame
         }
     }
 
+    // The art the game loads by path: the player's hull (a 16 x 12 floor) and its model.
+    private static void AddAssets()
+    {
+        Texture2D floorplan = new Texture2D(16, 12);
+        for (int x = 0; x < 16; x++)
+        {
+            for (int y = 0; y < 12; y++) floorplan.SetPixel(x, y, Color.black);
+        }
+        IDictionary<(string, Type), UnityEngine.Object> loaded = (IDictionary<(string, Type), UnityEngine.Object>)typeof(Resources).GetField("loaded", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        loaded[("Ships/Floorplans/FloorplanGunship", typeof(Texture2D))] = floorplan;
+        Build(Resources.Load<GameObject>("Ships/Prefabs/PrefabGunship"), "ShipModel");
+        Build(Resources.Load<GameObject>("Characters/Prefabs/Worker_Male_Rig"), "Worker");
+        foreach (RoomType type in Enum.GetValues(typeof(RoomType)))
+        {
+            int doors = type.GetDoors();
+            string folder = "Rooms/Prefabs/{0}_" + doors + "x" + doors + "/{0}_" + doors + "x" + doors, name = type.ToString().EnumNameToCamelCase();
+            Build(Resources.Load<GameObject>(string.Format(folder, "Construction")), "Model");
+            Build(Resources.Load<GameObject>("Rooms/Prefabs/Room_icons/Room_Icon_" + type.ToString().ToLower()), "Model");
+            for (int level = 1; level <= 3; level++)
+            {
+                for (int door = 1; door <= 2; door++) Build(Resources.Load<GameObject>(string.Format(folder + "_lvl{1:00}_d{2:00}_A", name, level, door)), "Model");
+            }
+        }
+        ResourceLoader.Instance.ClearCache();
+    }
+
     // What the Inspector holds beyond the layouts' simple values.
     private static void SetInspectorValues(GameObject common)
     {
+        common.GetComponent<Properties>().starSprites.prefab = Prefab("Star").GetComponent<Image>();
         MusicManager music = common.GetComponentInChildren<MusicManager>(true);
         music.battleSequences = music.otherSequences = new[] { new MusicSequence { sequence = new[] { Resources.Load<AudioClip>("Music") } } };
         music.ambientSounds = new AudioClip[0];
@@ -160,6 +209,11 @@ public static class LoadedGame
         if (type != null && typeof(Component).IsAssignableFrom(type) && prefab.GetComponent(type) == null) prefab.AddComponent(type);
         Build(prefab, name);
         return prefab;
+    }
+
+    public static void BuildLayout(GameObject root, string layout)
+    {
+        Build(root, layout);
     }
 
     private static void Build(GameObject root, string layout)
@@ -191,7 +245,7 @@ public static class LoadedGame
                         Type type = TypeNamed(typeName);
                         if (go.GetComponent(type) != null) continue;
                         Component c = go.AddComponent(type);
-                        if (c is Slider slider) slider.fillRect = (RectTransform)Child(go, "Fill Area/Fill").transform;
+                        if (c is Slider slider) slider.fillRect = (RectTransform)Child(go, "Fill Area/Fill").AddComponent<Image>().transform;
                     }
                 }
             }
@@ -200,8 +254,9 @@ public static class LoadedGame
         {
             int slash = field[0].LastIndexOf('/');
             GameObject go = slash < 0 ? root : Child(root, field[0].Substring(0, slash));
-            string name = field[0].Substring(slash + 1);
-            Component owner = go.GetComponents<Component>().FirstOrDefault(c => c.GetType().GetMember(name).Length > 0);
+            string name = field[0].Substring(slash + 1), typeName = null;
+            if (name.Contains('.')) (typeName, name) = (name.Split('.')[0], name.Split('.')[1]);
+            Component owner = go.GetComponents<Component>().FirstOrDefault(c => (typeName == null || c.GetType().Name == typeName) && c.GetType().GetMember(name).Length > 0);
             Assert.True(owner != null, layout + ": no component with a member " + field[0]);
             if (owner.GetType().GetField(name) is FieldInfo f) f.SetValue(owner, Value(root, f.FieldType, field[1]));
             else owner.GetType().GetProperty(name).SetValue(owner, Value(root, owner.GetType().GetProperty(name).PropertyType, field[1]));
@@ -209,6 +264,7 @@ public static class LoadedGame
         foreach (MonoBehaviour b in root.GetComponentsInChildren<MonoBehaviour>(true))
         {
             if (b.GetType().Assembly != typeof(SceneController).Assembly) continue;
+            Deserialized(b, 0);
             foreach (FieldInfo f in b.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
             {
                 if (!typeof(UnityEngine.Object).IsAssignableFrom(f.FieldType) || !(f.GetValue(b) is null || f.GetValue(b).Equals(null))) continue;
@@ -220,9 +276,27 @@ public static class LoadedGame
         }
     }
 
+    // As Unity's serializer leaves them: no list, array or serializable class field is null.
+    private static void Deserialized(object owner, int depth)
+    {
+        foreach (FieldInfo f in owner.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
+        {
+            Type t = f.FieldType;
+            if (f.GetValue(owner) != null || depth > 5 || typeof(UnityEngine.Object).IsAssignableFrom(t) || t.IsValueType || t == typeof(string)) continue;
+            if (t.IsArray) f.SetValue(owner, Array.CreateInstance(t.GetElementType(), 0));
+            else if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) f.SetValue(owner, Activator.CreateInstance(t));
+            else if (t.IsSerializable && !t.IsGenericType && t.GetConstructor(Type.EmptyTypes) != null)
+            {
+                f.SetValue(owner, Activator.CreateInstance(t));
+                Deserialized(f.GetValue(owner), depth + 1);
+            }
+        }
+    }
+
     private static object Value(GameObject root, Type type, string text)
     {
         if (text == "[]") return Array.CreateInstance(type.GetElementType(), 0);
+        if (type.IsEnum) return Enum.Parse(type, text);
         if (type.IsPrimitive || type == typeof(string)) return Convert.ChangeType(text, type, System.Globalization.CultureInfo.InvariantCulture);
         if (type != typeof(GameObject) && !typeof(Component).IsAssignableFrom(type)) return typeof(Resources).GetMethod("Load", new[] { typeof(string) }).MakeGenericMethod(type).Invoke(null, new object[] { text });
         GameObject go = text.StartsWith("@") ? Prefab(text.Substring(1), type) : Child(root, text);
@@ -253,10 +327,28 @@ public static class LoadedGame
         if (name == "TMP") name = "TextMeshProUGUI";
         if (!types.TryGetValue(name, out Type type))
         {
-            type = new[] { typeof(SceneController).Assembly, typeof(GameObject).Assembly }.SelectMany(a => a.GetTypes()).FirstOrDefault(t => t.Name == name && typeof(Component).IsAssignableFrom(t));
+            type = new[] { typeof(SceneController).Assembly, typeof(GameObject).Assembly, typeof(com.adjust.sdk.Adjust).Assembly }.SelectMany(a => a.GetTypes()).FirstOrDefault(t => t.Name == name && typeof(Component).IsAssignableFrom(t));
             Assert.True(type != null, "no component type " + name);
             types[name] = type;
         }
         return type;
+    }
+}
+
+/// <summary>
+/// Stands in for the scene files: while SceneController switches scenes, the new scene's content
+/// (its SceneContainer, built from LoadedGame.Layouts under the scene's name) appears.
+/// </summary>
+public class SceneFiles : MonoBehaviour
+{
+    internal void Update()
+    {
+        SceneController controller = SceneController.Instance;
+        if (!controller.LoadingScene || controller.CurrentScene == Scene.NONE || controller.SceneContainer != null) return;
+        GameObject scene = new GameObject(controller.CurrentScene.ToString().ToLower());
+        scene.SetActive(false);
+        LoadedGame.BuildLayout(scene, scene.name);
+        scene.AddComponent<SceneContainer>();
+        scene.SetActive(true);
     }
 }

@@ -1,4 +1,5 @@
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 public class StartTests
@@ -15,14 +16,23 @@ public class StartTests
         Assert.Equal(7, ShipPropertiesManager.Instance.GetProperties(ShipType.ANNIHILATOR).requiredBridgeLevel);
         Assert.Contains("POST /client/authenticate", World.Server.Requests);
     }
-}
 
-public class StartProbe
-{
     [Fact]
-    public void Probe()
+    public void NormalStartLoadsThePlayerAndHisShipAndShowsItAtHome()
     {
         World.Reset();
         LoadedGame.Load();
+
+        Assert.Equal("Common", SceneManager.GetActiveScene().name);
+        Assert.Equal(Scene.BUILD, SceneController.Instance.CurrentScene);
+        Ship ship = SceneController.Instance.PlayerShip;
+        Assert.True(ship.gameObject.activeInHierarchy);
+        Assert.Equal(ShipType.GUNSHIP, ship.ShipController.ShipType);
+        Assert.Equal(9, ship.Rooms.Length);
+        Assert.Equal(2, ship.Bridge.data.upgradeLevel);
+        Assert.Equal(3, HeroSelectionLine.Instance.HeroInventory.Count);
+        Assert.Equal("Captain Vega", PlayerDataManager.Instance.PlayerName);
+        Assert.Equal("8000", ResourcesPanel.Instance.transform.Find("VerticalAlignment/BasicResources/CoinsPanel/Text").GetComponent<TMPro.TextMeshProUGUI>().text);
     }
 }
+
