@@ -17,7 +17,7 @@ public static class LoadedGame
     /// <summary>
     /// Each object the scene or a prefab holds: "path:Component,Component" (path "." is the object
     /// itself; "path@Name" adds the layout Name there; "-" saves a prefab inactive) and "path/field=value" (or "path/Component.field=value") for a field the Inspector sets on one of its components (a number,
-    /// true/false, [] for an empty array, @Name for the prefab of that name, else a path).
+    /// true/false, [] for an empty array, {json} for a serializable class, @Name for the prefab of that name, else a path).
     /// Fields named ...Prefab left unset get the prefab named after their type, or for an engine
     /// type after the field (weeklyCalendarDayPrefab: WeeklyCalendarDay); asset fields (sprites,
     /// materials, sounds) get Resources' placeholder.
@@ -297,6 +297,7 @@ public static class LoadedGame
     {
         if (text == "[]") return Array.CreateInstance(type.GetElementType(), 0);
         if (type.IsEnum) return Enum.Parse(type, text);
+        if (text.StartsWith("{")) return Newtonsoft.Json.JsonConvert.DeserializeObject(text, type);
         if (type.IsPrimitive || type == typeof(string)) return Convert.ChangeType(text, type, System.Globalization.CultureInfo.InvariantCulture);
         if (type != typeof(GameObject) && !typeof(Component).IsAssignableFrom(type)) return typeof(Resources).GetMethod("Load", new[] { typeof(string) }).MakeGenericMethod(type).Invoke(null, new object[] { text });
         GameObject go = text.StartsWith("@") ? Prefab(text.Substring(1), type) : Child(root, text);
