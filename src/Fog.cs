@@ -196,11 +196,9 @@ public class Fog : MonoBehaviour
                 int y_max = Mathf.Min(y + filterSize, height - 1);
 
 
-                // The corner reads use x_min and y_min themselves, not one before, so the first
-                // row and column of the window are left out of the sum.
                 float integral =
-                    integralTransform[x_min, y_min] + integralTransform[x_max, y_max] - integralTransform[x_min, y_max] -
-                    integralTransform[x_max, y_min];
+                    (x_min > 0 && y_min > 0 ? integralTransform[x_min - 1, y_min - 1] : 0) + integralTransform[x_max, y_max] - (x_min > 0 ? integralTransform[x_min - 1, y_max] : 0) -
+                    (y_min > 0 ? integralTransform[x_max, y_min - 1] : 0);
                 Color newColor = new Color(0, 0, 0, integral / count);
 
 

@@ -32,4 +32,26 @@ public class StarmapTests
         Assert.True(AttackFloater.Instance.gameObject.activeSelf);
         Assert.Equal("90", AttackFloater.Instance.transform.Find("Background/Power/Text").GetComponent<TextMeshProUGUI>().text);
     }
+
+    [Fact]
+    public void FogCoversAHiddenRegionFullyAndLiftsOverARevealedOne()
+    {
+        World.Reset();
+        LoadedGame.Load();
+        SceneController.Instance.SwitchToStarmapScene();
+        World.RunUntil(() => !SceneController.Instance.LoadingScene);
+        // The region map's red channel: revealed region-home (0) left, fogged region-deep (2) right.
+        Texture2D map = new Texture2D(8, 4);
+        for (int x = 0; x < 8; x++)
+        {
+            for (int y = 0; y < 4; y++) map.SetPixel(x, y, new Color(x < 4 ? 0 : 2.5f / 255, 0, 0));
+        }
+        Fog.Instance.regionMap = map;
+        Fog.Instance.filterSize = 1;
+
+        Fog.Instance.Reveal("region-home");
+
+        Texture2D fog = SceneController.Instance.FogTexture;
+        Assert.Equal(new[] { 0f, 1f }, new[] { fog.GetPixel(1, 1).a, fog.GetPixel(6, 1).a });
+    }
 }
