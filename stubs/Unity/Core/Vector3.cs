@@ -1,14 +1,15 @@
-// Stand-in for Unity's UnityEngine.Vector3: a 3D vector with real arithmetic.
+// Stand-in for Unity's UnityEngine.Vector3: a 3D vector with real arithmetic; JSON writes x, y, z only.
 using System;
+using System.Runtime.Serialization;
 
 namespace UnityEngine
 {
-    [Serializable]
+    [Serializable, DataContract]
     public struct Vector3 : IEquatable<Vector3>
     {
-        public float x;
-        public float y;
-        public float z;
+        [DataMember] public float x;
+        [DataMember] public float y;
+        [DataMember] public float z;
 
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
         public Vector3(float x, float y) { this.x = x; this.y = y; z = 0f; }

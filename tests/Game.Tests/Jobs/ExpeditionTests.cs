@@ -1,0 +1,47 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+public class ExpeditionTests
+{
+    static ExpeditionTests()
+    {
+        // The nebula expedition's ten stages, each followed by its treasure.
+        LoadedGame.Layouts["expedition"] = ".:ExpeditionController BackgroundLocator " + string.Concat(Enumerable.Range(0, 10).Select(i => $"S{i}:ExpeditionLocation S{i}/locationId=S{i} T{i}:ExpeditionTreasure T{i}/treasureId=T{i} "));
+        LoadedGame.Layouts["ExpeditionUi"] += " locationFloaterPrefab=@ExpeditionFloater";
+        LoadedGame.Layouts["ExpeditionFloater"] = "CurrentStage:ParticleSystem Marker:Image Encounter/Image:Image,TitanClickable Encounter/Image/Mask/Hero:Image Encounter/Name:TMP Encounter/Level:TMP";
+        LoadedGame.Layouts["Path"] = ".:Image";
+        LoadedGame.Layouts["RewardLine"] += " .:Image,TitanClickable";
+        LoadedGame.Layouts["TreasureModelContainer"] += " TreasureChests:MeshRenderer TreasureChests/Lid:MeshRenderer";
+        LoadedGame.Layouts["ExpeditionRoomTypeModifier"] = "Roomtype:Image,TitanClickable Roomtype/NotAllowed Text:TMP";
+        LoadedGame.Layouts["ExpeditionWindow"] += " Window/DefaultPanel/Description/Description:TMP Window/DefaultPanel/Description/Info~Button Window/DefaultPanel/Sidebar/Image:Image Window/DefaultPanel/Sidebar/Title:TMP " +
+            "Window/DefaultPanel/Sidebar/EnterButton/Text:TMP Window/DefaultPanel/Sidebar/ExpeditionLocked/Lock:TitanClickable Window/DefaultPanel/Sidebar/ExpeditionLocked/Text:TMP " +
+            "Window/DefaultPanel/Modifier/ModifierGrid:ExpeditionRulesContainer Window/DefaultPanel/Drops/DropsGrid:LootDisplayContainer";
+    }
+
+    [Fact]
+    public void EnteringShowsTheStagesOfTheStateAndTheTreasureSendsCollectAndAppliesItsReward()
+    {
+        World.Reset();
+        LoadedGame.Load();
+        World.Child<Transform>(Resources.Load<GameObject>("Expeditions/Backgrounds/Expeditions/NebulaBackground"), "T0");
+        // The stage-2 fight is won: its treasure waits.
+        PlayerDataManager.Instance.ExpeditionState["nebula"].encounter = null;
+        int stardust = PlayerDataManager.Instance.CurrencyBag.stardust;
+        // A click on the expedition's starmap location sets it and shows its window.
+        SceneController.Instance.CurrentExpeditionId = "nebula";
+        StarmapUi.Instance.ShowExpeditionWindow();
+        Object.FindObjectOfType<ExpeditionWindow>().EnterClicked();
+        World.RunUntil(() => !SceneController.Instance.LoadingScene);
+
+        Assert.True(ExpeditionController.Instance.stageTreasures[2].currentStageIndicator.gameObject.activeSelf);
+
+        ExpeditionUi.Instance.StageIndicatorClicked();
+        ExpeditionUi.Instance.OpenChestButtonClicked();
+        World.RunUntil(() => ChestsRewardWindow.Instance.gameObject.activeSelf);
+
+        Assert.Contains("GET /client/expeditions/expeditionCollectReward", World.Server.Requests);
+        Assert.Equal(stardust + 2, PlayerDataManager.Instance.CurrencyBag.stardust);
+        Assert.Equal(3, PlayerDataManager.Instance.ExpeditionState["nebula"].stage);
+    }
+}
