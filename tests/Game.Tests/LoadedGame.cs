@@ -8,19 +8,20 @@ using UnityEngine.UI;
 using Xunit;
 
 /// <summary>
-/// A game loaded on its normal start (startingScene BUILD, SceneController.FirstLoad) from the
-/// game server stand-in: the Common scene with what the editor would have put in it, built from
-/// Layouts, then frames until SceneController.Loaded.
+/// A game loaded on its normal start (startingScene BUILD, SceneController.FirstLoad) from the game
+/// server stand-in, for the job tests: player data, settings, properties, the player's ship.
 /// </summary>
 public static class LoadedGame
 {
     /// <summary>
-    /// Each object the scene or a prefab holds: "path:Component,Component" (path "." is the object
-    /// itself; "path@Name" adds the layout Name there; "-" saves a prefab inactive) and "path/field=value" (or "path/Component.field=value") for a field the Inspector sets on one of its components (a number,
-    /// true/false, [] for an empty array, @Name for the prefab of that name, else a path).
-    /// Fields named ...Prefab left unset get the prefab named after their type, or for an engine
-    /// type after the field (weeklyCalendarDayPrefab: WeeklyCalendarDay); asset fields (sprites,
-    /// materials, sounds) get Resources' placeholder.
+    /// What the editor put in the Common scene, its prefabs and the other scenes, by name: each
+    /// entry "path:Component,Component" (path "." is the object itself, "~" a space; "path@Name"
+    /// adds the layout Name there), "path/field=value" or "path/Component.field=value" for what the
+    /// Inspector sets (a number, true/false, an enum name, @Name for the prefab of that name, else
+    /// a path), and "-" for a prefab saved inactive. Fields named ...Prefab left unset get the
+    /// prefab named after their type (or, for an engine type, after the field:
+    /// weeklyCalendarDayPrefab gets WeeklyCalendarDay); asset fields get Resources' placeholder.
+    /// A scene's layout is named after it in lower case ("build"); add the ones a test needs.
     /// </summary>
     public static readonly Dictionary<string, string> Layouts = new Dictionary<string, string>
     {
@@ -93,7 +94,7 @@ public static class LoadedGame
             "Grid/Event:Image,TitanButton Grid/Event/ComingSoon Grid/Event/Text:TMP Grid/Event/Cost/Text:TMP Grid/Event/Cost/Icon:Image Grid/Event/Timer/Text:TMP Grid/Event/Currency:Image Grid/Event/Hero:Image " +
             "Grid/GachaShards/Gacha4/ProgressBar/FrontSlider:Slider Grid/GachaShards/Gacha4/ProgressBar/Percentage:TMP Grid/GachaShards/Gacha4/Stars:StarContainer Grid/GachaShards/Gacha4/claimHeroText:TMP Grid/GachaShards/Gacha4/guaranteedText:TMP Grid/GachaShards/Gacha5/ProgressBar/FrontSlider:Slider Grid/GachaShards/Gacha5/ProgressBar/Percentage:TMP Grid/GachaShards/Gacha5/Stars:StarContainer Grid/GachaShards/Gacha5/claimHeroText:TMP Grid/GachaShards/Gacha5/guaranteedText:TMP",
         ["GachaPreviewWindow"] = "SingleCostPanel/Text:TMP SingleCostPanel/Icon:Image MultiCostPanel/Text:TMP MultiCostPanel/Icon:Image SingleButton:TitanButton SingleButton/Text:TMP MultiButton:TitanButton MultiButton/Text:TMP MultiButton/GuaranteedText:TMP Featured/StarContainer:StarContainer Featured/Hero:Image Featured/Elite Featured/Legendary Featured/Currency:Image Featured/Text:TMP Featured/Banner/Text:TMP ScrollView:ScrollRect ScrollView/Content/Grid:GridLayoutGroup",
-        ["ResourcesPanel"] = "VerticalAlignment/BasicResources/CoinsPanel:TitanClickable VerticalAlignment/BasicResources/UraniumPanel:TitanClickable VerticalAlignment/BasicResources/TitaniumPanel:TitanClickable VerticalAlignment/BasicResources/CoinsPanel/Text:TMP VerticalAlignment/BasicResources/CoinsPanel/Slider:Slider VerticalAlignment/BasicResources/UraniumPanel/Text:TMP VerticalAlignment/BasicResources/UraniumPanel/TextWithVideoAd:TMP VerticalAlignment/BasicResources/UraniumPanel/VideoAdButton:TitanButton VerticalAlignment/BasicResources/UraniumPanel/Slider:Slider " +
+        ["ResourcesPanel"] = ".:AudioSource coinsFillSource=. gemsFillSource=. titaniumFillSource=. uraniumFillSource=. speed=5 loyaltyCardCollectionEffect=@CollectionEffect VerticalAlignment/BasicResources/CoinsPanel:TitanClickable VerticalAlignment/BasicResources/UraniumPanel:TitanClickable VerticalAlignment/BasicResources/TitaniumPanel:TitanClickable VerticalAlignment/BasicResources/CoinsPanel/Text:TMP VerticalAlignment/BasicResources/CoinsPanel/Slider:Slider VerticalAlignment/BasicResources/UraniumPanel/Text:TMP VerticalAlignment/BasicResources/UraniumPanel/TextWithVideoAd:TMP VerticalAlignment/BasicResources/UraniumPanel/VideoAdButton:TitanButton VerticalAlignment/BasicResources/UraniumPanel/Slider:Slider " +
             "VerticalAlignment/BasicResources/TitaniumPanel/Text:TMP VerticalAlignment/BasicResources/TitaniumPanel/Slider:Slider VerticalAlignment/BasicResources/BuilderPanel/Text:TMP VerticalAlignment/Premium/PremiumPanel/Text:TMP VerticalAlignment/Premium/LoyaltyCardClaimButton/CollectEffectPosition VerticalAlignment/Premium/LoyaltyCardTimer:TitanClickable VerticalAlignment/Premium/LoyaltyCardTimer/Text:TMP VerticalAlignment/SpecialOffer/TimeText:TMP " +
             "VerticalAlignment/BasicResources/CoinsPanel/Text/text=0 VerticalAlignment/BasicResources/UraniumPanel/Text/text=0 VerticalAlignment/BasicResources/TitaniumPanel/Text/text=0 VerticalAlignment/BasicResources/BuilderPanel/Text/text=0 VerticalAlignment/Premium/PremiumPanel/Text/text=0",
         ["PlayerAvatar"] = "Name:TMP Level/Text:TMP Score/Text:TMP XpSlider:Slider",
@@ -124,7 +125,11 @@ public static class LoadedGame
     private static readonly Dictionary<string, GameObject> prefabs = new Dictionary<string, GameObject>();
     private static GameObject prefabHolder;
 
-    /// <summary>Call after World.Reset(); returns the Common scene's root once the game is loaded.</summary>
+    /// <summary>
+    /// Starts the game as the first scene does (AutoLoad) on the server stand-in's data and
+    /// returns the Common scene's root once the build scene shows and the loading screen has gone
+    /// (fails with the errors logged on the way). Call after World.Reset().
+    /// </summary>
     public static GameObject Load()
     {
         new GameObject("AutoLoad").AddComponent<AutoLoad>();
@@ -199,7 +204,7 @@ public static class LoadedGame
         music.gameplayAmbientSounds = Resources.Load<AudioClip>("Ambient");
     }
 
-    /// <summary>The prefab of that name, made from its layout as an inactive template.</summary>
+    /// <summary>The prefab of that name, made from its layout and kept where it never wakes.</summary>
     public static GameObject Prefab(string name, Type type = null)
     {
         if (prefabs.TryGetValue(name, out GameObject prefab)) return prefab;
@@ -211,12 +216,8 @@ public static class LoadedGame
         return prefab;
     }
 
-    public static void BuildLayout(GameObject root, string layout)
-    {
-        Build(root, layout);
-    }
-
-    private static void Build(GameObject root, string layout)
+    /// <summary>Adds the layout's objects, components and Inspector values to root.</summary>
+    public static void Build(GameObject root, string layout)
     {
         List<string[]> fields = new List<string[]>();
         if (Layouts.TryGetValue(layout, out string spec))
@@ -295,7 +296,6 @@ public static class LoadedGame
 
     private static object Value(GameObject root, Type type, string text)
     {
-        if (text == "[]") return Array.CreateInstance(type.GetElementType(), 0);
         if (type.IsEnum) return Enum.Parse(type, text);
         if (type.IsPrimitive || type == typeof(string)) return Convert.ChangeType(text, type, System.Globalization.CultureInfo.InvariantCulture);
         if (type != typeof(GameObject) && !typeof(Component).IsAssignableFrom(type)) return typeof(Resources).GetMethod("Load", new[] { typeof(string) }).MakeGenericMethod(type).Invoke(null, new object[] { text });
@@ -347,7 +347,7 @@ public class SceneFiles : MonoBehaviour
         if (!controller.LoadingScene || controller.CurrentScene == Scene.NONE || controller.SceneContainer != null) return;
         GameObject scene = new GameObject(controller.CurrentScene.ToString().ToLower());
         scene.SetActive(false);
-        LoadedGame.BuildLayout(scene, scene.name);
+        LoadedGame.Build(scene, scene.name);
         scene.AddComponent<SceneContainer>();
         scene.SetActive(true);
     }

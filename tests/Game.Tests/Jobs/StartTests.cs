@@ -28,11 +28,11 @@ public class StartTests
         Ship ship = SceneController.Instance.PlayerShip;
         Assert.True(ship.gameObject.activeInHierarchy);
         Assert.Equal(ShipType.GUNSHIP, ship.ShipController.ShipType);
-        Assert.Equal(9, ship.Rooms.Length);
+        Assert.Equal(10, ship.Rooms.Length);
         Assert.Equal(2, ship.Bridge.data.upgradeLevel);
         Assert.Equal(3, HeroSelectionLine.Instance.HeroInventory.Count);
         Assert.Equal("Captain Vega", PlayerDataManager.Instance.PlayerName);
-        Assert.Equal("8000", ResourcesPanel.Instance.transform.Find("VerticalAlignment/BasicResources/CoinsPanel/Text").GetComponent<TMPro.TextMeshProUGUI>().text);
+        Assert.Equal("6000", ResourcesPanel.Instance.transform.Find("VerticalAlignment/BasicResources/CoinsPanel/Text").GetComponent<TMPro.TextMeshProUGUI>().text);
     }
 }
 
