@@ -164,16 +164,10 @@ public static class LoadedGame
         }
     }
 
-    // The art the game loads by path: the player's hull (a 16 x 12 floor) and its model.
+    // The models the game loads by path (Resources' placeholders filled as the art would be): the
+    // player's hull, a crew member, the rooms at each level and door.
     private static void AddAssets()
     {
-        Texture2D floorplan = new Texture2D(16, 12);
-        for (int x = 0; x < 16; x++)
-        {
-            for (int y = 0; y < 12; y++) floorplan.SetPixel(x, y, Color.black);
-        }
-        IDictionary<(string, Type), UnityEngine.Object> loaded = (IDictionary<(string, Type), UnityEngine.Object>)typeof(Resources).GetField("loaded", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-        loaded[("Ships/Floorplans/FloorplanGunship", typeof(Texture2D))] = floorplan;
         Build(Resources.Load<GameObject>("Ships/Prefabs/PrefabGunship"), "ShipModel");
         Build(Resources.Load<GameObject>("Characters/Prefabs/Worker_Male_Rig"), "Worker");
         foreach (RoomType type in Enum.GetValues(typeof(RoomType)))
