@@ -150,7 +150,7 @@ public static class LoadedGame
                 SetInspectorValues(root);
             });
             World.RunUntil(() => SceneController.Instance.Loaded && !SceneController.Instance.LoadingScene || ErrorWindow.Opened || errors.Count > 0, 30f);
-            World.Frames(60);
+            World.Frames(10, 0.1f);
             Assert.True(SceneController.Instance.Loaded && errors.Count == 0, string.Join("\n", errors));
             return common;
         }
@@ -190,12 +190,7 @@ public static class LoadedGame
         common.GetComponent<Properties>().starSprites.prefab = Prefab("Star").GetComponent<Image>();
         MusicManager music = common.GetComponentInChildren<MusicManager>(true);
         music.battleSequences = music.otherSequences = new[] { new MusicSequence { sequence = new[] { Resources.Load<AudioClip>("Music") } } };
-        music.ambientSounds = new AudioClip[0];
-        music.fightIntro = Resources.Load<AudioClip>("FightIntro");
-        music.preparationIntro = Resources.Load<AudioClip>("Intro");
-        music.preparationLoop = Resources.Load<AudioClip>("Loop");
-        music.transitionClip = Resources.Load<AudioClip>("Transition");
-        music.gameplayAmbientSounds = Resources.Load<AudioClip>("Ambient");
+        music.ambientSounds = new[] { Resources.Load<AudioClip>("Wind") };
     }
 
     /// <summary>The prefab of that name, made from its layout and kept where it never wakes.</summary>
@@ -314,17 +309,12 @@ public static class LoadedGame
         return current.gameObject;
     }
 
-    private static readonly Dictionary<string, Type> types = new Dictionary<string, Type>();
+    private static readonly Dictionary<string, Type> types = new[] { typeof(SceneController).Assembly, typeof(GameObject).Assembly, typeof(com.adjust.sdk.Adjust).Assembly }
+        .SelectMany(a => a.GetTypes()).Where(t => typeof(Component).IsAssignableFrom(t)).GroupBy(t => t.Name).ToDictionary(g => g.Key, g => g.First());
 
     private static Type TypeNamed(string name)
     {
-        if (name == "TMP") name = "TextMeshProUGUI";
-        if (!types.TryGetValue(name, out Type type))
-        {
-            type = new[] { typeof(SceneController).Assembly, typeof(GameObject).Assembly, typeof(com.adjust.sdk.Adjust).Assembly }.SelectMany(a => a.GetTypes()).FirstOrDefault(t => t.Name == name && typeof(Component).IsAssignableFrom(t));
-            Assert.True(type != null, "no component type " + name);
-            types[name] = type;
-        }
+        Assert.True(types.TryGetValue(name == "TMP" ? "TextMeshProUGUI" : name, out Type type), "no component type " + name);
         return type;
     }
 }
