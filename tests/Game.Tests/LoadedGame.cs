@@ -35,6 +35,7 @@ public static class LoadedGame
         ["build"] = "RampPosition CargoContainerCoins:Cargo,AudioSource CargoContainerCoins/CargoContainer CargoContainerCoins/type=COINS",
         ["WorldFloater"] = "TitaniumFloater:Image UraniumFloater:Image CoinFloater:Image Container/Icon:Image Container/Mask/Portrait:Image Container/Elite Container/Legendary Glow:Image",
         ["Worker"] = ".:SkinnedMeshRenderer,Animator",
+        ["ErrorWindow"] = ".:ErrorWindow Window/Text:TMP Window/Title:TMP Window/Button/Text:TMP",
         ["CrewPatroller"] = "Glow:ParticleSystem,MeshRenderer",
         ["CrewHero"] = "Glow:ParticleSystem,MeshRenderer",
         ["ShipModel"] = ".:ShipSkin explosion:ParticleSystem Body:MeshRenderer Ship_Top/Roof:MeshRenderer Collision:MeshRenderer,MeshFilter Exhausts/NormalExhaust Exhausts/Exhaust_Damage Exhausts/Warp_grow Exhausts/Warp_Exhaust WeaponsC WeaponsL WeaponsR",
@@ -164,12 +165,13 @@ public static class LoadedGame
         }
     }
 
-    // The models the game loads by path (Resources' placeholders filled as the art would be): the
-    // player's hull, a crew member, the rooms at each level and door.
+    // The prefabs the game loads by path (Resources' placeholders filled as the art would be): the
+    // player's hull, a crew member, the error window, the rooms at each level and door.
     private static void AddAssets()
     {
         Build(Resources.Load<GameObject>("Ships/Prefabs/PrefabGunship"), "ShipModel");
         Build(Resources.Load<GameObject>("Characters/Prefabs/Worker_Male_Rig"), "Worker");
+        Build(Resources.Load<GameObject>("Error/ErrorWindow"), "ErrorWindow");
         foreach (RoomType type in Enum.GetValues(typeof(RoomType)))
         {
             int doors = type.GetDoors();
