@@ -128,8 +128,9 @@ public static class LoadedGame
 
     /// <summary>
     /// Starts the game as the first scene does (AutoLoad) on the server stand-in's data and
-    /// returns the Common scene's root once the build scene shows and the loading screen has gone
-    /// (fails with the errors logged on the way). Call after World.Reset().
+    /// returns the Common scene's root once the build scene shows, every answer the start asked for
+    /// has arrived and the loading screen has gone (fails with the errors logged on the way). Call
+    /// after World.Reset().
     /// </summary>
     public static GameObject Load()
     {
@@ -150,7 +151,7 @@ public static class LoadedGame
                 root.AddComponent<SceneFiles>();
                 SetInspectorValues(root);
             });
-            World.RunUntil(() => SceneController.Instance.Loaded && !SceneController.Instance.LoadingScene || ErrorWindow.Opened || errors.Count > 0, 30f);
+            World.RunUntil(() => SceneController.Instance.Loaded && !SceneController.Instance.LoadingScene && Synced() || ErrorWindow.Opened || errors.Count > 0, 30f);
             World.Frames(10, 0.1f);
             Assert.True(SceneController.Instance.Loaded && errors.Count == 0, string.Join("\n", errors));
             return common;
@@ -163,6 +164,13 @@ public static class LoadedGame
         {
             Application.logMessageReceived -= log;
         }
+    }
+
+    // The answers FirstLoad asks for without waiting have all arrived.
+    private static bool Synced()
+    {
+        return StarmapManager.Instance.IsReady && AchievementsDataManager.Instance.IsReady && MonetizationManager.Instance.IsReady && GachaUi.Instance.HeroTypes != null
+            && PlayerDataManager.Instance.MapState != null && PlayerDataManager.Instance.League != null && PremiumShopMenu.Instance.specialOffers != null && !WeeklyCalendar.Instance.IsSyncing;
     }
 
     // The prefabs the game loads by path (Resources' placeholders filled as the art would be): the

@@ -30,7 +30,7 @@ public class ServerCallsTests
         communication.StartCoroutine(communication.WaitForRequest(call));
         World.RunUntil(() => call.done);
 
-        Assert.Equal(new[] { "GET /client/getShip", "POST /client/authenticate", "GET /client/getShip" }, World.Server.Requests.Skip(before));
+        Assert.Equal(new[] { "GET /client/getShip", "POST /client/authenticate", "GET /client/getShip" }, World.Server.Requests.Skip(before).Where(r => r.Contains("/getShip") || r.Contains("/authenticate")));
         Assert.True(call.answer.isSuccess);
         Assert.Equal("GUNSHIP", JsonConvert.DeserializeObject<ShipData>(call.answer.text).shipType.ToString());
         Assert.Equal("player-1", PlayerDataManager.Instance.playerUUID);
