@@ -14,6 +14,7 @@ public class ExpeditionTests
         LoadedGame.Layouts["RewardLine"] += " .:Image,TitanClickable";
         LoadedGame.Layouts["TreasureModelContainer"] += " TreasureChests:MeshRenderer TreasureChests/Lid:MeshRenderer";
         LoadedGame.Layouts["ExpeditionRoomTypeModifier"] = "Roomtype:Image,TitanClickable Roomtype/NotAllowed Text:TMP";
+        LoadedGame.Layouts["ExpeditionResetChapterLine"] = "ChapterTitle/ChapterNumber:TMP ChapterTitle/ChapterName:TMP ActionButton:TitanButton ActionButton/Text:TMP";
         LoadedGame.Layouts["ExpeditionWindow"] += " Window/DefaultPanel/Description/Description:TMP Window/DefaultPanel/Description/Info~Button Window/DefaultPanel/Sidebar/Image:Image Window/DefaultPanel/Sidebar/Title:TMP " +
             "Window/DefaultPanel/Sidebar/EnterButton/Text:TMP Window/DefaultPanel/Sidebar/ExpeditionLocked/Lock:TitanClickable Window/DefaultPanel/Sidebar/ExpeditionLocked/Text:TMP " +
             "Window/DefaultPanel/Modifier/ModifierGrid:ExpeditionRulesContainer Window/DefaultPanel/Drops/DropsGrid:LootDisplayContainer";
@@ -43,5 +44,24 @@ public class ExpeditionTests
         Assert.Contains("GET /client/expeditions/expeditionCollectReward", World.Server.Requests);
         Assert.Equal(stardust + 2, PlayerDataManager.Instance.CurrencyBag.stardust);
         Assert.Equal(3, PlayerDataManager.Instance.ExpeditionState["nebula"].stage);
+    }
+
+    // Going back to a chapter costs resetCostPerFight (5) for each fight won since its start (10 stages a chapter).
+    [Theory]
+    [InlineData(3, 4, "120 70 20")]
+    [InlineData(2, 0, "50")]
+    [InlineData(1, -1, "50")]
+    public void ResetOffersEachReachedChapterForTheFightsWonSinceItsStart(int tier, int stage, string costs)
+    {
+        World.Reset();
+        LoadedGame.Load();
+        SceneController.Instance.CurrentExpeditionId = "nebula";
+        ExpeditionState state = PlayerDataManager.Instance.ExpeditionState["nebula"];
+        (state.tier, state.stage) = (tier, stage);
+
+        ExpeditionResetWindow.Instance.Show();
+
+        Transform lines = ExpeditionResetWindow.Instance.transform.Find("ScrollRect/Content/Grid");
+        Assert.Equal(costs, string.Join(" ", lines.Cast<Transform>().Where(l => l.gameObject.activeSelf).Select(l => l.Find("ActionButton/Text").GetComponent<TMPro.TextMeshProUGUI>().text)));
     }
 }

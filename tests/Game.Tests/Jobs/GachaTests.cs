@@ -5,8 +5,8 @@ public class GachaTests
 {
     static GachaTests()
     {
-        LoadedGame.Layouts["gacha"] = "Basic_room Premium_room Event_room Warp_Effect_Basic/Flash:ParticleSystem Warp_Effect_Premium/Flash:ParticleSystem Warp_Effect_Event/Flash:ParticleSystem " +
-            "Warp_Effect_Basic:ParticleSystem Warp_Effect_Premium:ParticleSystem Warp_Effect_Event:ParticleSystem Silouhette_Plane/Char_01:MeshRenderer Color_Plane/Char_01:MeshRenderer";
+        LoadedGame.Layouts["gacha"] = "Basic_room Premium_room Event_room Warp_Effect_Basic@Warp Warp_Effect_Premium@Warp Warp_Effect_Event@Warp Silouhette_Plane/Char_01:MeshRenderer Color_Plane/Char_01:MeshRenderer";
+        LoadedGame.Layouts["Warp"] = ".:ParticleSystem Flash:ParticleSystem";
         LoadedGame.Layouts["GachaRewardPreviewCard"] = ".:GachaRewardPreviewCard,Image,TitanClickable Hero:Image Currency:Image Stars:StarContainer Top:TMP Bottom:TMP Elite Legendary " +
             "background=. clickable=. hero=Hero currency=Currency starContainer=Stars topLine=Top bottomLine=Bottom elite=Elite legendary=Legendary";
         LoadedGame.Layouts["GachaUi"] += " AnimatedCard@GachaRewardPreviewCard .:AudioSource warpSound=. rewardSound=.";
@@ -33,6 +33,28 @@ public class GachaTests
         Assert.Contains("GET /client/gacha", World.Server.Requests);
         Assert.Equal(gems - 100, PlayerDataManager.Instance.CurrencyBag.gems);
         Assert.Contains(HeroSelectionLine.Instance.HeroInventory, h => h.GetHeroId() == "hero-won");
+    }
+
+    [Theory]
+    [InlineData(GachaUi.GachaType.NORMAL, GachaUi.GachaPayment.TICKET, false, "normalGachaTicket", 1)]
+    [InlineData(GachaUi.GachaType.NORMAL, GachaUi.GachaPayment.TICKET, true, "normalGachaTicket", 10)]
+    [InlineData(GachaUi.GachaType.PREMIUM, GachaUi.GachaPayment.GEMS, true, "gems", 1000)]
+    [InlineData(GachaUi.GachaType.EVENT, GachaUi.GachaPayment.GEMS, false, "gems", 120)]
+    [InlineData(GachaUi.GachaType.EVENT, GachaUi.GachaPayment.TICKET, true, "eventGachaTicket", 10)]
+    [InlineData(GachaUi.GachaType.GACHA5STAR, GachaUi.GachaPayment.SHARDS, true, "gachaShard5", 100)]
+    [InlineData(GachaUi.GachaType.PREMIUM, GachaUi.GachaPayment.FREE, false, "gems", 0)]
+    public void DrawCostFollowsTypePaymentAndSingleOrMulti(GachaUi.GachaType type, GachaUi.GachaPayment payment, bool multi, string currency, int amount)
+    {
+        World.Reset();
+        LoadedGame.Load();
+
+        CurrencyBag cost = GachaUi.GetGachaCost(type, payment, multi);
+
+        Assert.Equal(CurrencyBag.GetCurrencyBagFromField(currency, amount).ToString(), cost.ToString());
+        // A free draw starts the cooldown of the next free one.
+        if (payment == GachaUi.GachaPayment.FREE) Assert.InRange(PlayerDataManager.Instance.SecondsToNextFreePremiumGachaRoll(), 172790, 172800);
+        if (type == GachaUi.GachaType.NORMAL) Assert.Throws<TitanException>(() => GachaUi.GetGachaCost(type, GachaUi.GachaPayment.GEMS));
+        if (type == GachaUi.GachaType.EVENT) Assert.Throws<TitanException>(() => GachaUi.GetGachaCost(type, GachaUi.GachaPayment.FREE));
     }
 
     private static bool Tap()

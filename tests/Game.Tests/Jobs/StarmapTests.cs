@@ -19,10 +19,7 @@ public class StarmapTests
     [Fact]
     public void StarmapShowsTheLocationsOfTheMapStateAndALocationClickOpensItsAttackFloater()
     {
-        World.Reset();
-        LoadedGame.Load();
-        SceneController.Instance.SwitchToStarmapScene();
-        World.RunUntil(() => !SceneController.Instance.LoadingScene);
+        OpenStarmap();
 
         // The revealed region's enemy shows its level; the fogged region's location has no floater.
         StarmapLocation raider = StarmapUi.Instance.Locations.Single(l => l.data.locationId == "loc-1");
@@ -36,10 +33,7 @@ public class StarmapTests
     [Fact]
     public void FogCoversAHiddenRegionFullyAndLiftsOverARevealedOne()
     {
-        World.Reset();
-        LoadedGame.Load();
-        SceneController.Instance.SwitchToStarmapScene();
-        World.RunUntil(() => !SceneController.Instance.LoadingScene);
+        OpenStarmap();
         // The region map's red channel: revealed region-home (0) left, fogged region-deep (2) right.
         Texture2D map = new Texture2D(8, 4);
         for (int x = 0; x < 8; x++)
@@ -53,5 +47,13 @@ public class StarmapTests
 
         Texture2D fog = SceneController.Instance.FogTexture;
         Assert.Equal(new[] { 0f, 1f }, new[] { fog.GetPixel(1, 1).a, fog.GetPixel(6, 1).a });
+    }
+
+    private static void OpenStarmap()
+    {
+        World.Reset();
+        LoadedGame.Load();
+        SceneController.Instance.SwitchToStarmapScene();
+        World.RunUntil(() => !SceneController.Instance.LoadingScene);
     }
 }
