@@ -1,0 +1,102 @@
+using System;
+using UnityEngine;
+using Xunit;
+
+/// <summary>Costs and payments: CurrencyBag, PlayerDataManager's payment rules, the attack cost.</summary>
+public class CostTests
+{
+    public const string Settings = """
+        {"premiumFactor":1,"chronosphereGemPrice":7,
+         "playerProgression":[{"requiredXpAbs":0,"battleCost":5},{"requiredXpAbs":100,"battleCost":7}],
+         "moduleSettings":{"modulePartGemCosts":[1,2,3],"stardustGemPrice":5},
+         "allianceSettings":{"resourceBonuses":[{"rankingPointsRequirement":100,"resourceBonus":0.1}]},
+         "expeditions":{"exp":{"locationId":"loc-exp","battleCost":4},"ev":{"locationId":"loc-ev","eventExpeditionSettings":{"battleCostFactor":1.5}}}}
+        """;
+
+    [Fact]
+    public void AddAndRemoveGoFieldByFieldWithoutFloorAndOnlyPositiveFieldsCount()
+    {
+        CurrencyBag bag = new CurrencyBag { coins = 5, gems = 2 };
+        CurrencyBag other = new CurrencyBag { coins = 7, chronoSphere = 1 };
+        bag.Add(other);
+        Assert.Equal(new[] { 12, 2, 1 }, new[] { bag.coins, bag.gems, bag.chronoSphere });
+        bag.Remove(other);
+        bag.Remove(other);
+        Assert.Equal(new[] { -2, 2, -1 }, new[] { bag.coins, bag.gems, bag.chronoSphere });
+        Assert.Equal(1, bag.GetContentCount());
+    }
+
+    [Theory]
+    [InlineData(10, 0, 10, 0, true)]
+    [InlineData(0, 0, 0, 0, true)]
+    [InlineData(9, 5, 10, 0, false)]
+    [InlineData(10, 0, 0, 1, false)]
+    public void IsHigherNeedsEveryFieldAtLeastTheOther(int coins, int gems, int costCoins, int costGems, bool higher)
+    {
+        Assert.Equal(higher, new CurrencyBag { coins = coins, gems = gems }.IsHigher(new CurrencyBag { coins = costCoins, gems = costGems }));
+    }
+
+    [Theory]
+    [InlineData(14, 0, 0, 2, 2)]
+    [InlineData(13, 1, 0, 2, 2)]
+    [InlineData(49, 0, 0, 3, 1)]
+    [InlineData(48, 0, 1, 3, 1)]
+    [InlineData(6, 0, 0, 1, 6)]
+    public void PartsFuseSevenToOneOfTheLevelAbove(int level1, int level2, int level3, int level, int count)
+    {
+        CurrencyBag bag = new CurrencyBag().SetPartCount(ModulePartType.GEAR, 1, level1).SetPartCount(ModulePartType.GEAR, 2, level2).SetPartCount(ModulePartType.GEAR, 3, level3);
+        Assert.Equal(count, bag.GetPartCountWithFuse(ModulePartType.GEAR, level));
+        Assert.Equal(0, bag.GetPartCountWithFuse(ModulePartType.CHIP, level));
+        Assert.Throws<TitanException>(() => bag.GetPartCount(ModulePartType.GEAR, 4));
+    }
+
+    [Fact]
+    public void MissingResourcesArePaidWithGemsAtTheSettingsPrices()
+    {
+        using (Rig.Player(Settings, """{"level":1,"currencyBag":{"coins":300,"gems":3}}"""))
+        {
+            CurrencyBag held = new CurrencyBag { coins = 300, moduleChip2 = 1 };
+            CurrencyBag cost = new CurrencyBag { coins = 1300, gems = 2, moduleChip2 = 3, stardust = 2, chronoSphere = 1, expeditionToken = 5 };
+            CurrencyBag paid = held.ConvertMissingToPremium(cost, CurrencySink.BUILD_UPGRADE_ROOM);
+            // 1000 coins cost ceil(0.03 * 1000^0.72) = 5 gems, two level-2 chips 2 * 2, 2 stardust 2 * 5, a chrono sphere 7.
+            Assert.Equal(new[] { 300, 1, 0, 0, 2 + 5 + 4 + 10 + 7 }, new[] { paid.coins, paid.moduleChip2, paid.stardust, paid.expeditionToken, paid.gems });
+
+            CurrencyBag price = new CurrencyBag { coins = 1300, titanium = 0 };
+            Assert.False(PlayerDataManager.Instance.CanPay(price));
+            CurrencyBag withGems = PlayerDataManager.Instance.GetCurrencyBagWithGemsForMissingResources(price);
+            Assert.Equal(new[] { 300, 5 }, new[] { withGems.coins, withGems.gems });
+            Assert.False(PlayerDataManager.Instance.PayLocal(price, CurrencySink.BUILD_UPGRADE_ROOM));
+            Assert.False(PlayerDataManager.Instance.PayLocal(price, CurrencySink.BUILD_UPGRADE_ROOM, true));
+            Assert.Equal(new[] { 300, 3 }, new[] { PlayerDataManager.Instance.Coins, PlayerDataManager.Instance.Premium });
+        }
+    }
+
+    [Fact]
+    public void AllianceBonusRaisesOnlyTheThreeResourcesRoundedToNearest()
+    {
+        using (Rig.Player(Settings, """{"level":1,"currencyBag":{},"alliance":{"rankingPoints":150}}"""))
+        {
+            CurrencyBag reward = new CurrencyBag { coins = 105, titanium = 10, uranium = 14, gems = 10 }.GetRewardsWithAllianceBonus();
+            Assert.Equal(new[] { 116, 11, 15, 10 }, new[] { reward.coins, reward.titanium, reward.uranium, reward.gems });
+        }
+    }
+
+    [Theory]
+    [InlineData(null, false, 7)]
+    [InlineData("loc-exp", false, 4)]
+    [InlineData("loc-ev", false, 11)]
+    [InlineData("loc-x", true, 3)]
+    [InlineData("loc-ev", true, 5)]
+    public void AttackCostFollowsLevelExpeditionAndEventFactors(string locationId, bool eventLocation, int uranium)
+    {
+        using (Rig.Player(Settings, """{"level":1,"currencyBag":{}}"""))
+        {
+            new GameObject("Starmap").AddComponent<StarmapManager>().eventLocationID = eventLocation ? locationId : "elsewhere";
+            PlayerDataManager.Instance.SetMapstate(new MapState { eventState = new EventState { battleCostFactor = 0.5f } });
+            SceneController.Instance.CurrentLocation = locationId == null ? null : new DiscoveredLocationData { locationId = locationId };
+            CurrencyBag cost = SceneController.Instance.getCurrentAttackCost();
+            Assert.Equal(uranium, cost.uranium);
+            Assert.Equal(1, cost.GetContentCount());
+        }
+    }
+}

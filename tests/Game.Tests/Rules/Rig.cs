@@ -1,0 +1,47 @@
+using System.Collections;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// Setups of the rules tests: the Common scene loaded from the game server stand-in (level editor
+/// start), then the game settings and player data a test gives, loaded by the managers' own Load
+/// from the test's own answers.
+/// </summary>
+public static class Rig
+{
+    public static void Loaded()
+    {
+        World.Reset();
+        World.Common();
+        World.RunUntil(() => SceneController.Instance.Loaded || ErrorWindow.Opened);
+        Assert.True(SceneController.Instance.Loaded);
+    }
+
+    public static Answers Player(string settings, string player)
+    {
+        Loaded();
+        // The player's server time is now, so TitanTime keeps the local clock for later tests.
+        JObject data = JObject.Parse(player);
+        data["serverTime"] = System.DateTime.UtcNow;
+        Answers answers = new Answers().On("/client/data/getGameSettings", 200, settings).On("/client/getPlayer", 200, data.ToString());
+        Properties.instance.urls.serverAddress = answers.Address;
+        Run(GameSettingsManager.Instance.Load());
+        Run(PlayerDataManager.Instance.Load());
+        return answers;
+    }
+
+    /// <summary>Runs the coroutine to its end on the scene controller.</summary>
+    public static void Run(IEnumerator routine)
+    {
+        bool done = false;
+        SceneController.Instance.StartCoroutine(Then(routine, () => done = true));
+        World.RunUntil(() => done);
+    }
+
+    private static IEnumerator Then(IEnumerator routine, System.Action then)
+    {
+        yield return routine;
+        then();
+    }
+}
