@@ -1,0 +1,116 @@
+using System;
+using System.IO;
+using System.Linq;
+using Newtonsoft.Json;
+using TMPro;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// The request queue of CommunicationUtils against the tests' own answers: order, cancelling by
+/// tag, retries, re-authentication, failures and the error windows.
+/// </summary>
+public class RequestQueueTests : IDisposable
+{
+    private readonly Answers answers = new Answers();
+
+    /// <summary>The Common objects the queue works with, as the scene holds them, and the error window prefab's texts.</summary>
+    public RequestQueueTests()
+    {
+        World.Reset();
+        GameObject common = new GameObject("Common");
+        common.SetActive(false);
+        Properties properties = common.AddComponent<Properties>();
+        properties.LIVE_BUILD = true;
+        properties.AppVersion = 1f;
+        properties.urls = JsonConvert.DeserializeObject<Properties.ServerRequests>(File.ReadAllText(Path.Combine(GameServer.Server.DataDirectory, "urls.json")));
+        properties.urls.serverAddress = answers.Address;
+        common.AddComponent<LocalizationController>();
+        common.AddComponent<PlayerDataManager>();
+        common.AddComponent<CommunicationUtils>();
+        common.AddComponent<FacebookManager>();
+        common.AddComponent<ErrorCanvas>();
+        common.SetActive(true);
+        GameObject errorWindow = Resources.Load<GameObject>("Error/ErrorWindow");
+        foreach (string text in new[] { "Window/Text", "Window/Title", "Window/Button/Text" }) World.Child<TextMeshProUGUI>(errorWindow, text);
+    }
+
+    public void Dispose()
+    {
+        answers.Dispose();
+        // The error window's flag lives as long as the process, as in the game, where only a reload clears it.
+        typeof(ErrorWindow).GetProperty("Opened").SetValue(null, false);
+    }
+
+    private static TitanWWW[] Send(params TitanWWW[] calls)
+    {
+        foreach (TitanWWW call in calls) CommunicationUtils.Instance.StartCoroutine(CommunicationUtils.Instance.WaitForRequest(call));
+        return calls;
+    }
+
+    private static string WindowTitle => ErrorCanvas.Instance.transform.GetChild(0).Find("Window/Title").GetComponent<TextMeshProUGUI>().text;
+
+    [Fact]
+    public void CallsGoOneAtATimeAndNormalCallsBeforeAnalytics()
+    {
+        answers.On("/client/a", 200, "A").On("/client/b", 200).On("/analytics", 200);
+        TitanWWW[] calls = Send(new TitanWWW(answers.Address + "/analytics", null, true, true), new TitanWWW("/client/a"), new TitanWWW("/client/b", new { x = 1 }));
+        World.RunUntil(() => calls.All(c => c.done));
+        Assert.Equal(new[] { "/client/a", "/client/b", "/analytics" }, answers.Requests);
+        Assert.Equal(1, answers.MostAtOnce);
+        Assert.True(calls.All(c => c.answer.isSuccess));
+        Assert.Equal("A", calls[1].answer.text);
+    }
+
+    [Fact]
+    public void AFailedCallCarriesTheServersErrorAndDropsTheQueuedCallsOfItsTag()
+    {
+        answers.On("/client/a", 500, """{"message":"boom","code":42,"status":500}""").On("/client/c", 200);
+        TitanWWW[] calls = Send(new TitanWWW("/client/a", null, false, false, "tag"), new TitanWWW("/client/b", null, false, false, "tag"), new TitanWWW("/client/c"));
+        World.RunUntil(() => calls.All(c => c.done));
+        Assert.Equal(new[] { "/client/a", "/client/c" }, answers.Requests);
+        Assert.Equal((false, 500, 42, "boom"), (calls[0].answer.isSuccess, calls[0].answer.statusCode, calls[0].answer.errorCode, calls[0].answer.error));
+        Assert.False(calls[1].answer.isSuccess);
+        Assert.True(calls[2].answer.isSuccess);
+        Assert.False(ErrorWindow.Opened);
+    }
+
+    [Theory]
+    [InlineData("408,408,408,408,408", 5, false, true)]
+    [InlineData("504,504,504,504,504", 5, false, false)]
+    [InlineData("504,408,200", 3, true, false)]
+    public void GatewayAndRequestTimeoutsAreSentFourTimesMoreThenTheConnectionIsLost(string statuses, int sent, bool success, bool connectionLost)
+    {
+        foreach (string status in statuses.Split(',')) answers.On("/client/a", int.Parse(status));
+        TitanWWW call = Send(new TitanWWW("/client/a"))[0];
+        World.RunUntil(() => call.done);
+        Assert.Equal(sent, answers.Requests.Count);
+        Assert.Equal(success, call.answer.isSuccess);
+        Assert.Equal(connectionLost, ErrorWindow.Opened);
+        if (connectionLost) Assert.Equal("Connection lost", WindowTitle);
+    }
+
+    [Fact]
+    public void AnExpiredSessionAuthenticatesAgainAndResendsTheCall()
+    {
+        answers.On("/client/a", 401).On("/client/a", 200, "A").On("/client/authenticate", 200, """{"playerId":"p7","minRequiredVersion":1}""");
+        TitanWWW call = Send(new TitanWWW("/client/a"))[0];
+        World.RunUntil(() => call.done);
+        Assert.Equal(new[] { "/client/a", "/client/authenticate", "/client/a" }, answers.Requests);
+        Assert.Equal("A", call.answer.text);
+        Assert.Equal("p7", PlayerDataManager.Instance.playerUUID);
+        Assert.Equal("p7", PlayerPrefs.GetString(CommunicationUtils.PLAYER_PREFS_KEY_PLAYER_ID));
+    }
+
+    [Fact]
+    public void MaintenanceOpensItsWindowAndHoldsTheQueue()
+    {
+        answers.On("/client/a", 503).On("/client/b", 200);
+        TitanWWW[] calls = Send(new TitanWWW("/client/a"), new TitanWWW("/client/b"));
+        World.RunUntil(() => ErrorWindow.Opened);
+        World.Frames(30);
+        Assert.Equal("Maintenance", WindowTitle);
+        Assert.Equal(new[] { "/client/a" }, answers.Requests);
+        Assert.False(calls[0].done || calls[1].done);
+    }
+}
