@@ -42,9 +42,15 @@ namespace UnityEngine
             if (quitting != null) quitting();
         }
 
+        // As in Unity, an exception in a log handler is written out and never reaches the code that logged.
         internal static void RaiseLog(string condition, string stackTrace, LogType type)
         {
-            if (logMessageReceived != null) logMessageReceived(condition, stackTrace, type);
+            if (logMessageReceived == null) return;
+            foreach (LogCallback handler in logMessageReceived.GetInvocationList())
+            {
+                try { handler(condition, stackTrace, type); }
+                catch (Exception e) { Console.WriteLine("Exception in a log handler: " + e.GetType().Name + ": " + e.Message); }
+            }
         }
     }
 }

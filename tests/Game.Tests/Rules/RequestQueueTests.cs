@@ -108,7 +108,11 @@ public class RequestQueueTests : IDisposable
         answers.On("/client/a", 503).On("/client/b", 200);
         TitanWWW[] calls = Send(new TitanWWW("/client/a"), new TitanWWW("/client/b"));
         World.RunUntil(() => ErrorWindow.Opened);
-        World.Frames(30);
+        for (int i = 0; i < 20; i++)
+        {
+            World.Frames();
+            System.Threading.Thread.Sleep(10);
+        }
         Assert.Equal("Maintenance", WindowTitle);
         Assert.Equal(new[] { "/client/a" }, answers.Requests);
         Assert.False(calls[0].done || calls[1].done);
