@@ -17,6 +17,7 @@ public sealed class Answers : IDisposable
 
     public string Address { get; } = "http://127.0.0.1:" + StartExample.FreePort();
     public List<string> Requests { get; } = new List<string>();
+    public List<string> Bodies { get; } = new List<string>();
     /// <summary>Most requests that were ever open at once.</summary>
     public int MostAtOnce { get; private set; }
 
@@ -52,9 +53,11 @@ public sealed class Answers : IDisposable
     {
         string path = context.Request.Url.AbsolutePath.Replace("/v2/", "/");
         KeyValuePair<int, string> answer = new KeyValuePair<int, string>(404, "{}");
+        string body = new System.IO.StreamReader(context.Request.InputStream).ReadToEnd();
         lock (answers)
         {
             Requests.Add(path);
+            Bodies.Add(body);
             MostAtOnce = Math.Max(MostAtOnce, ++inFlight);
             Queue<KeyValuePair<int, string>> queue;
             if (answers.TryGetValue(path, out queue)) answer = queue.Count > 1 ? queue.Dequeue() : queue.Peek();

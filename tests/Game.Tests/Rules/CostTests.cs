@@ -6,7 +6,7 @@ using Xunit;
 public class CostTests
 {
     public const string Settings = """
-        {"premiumFactor":1,"chronosphereGemPrice":7,
+        {"premiumFactor":1,"uraniumToGemsFactor":1,"freeConstructionFinishThreshold":300,"chronosphereGemPrice":7,
          "playerProgression":[{"requiredXpAbs":0,"battleCost":5},{"requiredXpAbs":100,"battleCost":7}],
          "moduleSettings":{"modulePartGemCosts":[1,2,3],"stardustGemPrice":5},
          "allianceSettings":{"resourceBonuses":[{"rankingPointsRequirement":100,"resourceBonus":0.1}]},
@@ -48,6 +48,25 @@ public class CostTests
         Assert.Equal(count, bag.GetPartCountWithFuse(ModulePartType.GEAR, level));
         Assert.Equal(0, bag.GetPartCountWithFuse(ModulePartType.CHIP, level));
         Assert.Throws<TitanException>(() => bag.GetPartCount(ModulePartType.GEAR, 4));
+    }
+
+    // Time costs ceil(20 * hours^0.75 * left / total) gems, free in the last 300 s when allowed;
+    // resources ceil(0.03 * n^0.72); uranium ceil(1.005^n + n / 5.4).
+    [Theory]
+    [InlineData("time", 14400, 3600, false, 43)]
+    [InlineData("time", 14400, 14100, true, 0)]
+    [InlineData("time", 14400, 14099, true, 2)]
+    [InlineData("time", 0, 0, false, 0)]
+    [InlineData("resources", 1000, 0, false, 5)]
+    [InlineData("resources", 0, 0, false, 0)]
+    [InlineData("uranium", 54, 0, false, 12)]
+    public void GemPricesFollowTheSettingsFactors(string of, int amount, int passed, bool freeFinish, int gems)
+    {
+        using (Rig.Player(Settings, """{"currencyBag":{}}"""))
+        {
+            GameSettingsManager settings = GameSettingsManager.Instance;
+            Assert.Equal(gems, of == "time" ? settings.ConvertSecondsToPremium(amount, passed, freeFinish) : of == "uranium" ? settings.ConvertUraniumToPremium(amount) : settings.ConvertResourcesToPremium(amount));
+        }
     }
 
     [Fact]

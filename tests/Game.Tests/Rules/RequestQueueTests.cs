@@ -90,16 +90,30 @@ public class RequestQueueTests : IDisposable
         if (connectionLost) Assert.Equal("Connection lost", WindowTitle);
     }
 
-    [Fact]
-    public void AnExpiredSessionAuthenticatesAgainAndResendsTheCall()
+    [Theory]
+    [InlineData(null, "\"playerId\":\"p1\"")]
+    [InlineData("fb1", "\"playerId\":null,\"facebookId\":\"fb1\"")]
+    public void AnExpiredSessionAuthenticatesAgainWithTheStoredIdsAndResendsTheCall(string facebookId, string sent)
     {
+        PlayerPrefs.SetString(CommunicationUtils.PLAYER_PREFS_KEY_PLAYER_ID, "p1");
+        if (facebookId != null) PlayerPrefs.SetString(FacebookManager.PLAYER_PREFS_KEY_FACEBOOK_ID, facebookId);
         answers.On("/client/a", 401).On("/client/a", 200, "A").On("/client/authenticate", 200, """{"playerId":"p7","minRequiredVersion":1}""");
         TitanWWW call = Send(new TitanWWW("/client/a"))[0];
         World.RunUntil(() => call.done);
         Assert.Equal(new[] { "/client/a", "/client/authenticate", "/client/a" }, answers.Requests);
+        Assert.Contains(sent, answers.Bodies[1]);
         Assert.Equal("A", call.answer.text);
         Assert.Equal("p7", PlayerDataManager.Instance.playerUUID);
         Assert.Equal("p7", PlayerPrefs.GetString(CommunicationUtils.PLAYER_PREFS_KEY_PLAYER_ID));
+    }
+
+    [Fact]
+    public void AnAuthenticationAnswerAskingForANewerVersionOpensTheUpdateWindow()
+    {
+        answers.On("/client/a", 401).On("/client/authenticate", 200, """{"playerId":"p7","minRequiredVersion":2}""");
+        Send(new TitanWWW("/client/a"));
+        World.RunUntil(() => ErrorWindow.Opened);
+        Assert.Equal("Update required", WindowTitle);
     }
 
     [Fact]
