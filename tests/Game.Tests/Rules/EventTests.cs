@@ -14,12 +14,18 @@ public class EventTests
     };
 
     [Fact]
-    public void EventWindowsAreOpenBetweenStartAndEndOnTheServersClock()
+    public void EventWindowsAreOpenBetweenStartAndEndOnTheServersClockAndStatesFollowTheMap()
     {
-        using (Rig.Player(CostTests.Settings, """{"currencyBag":{"expeditionToken":25}}"""))
+        using (Rig.Player(CostTests.Settings, """{"currencyBag":{"expeditionToken":25},"serverTime":"2031-01-01T00:00:00Z"}"""))
+        try
         {
+            Assert.InRange(TitanTime.TitanUtcNow(), new DateTime(2031, 1, 1), new DateTime(2031, 1, 1, 0, 1, 0));
             EventState state = new EventState { availableAt = new[] { At(-7200), At(-10), At(7200), At(3600) }, availableUntil = new[] { At(-3600), At(30.5), At(9000), At(5400) } };
-            PlayerDataManager.Instance.SetMapstate(new MapState { eventState = state });
+            ExpeditionState expedition = new ExpeditionState();
+            PlayerDataManager.Instance.SetMapstate(new MapState { eventState = state, multiExpeditionState = new Dictionary<string, ExpeditionState> { { "ev", expedition } } });
+            Assert.Same(expedition, PlayerDataManager.Instance.GetExpeditionState("loc-ev"));
+            Assert.Null(PlayerDataManager.Instance.GetExpeditionState("loc-exp"));
+            Assert.Null(PlayerDataManager.Instance.GetExpeditionState("nowhere"));
             Assert.True(state.IsCurrentlyActive());
             Assert.Equal(30, state.GetTotalSecondsStillAvailable());
             Assert.Equal(state.availableAt[3], state.GetNextAvailableStartingTime());
@@ -32,6 +38,10 @@ public class EventTests
 
             GameSettings.EventExpeditionReward[] rewards = { new GameSettings.EventExpeditionReward { expeditionTokensRequired = 10 }, new GameSettings.EventExpeditionReward { expeditionTokensRequired = 25 }, new GameSettings.EventExpeditionReward { expeditionTokensRequired = 30 } };
             Assert.Equal(2, new GameSettings.EventExpeditionSettings { rewards = rewards }.GetCurrentRewardTierIndex());
+        }
+        finally
+        {
+            TitanTime.SetServerTime(DateTime.UtcNow);
         }
     }
 

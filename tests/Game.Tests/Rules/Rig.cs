@@ -21,9 +21,9 @@ public static class Rig
     public static Answers Player(string settings, string player)
     {
         Loaded();
-        // The player's server time is now, so TitanTime keeps the local clock for later tests.
+        // Without a server time of the test's own, the player's is now, so TitanTime keeps the local clock.
         JObject data = JObject.Parse(player);
-        data["serverTime"] = System.DateTime.UtcNow;
+        data["serverTime"] = data["serverTime"] ?? System.DateTime.UtcNow;
         Answers answers = new Answers().On("/client/data/getGameSettings", 200, settings).On("/client/getPlayer", 200, data.ToString());
         Properties.instance.urls.serverAddress = answers.Address;
         Run(GameSettingsManager.Instance.Load());
