@@ -42,14 +42,21 @@ namespace UnityEngine
             if (quitting != null) quitting();
         }
 
-        // As in Unity, an exception in a log handler is written out and never reaches the code that logged.
+        // A handler that throws does not stop the others or the caller of Debug.Log; the
+        // exception goes to the console only, so that logging cannot recurse.
         internal static void RaiseLog(string condition, string stackTrace, LogType type)
         {
             if (logMessageReceived == null) return;
             foreach (LogCallback handler in logMessageReceived.GetInvocationList())
             {
-                try { handler(condition, stackTrace, type); }
-                catch (Exception e) { Console.WriteLine("Exception in a log handler: " + e.GetType().Name + ": " + e.Message); }
+                try
+                {
+                    handler(condition, stackTrace, type);
+                }
+                catch (Exception e)
+                {
+                    Console.Error.WriteLine("Exception in a log handler: " + e);
+                }
             }
         }
     }
