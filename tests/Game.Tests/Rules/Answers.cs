@@ -7,12 +7,13 @@ using System.Threading.Tasks;
 
 /// <summary>
 /// The rules tests' own HTTP server on 127.0.0.1: answers each path (version prefix dropped) with
-/// the answers a test queued for it, in turn, the last one repeating; 404 for other paths.
+/// the answers a test queued for it, in turn, the last one repeating, each after its delay; 404 for
+/// other paths.
 /// </summary>
 public sealed class Answers : IDisposable
 {
     private readonly HttpListener listener = new HttpListener();
-    private readonly Dictionary<string, Queue<KeyValuePair<int, string>>> answers = new Dictionary<string, Queue<KeyValuePair<int, string>>>();
+    private readonly Dictionary<string, Queue<(int status, string body, int delay)>> answers = new Dictionary<string, Queue<(int, string, int)>>();
     private int inFlight;
 
     public string Address { get; } = "http://127.0.0.1:" + StartExample.FreePort();
@@ -28,12 +29,12 @@ public sealed class Answers : IDisposable
         Task.Run(Serve);
     }
 
-    public Answers On(string path, int status, string body = "{}")
+    public Answers On(string path, int status, string body = "{}", int delay = 20)
     {
         lock (answers)
         {
-            if (!answers.ContainsKey(path)) answers[path] = new Queue<KeyValuePair<int, string>>();
-            answers[path].Enqueue(new KeyValuePair<int, string>(status, body));
+            if (!answers.ContainsKey(path)) answers[path] = new Queue<(int, string, int)>();
+            answers[path].Enqueue((status, body, delay));
         }
         return this;
     }
@@ -52,20 +53,20 @@ public sealed class Answers : IDisposable
     private void Answer(HttpListenerContext context)
     {
         string path = context.Request.Url.AbsolutePath.Replace("/v2/", "/");
-        KeyValuePair<int, string> answer = new KeyValuePair<int, string>(404, "{}");
-        string body = new System.IO.StreamReader(context.Request.InputStream).ReadToEnd();
+        (int status, string body, int delay) answer = (404, "{}", 20);
+        string sent = new System.IO.StreamReader(context.Request.InputStream).ReadToEnd();
         lock (answers)
         {
             Requests.Add(path);
-            Bodies.Add(body);
+            Bodies.Add(sent);
             MostAtOnce = Math.Max(MostAtOnce, ++inFlight);
-            Queue<KeyValuePair<int, string>> queue;
+            Queue<(int, string, int)> queue;
             if (answers.TryGetValue(path, out queue)) answer = queue.Count > 1 ? queue.Dequeue() : queue.Peek();
         }
-        Thread.Sleep(20);
+        Thread.Sleep(answer.delay);
         lock (answers) inFlight--;
-        byte[] bytes = Encoding.UTF8.GetBytes(answer.Value);
-        context.Response.StatusCode = answer.Key;
+        byte[] bytes = Encoding.UTF8.GetBytes(answer.body);
+        context.Response.StatusCode = answer.status;
         context.Response.Headers.Add("Set-Cookie", "SESSION=rules; Path=/");
         context.Response.OutputStream.Write(bytes, 0, bytes.Length);
         context.Response.Close();

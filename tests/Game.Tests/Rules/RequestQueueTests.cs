@@ -63,6 +63,18 @@ public class RequestQueueTests : IDisposable
     }
 
     [Fact]
+    public void ATimedOutAnalyticsCallWaitsBehindTheNormalCallsAndIsSentAgain()
+    {
+        // Analytics calls time out after 5 s; the first answer comes too late.
+        answers.On("/analytics", 200, "{}", 6000).On("/analytics", 200).On("/client/a", 200);
+        TitanWWW analytics = Send(new TitanWWW(answers.Address + "/analytics", null, true, true))[0];
+        World.RunUntil(() => answers.Requests.Count == 1);
+        TitanWWW call = Send(new TitanWWW("/client/a"))[0];
+        World.RunUntil(() => call.done && analytics.answer.isSuccess);
+        Assert.Equal(new[] { "/analytics", "/client/a", "/analytics" }, answers.Requests);
+    }
+
+    [Fact]
     public void AFailedCallCarriesTheServersErrorAndDropsTheQueuedCallsOfItsTag()
     {
         answers.On("/client/a", 500, """{"message":"boom","code":42,"status":500}""").On("/client/c", 200);
