@@ -91,6 +91,32 @@ public class CostTests
     }
 
     [Fact]
+    public void PayingTheRestWithGemsSpendsAllThatIsHeldAndTheGemPriceOfTheShortfall()
+    {
+        World.Reset();
+        LoadedGame.Load();
+        PlayerDataManager player = PlayerDataManager.Instance;
+        int gems = player.Premium, coins = player.Coins;
+        Assert.True(player.PayLocal(new CurrencyBag { titanium = player.Titanium + 1000, coins = 10 }, CurrencySink.BUILD_UPGRADE_ROOM, true));
+        Assert.Equal(new[] { 0, coins - 10, gems - GameSettingsManager.Instance.ConvertResourcesToPremium(1000) }, new[] { player.Titanium, player.Coins, player.Premium });
+    }
+
+    [Fact]
+    public void GainsStopAtTheStorageCapButAStockAlreadyAboveItIsKept()
+    {
+        World.Reset();
+        LoadedGame.Load();
+        PlayerDataManager player = PlayerDataManager.Instance;
+        Ship ship = SceneController.Instance.PlayerShip;
+        // Without its vaults the ship stores only the base amount of coins, less than the player holds.
+        ship.ShipController.RoomDatas.RemoveAll(room => room.roomType == RoomType.VAULT);
+        int coins = player.Coins, uraniumCap = ship.BuildShip.GetTotalStorageCapacity(RoomType.URANIUM_STORAGE);
+        Assert.True(coins > ship.BuildShip.GetTotalStorageCapacity(RoomType.VAULT));
+        player.WinResourcesLocal(new CurrencyBag { coins = 100, uranium = uraniumCap }, CurrencySource.COLLECT_RESOURCE);
+        Assert.Equal(new[] { coins, uraniumCap }, new[] { player.Coins, player.Uranium });
+    }
+
+    [Fact]
     public void AllianceBonusRaisesOnlyTheThreeResourcesRoundedToNearest()
     {
         using (Rig.Player(Settings, """{"level":1,"currencyBag":{},"alliance":{"rankingPoints":150}}"""))
