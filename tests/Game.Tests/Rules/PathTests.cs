@@ -11,14 +11,15 @@ using Xunit;
 public class PathTests
 {
     /// <summary>
-    /// The scout in the level editor scene: the bridge (8..10, 8..10) opens south at (9, 7); lasers at
+    /// The scout in the level editor scene: the bridge (8..10, 8..10) opens south at (9, 7) unless
+    /// given another door; lasers at
     /// (4, 4) and (13, 12) open at (6, 5) and (14, 14).
     /// </summary>
-    private static Ship Scout()
+    private static Ship Scout(int bridgeDoor = 7)
     {
         Ship ship = LevelEditorTests.EditorScene();
         ship.LoadFromData(JsonConvert.DeserializeObject<ShipData>(@"{shipType:'SCOUT',rooms:[
-            {roomType:'BRIDGE',gridX:8,gridY:8,doorPlacement:7,upgradeLevel:1,buildFinished:true},
+            {roomType:'BRIDGE',gridX:8,gridY:8,doorPlacement:" + bridgeDoor + @",upgradeLevel:1,buildFinished:true},
             {roomId:'L1',roomType:'LASER',gridX:4,gridY:4,doorPlacement:2,upgradeLevel:1,buildFinished:true},
             {roomId:'L2',roomType:'LASER',gridX:13,gridY:12,doorPlacement:1,upgradeLevel:1,buildFinished:true}]}"));
         return ship;
@@ -80,5 +81,16 @@ public class PathTests
         Room laser = Build(ship, RoomType.LASER, x, y, door);
         Assert.Equal(valid, ship.ValidateSingleRoom(laser));
         Assert.Equal(valid, ship.ValidateAllRooms(false, true, false));
+    }
+
+    [Theory]
+    [InlineData(7, LevelEditorUi.FixType.NONE)]
+    [InlineData(1, LevelEditorUi.FixType.ROTATED)]
+    public void ConvertMovesA3WideRoomsDoorOffTheTopAndReportsTheFix(int bridgeDoor, LevelEditorUi.FixType fix)
+    {
+        Ship ship = Scout(bridgeDoor);
+        Assert.Equal(fix, ship.GetComponent<LevelEditorShip>().Convert());
+        Assert.True(ship.ValidateAllRooms(false, true, false));
+        Assert.NotEqual(Direction.N, ship.Bridge.data.GetDoorWall());
     }
 }
