@@ -12,8 +12,7 @@ public class PathTests
 {
     /// <summary>
     /// The scout in the level editor scene: the bridge (8..10, 8..10) opens south at (9, 7) unless
-    /// given another door; lasers at
-    /// (4, 4) and (13, 12) open at (6, 5) and (14, 14).
+    /// given another door; lasers at (4, 4) and (13, 12) open at (6, 5) and (14, 14).
     /// </summary>
     private static Ship Scout(int bridgeDoor = 7)
     {
