@@ -92,6 +92,19 @@ public class EventTests
     }
 
     [Theory]
+    [InlineData(0)]
+    [InlineData(1500)]
+    [InlineData(1000000)]
+    public void XpGainsRaiseTheLevelUpToTheLastOfTheProgression(int xp)
+    {
+        World.Reset();
+        LoadedGame.Load();
+        PlayerDataManager player = PlayerDataManager.Instance;
+        player.WinXp(xp);
+        Assert.Equal(GameSettingsManager.Instance.GameSettings.Xp2Level(player.Xp), player.Level);
+    }
+
+    [Theory]
     [InlineData(0, false, 0)]
     [InlineData(0, true, 0.1)]
     [InlineData(100, false, 0.1)]
