@@ -139,6 +139,27 @@ public class RoomRuleTests
         Assert.Equal(values.Count, icons.Count);
     }
 
+    // Research levels: room walls 1, bridge hull 2, energy weapons 3, shells 0, shields 2; every
+    // research level adds a tenth. Level 2 rooms have 400 HP; a laser deals 40, plasma 3 x 20, a
+    // shield holds 100.
+    [Theory]
+    [InlineData(RoomType.LASER, "+40||+12")]
+    [InlineData(RoomType.EMP, "+40||||")]
+    [InlineData(RoomType.PLASMA, "+40||3x26|")]
+    [InlineData(RoomType.SHIELD, "+40||+20")]
+    [InlineData(RoomType.BRIDGE, "+80")]
+    public void InfoStatsShowWhatTheArmoryResearchAddsToTheRoom(RoomType type, string bonus)
+    {
+        Rig.Loaded();
+        Dictionary<ArmoryResearchType, int> research = new Dictionary<ArmoryResearchType, int>
+        {
+            { ArmoryResearchType.REINFORCED_WALLS, 1 }, { ArmoryResearchType.HARDENED_HULL, 2 }, { ArmoryResearchType.SUPERCHARGE, 3 },
+            { ArmoryResearchType.EXPLOSIVE_SHELLS, 0 }, { ArmoryResearchType.MEGASHIELDS, 2 }
+        };
+        type.FormatStatsForInfo(2, out List<string> names, out List<string> values, out List<string> bonuses, out List<string> icons, research);
+        Assert.Equal(bonus, string.Join("|", bonuses));
+    }
+
     [Fact]
     public void ModuleStatsTakeTheTechLabsHitPointsForTheModuleLevel()
     {
