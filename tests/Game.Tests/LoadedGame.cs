@@ -264,7 +264,6 @@ public static class LoadedGame
         foreach (MonoBehaviour b in root.GetComponentsInChildren<MonoBehaviour>(true))
         {
             if (b.GetType().Assembly != typeof(SceneController).Assembly) continue;
-            Deserialized(b, 0);
             foreach (FieldInfo f in b.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
             {
                 if (!typeof(UnityEngine.Object).IsAssignableFrom(f.FieldType) || !(f.GetValue(b) is null || f.GetValue(b).Equals(null))) continue;
@@ -272,23 +271,6 @@ public static class LoadedGame
                 if (scene && !f.Name.EndsWith("Prefab", StringComparison.OrdinalIgnoreCase)) continue;
                 bool own = f.FieldType.Assembly == typeof(SceneController).Assembly;
                 f.SetValue(b, Value(root, f.FieldType, !scene ? f.Name : "@" + (own ? f.FieldType.Name : char.ToUpper(f.Name[0]) + f.Name.Substring(1, f.Name.Length - 7))));
-            }
-        }
-    }
-
-    // As Unity's serializer leaves them: no list, array or serializable class field is null.
-    private static void Deserialized(object owner, int depth)
-    {
-        foreach (FieldInfo f in owner.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
-        {
-            Type t = f.FieldType;
-            if (f.GetValue(owner) != null || depth > 5 || typeof(UnityEngine.Object).IsAssignableFrom(t) || t.IsValueType || t == typeof(string)) continue;
-            if (t.IsArray) f.SetValue(owner, Array.CreateInstance(t.GetElementType(), 0));
-            else if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) f.SetValue(owner, Activator.CreateInstance(t));
-            else if (t.IsSerializable && !t.IsGenericType && t.GetConstructor(Type.EmptyTypes) != null)
-            {
-                f.SetValue(owner, Activator.CreateInstance(t));
-                Deserialized(f.GetValue(owner), depth + 1);
             }
         }
     }

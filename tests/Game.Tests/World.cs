@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Reflection;
 using System.Threading;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -24,11 +25,17 @@ public static class World
         }
     }
 
-    /// <summary>Loads an empty scene: every object but those kept with DontDestroyOnLoad goes.</summary>
+    /// <summary>
+    /// Loads an empty scene: every object but those kept with DontDestroyOnLoad goes. What a new
+    /// process would not carry over from the last test goes too: the log handlers that earlier
+    /// scenes' controllers left subscribed, and an error window's flag.
+    /// </summary>
     public static void Reset()
     {
         SceneManager.LoadScene("Test");
         EngineHost.RunFrame();
+        typeof(Application).GetField("logMessageReceived", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        typeof(ErrorWindow).GetProperty("Opened").SetValue(null, false);
         PlayerPrefs.DeleteAll();
         Time.timeScale = 1f;
     }

@@ -79,6 +79,30 @@ namespace UnityEngine
 
         private static bool IsEngineType(Type t) { return t.Assembly == typeof(Object).Assembly; }
 
+        // As Unity's serializer leaves a script: no serialized string, array, list or serializable
+        // class field is null.
+        internal static void FillSerialized(object owner, int depth)
+        {
+            if (depth > 7 || IsEngineType(owner.GetType())) return;
+            for (Type t = owner.GetType(); t != null && t != typeof(MonoBehaviour) && t != typeof(object); t = t.BaseType)
+            {
+                foreach (FieldInfo f in t.GetFields(InstanceFields))
+                {
+                    Type ft = f.FieldType;
+                    if (!IsSerializedField(f) || f.GetValue(owner) != null || typeof(Object).IsAssignableFrom(ft) || ft.IsValueType) continue;
+                    if (ft == typeof(string)) f.SetValue(owner, "");
+                    else if (ft.IsArray && ft.GetArrayRank() == 1) f.SetValue(owner, Array.CreateInstance(ft.GetElementType(), 0));
+                    else if (ft.IsGenericType && ft.GetGenericTypeDefinition() == typeof(List<>)) f.SetValue(owner, Activator.CreateInstance(ft));
+                    else if (ft.IsDefined(typeof(SerializableAttribute), false) && !ft.IsAbstract && !ft.IsGenericType && !ft.IsInterface && ft.Assembly != typeof(object).Assembly && ft.GetConstructor(Type.EmptyTypes) != null)
+                    {
+                        object value = Activator.CreateInstance(ft);
+                        f.SetValue(owner, value);
+                        FillSerialized(value, depth + 1);
+                    }
+                }
+            }
+        }
+
         private static bool IsSerializedField(FieldInfo f)
         {
             if (f.IsInitOnly || f.IsLiteral || f.IsDefined(typeof(NonSerializedAttribute))) return false;

@@ -70,7 +70,11 @@ namespace UnityEngine
             Component c = (Component)Activator.CreateInstance(type, true);
             c.go = this;
             components.Add(c);
-            if (c is MonoBehaviour mb) EngineHost.behaviours.Add(mb);
+            if (c is MonoBehaviour mb)
+            {
+                Cloner.FillSerialized(mb, 0);
+                EngineHost.behaviours.Add(mb);
+            }
             return c;
         }
 
