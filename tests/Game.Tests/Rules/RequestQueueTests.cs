@@ -38,8 +38,6 @@ public class RequestQueueTests : IDisposable
     public void Dispose()
     {
         answers.Dispose();
-        // The error window's flag lives as long as the process, as in the game, where only a reload clears it.
-        typeof(ErrorWindow).GetProperty("Opened").SetValue(null, false);
     }
 
     private static TitanWWW[] Send(params TitanWWW[] calls)
