@@ -28,7 +28,7 @@ public static class World
     /// <summary>
     /// Loads an empty scene: every object but those kept with DontDestroyOnLoad goes. What a new
     /// process would not carry over from the last test goes too: the log handlers that earlier
-    /// scenes' controllers left subscribed, and an error window's flag.
+    /// scenes' controllers left subscribed, an error window's flag and the server clock's offset.
     /// </summary>
     public static void Reset()
     {
@@ -36,6 +36,7 @@ public static class World
         EngineHost.RunFrame();
         typeof(Application).GetField("logMessageReceived", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         typeof(ErrorWindow).GetProperty("Opened").SetValue(null, false);
+        TitanTime.SetServerTime(DateTime.UtcNow);
         PlayerPrefs.DeleteAll();
         Time.timeScale = 1f;
     }
