@@ -1,0 +1,28 @@
+using UnityEngine;
+using Xunit;
+
+public class RewardsTests
+{
+    [Fact]
+    public void CollectingTodaysCalendarRewardClaimsItOnTheServerAndAddsItToTheCurrencies()
+    {
+        AllianceTests.Extend("Common", AllianceTests.Messages);
+        World.Reset();
+        LoadedGame.Load();
+        MiscButtons.Instance.CalendarClicked();
+        WeeklyCalendar calendar = WeeklyCalendar.Instance;
+        Assert.True(calendar.gameObject.activeSelf);
+        Assert.True(MiscButtons.Instance.transform.Find("CalendarButton/Notification").gameObject.activeSelf);
+
+        calendar.CollectCalendarClicked();
+        World.RunUntil(() => PlayerDataManager.Instance.Uranium != 300);
+        World.Frames(200);
+
+        Assert.Contains("GET /client/calenderRequests/collectCalendar", World.Server.Requests);
+        Assert.Equal(350, PlayerDataManager.Instance.Uranium);
+        Assert.True(calendar.calenderData.weeklyRewards[2].claimed);
+        Assert.Equal(3, calendar.calenderData.numberOfLogins);
+        Assert.False(MiscButtons.Instance.transform.Find("CalendarButton/Notification").gameObject.activeSelf);
+        Assert.False(calendar.transform.Find("CollectButton").GetComponent<TitanButton>().interactable);
+    }
+}
