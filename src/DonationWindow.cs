@@ -86,7 +86,7 @@ public class DonationWindow : MonoBehaviour, ConfirmPremiumPanel.IConfirmPremium
 			// 12:00 with a 3600 s cooldown, viewed at 12:45, shows 900 s left and the button stays
 			// disabled.
 			DateTime noLongerInCooldown = PlayerDataManager.Instance.LatestAllianceDonation.AddSeconds(GameSettingsManager.Instance.GameSettings.allianceSettings.donationCooldown);
-			TimeSpan remainingCooldown = noLongerInCooldown.Subtract(TitanTime.TitanNow());
+			TimeSpan remainingCooldown = noLongerInCooldown.Subtract(TitanTime.TitanUtcNow());
 			bool coinDonationOnCooldown = remainingCooldown.TotalSeconds > 0;
 			if (coinDonationOnCooldown)
 			{

@@ -1474,8 +1474,7 @@ public class PlayerDataManager : MonoBehaviour {
     public bool CoinDonationReady() {
         System.DateTime nextDonationDate = LatestAllianceDonation.AddSeconds( GameSettingsManager.Instance.GameSettings.allianceSettings.donationCooldown );
 
-        // This compares against TitanNow, not TitanUtcNow, unlike the other cooldown checks.
-        return nextDonationDate.Subtract( TitanTime.TitanNow() ).TotalSeconds < 0;
+        return nextDonationDate.Subtract( TitanTime.TitanUtcNow() ).TotalSeconds < 0;
     }
 
     public SpecialOffer GetSpecialOffer( string titanId ) {

@@ -1,4 +1,6 @@
+using System;
 using System.Linq;
+using Newtonsoft.Json;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -11,6 +13,12 @@ public class AllianceTests
     {
         LoadedGame.Layouts.TryGetValue(layout, out string spec);
         if (spec == null || !spec.Contains(parts)) LoadedGame.Layouts[layout] = (spec + " " + parts).Trim();
+    }
+
+    /// <summary>Whether the server stand-in received the call (it adds calls from its own thread).</summary>
+    internal static bool Sent(string request)
+    {
+        lock (World.Server.Requests) return World.Server.Requests.Contains(request);
     }
 
     /// <summary>What the Inspector sets on the message line, which the jobs' failures write to.</summary>
@@ -38,10 +46,10 @@ public class AllianceTests
         window.Open(true);
         window.transform.Find("EditNamePanel/NameEntryBox").GetComponent<InputField>().text = " Star Guild ";
         window.CreateClicked();
-        World.RunUntil(() => World.Server.Requests.Contains("GET /client/alliance/getPendingAllianeRequests"));
+        World.RunUntil(() => Sent("GET /client/alliance/getPendingAllianeRequests"));
         World.Frames(5);
 
-        Assert.Contains("POST /client/alliance/createAlliance", World.Server.Requests);
+        Assert.True(Sent("POST /client/alliance/createAlliance"));
         Assert.Equal(7500, PlayerDataManager.Instance.Coins);
         Assert.Equal(AllianceMemberType.LEADER, PlayerDataManager.Instance.AllianceRole);
         Assert.Equal(600, PlayerDataManager.Instance.Alliance.treasury);
@@ -49,5 +57,49 @@ public class AllianceTests
         // Leader first, then officers, then members by donations.
         Transform grid = AllianceWindow.Instance.transform.Find("MembersContainer/ScrollRect/Content/Grid");
         Assert.Equal(new[] { "Captain Vega", "Nova", "Rook" }, grid.Cast<Transform>().Where(t => t.Find("PlayerName")).Select(t => t.Find("PlayerName").GetComponent<TextMeshProUGUI>().text));
+    }
+
+    /// <summary>
+    /// A coin donation waits out the cooldown from the time the client stored, whatever the
+    /// device's time zone: at once a second donation is refused, an hour later one goes through.
+    /// </summary>
+    [Theory]
+    [InlineData("Etc/UTC")]
+    [InlineData("Asia/Tokyo")]
+    [InlineData("America/New_York")]
+    public void CoinDonationsWaitForTheCooldownInAnyTimeZone(string zone)
+    {
+        string d = "Content/NormalWindowSize/DonationTypes/DonationButton";
+        Extend("DonationWindow", d + "Coins:TitanButton " + string.Join(" ", new[] { "Coins", "Gems", "Money" }.SelectMany(b =>
+            new[] { "Title", "Description", "Cooldown", "Price", "CostContainer/CoinButton/CostLabel", "CostContainer/PremiumButton/CostLabel" }.Select(p => d + b + "/" + p + ":TMP"))));
+        LoadWithAllianceWindows();
+        PlayerDataManager player = PlayerDataManager.Instance;
+        player.Alliance = JsonConvert.DeserializeObject<AllianceData>("{allianceId:'alliance-1',name:'Star Guild',level:1,treasury:600,members:[{playerId:'player-1',name:'Captain Vega',allianceRole:'LEADER'}]}");
+        SceneController.Instance.PlayerShip.BuildNewRoom(new RoomData { roomType = RoomType.ALLIANCE_CENTER, upgradeLevel = 1, buildFinished = true });
+        DonationWindow window = DonationWindow.Instance;
+        string tz = Environment.GetEnvironmentVariable("TZ");
+        try
+        {
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
+            window.Open();
+            window.CoinDonationClicked();
+            window.Open();
+            window.CoinDonationClicked();
+            Assert.Equal(new[] { 7900, 700, 100 }, new[] { player.Coins, player.Alliance.treasury, player.Alliance.members[0].donations });
+            Assert.False(window.transform.Find(d + "Coins").GetComponent<TitanButton>().interactable);
+
+            player.LatestAllianceDonation = TitanTime.TitanUtcNow().AddSeconds(-3601);
+            window.Open();
+            window.CoinDonationClicked();
+            Assert.Equal(7800, player.Coins);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", tz);
+            TimeZoneInfo.ClearCachedData();
+        }
+        World.Frames(10);
+        Assert.True(Sent("GET /client/alliance/coinDonationToAlliance"));
     }
 }

@@ -18,7 +18,7 @@ public class RewardsTests
         World.RunUntil(() => PlayerDataManager.Instance.Uranium != 300);
         World.Frames(200);
 
-        Assert.Contains("GET /client/calenderRequests/collectCalendar", World.Server.Requests);
+        Assert.True(AllianceTests.Sent("GET /client/calenderRequests/collectCalendar"));
         Assert.Equal(350, PlayerDataManager.Instance.Uranium);
         Assert.True(calendar.calenderData.weeklyRewards[2].claimed);
         Assert.Equal(3, calendar.calenderData.numberOfLogins);

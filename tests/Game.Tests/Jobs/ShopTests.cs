@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.Purchasing;
@@ -29,13 +30,14 @@ public class ShopTests
         World.Frames(2);
         Assert.False(IapController.Instance.PurchaseInProgress);
         Assert.Equal(500, PlayerDataManager.Instance.Premium);
-        Assert.DoesNotContain("POST /client/iapPurchase", World.Server.Requests);
+        Assert.False(AllianceTests.Sent("POST /client/iapPurchase"));
 
         medium.onClick.Invoke();
         Assert.True(UnityPurchasing.TestCompletePendingPurchaseAsPaid());
-        int syncs = World.Server.Requests.Count(r => r == "GET /client/getPlayer");
+        Func<int> syncs = () => { lock (World.Server.Requests) return World.Server.Requests.Count(r => r == "GET /client/getPlayer"); };
+        int before = syncs();
         World.RunUntil(() => !IapController.Instance.PurchaseInProgress);
-        Assert.Contains("POST /client/iapPurchase", World.Server.Requests);
-        Assert.Equal(syncs + 1, World.Server.Requests.Count(r => r == "GET /client/getPlayer"));
+        Assert.True(AllianceTests.Sent("POST /client/iapPurchase"));
+        Assert.Equal(before + 1, syncs());
     }
 }
