@@ -442,8 +442,9 @@ public class PremiumShopMenu : TimedScript {
 			SpecialOffer offer = specialOfferList[displayedOfferCount];
 
 			// Expired offers are skipped. Button slots follow the list position, so a skipped
-			// index leaves its slot as it was.
+			// offer's slot is hidden.
 			if(offer.startDate.ToUniversalTime().AddSeconds(offer.duration) < TitanTime.TitanUtcNow()) {
+				if(displayedOfferCount < offerButtons.Count) offerButtons[displayedOfferCount].SetActive(false);
 				continue;
 			}
 

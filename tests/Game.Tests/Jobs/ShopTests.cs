@@ -12,6 +12,7 @@ public class ShopTests
         AllianceTests.Extend("PremiumShopMenu", "Navigation:ToggleGroup tGroup=Navigation");
         AllianceTests.Extend("PremiumPackageButton", ".:TitanButton,Image PackageName:TMP Visual:Image Description:TMP SaleDescription/OldDescription:TMP SaleDescription/BonusDescription:TMP Price:TMP PriceBonus BonusBanner/Text:TMP");
         AllianceTests.Extend("LoyaltyCardButton", ".:TitanButton Description:TMP PackageName:TMP Price:TMP");
+        AllianceTests.Extend("OfferButton", ".:TitanButton,Image Banner:Image Banner/Text:TMP Title:TMP TitleWithoutBanner:TMP Price:TMP Visual:Image Timer/Text:TMP Discount/Percentage:TMP Discount/Text:TMP");
         AllianceTests.Extend("GemMeterInfoPanel", ".:GemMeterInfoPopup Slider:Slider Label:TMP progressSlider=Slider amountLabel=Label");
         World.Reset();
         LoadedGame.Load();
@@ -39,5 +40,30 @@ public class ShopTests
         World.RunUntil(() => !IapController.Instance.PurchaseInProgress);
         Assert.True(AllianceTests.Sent("POST /client/iapPurchase"));
         Assert.Equal(before + 1, syncs());
+    }
+
+    /// <summary>The offers tab shows each running offer with its discount and drops one once it runs out.</summary>
+    [Fact]
+    public void TheOffersTabShowsEachRunningOfferWithItsDiscountAndDropsAnExpiredOne()
+    {
+        LoadWithShop();
+        World.RunUntil(() => PremiumShopMenu.Instance.specialOffers != null);
+        PremiumShopMenu.Instance.OpenTab(PremiumShopMenu.ShopTab.OFFERS);
+        Func<string[]> shown = () => PremiumShopMenu.Instance.transform.Find("Content/Offers").Cast<Transform>().Where(t => t.gameObject.activeSelf)
+            .Select(t => t.Find("Discount/Percentage").GetComponent<TMPro.TextMeshProUGUI>().text).ToArray();
+        // The starter pack is worth twice its price: 50% off.
+        Assert.Equal(2, shown().Length);
+        Assert.Equal("50%", shown()[0]);
+        try
+        {
+            // A day later the chip pack (22 hours left) has run out; the starter pack has not.
+            TitanTime.SetServerTime(DateTime.UtcNow.AddDays(1));
+            World.Frames(70);
+            Assert.Equal(new[] { "50%" }, shown());
+        }
+        finally
+        {
+            TitanTime.SetServerTime(DateTime.UtcNow);
+        }
     }
 }
