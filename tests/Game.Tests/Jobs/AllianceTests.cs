@@ -42,6 +42,7 @@ public class AllianceTests
     public void CreatingAnAlliancePaysItsCostAndOpensItsMemberListFromTheServer()
     {
         LoadWithAllianceWindows();
+        int coins = PlayerDataManager.Instance.Coins;
         EditAllianceWindow window = EditAllianceWindow.Instance;
         window.Open(true);
         window.transform.Find("EditNamePanel/NameEntryBox").GetComponent<InputField>().text = " Star Guild ";
@@ -50,7 +51,7 @@ public class AllianceTests
         World.Frames(5);
 
         Assert.True(Sent("POST /client/alliance/createAlliance"));
-        Assert.Equal(7500, PlayerDataManager.Instance.Coins);
+        Assert.Equal(coins - 500, PlayerDataManager.Instance.Coins);
         Assert.Equal(AllianceMemberType.LEADER, PlayerDataManager.Instance.AllianceRole);
         Assert.Equal(600, PlayerDataManager.Instance.Alliance.treasury);
         Assert.True(AllianceWindow.Instance.gameObject.activeSelf);
@@ -77,6 +78,7 @@ public class AllianceTests
         player.Alliance = JsonConvert.DeserializeObject<AllianceData>("{allianceId:'alliance-1',name:'Star Guild',level:1,treasury:600,members:[{playerId:'player-1',name:'Captain Vega',allianceRole:'LEADER'}]}");
         SceneController.Instance.PlayerShip.BuildNewRoom(new RoomData { roomType = RoomType.ALLIANCE_CENTER, upgradeLevel = 1, buildFinished = true });
         DonationWindow window = DonationWindow.Instance;
+        int coins = player.Coins;
         string tz = Environment.GetEnvironmentVariable("TZ");
         try
         {
@@ -86,13 +88,13 @@ public class AllianceTests
             window.CoinDonationClicked();
             window.Open();
             window.CoinDonationClicked();
-            Assert.Equal(new[] { 7900, 700, 100 }, new[] { player.Coins, player.Alliance.treasury, player.Alliance.members[0].donations });
+            Assert.Equal(new[] { coins - 100, 700, 100 }, new[] { player.Coins, player.Alliance.treasury, player.Alliance.members[0].donations });
             Assert.False(window.transform.Find(d + "Coins").GetComponent<TitanButton>().interactable);
 
             player.LatestAllianceDonation = TitanTime.TitanUtcNow().AddSeconds(-3601);
             window.Open();
             window.CoinDonationClicked();
-            Assert.Equal(7800, player.Coins);
+            Assert.Equal(coins - 200, player.Coins);
         }
         finally
         {
