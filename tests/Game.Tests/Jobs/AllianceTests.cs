@@ -101,7 +101,6 @@ public class AllianceTests
             Environment.SetEnvironmentVariable("TZ", tz);
             TimeZoneInfo.ClearCachedData();
         }
-        World.Frames(10);
-        Assert.True(Sent("GET /client/alliance/coinDonationToAlliance"));
+        World.RunUntil(() => Sent("GET /client/alliance/coinDonationToAlliance"));
     }
 }

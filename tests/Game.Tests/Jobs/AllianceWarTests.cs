@@ -32,10 +32,10 @@ public class AllianceWarTests
 
         Assert.True(AllianceWarUi.Instance.gameObject.activeSelf);
         Assert.Equal("Wave1(Clone)", SceneController.Instance.SceneContainer.transform.Find("BackgroundLocator").GetChild(0).name);
-        // Column 1 holds one ship, column 2 two ships half a row lower; friends fan out to the left.
+        // Column 1 holds one ship, column 2 two ships staggered around it; friends fan out to the left.
         Assert.Equal(new[] { new Vector3(10, -2, 0), new Vector3(20, 0, 0), new Vector3(20, -4, 0), new Vector3(-10, -2, 0) }, war.Locations.Select(l => l.transform.localPosition));
         // Each ship has a floater with its name; enemies show the wave's icon, the player his own.
-        var icons = Object.FindObjectsOfType<TextMeshProUGUI>().Where(t => t.name == "Name").ToDictionary(t => t.text, t => t.transform.parent.Find("Image").GetComponent<Image>().sprite.name);
+        var icons = Object.FindObjectsOfType<TextMeshProUGUI>().Where(t => t.name == "Name" && t.transform.parent.name == "Encounter").ToDictionary(t => t.text, t => t.transform.parent.Find("Image").GetComponent<Image>().sprite.name);
         Assert.Equal("Floater_AllianceWar_Enemy_Wave1", icons["Marauder"]);
         Assert.Equal("Floater_AllianceWar_Player", icons["Captain Vega"]);
     }
