@@ -26,8 +26,10 @@ namespace GameServer
 
         public int Port { get; }
         public string Address { get { return "http://127.0.0.1:" + Port; } }
-        /// <summary>Each call as "METHOD path", in the order received.</summary>
-        public List<string> Requests { get; } = new List<string>();
+        private readonly List<string> requests = new List<string>();
+
+        /// <summary>Each call so far as "METHOD path", in the order received (a copy).</summary>
+        public List<string> Requests { get { lock (requests) return new List<string>(requests); } }
 
         public static string DataDirectory { get { return Path.Combine(AppContext.BaseDirectory, "Data"); } }
 
@@ -80,7 +82,7 @@ namespace GameServer
             HttpListenerRequest request = context.Request;
             string path = request.Url.AbsolutePath;
             if (path.StartsWith(VersionPrefix)) path = path.Substring(VersionPrefix.Length);
-            lock (Requests) Requests.Add(request.HttpMethod + " " + path);
+            lock (requests) requests.Add(request.HttpMethod + " " + path);
 
             if (path == AuthenticatePath)
             {

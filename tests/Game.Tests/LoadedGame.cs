@@ -26,7 +26,7 @@ public static class LoadedGame
     public static readonly Dictionary<string, string> Layouts = new Dictionary<string, string>
     {
         ["Common"] = ".:OnScreenLog Camera~UI:Camera ErrorCanvas:ErrorCanvas Managers:StarmapManager,AchievementsDataManager,Analytics,AdManager,NotificationManager,MusicManager,IapController,GooglePlayManager,ObjectPoolManager,MonetizationManager,ShipIconRenderer,Adjust Managers/adjust=Managers " +
-            "UiCanvas:Canvas,CommonUi,AudioSource UiCanvas/OverlayContainer UiCanvas/OverlayFadeOut:TitanButton UiCanvas/FloaterContainer UiCanvas/Messages:MessageSystem UiCanvas/Dialog@Dialog " +
+            "UiCanvas:Canvas,CommonUi,AudioSource UiCanvas/OverlayContainer UiCanvas/OverlayFadeOut:TitanButton UiCanvas/FloaterContainer UiCanvas/Messages:MessageSystem UiCanvas/Messages/maxMessages=3 UiCanvas/Messages/durationBeforeFadeOut=3 UiCanvas/Messages/durationFadeOut=1 UiCanvas/Dialog@Dialog " +
             "UiCanvas/LoadingScreen:LoadingScreenFade UiCanvas/LoadingScreen/LoadingBar:Slider UiCanvas/LoadingScreen/LoadingBar/Percentage:TMP UiCanvas/LoadingScreen/Tooltip/Text:TMP " +
             "PlayerShip:Ship,BuildShip,FightShip PlayerShip/isPlayer=true PlayerShip/FightShip.enabled=false EnemyShip:Ship,BuildShip,FightShip EnemyShip/FightShip.enabled=false " +
             "room=@Room corridor=@Corridor crewHero=@CrewHero crewPatroller=@CrewPatroller " +

@@ -18,15 +18,13 @@ public class AllianceTests
     /// <summary>Whether the server stand-in received the call (it adds calls from its own thread).</summary>
     internal static bool Sent(string request)
     {
-        lock (World.Server.Requests) return World.Server.Requests.Contains(request);
+        return World.Server.Requests.Contains(request);
     }
 
     /// <summary>What the Inspector sets on the message line, which the jobs' failures write to.</summary>
-    internal const string Messages = "UiCanvas/Messages/maxMessages=3 UiCanvas/Messages/durationBeforeFadeOut=3 UiCanvas/Messages/durationFadeOut=1";
 
     internal static void LoadWithAllianceWindows()
     {
-        Extend("Common", Messages);
         Extend("AllianceWindow", "Title:TMP MembersContainer/DonateButton/Notification MembersContainer/InfoButton/Notification InfoPanel/Logo/Background1:Image InfoPanel/Logo/Background2:Image InfoPanel/Logo/Symbol:Image InfoPanel/Logo/Frame:Image " +
             "MembersContainer/ScrollRect/Content/Grid/MemberListFooter/MemberCount:TMP MembersContainer/ScrollRect/Content/Grid/MemberListFooter/NextLevel:TMP");
         Extend("AllianceMemberLine", "PlayerLevel/PlayerLevelText:TMP PlayerName:TMP PlayerRole:TMP PlayerRankingPoints/PlayerRankingPointsText:TMP PlayerDonations/PlayerDonationsText:TMP DonatedIcon EditMemberButton:TitanButton");

@@ -6,7 +6,6 @@ public class RewardsTests
     [Fact]
     public void CollectingTodaysCalendarRewardClaimsItOnTheServerAndAddsItToTheCurrencies()
     {
-        AllianceTests.Extend("Common", AllianceTests.Messages);
         World.Reset();
         LoadedGame.Load();
         MiscButtons.Instance.CalendarClicked();

@@ -8,7 +8,6 @@ public class ShopTests
 {
     internal static void LoadWithShop()
     {
-        AllianceTests.Extend("Common", AllianceTests.Messages);
         AllianceTests.Extend("PremiumShopMenu", "Navigation:ToggleGroup tGroup=Navigation");
         AllianceTests.Extend("PremiumPackageButton", ".:TitanButton,Image PackageName:TMP Visual:Image Description:TMP SaleDescription/OldDescription:TMP SaleDescription/BonusDescription:TMP Price:TMP PriceBonus BonusBanner/Text:TMP");
         AllianceTests.Extend("LoyaltyCardButton", ".:TitanButton Description:TMP PackageName:TMP Price:TMP");
@@ -35,7 +34,7 @@ public class ShopTests
 
         medium.onClick.Invoke();
         Assert.True(UnityPurchasing.TestCompletePendingPurchaseAsPaid());
-        Func<int> syncs = () => { lock (World.Server.Requests) return World.Server.Requests.Count(r => r == "GET /client/getPlayer"); };
+        Func<int> syncs = () => World.Server.Requests.Count(r => r == "GET /client/getPlayer");
         int before = syncs();
         World.RunUntil(() => !IapController.Instance.PurchaseInProgress);
         Assert.True(AllianceTests.Sent("POST /client/iapPurchase"));
