@@ -374,7 +374,7 @@ public class BuildMenu : MonoBehaviour, BuildConfirmReceiver
 		}
 		Analytics.BuildingRoom(newRoom);
 		Analytics.EventRoomStart(newRoom.data.upgradeLevel, newRoom.data.roomType, newRoom.data.roomId);
-		SceneController.Instance.PlayerShip.StartCoroutine(SceneController.Instance.PlayerShip.NewRoomNetwork(newRoom, usePremiumForRest));
+		SceneController.Instance.PlayerShip.StartCoroutine(SceneController.Instance.PlayerShip.NewRoomNetwork(newRoom, usePremiumForRest, currencyBag));
 		BuildUi.Instance.WorldInput.SetSelected(newRoom.BuildRoom, true);
 		UpdateBuildNotifications();
 		CommonUi.Instance.CloseAllOverlays();

@@ -692,7 +692,7 @@ public class BuildShip : MonoBehaviour
 		// granted, so a 600 s upgrade started 400 s ago with a 100 s speedup counts 500 s done and
 		// only the remaining 100 s is priced.
 		var elapsedTime = (int)(TitanTime.TitanUtcNow().Subtract(room.data.upgradeDate).TotalMilliseconds / 1000) + room.data.speedupInSeconds;
-		var premiumCost = GameSettingsManager.Instance.ConvertSecondsToPremium(totalTime, elapsedTime);
+		var premiumCost = GameSettingsManager.Instance.ConvertSecondsToPremium(totalTime, elapsedTime, true);
 
 		//Must affect pay before modifying local ship as the pay bag is kept in memory and assuming the player data has not changed.
 		if (!PlayerDataManager.Instance.PayLocal(new CurrencyBag { gems = premiumCost }, CurrencySink.FORCEFINISH_UPGRADE, false))

@@ -1577,7 +1577,7 @@ public class Ship : MonoBehaviour
         }
     }
 
-    public IEnumerator NewRoomNetwork(Room newRoom, bool usePremiumForRest)
+    public IEnumerator NewRoomNetwork(Room newRoom, bool usePremiumForRest, CurrencyBag paid)
     {
         var url = usePremiumForRest ? Properties.instance.urls.client.rooms.createRoomRestWithPremium : Properties.instance.urls.client.rooms.createRoom;
         var www = new TitanWWW(url, newRoom.data);
@@ -1609,18 +1609,6 @@ public class Ship : MonoBehaviour
         newRoom.data.secondsSinceBuild = answer.room.secondsSinceBuild;
         newRoom.data.buildDate = TitanTime.TitanUtcNow() - TimeSpan.FromSeconds(answer.room.secondsSinceBuild);
 
-        var roomProperties = RoomPropertiesManager.Instance.GetRoomProperties(newRoom.data.roomType);
-        var cost = roomProperties.upgradeValues[newRoom.data.upgradeLevel + 1].cost;
-        var currencySink = newRoom.data.roomType.GetCategory() == RoomCategory.MODULE ? CurrencySink.BUILD_MODULE : CurrencySink.BUILD_UPGRADE_ROOM;
-        CurrencyBag paid;
-        if (usePremiumForRest)
-        {
-            paid = PlayerDataManager.Instance.CurrencyBag.ConvertMissingToPremium(cost, currencySink);
-        }
-        else
-        {
-            paid = cost;
-        }
         PlayerDataManager.Instance.SetCurrentBuildCost(newRoom.data.roomId, paid);
     }
 

@@ -1,0 +1,81 @@
+using System;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+using Xunit.Abstractions;
+
+public class BuildingTests
+{
+    private readonly ITestOutputHelper o;
+    public BuildingTests(ITestOutputHelper o) { this.o = o; }
+
+    private Room Build(RoomType type)
+    {
+        BuildUi.Instance.BuildMenuButtonClicked();
+        BuildMenu.Instance.GetComponentsInChildren<TitanButton>().First(b => b.name == "Build " + type + " Button").OnPointerClick(null);
+        BuildUi.Instance.WorldInput.confirmReceiver.BuildConfirmed();
+        return BuildUi.Instance.WorldInput.Selected.Room;
+    }
+
+    private PlayerDataManager Load()
+    {
+        World.Reset();
+        LoadedGame.Load();
+        Application.logMessageReceived += (t, s, ty) => { if (ty == LogType.Exception || ty == LogType.Error) o.WriteLine(t + s); };
+        BuildRoom template = Properties.instance.room.GetComponent<BuildRoom>();
+        template.xpEffect2X2 = template.xpEffect3X3 = new GameObject("Xp").AddComponent<ParticleSystem>();
+        return PlayerDataManager.Instance;
+    }
+
+    [Fact]
+    public void BuildMenuBuildsARoomThatFinishesWhenItsTimeHasPassed()
+    {
+        PlayerDataManager player = Load();
+        Ship ship = SceneController.Instance.PlayerShip;
+        int xp = player.Xp;
+
+        Room room = Build(RoomType.TECH_LAB);
+        Assert.Equal(new[] { 7900, 5950 }, new[] { player.Coins, player.Titanium });
+        World.RunUntil(() => room.data.roomId != null);
+        Assert.Equal("room-10", room.data.roomId);
+        Assert.Contains(room, ship.Rooms);
+        Assert.Equal((RoomType.TECH_LAB, 0, false), (room.data.roomType, room.data.upgradeLevel, room.data.buildFinished));
+
+        TitanTime.SetServerTime(DateTime.UtcNow.AddSeconds(61));
+        World.Frames(2, 1f);
+        TitanTime.SetServerTime(DateTime.UtcNow);
+        Assert.Equal((1, true, xp + 10), (room.data.upgradeLevel, room.data.buildFinished, player.Xp));
+    }
+
+    // Short of coins, the build pays the rest in gems; cancelling gives back what was paid.
+    [Theory]
+    [InlineData(5000)]
+    [InlineData(40)]
+    public void CancellingABuildRefundsWhatWasPaid(int coins)
+    {
+        PlayerDataManager player = Load();
+        player.CurrencyBag.coins = coins;
+        player.CurrencyBag.titanium = 1000;
+        CurrencyBag before = new CurrencyBag(player.CurrencyBag);
+
+        Room room = Build(RoomType.TECH_LAB);
+        if (coins < 100) ConfirmPremiumPanel.Instance.PayPremiumClicked();
+        Assert.True(player.Premium < before.gems == coins < 100);
+        World.RunUntil(() => room.data.roomId != null);
+        EditRoomPanel.Instance.CancelClicked();
+
+        Assert.Equal(new[] { before.coins, before.titanium, before.gems }, new[] { player.Coins, player.Titanium, player.Premium });
+        Assert.DoesNotContain(room.data, SceneController.Instance.PlayerShip.ShipController.RoomDatas);
+    }
+
+    // The finish button shows Free under the threshold; finishing there must not take gems.
+    [Fact]
+    public void FinishingARoomUnderTheFreeThresholdCostsNoGems()
+    {
+        PlayerDataManager player = Load();
+        Room room = Build(RoomType.TECH_LAB);
+        World.RunUntil(() => room.data.roomId != null);
+        EditRoomPanel.Instance.FinishClicked();
+        Assert.Equal((1, true, 500), (room.data.upgradeLevel, room.data.buildFinished, player.Premium));
+    }
+}
