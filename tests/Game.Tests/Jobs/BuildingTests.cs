@@ -22,8 +22,6 @@ public class BuildingTests
         World.Reset();
         LoadedGame.Load();
         Application.logMessageReceived += (t, s, ty) => { if (ty == LogType.Exception || ty == LogType.Error) o.WriteLine(t + s); };
-        BuildRoom template = Properties.instance.room.GetComponent<BuildRoom>();
-        template.xpEffect2X2 = template.xpEffect3X3 = new GameObject("Xp").AddComponent<ParticleSystem>();
         return PlayerDataManager.Instance;
     }
 
