@@ -1,20 +1,14 @@
 using System;
-using System.Linq;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 
 public class ArmoryTests
 {
-    private readonly ITestOutputHelper o;
-    public ArmoryTests(ITestOutputHelper o) { this.o = o; }
-
-    [Fact]
-    public void ArmoryWindowStartsAResearchThatTheArmoryFinishesInTime()
+    // The loaded ship with a built armory, selected, its research window open on HULLBREAKER.
+    private static ArmoryWindow OpenArmory()
     {
         World.Reset();
         LoadedGame.Load();
-        Application.logMessageReceived += (t, s, ty) => { if (ty == LogType.Exception || ty == LogType.Error) o.WriteLine(t + s); };
         Ship ship = SceneController.Instance.PlayerShip;
         RoomData data = ship.ShipController.NewRoomData(RoomType.ARMORY);
         data.upgradeLevel = 1;
@@ -27,7 +21,13 @@ public class ArmoryTests
         EditRoomPanel.Instance.ArmoryClicked();
         ArmoryWindow window = EditRoomPanel.Instance.ArmoryWindowInstance;
         window.transform.Find("Window/ResearchGrid/Grid").GetChild((int)ArmoryResearchType.HULLBREAKER).GetComponent<TitanButton>().OnPointerClick(null);
-        window.StartResearchNormalClicked();
+        return window;
+    }
+
+    [Fact]
+    public void ArmoryWindowStartsAResearchThatTheArmoryFinishesInTime()
+    {
+        OpenArmory().StartResearchNormalClicked();
 
         Assert.Equal(7800, PlayerDataManager.Instance.Coins);
         Assert.Equal(ArmoryResearchType.HULLBREAKER, PlayerDataManager.Instance.CurrentResearchType);
@@ -36,6 +36,27 @@ public class ArmoryTests
         World.Frames(2, 1f);
         TitanTime.SetServerTime(DateTime.UtcNow);
         Assert.Null(PlayerDataManager.Instance.CurrentResearchType);
-        Assert.Equal(1, ship.ShipController.ShipData.ArmoryUpgrades[ArmoryResearchType.HULLBREAKER]);
+        Assert.Equal(1, SceneController.Instance.PlayerShip.ShipController.ShipData.ArmoryUpgrades[ArmoryResearchType.HULLBREAKER]);
+    }
+
+    // Short of coins, gems pay the rest; cancelling the research gives back what was paid.
+    [Theory]
+    [InlineData(5000, "startResearch")]
+    [InlineData(150, "startResearchRestWithPremium")]
+    public void CancellingAResearchRefundsWhatWasPaid(int coins, string request)
+    {
+        ArmoryWindow window = OpenArmory();
+        PlayerDataManager player = PlayerDataManager.Instance;
+        player.CurrencyBag.coins = coins;
+        CurrencyBag before = new CurrencyBag(player.CurrencyBag);
+
+        window.StartResearchNormalClicked();
+        if (coins < 200) ConfirmPremiumPanel.Instance.PayPremiumClicked();
+        Assert.Equal(Math.Max(coins - 200, 0), player.Coins);
+        World.RunUntil(() => World.Server.Requests.Contains("GET /client/research/" + request));
+        EditRoomPanel.Instance.CancelClicked();
+
+        Assert.Null(player.CurrentResearchType);
+        Assert.Equal((before.coins, before.gems), (player.Coins, player.Premium));
     }
 }

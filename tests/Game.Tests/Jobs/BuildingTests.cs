@@ -2,13 +2,9 @@ using System;
 using System.Linq;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 
 public class BuildingTests
 {
-    private readonly ITestOutputHelper o;
-    public BuildingTests(ITestOutputHelper o) { this.o = o; }
-
     private Room Build(RoomType type)
     {
         BuildUi.Instance.BuildMenuButtonClicked();
@@ -21,7 +17,6 @@ public class BuildingTests
     {
         World.Reset();
         LoadedGame.Load();
-        Application.logMessageReceived += (t, s, ty) => { if (ty == LogType.Exception || ty == LogType.Error) o.WriteLine(t + s); };
         return PlayerDataManager.Instance;
     }
 
@@ -43,6 +38,11 @@ public class BuildingTests
         World.Frames(2, 1f);
         TitanTime.SetServerTime(DateTime.UtcNow);
         Assert.Equal((1, true, xp + 10), (room.data.upgradeLevel, room.data.buildFinished, player.Xp));
+
+        EditRoomPanel.Instance.UpgradeClicked();
+        UnityEngine.Object.FindObjectOfType<RoomInfoPanel>().UpgradeNormalClicked();
+        Assert.Equal((7500, 5850, false), (player.Coins, player.Titanium, room.data.buildFinished));
+        World.RunUntil(() => World.Server.Requests.Contains("GET /client/rooms/upgradeRoom"));
     }
 
     // Short of coins, the build pays the rest in gems; cancelling gives back what was paid.
@@ -58,7 +58,7 @@ public class BuildingTests
 
         Room room = Build(RoomType.TECH_LAB);
         if (coins < 100) ConfirmPremiumPanel.Instance.PayPremiumClicked();
-        Assert.True(player.Premium < before.gems == coins < 100);
+        Assert.Equal(Math.Max(coins - 100, 0), player.Coins);
         World.RunUntil(() => room.data.roomId != null);
         EditRoomPanel.Instance.CancelClicked();
 
@@ -66,14 +66,22 @@ public class BuildingTests
         Assert.DoesNotContain(room.data, SceneController.Instance.PlayerShip.ShipController.RoomDatas);
     }
 
-    // The finish button shows Free under the threshold; finishing there must not take gems.
-    [Fact]
-    public void FinishingARoomUnderTheFreeThresholdCostsNoGems()
+    // Under the threshold the finish is free: from the finish button, and when a build waits
+    // for a builder (both of the player's are busy) and the cheapest running build finishes first.
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void FinishingUnderTheFreeThresholdCostsNoGems(bool buildersBusy)
     {
         PlayerDataManager player = Load();
         Room room = Build(RoomType.TECH_LAB);
         World.RunUntil(() => room.data.roomId != null);
-        EditRoomPanel.Instance.FinishClicked();
+        if (buildersBusy)
+        {
+            Build(RoomType.VAULT);
+            Assert.False(Build(RoomType.LASER).data.buildFinished);
+        }
+        else EditRoomPanel.Instance.FinishClicked();
         Assert.Equal((1, true, 500), (room.data.upgradeLevel, room.data.buildFinished, player.Premium));
     }
 }
