@@ -4,19 +4,26 @@ using Xunit;
 
 public class ArmoryTests
 {
+    // A built room of that type on the loaded ship, as the ship's data would bring it.
+    private static Room AddRoom(RoomType type)
+    {
+        Ship ship = SceneController.Instance.PlayerShip;
+        RoomData data = ship.ShipController.NewRoomData(type);
+        data.upgradeLevel = 1;
+        data.buildFinished = true;
+        Room room = ship.BuildNewRoom(data);
+        Assert.True(ship.FitRoomInShip(room, false));
+        room.BuildRoom.enabled = true;
+        return room;
+    }
+
     // The loaded ship with a built armory, selected, its research window open on HULLBREAKER.
     private static ArmoryWindow OpenArmory()
     {
         World.Reset();
         LoadedGame.Load();
-        Ship ship = SceneController.Instance.PlayerShip;
-        RoomData data = ship.ShipController.NewRoomData(RoomType.ARMORY);
-        data.upgradeLevel = 1;
-        data.buildFinished = true;
-        Room armory = ship.BuildNewRoom(data);
-        Assert.True(ship.FitRoomInShip(armory, false));
-        armory.BuildRoom.enabled = true;
-        BuildUi.Instance.WorldInput.SetSelected(armory.BuildRoom, true);
+        lock (World.Server.Requests) World.Server.Requests.Clear();
+        BuildUi.Instance.WorldInput.SetSelected(AddRoom(RoomType.ARMORY).BuildRoom, true);
 
         EditRoomPanel.Instance.ArmoryClicked();
         ArmoryWindow window = EditRoomPanel.Instance.ArmoryWindowInstance;
@@ -25,7 +32,7 @@ public class ArmoryTests
     }
 
     [Fact]
-    public void ArmoryWindowStartsAResearchThatTheArmoryFinishesInTime()
+    public void ArmoryStartsAResearchThatFinishesInTimeAndTheTechLabBuildsAModule()
     {
         OpenArmory().StartResearchNormalClicked();
 
@@ -37,6 +44,15 @@ public class ArmoryTests
         TitanTime.SetServerTime(DateTime.UtcNow);
         Assert.Null(PlayerDataManager.Instance.CurrentResearchType);
         Assert.Equal(1, SceneController.Instance.PlayerShip.ShipController.ShipData.ArmoryUpgrades[ArmoryResearchType.HULLBREAKER]);
+
+        // The tech lab's first button builds a level 1 module, paid like a room.
+        BuildUi.Instance.WorldInput.SetSelected(AddRoom(RoomType.TECH_LAB).BuildRoom, true);
+        EditRoomPanel.Instance.TechLabClicked();
+        EditRoomPanel.Instance.TechLabWindowInstance.transform.Find("Window/MainContainer/GridContainer/Grid").GetChild(0).GetComponent<TitanButton>().OnPointerClick(null);
+        BuildUi.Instance.WorldInput.confirmReceiver.BuildConfirmed();
+        RoomData module = BuildUi.Instance.WorldInput.Selected.Room.data;
+        Assert.Equal((RoomType.MODULE_DAMAGE_AMPLIFIER, 0, false, 7700), (module.roomType, module.upgradeLevel, module.buildFinished, PlayerDataManager.Instance.Coins));
+        World.RunUntil(() => module.roomId != null);
     }
 
     // Short of coins, gems pay the rest; cancelling the research gives back what was paid.

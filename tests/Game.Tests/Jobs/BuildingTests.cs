@@ -17,6 +17,7 @@ public class BuildingTests
     {
         World.Reset();
         LoadedGame.Load();
+        lock (World.Server.Requests) World.Server.Requests.Clear();
         return PlayerDataManager.Instance;
     }
 
