@@ -8,19 +8,20 @@ using UnityEngine.UI;
 using Xunit;
 
 /// <summary>
-/// A game loaded on its normal start (startingScene BUILD, SceneController.FirstLoad) from the
-/// game server stand-in: the Common scene with what the editor would have put in it, built from
-/// Layouts, then frames until SceneController.Loaded.
+/// A game loaded on its normal start (startingScene BUILD, SceneController.FirstLoad) from the game
+/// server stand-in, for the job tests: player data, settings, properties, the player's ship.
 /// </summary>
 public static class LoadedGame
 {
     /// <summary>
-    /// Each object the scene or a prefab holds: "path:Component,Component" (path "." is the object
-    /// itself; "path@Name" adds the layout Name there; "-" saves a prefab inactive) and "path/field=value" (or "path/Component.field=value") for a field the Inspector sets on one of its components (a number,
-    /// true/false, [] for an empty array, @Name for the prefab of that name, else a path).
-    /// Fields named ...Prefab left unset get the prefab named after their type, or for an engine
-    /// type after the field (weeklyCalendarDayPrefab: WeeklyCalendarDay); asset fields (sprites,
-    /// materials, sounds) get Resources' placeholder.
+    /// What the editor put in the Common scene, its prefabs and the other scenes, by name: each
+    /// entry "path:Component,Component" (path "." is the object itself, "~" a space; "path@Name"
+    /// adds the layout Name there), "path/field=value" or "path/Component.field=value" for what the
+    /// Inspector sets (a number, true/false, an enum name, @Name for the prefab of that name, else
+    /// a path), and "-" for a prefab saved inactive. Fields named ...Prefab left unset get the
+    /// prefab named after their type (or, for an engine type, after the field:
+    /// weeklyCalendarDayPrefab gets WeeklyCalendarDay); asset fields get Resources' placeholder.
+    /// A scene's layout is named after it in lower case ("build"); add the ones a test needs.
     /// </summary>
     public static readonly Dictionary<string, string> Layouts = new Dictionary<string, string>
     {
@@ -34,6 +35,7 @@ public static class LoadedGame
         ["build"] = "RampPosition CargoContainerCoins:Cargo,AudioSource CargoContainerCoins/CargoContainer CargoContainerCoins/type=COINS",
         ["WorldFloater"] = "TitaniumFloater:Image UraniumFloater:Image CoinFloater:Image Container/Icon:Image Container/Mask/Portrait:Image Container/Elite Container/Legendary Glow:Image",
         ["Worker"] = ".:SkinnedMeshRenderer,Animator",
+        ["ErrorWindow"] = ".:ErrorWindow Window/Text:TMP Window/Title:TMP Window/Button/Text:TMP",
         ["CrewPatroller"] = "Glow:ParticleSystem,MeshRenderer",
         ["CrewHero"] = "Glow:ParticleSystem,MeshRenderer",
         ["ShipModel"] = ".:ShipSkin explosion:ParticleSystem Body:MeshRenderer Ship_Top/Roof:MeshRenderer Collision:MeshRenderer,MeshFilter Exhausts/NormalExhaust Exhausts/Exhaust_Damage Exhausts/Warp_grow Exhausts/Warp_Exhaust WeaponsC WeaponsL WeaponsR",
@@ -97,7 +99,7 @@ public static class LoadedGame
             "Grid/Event:Image,TitanButton Grid/Event/ComingSoon Grid/Event/Text:TMP Grid/Event/Cost/Text:TMP Grid/Event/Cost/Icon:Image Grid/Event/Timer/Text:TMP Grid/Event/Currency:Image Grid/Event/Hero:Image " +
             "Grid/GachaShards/Gacha4/ProgressBar/FrontSlider:Slider Grid/GachaShards/Gacha4/ProgressBar/Percentage:TMP Grid/GachaShards/Gacha4/Stars:StarContainer Grid/GachaShards/Gacha4/claimHeroText:TMP Grid/GachaShards/Gacha4/guaranteedText:TMP Grid/GachaShards/Gacha5/ProgressBar/FrontSlider:Slider Grid/GachaShards/Gacha5/ProgressBar/Percentage:TMP Grid/GachaShards/Gacha5/Stars:StarContainer Grid/GachaShards/Gacha5/claimHeroText:TMP Grid/GachaShards/Gacha5/guaranteedText:TMP",
         ["GachaPreviewWindow"] = "SingleCostPanel/Text:TMP SingleCostPanel/Icon:Image MultiCostPanel/Text:TMP MultiCostPanel/Icon:Image SingleButton:TitanButton SingleButton/Text:TMP MultiButton:TitanButton MultiButton/Text:TMP MultiButton/GuaranteedText:TMP Featured/StarContainer:StarContainer Featured/Hero:Image Featured/Elite Featured/Legendary Featured/Currency:Image Featured/Text:TMP Featured/Banner/Text:TMP ScrollView:ScrollRect ScrollView/Content/Grid:GridLayoutGroup",
-        ["ResourcesPanel"] = "VerticalAlignment/BasicResources/CoinsPanel:TitanClickable VerticalAlignment/BasicResources/UraniumPanel:TitanClickable VerticalAlignment/BasicResources/TitaniumPanel:TitanClickable VerticalAlignment/BasicResources/CoinsPanel/Text:TMP VerticalAlignment/BasicResources/CoinsPanel/Slider:Slider VerticalAlignment/BasicResources/UraniumPanel/Text:TMP VerticalAlignment/BasicResources/UraniumPanel/TextWithVideoAd:TMP VerticalAlignment/BasicResources/UraniumPanel/VideoAdButton:TitanButton VerticalAlignment/BasicResources/UraniumPanel/Slider:Slider " +
+        ["ResourcesPanel"] = ".:AudioSource coinsFillSource=. gemsFillSource=. titaniumFillSource=. uraniumFillSource=. speed=5 loyaltyCardCollectionEffect=@CollectionEffect VerticalAlignment/BasicResources/CoinsPanel:TitanClickable VerticalAlignment/BasicResources/UraniumPanel:TitanClickable VerticalAlignment/BasicResources/TitaniumPanel:TitanClickable VerticalAlignment/BasicResources/CoinsPanel/Text:TMP VerticalAlignment/BasicResources/CoinsPanel/Slider:Slider VerticalAlignment/BasicResources/UraniumPanel/Text:TMP VerticalAlignment/BasicResources/UraniumPanel/TextWithVideoAd:TMP VerticalAlignment/BasicResources/UraniumPanel/VideoAdButton:TitanButton VerticalAlignment/BasicResources/UraniumPanel/Slider:Slider " +
             "VerticalAlignment/BasicResources/TitaniumPanel/Text:TMP VerticalAlignment/BasicResources/TitaniumPanel/Slider:Slider VerticalAlignment/BasicResources/BuilderPanel/Text:TMP VerticalAlignment/Premium/PremiumPanel/Text:TMP VerticalAlignment/Premium/LoyaltyCardClaimButton/CollectEffectPosition VerticalAlignment/Premium/LoyaltyCardTimer:TitanClickable VerticalAlignment/Premium/LoyaltyCardTimer/Text:TMP VerticalAlignment/SpecialOffer/TimeText:TMP " +
             "VerticalAlignment/BasicResources/CoinsPanel/Text/text=0 VerticalAlignment/BasicResources/UraniumPanel/Text/text=0 VerticalAlignment/BasicResources/TitaniumPanel/Text/text=0 VerticalAlignment/BasicResources/BuilderPanel/Text/text=0 VerticalAlignment/Premium/PremiumPanel/Text/text=0",
         ["PlayerAvatar"] = "Name:TMP Level/Text:TMP Score/Text:TMP XpSlider:Slider",
@@ -128,7 +130,12 @@ public static class LoadedGame
     private static readonly Dictionary<string, GameObject> prefabs = new Dictionary<string, GameObject>();
     private static GameObject prefabHolder;
 
-    /// <summary>Call after World.Reset(); returns the Common scene's root once the game is loaded.</summary>
+    /// <summary>
+    /// Starts the game as the first scene does (AutoLoad) on the server stand-in's data and
+    /// returns the Common scene's root once the build scene shows, every answer the start asked for
+    /// has arrived and the loading screen has gone (fails with the errors logged on the way). Call
+    /// after World.Reset().
+    /// </summary>
     public static GameObject Load()
     {
         new GameObject("AutoLoad").AddComponent<AutoLoad>();
@@ -148,8 +155,8 @@ public static class LoadedGame
                 root.AddComponent<SceneFiles>();
                 SetInspectorValues(root);
             });
-            World.RunUntil(() => SceneController.Instance.Loaded && !SceneController.Instance.LoadingScene || ErrorWindow.Opened || errors.Count > 0, 30f);
-            World.Frames(60);
+            World.RunUntil(() => SceneController.Instance.Loaded && !SceneController.Instance.LoadingScene && Synced() || ErrorWindow.Opened || errors.Count > 0, 30f);
+            World.Frames(10, 0.1f);
             Assert.True(SceneController.Instance.Loaded && errors.Count == 0, string.Join("\n", errors));
             return common;
         }
@@ -163,18 +170,20 @@ public static class LoadedGame
         }
     }
 
-    // The art the game loads by path: the player's hull (a 16 x 12 floor) and its model.
+    // The answers FirstLoad asks for without waiting have all arrived.
+    private static bool Synced()
+    {
+        return StarmapManager.Instance.IsReady && AchievementsDataManager.Instance.IsReady && MonetizationManager.Instance.IsReady && GachaUi.Instance.HeroTypes != null
+            && PlayerDataManager.Instance.MapState != null && PlayerDataManager.Instance.League != null && PremiumShopMenu.Instance.specialOffers != null && !WeeklyCalendar.Instance.IsSyncing;
+    }
+
+    // The prefabs the game loads by path (Resources' placeholders filled as the art would be): the
+    // player's hull, a crew member, the error window, the rooms at each level and door.
     private static void AddAssets()
     {
-        Texture2D floorplan = new Texture2D(16, 12);
-        for (int x = 0; x < 16; x++)
-        {
-            for (int y = 0; y < 12; y++) floorplan.SetPixel(x, y, Color.black);
-        }
-        IDictionary<(string, Type), UnityEngine.Object> loaded = (IDictionary<(string, Type), UnityEngine.Object>)typeof(Resources).GetField("loaded", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-        loaded[("Ships/Floorplans/FloorplanGunship", typeof(Texture2D))] = floorplan;
         Build(Resources.Load<GameObject>("Ships/Prefabs/PrefabGunship"), "ShipModel");
         Build(Resources.Load<GameObject>("Characters/Prefabs/Worker_Male_Rig"), "Worker");
+        Build(Resources.Load<GameObject>("Error/ErrorWindow"), "ErrorWindow");
         foreach (RoomType type in Enum.GetValues(typeof(RoomType)))
         {
             int doors = type.GetDoors();
@@ -195,15 +204,10 @@ public static class LoadedGame
         common.GetComponent<Properties>().starSprites.prefab = Prefab("Star").GetComponent<Image>();
         MusicManager music = common.GetComponentInChildren<MusicManager>(true);
         music.battleSequences = music.otherSequences = new[] { new MusicSequence { sequence = new[] { Resources.Load<AudioClip>("Music") } } };
-        music.ambientSounds = new AudioClip[0];
-        music.fightIntro = Resources.Load<AudioClip>("FightIntro");
-        music.preparationIntro = Resources.Load<AudioClip>("Intro");
-        music.preparationLoop = Resources.Load<AudioClip>("Loop");
-        music.transitionClip = Resources.Load<AudioClip>("Transition");
-        music.gameplayAmbientSounds = Resources.Load<AudioClip>("Ambient");
+        music.ambientSounds = new[] { Resources.Load<AudioClip>("Wind") };
     }
 
-    /// <summary>The prefab of that name, made from its layout as an inactive template.</summary>
+    /// <summary>The prefab of that name, made from its layout and kept where it never wakes.</summary>
     public static GameObject Prefab(string name, Type type = null)
     {
         if (prefabs.TryGetValue(name, out GameObject prefab)) return prefab;
@@ -215,12 +219,8 @@ public static class LoadedGame
         return prefab;
     }
 
-    public static void BuildLayout(GameObject root, string layout)
-    {
-        Build(root, layout);
-    }
-
-    private static void Build(GameObject root, string layout)
+    /// <summary>Adds the layout's objects, components and Inspector values to root.</summary>
+    public static void Build(GameObject root, string layout)
     {
         List<string[]> fields = new List<string[]>();
         if (Layouts.TryGetValue(layout, out string spec))
@@ -268,7 +268,6 @@ public static class LoadedGame
         foreach (MonoBehaviour b in root.GetComponentsInChildren<MonoBehaviour>(true))
         {
             if (b.GetType().Assembly != typeof(SceneController).Assembly) continue;
-            Deserialized(b, 0);
             foreach (FieldInfo f in b.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
             {
                 if (!typeof(UnityEngine.Object).IsAssignableFrom(f.FieldType) || !(f.GetValue(b) is null || f.GetValue(b).Equals(null))) continue;
@@ -280,26 +279,8 @@ public static class LoadedGame
         }
     }
 
-    // As Unity's serializer leaves them: no list, array or serializable class field is null.
-    private static void Deserialized(object owner, int depth)
-    {
-        foreach (FieldInfo f in owner.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
-        {
-            Type t = f.FieldType;
-            if (f.GetValue(owner) != null || depth > 5 || typeof(UnityEngine.Object).IsAssignableFrom(t) || t.IsValueType || t == typeof(string)) continue;
-            if (t.IsArray) f.SetValue(owner, Array.CreateInstance(t.GetElementType(), 0));
-            else if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) f.SetValue(owner, Activator.CreateInstance(t));
-            else if (t.IsSerializable && !t.IsGenericType && t.GetConstructor(Type.EmptyTypes) != null)
-            {
-                f.SetValue(owner, Activator.CreateInstance(t));
-                Deserialized(f.GetValue(owner), depth + 1);
-            }
-        }
-    }
-
     private static object Value(GameObject root, Type type, string text)
     {
-        if (text == "[]") return Array.CreateInstance(type.GetElementType(), 0);
         if (type.IsEnum) return Enum.Parse(type, text);
         if (type.IsPrimitive || type == typeof(string)) return Convert.ChangeType(text, type, System.Globalization.CultureInfo.InvariantCulture);
         if (type != typeof(GameObject) && !typeof(Component).IsAssignableFrom(type)) return typeof(Resources).GetMethod("Load", new[] { typeof(string) }).MakeGenericMethod(type).Invoke(null, new object[] { text });
@@ -324,17 +305,12 @@ public static class LoadedGame
         return current.gameObject;
     }
 
-    private static readonly Dictionary<string, Type> types = new Dictionary<string, Type>();
+    private static readonly Dictionary<string, Type> types = new[] { typeof(SceneController).Assembly, typeof(GameObject).Assembly, typeof(com.adjust.sdk.Adjust).Assembly }
+        .SelectMany(a => a.GetTypes()).Where(t => typeof(Component).IsAssignableFrom(t)).GroupBy(t => t.Name).ToDictionary(g => g.Key, g => g.First());
 
     private static Type TypeNamed(string name)
     {
-        if (name == "TMP") name = "TextMeshProUGUI";
-        if (!types.TryGetValue(name, out Type type))
-        {
-            type = new[] { typeof(SceneController).Assembly, typeof(GameObject).Assembly, typeof(com.adjust.sdk.Adjust).Assembly }.SelectMany(a => a.GetTypes()).FirstOrDefault(t => t.Name == name && typeof(Component).IsAssignableFrom(t));
-            Assert.True(type != null, "no component type " + name);
-            types[name] = type;
-        }
+        Assert.True(types.TryGetValue(name == "TMP" ? "TextMeshProUGUI" : name, out Type type), "no component type " + name);
         return type;
     }
 }
@@ -351,7 +327,7 @@ public class SceneFiles : MonoBehaviour
         if (!controller.LoadingScene || controller.CurrentScene == Scene.NONE || controller.SceneContainer != null) return;
         GameObject scene = new GameObject(controller.CurrentScene.ToString().ToLower());
         scene.SetActive(false);
-        LoadedGame.BuildLayout(scene, scene.name);
+        LoadedGame.Build(scene, scene.name);
         scene.AddComponent<SceneContainer>();
         scene.SetActive(true);
     }
