@@ -34,9 +34,11 @@ public class ArmoryTests
     [Fact]
     public void ArmoryStartsAResearchThatFinishesInTimeAndTheTechLabBuildsAModule()
     {
-        OpenArmory().StartResearchNormalClicked();
+        ArmoryWindow window = OpenArmory();
+        int coins = PlayerDataManager.Instance.Coins;
+        window.StartResearchNormalClicked();
 
-        Assert.Equal(7800, PlayerDataManager.Instance.Coins);
+        Assert.Equal(coins - 200, PlayerDataManager.Instance.Coins);
         Assert.Equal(ArmoryResearchType.HULLBREAKER, PlayerDataManager.Instance.CurrentResearchType);
         World.RunUntil(() => World.Server.Requests.Contains("GET /client/research/startResearch"));
         TitanTime.SetServerTime(DateTime.UtcNow.AddSeconds(121));
@@ -51,7 +53,7 @@ public class ArmoryTests
         EditRoomPanel.Instance.TechLabWindowInstance.transform.Find("Window/MainContainer/GridContainer/Grid").GetChild(0).GetComponent<TitanButton>().OnPointerClick(null);
         BuildUi.Instance.WorldInput.confirmReceiver.BuildConfirmed();
         RoomData module = BuildUi.Instance.WorldInput.Selected.Room.data;
-        Assert.Equal((RoomType.MODULE_DAMAGE_AMPLIFIER, 0, false, 7700), (module.roomType, module.upgradeLevel, module.buildFinished, PlayerDataManager.Instance.Coins));
+        Assert.Equal((RoomType.MODULE_DAMAGE_AMPLIFIER, 0, false, coins - 300), (module.roomType, module.upgradeLevel, module.buildFinished, PlayerDataManager.Instance.Coins));
         World.RunUntil(() => module.roomId != null);
     }
 

@@ -26,10 +26,10 @@ public class BuildingTests
     {
         PlayerDataManager player = Load();
         Ship ship = SceneController.Instance.PlayerShip;
-        int xp = player.Xp;
+        int xp = player.Xp, coins = player.Coins, titanium = player.Titanium;
 
         Room room = Build(RoomType.TECH_LAB);
-        Assert.Equal(new[] { 7900, 5950 }, new[] { player.Coins, player.Titanium });
+        Assert.Equal(new[] { coins - 100, titanium - 50 }, new[] { player.Coins, player.Titanium });
         World.RunUntil(() => room.data.roomId != null);
         Assert.Equal("room-10", room.data.roomId);
         Assert.Contains(room, ship.Rooms);
@@ -42,7 +42,7 @@ public class BuildingTests
 
         EditRoomPanel.Instance.UpgradeClicked();
         UnityEngine.Object.FindObjectOfType<RoomInfoPanel>().UpgradeNormalClicked();
-        Assert.Equal((7500, 5850, false), (player.Coins, player.Titanium, room.data.buildFinished));
+        Assert.Equal((coins - 500, titanium - 150, false), (player.Coins, player.Titanium, room.data.buildFinished));
         World.RunUntil(() => World.Server.Requests.Contains("GET /client/rooms/upgradeRoom"));
     }
 
@@ -75,6 +75,7 @@ public class BuildingTests
     public void FinishingUnderTheFreeThresholdCostsNoGems(bool buildersBusy)
     {
         PlayerDataManager player = Load();
+        int gems = player.Premium;
         Room room = Build(RoomType.TECH_LAB);
         World.RunUntil(() => room.data.roomId != null);
         if (buildersBusy)
@@ -83,6 +84,6 @@ public class BuildingTests
             Assert.False(Build(RoomType.LASER).data.buildFinished);
         }
         else EditRoomPanel.Instance.FinishClicked();
-        Assert.Equal((1, true, 500), (room.data.upgradeLevel, room.data.buildFinished, player.Premium));
+        Assert.Equal((1, true, gems), (room.data.upgradeLevel, room.data.buildFinished, player.Premium));
     }
 }
