@@ -690,7 +690,8 @@ public class BuildShip : MonoBehaviour
 		var totalTime = qualifiedRoomProperties.upgradeValues[room.data.upgradeLevel + 1].upgradeTime;
 		// Elapsed time is whole seconds since the upgrade started plus any speedup already
 		// granted, so a 600 s upgrade started 400 s ago with a 100 s speedup counts 500 s done and
-		// only the remaining 100 s is priced.
+		// only the remaining 100 s is priced; as on the finish button, time within the free-finish
+		// threshold is free.
 		var elapsedTime = (int)(TitanTime.TitanUtcNow().Subtract(room.data.upgradeDate).TotalMilliseconds / 1000) + room.data.speedupInSeconds;
 		var premiumCost = GameSettingsManager.Instance.ConvertSecondsToPremium(totalTime, elapsedTime, true);
 
