@@ -42,7 +42,6 @@ public class ArmoryTests
         World.RunUntil(() => World.Server.Requests.Contains("GET /client/research/startResearch"));
         TitanTime.SetServerTime(DateTime.UtcNow.AddSeconds(121));
         World.Frames(2, 1f);
-        TitanTime.SetServerTime(DateTime.UtcNow);
         Assert.Null(PlayerDataManager.Instance.CurrentResearchType);
         Assert.Equal(1, SceneController.Instance.PlayerShip.ShipController.ShipData.ArmoryUpgrades[ArmoryResearchType.HULLBREAKER]);
 

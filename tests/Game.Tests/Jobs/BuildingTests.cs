@@ -36,7 +36,6 @@ public class BuildingTests
 
         TitanTime.SetServerTime(DateTime.UtcNow.AddSeconds(61));
         World.Frames(2, 1f);
-        TitanTime.SetServerTime(DateTime.UtcNow);
         Assert.Equal((1, true, xp + 10), (room.data.upgradeLevel, room.data.buildFinished, player.Xp));
 
         EditRoomPanel.Instance.UpgradeClicked();
