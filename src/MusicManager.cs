@@ -174,15 +174,16 @@ public class MusicManager : MonoBehaviour
             }
         }
 
-        // The chosen ambient clip is never played. Its length only pushes back the next check
-        // time.
+        // Outside fights, an idle ambience source plays a random ambient clip, and the next check
+        // waits for it to end.
         if (Time.time > nextAmbientSoundTime && currentScene.HasValue && currentScene.Value != Scene.FIGHT)
         {
             float delay = 0.0f;
             if (!ambientSource.isPlaying)
             {
                 AudioClip ambientSound = ambientSounds.RandomElement();
-
+                ambientSource.clip = ambientSound;
+                ambientSource.Play();
                 delay += ambientSound.length;
             }
             nextAmbientSoundTime = Time.time + delay + Random.Range(ambientSoundTimeRange.x, ambientSoundTimeRange.y);
