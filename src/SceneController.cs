@@ -245,6 +245,7 @@ public class SceneController : MonoBehaviour {
         yield return StartCoroutine(AssetBundleLoader.Instance.LoadBundles(false));
         yield return StartCoroutine(AssetBundleLoader.Instance.LoadBundles(true));
         
+        CurrentScene = Scene.LEVELEDITOR;
         CameraControl.Instance.SetupForScene(Scene.LEVELEDITOR);
         Loaded = true;
     }
