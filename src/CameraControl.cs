@@ -234,7 +234,7 @@ public class CameraControl : MonoBehaviour
 
         if (SceneController.Instance.Loaded)
         {
-            if (SceneController.Instance.CurrentScene == Scene.NONE || SceneController.Instance.CurrentScene == Scene.FIGHT)
+            if (SceneController.Instance.CurrentScene == Scene.BUILD || SceneController.Instance.CurrentScene == Scene.FIGHT)
             {
                 if (SceneController.Instance.PlayerShip.RoomContainer != null)
                 {

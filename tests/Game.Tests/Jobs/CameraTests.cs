@@ -52,4 +52,30 @@ public class CameraTests
 
         Assert.True(camera.CameraTargetPos.x < -5f, "target x " + camera.CameraTargetPos.x);
     }
+
+    [Fact]
+    public void RoomFloatersFollowTheCameraAtHome()
+    {
+        World.Reset();
+        LoadedGame.Load();
+        CameraControl camera = CameraControl.Instance;
+        camera.sceneParameters.scenes = new[] { Scene.BUILD };
+        camera.sceneParameters.sceneParameters = new[]
+        {
+            new CameraControl.SceneParameters
+            {
+                shipTypes = new[] { ShipType.GUNSHIP }, defaultPositions = new[] { new Vector3(0f, 30f, -20f) },
+                minMaxZoom = new Vector2(10f, 40f), rotation = new Vector3(60f, 0f, 0f)
+            }
+        };
+        camera.releasedSpeed = 5f;
+        camera.SetupForScene(Scene.BUILD);
+        World.Frames(1);
+
+        Room room = SceneController.Instance.PlayerShip.Rooms[0];
+        Vector3 expected = camera.Camera.WorldToViewportPoint(room.Center);
+        Vector2 anchor = room.UiFloater.GetComponent<RectTransform>().anchorMin;
+        Assert.Equal(expected.x, anchor.x, 4);
+        Assert.Equal(expected.y, anchor.y, 4);
+    }
 }
