@@ -109,6 +109,7 @@ public class Analytics : MonoBehaviour {
         DeltaTrack("uraniumStartBalance", "uraniumStartBalance", PlayerDataManager.Instance.Uranium);
         DeltaTrack("titaniumStartBalance", "titaniumStartBalance", PlayerDataManager.Instance.Titanium);
         DeltaTrack("coinStartBalance", "coinStartBalance", PlayerDataManager.Instance.Coins);
+        StartCoroutine(SessionInitInternal());
     }
 
     /// <summary>

@@ -61,6 +61,7 @@ public static class StartExample
         string urls = File.ReadAllText(Path.Combine(GameServer.Server.DataDirectory, "urls.json"));
         properties.urls = JsonConvert.DeserializeObject<Properties.ServerRequests>(urls);
         properties.urls.serverAddress = serverAddress;
+        properties.urls.analyticsServerAddress = serverAddress + "/analytics/";
         properties.characters = new Properties.Characters();
 
         common.AddComponent<LocalizationController>();

@@ -26,7 +26,7 @@ namespace GameServer
 
         public int Port { get; }
         public string Address { get { return "http://127.0.0.1:" + Port; } }
-        /// <summary>Each call as "METHOD path", in the order received.</summary>
+        /// <summary>Each call as "METHOD path?query", in the order received.</summary>
         public List<string> Requests { get; } = new List<string>();
 
         public static string DataDirectory { get { return Path.Combine(AppContext.BaseDirectory, "Data"); } }
@@ -80,7 +80,7 @@ namespace GameServer
             HttpListenerRequest request = context.Request;
             string path = request.Url.AbsolutePath;
             if (path.StartsWith(VersionPrefix)) path = path.Substring(VersionPrefix.Length);
-            lock (Requests) Requests.Add(request.HttpMethod + " " + path);
+            lock (Requests) Requests.Add(request.HttpMethod + " " + path + request.Url.Query);
 
             if (path == AuthenticatePath)
             {
