@@ -705,6 +705,7 @@ public class SocialWindow : TimedScript
         FacebookManager.Instance.LoginToFB(() =>
         {
             Debug.Log("fb login callback ");
+            friendsPanelConnected.gameObject.SetActive(FacebookManager.Instance.isLoggedIn);
             OnFriendsTabToggle(friendsButton.isOn);
         });
     }

@@ -9,11 +9,11 @@ public class AnalyticsTests
         World.Reset();
         int before = World.Server.Requests.Count;
         LoadedGame.Load();
-        string call = null;
-        World.RunUntil(() => (call = World.Server.Requests.Skip(before).FirstOrDefault(r => r.StartsWith("GET /analytics/session?"))) != null);
+        PlayerDataManager player = PlayerDataManager.Instance;
+        bool building = SceneController.Instance.PlayerShip.ShipController.RoomDatas.Exists(r => !r.buildFinished);
+        string call = "GET /analytics/session?user=" + player.playerUUID + "&";
+        string balances = "&coins=" + player.Coins + "&uranium=" + player.Uranium + "&titanium=" + player.Titanium + "&gems=" + player.Premium + "&builder=" + building.ToString().ToLower() + "&";
 
-        Assert.Contains("user=" + PlayerDataManager.Instance.playerUUID + "&", call);
-        Assert.Contains("&coins=8000&", call);
-        Assert.Contains("&builder=" + SceneController.Instance.PlayerShip.ShipController.RoomDatas.Exists(r => !r.buildFinished).ToString().ToLower() + "&", call);
+        World.RunUntil(() => { lock (World.Server.Requests) return World.Server.Requests.Skip(before).Any(r => r.StartsWith(call) && r.Contains(balances)); });
     }
 }
