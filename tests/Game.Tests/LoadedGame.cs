@@ -17,7 +17,7 @@ public static class LoadedGame
     /// What the editor put in the Common scene, its prefabs and the other scenes, by name: each
     /// entry "path:Component,Component" (path "." is the object itself, "~" a space; "path@Name"
     /// adds the layout Name there), "path/field=value" or "path/Component.field=value" for what the
-    /// Inspector sets (a number, true/false, an enum name, @Name for the prefab of that name, else
+    /// Inspector sets (a number, true/false, an enum name, {json} for a serializable class, @Name for the prefab of that name, else
     /// a path), and "-" for a prefab saved inactive. Fields named ...Prefab left unset get the
     /// prefab named after their type (or, for an engine type, after the field:
     /// weeklyCalendarDayPrefab gets WeeklyCalendarDay); asset fields get Resources' placeholder.
@@ -278,6 +278,7 @@ public static class LoadedGame
     private static object Value(GameObject root, Type type, string text)
     {
         if (type.IsEnum) return Enum.Parse(type, text);
+        if (text.StartsWith("{")) return Newtonsoft.Json.JsonConvert.DeserializeObject(text, type);
         if (type.IsPrimitive || type == typeof(string)) return Convert.ChangeType(text, type, System.Globalization.CultureInfo.InvariantCulture);
         if (type != typeof(GameObject) && !typeof(Component).IsAssignableFrom(type)) return typeof(Resources).GetMethod("Load", new[] { typeof(string) }).MakeGenericMethod(type).Invoke(null, new object[] { text });
         GameObject go = text.StartsWith("@") ? Prefab(text.Substring(1), type) : Child(root, text);
