@@ -28,7 +28,7 @@ namespace GameServer
         public string Address { get { return "http://127.0.0.1:" + Port; } }
         private readonly List<string> requests = new List<string>();
 
-        /// <summary>Each call so far as "METHOD path", in the order received (a copy).</summary>
+        /// <summary>Each call so far as "METHOD path?query", in the order received (a copy).</summary>
         public List<string> Requests { get { lock (requests) return new List<string>(requests); } }
 
         public static string DataDirectory { get { return Path.Combine(AppContext.BaseDirectory, "Data"); } }
@@ -82,7 +82,7 @@ namespace GameServer
             HttpListenerRequest request = context.Request;
             string path = request.Url.AbsolutePath;
             if (path.StartsWith(VersionPrefix)) path = path.Substring(VersionPrefix.Length);
-            lock (requests) requests.Add(request.HttpMethod + " " + path);
+            lock (requests) requests.Add(request.HttpMethod + " " + path + request.Url.Query);
 
             if (path == AuthenticatePath)
             {
