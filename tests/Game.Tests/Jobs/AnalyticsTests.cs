@@ -14,6 +14,6 @@ public class AnalyticsTests
         string call = "GET /analytics/session?user=" + player.playerUUID + "&";
         string balances = "&coins=" + player.Coins + "&uranium=" + player.Uranium + "&titanium=" + player.Titanium + "&gems=" + player.Premium + "&builder=" + building.ToString().ToLower() + "&";
 
-        World.RunUntil(() => { lock (World.Server.Requests) return World.Server.Requests.Skip(before).Any(r => r.StartsWith(call) && r.Contains(balances)); });
+        World.RunUntil(() => World.Server.Requests.Skip(before).Any(r => r.StartsWith(call) && r.Contains(balances)));
     }
 }

@@ -1,8 +1,11 @@
+using System.Linq;
 using System;
 using Xunit;
 
 public class ArmoryTests
 {
+    private static int sentBefore;
+
     // A built room of that type on the loaded ship, as the ship's data would bring it.
     private static Room AddRoom(RoomType type)
     {
@@ -21,7 +24,7 @@ public class ArmoryTests
     {
         World.Reset();
         LoadedGame.Load();
-        lock (World.Server.Requests) World.Server.Requests.Clear();
+        sentBefore = World.Server.Requests.Count;
         BuildUi.Instance.WorldInput.SetSelected(AddRoom(RoomType.ARMORY).BuildRoom, true);
 
         EditRoomPanel.Instance.ArmoryClicked();
@@ -39,7 +42,7 @@ public class ArmoryTests
 
         Assert.Equal(coins - 200, PlayerDataManager.Instance.Coins);
         Assert.Equal(ArmoryResearchType.HULLBREAKER, PlayerDataManager.Instance.CurrentResearchType);
-        World.RunUntil(() => World.Server.Requests.Contains("GET /client/research/startResearch"));
+        World.RunUntil(() => World.Server.Requests.Skip(sentBefore).Contains("GET /client/research/startResearch"));
         TitanTime.SetServerTime(DateTime.UtcNow.AddSeconds(121));
         World.Frames(2, 1f);
         Assert.Null(PlayerDataManager.Instance.CurrentResearchType);
@@ -69,7 +72,7 @@ public class ArmoryTests
         window.StartResearchNormalClicked();
         if (coins < 200) ConfirmPremiumPanel.Instance.PayPremiumClicked();
         Assert.Equal(Math.Max(coins - 200, 0), player.Coins);
-        World.RunUntil(() => World.Server.Requests.Contains("GET /client/research/" + request));
+        World.RunUntil(() => World.Server.Requests.Skip(sentBefore).Contains("GET /client/research/" + request));
         EditRoomPanel.Instance.CancelClicked();
 
         Assert.Null(player.CurrentResearchType);

@@ -4,6 +4,8 @@ using Xunit;
 
 public class BuildingTests
 {
+    private static int sentBefore;
+
     private Room Build(RoomType type)
     {
         BuildUi.Instance.BuildMenuButtonClicked();
@@ -16,7 +18,7 @@ public class BuildingTests
     {
         World.Reset();
         LoadedGame.Load();
-        lock (World.Server.Requests) World.Server.Requests.Clear();
+        sentBefore = World.Server.Requests.Count;
         return PlayerDataManager.Instance;
     }
 
@@ -41,7 +43,7 @@ public class BuildingTests
         EditRoomPanel.Instance.UpgradeClicked();
         UnityEngine.Object.FindObjectOfType<RoomInfoPanel>().UpgradeNormalClicked();
         Assert.Equal((coins - 500, titanium - 150, false), (player.Coins, player.Titanium, room.data.buildFinished));
-        World.RunUntil(() => World.Server.Requests.Contains("GET /client/rooms/upgradeRoom"));
+        World.RunUntil(() => World.Server.Requests.Skip(sentBefore).Contains("GET /client/rooms/upgradeRoom"));
     }
 
     // Short of coins, the build pays the rest in gems; cancelling gives back what was paid.

@@ -21,6 +21,6 @@ public class SocialTests
         Assert.True(window.Find("FriendsContainerDisconnected").gameObject.activeSelf);
         Assert.False(window.Find("FriendsContainerConnected").gameObject.activeSelf);
         Assert.False(window.Find("LoadingText").gameObject.activeSelf);
-        lock (World.Server.Requests) Assert.DoesNotContain(World.Server.Requests, r => r.Contains("/client/facebook/connectToFacebook"));
+        Assert.DoesNotContain(World.Server.Requests, r => r.Contains("/client/facebook/connectToFacebook"));
     }
 }
