@@ -30,7 +30,7 @@ public static class LoadedGame
             "PlayerShip:Ship,BuildShip,FightShip PlayerShip/isPlayer=true PlayerShip/FightShip.enabled=false EnemyShip:Ship,BuildShip,FightShip EnemyShip/FightShip.enabled=false " +
             "room=@Room corridor=@Corridor crewHero=@CrewHero crewPatroller=@CrewPatroller " +
             "Managers/eventLocationID=EVENT_LOCATION Managers/eventRegionID=region-deep Managers/leagueFakeRegionID=region-home Managers/allianceWarFakeRegionID=region-home Managers/allianceWarFakeLocationID=WAR_LOCATION",
-        ["Dialog"] = ".:DialogController,Image,TitanButton CharacterLeft:Image CharacterRight:Image BubbleLeft/Text:TMP BubbleRight/Text:TMP",
+        ["Dialog"] = ".:DialogController,Image,TitanButton CharacterLeft:Image CharacterRight:Image BubbleLeft:Image BubbleLeft/Text:TMP BubbleRight:Image BubbleRight/Text:TMP",
         ["build"] = "RampPosition CargoContainerCoins:Cargo,AudioSource CargoContainerCoins/CargoContainer CargoContainerCoins/type=COINS",
         ["WorldFloater"] = "TitaniumFloater:Image UraniumFloater:Image CoinFloater:Image Container/Icon:Image Container/Mask/Portrait:Image Container/Elite Container/Legendary Glow:Image",
         ["Worker"] = ".:SkinnedMeshRenderer,Animator",
