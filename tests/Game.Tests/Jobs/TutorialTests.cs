@@ -39,4 +39,54 @@ public class TutorialTests
         Assert.Equal(TutorialController.TutorialState.SECOND_FIGHT, tutorial.CurrentState);
         Assert.Equal(TutorialController.TutorialState.SECOND_FIGHT, PlayerDataManager.Instance.TutorialState);
     }
+
+    [Theory]
+    [InlineData(TutorialController.TutorialState.SECOND_FIGHT, 1)]
+    [InlineData(TutorialController.TutorialState.SECOND_BUILD, 4)]
+    public void UntilTheSecondFightIsWonTheSyncedStarmapOffersOnlyTheTutorialFight(TutorialController.TutorialState stage, int encounters)
+    {
+        World.Reset();
+        LoadedGame.Load();
+        PlayerDataManager.Instance.SetTutorialStage(stage);
+        new GameObject("Tutorial").AddComponent<TutorialController>().fightLocationId = "loc-1";
+        MapState before = PlayerDataManager.Instance.MapState;
+        PlayerDataManager.Instance.SyncMapState();
+        World.RunUntil(() => PlayerDataManager.Instance.MapState != before);
+
+        MapState map = PlayerDataManager.Instance.MapState;
+        Assert.Equal(encounters, map.discoveredRegions.Values.SelectMany(r => r).Count(l => l.encounter != null));
+        Assert.NotNull(map.discoveredRegions["region-home"][0].encounter);
+        Assert.Equal(encounters > 1, map.eventState != null);
+    }
+
+    // Player level 5 with three heroes; hero-1 (2 of 3 stars, level 3 of 6) can still grow and evolve.
+    // The fusion tutorial comes first; the evolution tutorial follows once it is done.
+    [Theory]
+    [InlineData(false, false, 5, 3, "", true, false)] // at the minimum level and the slot limit
+    [InlineData(true, false, 5, 3, "", false, true)]
+    [InlineData(true, true, 5, 3, "", false, false)]
+    [InlineData(false, false, 6, 3, "", false, false)] // below the minimum level
+    [InlineData(true, false, 6, 3, "", false, false)]
+    [InlineData(false, false, 5, 2, "", false, false)] // more heroes than slots
+    [InlineData(true, false, 5, 2, "", false, false)]
+    [InlineData(false, false, 5, 3, "level", false, false)] // every hero at his max level
+    [InlineData(true, false, 5, 3, "stars", false, false)] // every hero at his max stars
+    public void MiniTutorialsAreOfferedWhenTheirConditionsHold(bool fusionDone, bool evolutionDone, int minLevel, int slots, string atMax, bool fusion, bool evolution)
+    {
+        World.Reset();
+        LoadedGame.Load();
+        PlayerDataManager.Instance.FusionTutorialDone = fusionDone;
+        PlayerDataManager.Instance.EvolutionTutorialDone = evolutionDone;
+        GameSettings.HeroSettings settings = GameSettingsManager.Instance.GameSettings.heroSettings;
+        settings.fusionMinPlayerLevel = settings.evolutionMinPlayerLevel = minLevel;
+        settings.inventorySlotProgression[PlayerDataManager.Instance.HeroInventorySlotLevel].numberOfSlots = slots;
+        foreach (Hero hero in HeroSelectionLine.Instance.HeroInventory)
+        {
+            if (atMax == "level") hero.data.xp = settings.levelProgression[hero.GetMaxLevel()].requiredXpAbs;
+            if (atMax == "stars") hero.data.currentStars = hero.GetHeroType().maxStars;
+        }
+
+        Assert.Equal(fusion, FusionTutorial.MustDoFusionTutorial());
+        Assert.Equal(evolution, EvolutionTutorial.MustDoEvolutionTutorial());
+    }
 }
