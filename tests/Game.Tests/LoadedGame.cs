@@ -26,7 +26,7 @@ public static class LoadedGame
     public static readonly Dictionary<string, string> Layouts = new Dictionary<string, string>
     {
         ["Common"] = ".:OnScreenLog Camera~UI:Camera ErrorCanvas:ErrorCanvas Managers:StarmapManager,AchievementsDataManager,Analytics,AdManager,NotificationManager,MusicManager,IapController,GooglePlayManager,ObjectPoolManager,MonetizationManager,ShipIconRenderer,Adjust Managers/adjust=Managers " +
-            "UiCanvas:Canvas,CommonUi,AudioSource UiCanvas/OverlayContainer UiCanvas/OverlayFadeOut:TitanButton UiCanvas/FloaterContainer UiCanvas/Messages:MessageSystem UiCanvas/Dialog@Dialog " +
+            "UiCanvas:Canvas,CommonUi,AudioSource UiCanvas/OverlayContainer UiCanvas/OverlayFadeOut:TitanButton UiCanvas/FloaterContainer UiCanvas/Messages:MessageSystem UiCanvas/Messages/maxMessages=3 UiCanvas/Messages/durationBeforeFadeOut=3 UiCanvas/Messages/durationFadeOut=1 UiCanvas/Dialog@Dialog " +
             "UiCanvas/LoadingScreen:LoadingScreenFade UiCanvas/LoadingScreen/LoadingBar:Slider UiCanvas/LoadingScreen/LoadingBar/Percentage:TMP UiCanvas/LoadingScreen/Tooltip/Text:TMP " +
             "PlayerShip:Ship,BuildShip,FightShip PlayerShip/isPlayer=true PlayerShip/FightShip.enabled=false EnemyShip:Ship,BuildShip,FightShip EnemyShip/FightShip.enabled=false " +
             "room=@Room corridor=@Corridor crewHero=@CrewHero crewPatroller=@CrewPatroller " +
@@ -42,7 +42,7 @@ public static class LoadedGame
         ["Model"] = ".:MeshRenderer",
         ["CeilingTile"] = ".:MeshRenderer",
         ["BuildGridTile"] = ".:MeshRenderer",
-        ["Room"] = ".:Room,BuildRoom,FightRoom,AudioSource Model BuildRoom.enabled=false FightRoom.enabled=false",
+        ["Room"] = ".:Room,BuildRoom,FightRoom,AudioSource Model BuildRoom.enabled=false FightRoom.enabled=false BuildRoom.xpEffect2X2=@XpEffect BuildRoom.xpEffect3X3=@XpEffect",
         ["UiFloater"] = "Build/ProgressBar:Slider Build/UpgradeIcon Build/Icon:Image Build/TimerText:TMP Build/TextFloater:TextFloater Build/TextFloater/Text:TMP",
         ["WorldFloaterBuild"] = "UpgradeFloater TitaniumFloater:Image CoinFloater:Image UraniumFloater:Image",
         ["WorldFloaterFight"] = "HealthBar:Slider",
@@ -62,9 +62,13 @@ public static class LoadedGame
         ["BuildRoomButton"] = ".:TitanButton Title:TMP Visual:Image BuildTimeText:TMP CostContainer:CostDisplay SizeText:TMP Description:TMP Notification/Text:TMP UpgradeBridgePanel/Text:TMP",
         ["EditRoomPanel"] = "Text:TMP Buttons/FinishButton/Cost:TMP Buttons/UpgradeButton Buttons/CancelButton Buttons/ArmoryButton Buttons/HeroButton Buttons/TechLabButton Buttons/RotateButton Buttons/StardustButton Buttons/AllianceButton Buttons/SocialHelp Buttons/CollectResourceButton:TitanButton",
         ["ArmoryWindow"] = "Window/ResearchDetails/Common/Visual:Image Window/ResearchDetails/Common/Level:TMP Window/ResearchDetails/Common/UpgradeValues Window/ResearchDetails/Info/Description:TMP Window/ResearchDetails/Upgrade/UpgradeImpossible/Text:TMP Window/ResearchDetails/Upgrade/UpgradePossible/CoinPanel/Text:TMP Window/ResearchDetails/Upgrade/UpgradePossible/PremiumCurrencyPanel/Text:TMP Window/ResearchDetails/Upgrade/UpgradePossible/UpgradeNormalButton/Text:TMP Window/ResearchGrid/Grid",
-        ["ArmoryButton"] = ".:TitanButton Icon:Image InfoButton:TitanButton",
+        ["ArmoryButton"] = ".:TitanButton Icon:Image InfoButton:TitanButton Background:Image Cost:TMP Requirement:TMP",
+        ["UpgradeLine"] = "ValueName:TMP CurrentValue:TMP UpgradeValue:TMP Icon:Image",
+        ["MissingResources"] = "Icon:Image Icon/Amount:TMP",
+        ["ModuleButton"] = ".:TitanButton Visual:Image Title:TMP Description:TMP EffectText:TMP EffectText/Icon:Image BuildTimeText:TMP SizeText:TMP CantBuildPanel/Text:TMP CostContainer InfoButton:TitanButton",
         ["TechLabWindow"] = "- Window/MainContainer/GridContainer/Grid Window/FuseContainer/FuseArrowContainer Window/MainContainer/GridContainer:ScrollRect Window/MainContainer/Text:TMP Window/MainContainer/StardustIcon/Amount:TMP Window/DetailsContainer/Description:TMP Window/DetailsContainer/ModuleName:TMP Window/DetailsContainer/Stats Window/DetailsContainer/ModuleIcon:Image",
-        ["RoomInfoPanel"] = "Window/Common/RoomType:TMP Window/Common/RoomLevel:TMP Window/Common/Visual:Image Window/Common/ArrowLeft Window/Common/ArrowRight Window/Upgrade/UpgradeValues Window/Upgrade/UpgradePossible/UpgradeNormalButton:TitanButton Window/Upgrade/UpgradePossible/UpgradeInstantButton:TitanButton Window/Upgrade/UpgradePossible/CostContainer:CostDisplay Window/Upgrade/UpgradePossible/InstantCostContainer:CostDisplay Window/Upgrade/UpgradeImpossible/Text:TMP Window/Info/Stats Window/Info/Description:TMP",
+        ["RoomInfoPanel"] = "Window/Common/RoomType:TMP Window/Common/RoomLevel:TMP Window/Common/Visual:Image Window/Common/ArrowLeft Window/Common/ArrowRight Window/Upgrade/UpgradeValues Window/Upgrade/UpgradePossible/UpgradeNormalButton:TitanButton Window/Upgrade/UpgradePossible/UpgradeInstantButton:TitanButton Window/Upgrade/UpgradePossible/CostContainer:CostDisplay Window/Upgrade/UpgradePossible/InstantCostContainer:CostDisplay Window/Upgrade/UpgradeImpossible/Text:TMP Window/Info/Stats Window/Info/Description:TMP " +
+            "Window/Upgrade/UpgradePossible/UpgradeNormalButton:Image Window/Upgrade/UpgradePossible/UpgradeNormalButton/Text:TMP Window/Upgrade/UpgradePossible/UpgradeInstantButton:Image Window/Upgrade/UpgradePossible/UpgradeInstantButton/Text:TMP Window/Upgrade/UpgradeValues/Bridge/Stats Window/Upgrade/UpgradeValues/Bridge/NewRooms Window/Upgrade/UpgradeValues/Bridge/Text Window/Upgrade/UpgradeValues/Other Window/Upgrade/UpgradeValues/Text",
         ["ChestsRewardWindow"] = "Window/GoToStarmapButton/Text:TMP Window/Title:TMP Window/GridContainer/Content/Rewards:LootDisplayContainer",
         ["ConfirmPremiumPanel"] = ".:DialogLikeWindow BubbleLeft/GoToShopButton/Text:TMP BubbleLeft/Title:TMP BubbleLeft/TextContainer/Text:TMP BubbleLeft/PayPremiumButton/Image:Image BubbleLeft/PayPremiumButton/Text:TMP BubbleLeft/TextContainer/MissingResourcesContainer",
         ["BusyBuilderPanel"] = "GoToShopButton/Text:TMP Title:TMP Text:TMP PayPremiumButton/Text:TMP BuyBuilderButton/Text:TMP",
