@@ -1,0 +1,92 @@
+using System.Linq;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using Xunit;
+
+public class TutorialTests
+{
+    [Fact]
+    public void ResumedFirstBuildSendsThePlayerToTheStarmapAndSavesTheSecondFightStage()
+    {
+        World.Reset();
+        LoadedGame.Load();
+        PlayerDataManager.Instance.SetTutorialStage(TutorialController.TutorialState.FIRST_BUILD);
+        // The buttons the tutorial locks and unlocks, as the scene's prefabs hold them.
+        foreach (string path in new[] { "VerticalAlignment/Premium/PremiumPanel", "VerticalAlignment/BasicResources/BuilderPanel", "VerticalAlignment/ShopButton" }) World.Child<TitanButton>(ResourcesPanel.Instance.gameObject, path);
+        foreach (string path in new[] { "MapButton", "CommanderButton", "GachaButton", "BuildButton" }) World.Child<TitanButton>(BuildUi.Instance.gameObject, path);
+        foreach (Transform button in EditRoomPanel.Instance.transform.Find("Buttons")) World.Child<TitanButton>(EditRoomPanel.Instance.gameObject, "Buttons/" + button.name);
+        TitanButton home = World.Child<TitanButton>(StarmapUi.Instance.gameObject, "HomeButton");
+        GameObject ui = new GameObject("TutorialUi");
+        World.Child<TextMeshProUGUI>(ui, "Bar/Text");
+        GameObject holder = new GameObject("Tutorial");
+        World.Child<TutoArrowTwean>(holder, "Arrow");
+        TutorialController tutorial = holder.AddComponent<TutorialController>();
+        tutorial.tutorialUiPrefab = ui.transform;
+
+        // Three heroes: the free draw is done, so the tutorial resumes after the gacha with the hunt dialog.
+        Assert.Equal(TutorialController.TutorialState.FIRST_BUILD, tutorial.Init());
+        World.RunUntil(() => DialogController.Instance.transform.Find("BubbleLeft/Text").GetComponent<TextMeshProUGUI>().text == "Time to hunt: open the starmap.");
+        DialogController.Instance.Clicked();
+        Transform map = BuildUi.Instance.transform.Find("MapButton");
+        World.RunUntil(() => map.GetComponent<TutoClickListener>() != null);
+        Assert.False(BuildUi.Instance.transform.Find("GachaButton").GetComponent<TitanButton>().interactable);
+        int saves = World.Server.Requests.Count(r => r == "GET /client/setTutorialState");
+        World.Frames(60); // a tap comes after the loading screen has gone and scene switches reopened
+        foreach (IPointerClickHandler handler in map.GetComponents<IPointerClickHandler>()) handler.OnPointerClick(new PointerEventData(EventSystem.current));
+        World.RunUntil(() => World.Server.Requests.Count(r => r == "GET /client/setTutorialState") > saves && SceneController.Instance.CurrentScene == Scene.STARMAP && !home.interactable);
+
+        Assert.Equal(TutorialController.TutorialState.SECOND_FIGHT, tutorial.CurrentState);
+        Assert.Equal(TutorialController.TutorialState.SECOND_FIGHT, PlayerDataManager.Instance.TutorialState);
+    }
+
+    [Theory]
+    [InlineData(TutorialController.TutorialState.SECOND_FIGHT, 1)]
+    [InlineData(TutorialController.TutorialState.SECOND_BUILD, 4)]
+    public void UntilTheSecondFightIsWonTheSyncedStarmapOffersOnlyTheTutorialFight(TutorialController.TutorialState stage, int encounters)
+    {
+        World.Reset();
+        LoadedGame.Load();
+        PlayerDataManager.Instance.SetTutorialStage(stage);
+        new GameObject("Tutorial").AddComponent<TutorialController>().fightLocationId = "loc-1";
+        MapState before = PlayerDataManager.Instance.MapState;
+        PlayerDataManager.Instance.SyncMapState();
+        World.RunUntil(() => PlayerDataManager.Instance.MapState != before);
+
+        MapState map = PlayerDataManager.Instance.MapState;
+        Assert.Equal(encounters, map.discoveredRegions.Values.SelectMany(r => r).Count(l => l.encounter != null));
+        Assert.NotNull(map.discoveredRegions["region-home"][0].encounter);
+        Assert.Equal(encounters > 1, map.eventState != null);
+    }
+
+    // Player level 5 with three heroes; hero-1 (2 of 3 stars, level 3 of 6) can still grow and evolve.
+    // The fusion tutorial comes first; the evolution tutorial follows once it is done.
+    [Theory]
+    [InlineData(false, false, 5, 3, "", true, false)] // at the minimum level and the slot limit
+    [InlineData(true, false, 5, 3, "", false, true)]
+    [InlineData(true, true, 5, 3, "", false, false)]
+    [InlineData(false, false, 6, 3, "", false, false)] // below the minimum level
+    [InlineData(true, false, 6, 3, "", false, false)]
+    [InlineData(false, false, 5, 2, "", false, false)] // more heroes than slots
+    [InlineData(true, false, 5, 2, "", false, false)]
+    [InlineData(false, false, 5, 3, "level", false, false)] // every hero at his max level
+    [InlineData(true, false, 5, 3, "stars", false, false)] // every hero at his max stars
+    public void MiniTutorialsAreOfferedWhenTheirConditionsHold(bool fusionDone, bool evolutionDone, int minLevel, int slots, string atMax, bool fusion, bool evolution)
+    {
+        World.Reset();
+        LoadedGame.Load();
+        PlayerDataManager.Instance.FusionTutorialDone = fusionDone;
+        PlayerDataManager.Instance.EvolutionTutorialDone = evolutionDone;
+        GameSettings.HeroSettings settings = GameSettingsManager.Instance.GameSettings.heroSettings;
+        settings.fusionMinPlayerLevel = settings.evolutionMinPlayerLevel = minLevel;
+        settings.inventorySlotProgression[PlayerDataManager.Instance.HeroInventorySlotLevel].numberOfSlots = slots;
+        foreach (Hero hero in HeroSelectionLine.Instance.HeroInventory)
+        {
+            if (atMax == "level") hero.data.xp = settings.levelProgression[hero.GetMaxLevel()].requiredXpAbs;
+            if (atMax == "stars") hero.data.currentStars = hero.GetHeroType().maxStars;
+        }
+
+        Assert.Equal(fusion, FusionTutorial.MustDoFusionTutorial());
+        Assert.Equal(evolution, EvolutionTutorial.MustDoEvolutionTutorial());
+    }
+}
