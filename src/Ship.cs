@@ -744,7 +744,7 @@ public class Ship : MonoBehaviour
 
         top = model.transform.FindChild("Ship_Top").gameObject;
         top.gameObject.SetActive(false);
-        roofRenderer = top.GetComponentInChildren<Renderer>();
+        roofRenderer = top.GetComponentInChildren<Renderer>(true);
 
         var shipIsBlue = isPlayer || (SceneController.Instance.CurrentScene == Scene.SCOUT && SceneController.Instance.IsScoutingFriend);
         var colorKey = shipIsBlue ? "B" : "R";
