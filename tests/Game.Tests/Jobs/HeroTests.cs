@@ -1,0 +1,60 @@
+using System.Linq;
+using TMPro;
+using UnityEngine;
+using Xunit;
+
+public class HeroTests
+{
+    [Fact]
+    public void HeroesFromTheServerShowTheirLevelAndStrengthAndOnePickedForAnEmptySlotTakesItsRoom()
+    {
+        FightTests.LoadGame();
+        Assert.Equal(new[] { "hero-2", "hero-3", "hero-1" }, HeroSelectionLine.Instance.HeroInventory.Select(h => h.GetHeroId()));
+        // The hero button opens the first hero: 300 xp reach level 2; strength is 1 for two stars
+        // plus the level's skill 1.2 by the stars' factor 1.1, rounded.
+        BuildUi.Instance.HeroButtonClicked();
+        Transform panel = HeroInfoPanel.Instance.transform;
+        Assert.Equal("2", panel.Find("HeroContainer/HeroLevelBackground/HeroLevel").GetComponent<TextMeshProUGUI>().text);
+        Assert.Equal("2", panel.Find("StatsContainer/Strength/Text").GetComponent<TextMeshProUGUI>().text);
+
+        CommonUi.Instance.CloseAllOverlays();
+        FightTests.EnterFight();
+        // The third combat slot is empty; the shield warden's card in the hero line fills it.
+        FightHeroSelectionUI.Instance.transform.Find("Player/HeroGrid").GetChild(2).GetComponent<TitanButton>().onClick.Invoke();
+        HeroSelectionLine.Instance.GetComponentsInChildren<HeroCard>().First(c => c.hero.GetHeroId() == "hero-3").GetComponent<TitanButton>().onClick.Invoke();
+        World.RunUntil(() => World.Server.Requests.Contains("POST /client/heroes/activateHero"));
+        Room shieldRoom = SceneController.Instance.PlayerShip.Rooms.First(r => r.data.roomType == RoomType.SHIELD);
+        Assert.Equal("hero-3", shieldRoom.data.heroId);
+        Assert.Equal(3, SceneController.Instance.PlayerShip.GetActiveHeroes().Count);
+    }
+
+    [Theory]
+    [InlineData(2, 250, 100, 350, 2)]
+    [InlineData(1, 900, 500, 1000, 4)]
+    [InlineData(1, 1000, 50, 1000, 4)]
+    public void GainedXpRaisesTheLevelUpToTheMaxLevelOfTheHerosStars(int stars, int xp, int gain, int expectedXp, int expectedLevel)
+    {
+        FightTests.LoadGame();
+        Hero hero = HeroSelectionLine.Instance.HeroInventory[0];
+        hero.data.currentStars = stars;
+        hero.data.xp = xp;
+        hero.GainXp(gain);
+        Assert.Equal(new[] { expectedXp, expectedLevel, expectedXp - xp }, new[] { hero.data.xp, hero.GetLevel(), hero.lastXPGain });
+    }
+
+    [Theory]
+    [InlineData(1, RoomType.LASER, TraitType.LASERPROTON)]
+    [InlineData(0, RoomType.LASER, TraitType.LASER)]
+    [InlineData(1, RoomType.ROCKET, TraitType.LASER)]
+    public void ASpecialAbilityIsUsedOnceItsStarsUnlockItAndOnlyInARoomOfTheHerosType(int stars, RoomType room, TraitType expected)
+    {
+        FightTests.LoadGame();
+        Hero hero = new Hero(new Hero.HeroData
+        {
+            heroId = "h", currentStars = stars, traitLevels = new[] { 1, 1 },
+            heroType = new Hero.HeroType { roomType = RoomType.LASER, traits = new[] { new Trait { type = TraitType.LASER }, new Trait { type = TraitType.LASERPROTON, effectName = "Proton" } } }
+        });
+        hero.AssignToRoom(SceneController.Instance.PlayerShip.Rooms.First(r => r.data.roomType == room));
+        Assert.Equal(expected, hero.GetTraitType());
+    }
+}
