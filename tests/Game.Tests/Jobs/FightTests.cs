@@ -9,20 +9,20 @@ public class FightTests
     // line), the destroyed rooms' models and the effects the laser and the turret load by path.
     static FightTests()
     {
-        LoadedGame.Layouts["fight"] = "Controller:FightController";
-        LoadedGame.Layouts["Common"] += " PlayerShip:Animator EnemyShip:Animator,FightAi EnemyShip/FightAi.enabled=false UiCanvas/OverlayFadeOut:CanvasGroup UiCanvas/rewardSource=UiCanvas";
-        LoadedGame.Layouts["FightUi"] += " .:CanvasGroup FightWorldInput:FightWorldInput RetreatButton:Image RetreatButton/targetGraphic=RetreatButton";
-        LoadedGame.Layouts["FightHeroSelectionUI"] += " .:ScoutWorldInput";
-        LoadedGame.Layouts["EndgamePanel"] += " .:AudioSource endGameSource=. Animation.clip=Victory VictoryHeader:Animation";
-        LoadedGame.Layouts["Room"] += " FightRoom.bridgeDestrutionEffect=@Explosion FightRoom.roomDestrutionEffect=@Explosion";
-        LoadedGame.Layouts["RevivePanel"] = "Cost:TMP costLabel=Cost";
-        LoadedGame.Layouts["VideoAdPanel"] = ".:VideoAdPanel Container/Text:TMP Container/Button:TitanButton Container/Button/CostLabel:TMP";
-        LoadedGame.Layouts["Explosion"] = ".:ParticleSystem,MeshRenderer";
-        LoadedGame.Layouts["BasicShield"] = ".:Shield,MeshRenderer,AudioSource";
-        LoadedGame.Layouts["StatsBubble"] = "UpgradeValues Text:TMP";
-        LoadedGame.Layouts["CombatSlot"] = ".:TitanButton Visual:Image CostIcon:Image CostText:TMP Requirement:TMP";
-        LoadedGame.Layouts["AbilityButton"] = ".:Image AbilityIcon:Image Elite:Image AbilityIconCharging:Image AbilityButtonCharging:Image Charge:TMP DisabledEffect WalkingEffect DestroyedEffect HealthBar/Slider:Slider";
-        LoadedGame.Layouts["PremiumAbilityButton"] = ".:Image AbilityIcon:Image CostPanel/CostLabel:TMP ChargePanel/ChargeLabel:TMP AbilityIconDisabled:Image AbilityButtonDisabled:Image";
+        Layout("fight", "Controller:FightController");
+        Layout("Common", "PlayerShip:Animator EnemyShip:Animator,FightAi EnemyShip/FightAi.enabled=false UiCanvas/OverlayFadeOut:CanvasGroup UiCanvas/rewardSource=UiCanvas");
+        Layout("FightUi", ".:CanvasGroup FightWorldInput:FightWorldInput RetreatButton:Image RetreatButton/targetGraphic=RetreatButton");
+        Layout("FightHeroSelectionUI", ".:ScoutWorldInput");
+        Layout("EndgamePanel", ".:AudioSource endGameSource=. Animation.clip=Victory VictoryHeader:Animation");
+        Layout("Room", "FightRoom.bridgeDestrutionEffect=@Explosion FightRoom.roomDestrutionEffect=@Explosion");
+        Layout("RevivePanel", "Cost:TMP costLabel=Cost");
+        Layout("VideoAdPanel", ".:VideoAdPanel Container/Text:TMP Container/Button:TitanButton Container/Button/CostLabel:TMP");
+        Layout("Explosion", ".:ParticleSystem,MeshRenderer");
+        Layout("BasicShield", ".:Shield,MeshRenderer,AudioSource");
+        Layout("StatsBubble", "UpgradeValues Text:TMP");
+        Layout("CombatSlot", ".:TitanButton Visual:Image CostIcon:Image CostText:TMP Requirement:TMP");
+        Layout("AbilityButton", ".:Image AbilityIcon:Image Elite:Image AbilityIconCharging:Image AbilityButtonCharging:Image Charge:TMP DisabledEffect WalkingEffect DestroyedEffect HealthBar/Slider:Slider");
+        Layout("PremiumAbilityButton", ".:Image AbilityIcon:Image CostPanel/CostLabel:TMP ChargePanel/ChargeLabel:TMP AbilityIconDisabled:Image AbilityButtonDisabled:Image");
         World.Child<Transform>(Resources.Load<GameObject>("Ships/Prefabs/PrefabGunship"), "WeaponsC/Laser_1");
         for (int doors = 2; doors <= 3; doors++)
         {
@@ -34,6 +34,12 @@ public class FightTests
             Resources.Load<GameObject>("Effects/Prefabs/" + effect + "Impact").AddComponent<Impact>();
             Resources.Load<GameObject>("Effects/Prefabs/" + effect + "Projectile").AddComponent<Projectile>().speed = 50;
         }
+    }
+
+    // Adds to a layout, so that what other tests add stays.
+    static void Layout(string name, string spec)
+    {
+        LoadedGame.Layouts[name] = LoadedGame.Layouts.TryGetValue(name, out string old) ? old + " " + spec : spec;
     }
 
     /// <summary>The game loaded, with the Inspector's battle length and fight backgrounds.</summary>
