@@ -17,7 +17,7 @@ public static class LoadedGame
     /// What the editor put in the Common scene, its prefabs and the other scenes, by name: each
     /// entry "path:Component,Component" (path "." is the object itself, "~" a space; "path@Name"
     /// adds the layout Name there), "path/field=value" or "path/Component.field=value" for what the
-    /// Inspector sets (a number, true/false, an enum name, @Name for the prefab of that name, else
+    /// Inspector sets (a number, true/false, an enum name, {json} for a serializable class, @Name for the prefab of that name, else
     /// a path), and "-" for a prefab saved inactive. Fields named ...Prefab left unset get the
     /// prefab named after their type (or, for an engine type, after the field:
     /// weeklyCalendarDayPrefab gets WeeklyCalendarDay); asset fields get Resources' placeholder.
@@ -264,7 +264,6 @@ public static class LoadedGame
         foreach (MonoBehaviour b in root.GetComponentsInChildren<MonoBehaviour>(true))
         {
             if (b.GetType().Assembly != typeof(SceneController).Assembly) continue;
-            Deserialized(b, 0);
             foreach (FieldInfo f in b.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
             {
                 if (!typeof(UnityEngine.Object).IsAssignableFrom(f.FieldType) || !(f.GetValue(b) is null || f.GetValue(b).Equals(null))) continue;
@@ -276,26 +275,10 @@ public static class LoadedGame
         }
     }
 
-    // As Unity's serializer leaves them: no list, array or serializable class field is null.
-    private static void Deserialized(object owner, int depth)
-    {
-        foreach (FieldInfo f in owner.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
-        {
-            Type t = f.FieldType;
-            if (f.GetValue(owner) != null || depth > 5 || typeof(UnityEngine.Object).IsAssignableFrom(t) || t.IsValueType || t == typeof(string)) continue;
-            if (t.IsArray) f.SetValue(owner, Array.CreateInstance(t.GetElementType(), 0));
-            else if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) f.SetValue(owner, Activator.CreateInstance(t));
-            else if (t.IsSerializable && !t.IsGenericType && t.GetConstructor(Type.EmptyTypes) != null)
-            {
-                f.SetValue(owner, Activator.CreateInstance(t));
-                Deserialized(f.GetValue(owner), depth + 1);
-            }
-        }
-    }
-
     private static object Value(GameObject root, Type type, string text)
     {
         if (type.IsEnum) return Enum.Parse(type, text);
+        if (text.StartsWith("{")) return Newtonsoft.Json.JsonConvert.DeserializeObject(text, type);
         if (type.IsPrimitive || type == typeof(string)) return Convert.ChangeType(text, type, System.Globalization.CultureInfo.InvariantCulture);
         if (type != typeof(GameObject) && !typeof(Component).IsAssignableFrom(type)) return typeof(Resources).GetMethod("Load", new[] { typeof(string) }).MakeGenericMethod(type).Invoke(null, new object[] { text });
         GameObject go = text.StartsWith("@") ? Prefab(text.Substring(1), type) : Child(root, text);
