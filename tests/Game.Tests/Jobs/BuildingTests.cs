@@ -1,0 +1,87 @@
+using System;
+using System.Linq;
+using Xunit;
+
+public class BuildingTests
+{
+    private Room Build(RoomType type)
+    {
+        BuildUi.Instance.BuildMenuButtonClicked();
+        BuildMenu.Instance.GetComponentsInChildren<TitanButton>().First(b => b.name == "Build " + type + " Button").OnPointerClick(null);
+        BuildUi.Instance.WorldInput.confirmReceiver.BuildConfirmed();
+        return BuildUi.Instance.WorldInput.Selected.Room;
+    }
+
+    private PlayerDataManager Load()
+    {
+        World.Reset();
+        LoadedGame.Load();
+        lock (World.Server.Requests) World.Server.Requests.Clear();
+        return PlayerDataManager.Instance;
+    }
+
+    [Fact]
+    public void BuildMenuBuildsARoomThatFinishesWhenItsTimeHasPassed()
+    {
+        PlayerDataManager player = Load();
+        Ship ship = SceneController.Instance.PlayerShip;
+        int xp = player.Xp, coins = player.Coins, titanium = player.Titanium;
+
+        Room room = Build(RoomType.TECH_LAB);
+        Assert.Equal(new[] { coins - 100, titanium - 50 }, new[] { player.Coins, player.Titanium });
+        World.RunUntil(() => room.data.roomId != null);
+        Assert.Equal("room-10", room.data.roomId);
+        Assert.Contains(room, ship.Rooms);
+        Assert.Equal((RoomType.TECH_LAB, 0, false), (room.data.roomType, room.data.upgradeLevel, room.data.buildFinished));
+
+        TitanTime.SetServerTime(DateTime.UtcNow.AddSeconds(61));
+        World.Frames(2, 1f);
+        Assert.Equal((1, true, xp + 10), (room.data.upgradeLevel, room.data.buildFinished, player.Xp));
+
+        EditRoomPanel.Instance.UpgradeClicked();
+        UnityEngine.Object.FindObjectOfType<RoomInfoPanel>().UpgradeNormalClicked();
+        Assert.Equal((coins - 500, titanium - 150, false), (player.Coins, player.Titanium, room.data.buildFinished));
+        World.RunUntil(() => World.Server.Requests.Contains("GET /client/rooms/upgradeRoom"));
+    }
+
+    // Short of coins, the build pays the rest in gems; cancelling gives back what was paid.
+    [Theory]
+    [InlineData(5000)]
+    [InlineData(40)]
+    public void CancellingABuildRefundsWhatWasPaid(int coins)
+    {
+        PlayerDataManager player = Load();
+        player.CurrencyBag.coins = coins;
+        player.CurrencyBag.titanium = 1000;
+        CurrencyBag before = new CurrencyBag(player.CurrencyBag);
+
+        Room room = Build(RoomType.TECH_LAB);
+        if (coins < 100) ConfirmPremiumPanel.Instance.PayPremiumClicked();
+        Assert.Equal(Math.Max(coins - 100, 0), player.Coins);
+        World.RunUntil(() => room.data.roomId != null);
+        EditRoomPanel.Instance.CancelClicked();
+
+        Assert.Equal(new[] { before.coins, before.titanium, before.gems }, new[] { player.Coins, player.Titanium, player.Premium });
+        Assert.DoesNotContain(room.data, SceneController.Instance.PlayerShip.ShipController.RoomDatas);
+    }
+
+    // Under the threshold the finish is free: from the finish button, and when a build waits
+    // for a builder (both of the player's are busy) and the cheapest running build finishes first.
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void FinishingUnderTheFreeThresholdCostsNoGems(bool buildersBusy)
+    {
+        PlayerDataManager player = Load();
+        int gems = player.Premium;
+        Room room = Build(RoomType.TECH_LAB);
+        World.RunUntil(() => room.data.roomId != null);
+        if (buildersBusy)
+        {
+            Build(RoomType.VAULT);
+            Assert.False(Build(RoomType.LASER).data.buildFinished);
+        }
+        else EditRoomPanel.Instance.FinishClicked();
+        Assert.Equal((1, true, gems), (room.data.upgradeLevel, room.data.buildFinished, player.Premium));
+    }
+}
