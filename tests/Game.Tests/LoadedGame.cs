@@ -130,6 +130,13 @@ public static class LoadedGame
     private static readonly Dictionary<string, GameObject> prefabs = new Dictionary<string, GameObject>();
     private static GameObject prefabHolder;
 
+    /// <summary>Adds parts to a layout (once), so that what other tests add stays.</summary>
+    public static void Extend(string layout, string parts)
+    {
+        Layouts.TryGetValue(layout, out string spec);
+        if (spec == null || !spec.Contains(parts)) Layouts[layout] = (spec + " " + parts).Trim();
+    }
+
     /// <summary>
     /// Starts the game as the first scene does (AutoLoad) on the server stand-in's data and
     /// returns the Common scene's root once the build scene shows, every answer the start asked for
@@ -291,19 +298,7 @@ public static class LoadedGame
 
     private static GameObject Child(GameObject root, string path)
     {
-        Transform current = root.transform;
-        if (path == ".") return root;
-        foreach (string name in path.Replace('~', ' ').Split('/'))
-        {
-            Transform next = current.Find(name);
-            if (next == null)
-            {
-                next = new GameObject(name).transform;
-                next.SetParent(current, false);
-            }
-            current = next;
-        }
-        return current.gameObject;
+        return path == "." ? root : World.Child<Transform>(root, path.Replace('~', ' ')).gameObject;
     }
 
     private static readonly Dictionary<string, Type> types = new[] { typeof(SceneController).Assembly, typeof(GameObject).Assembly, typeof(com.adjust.sdk.Adjust).Assembly }

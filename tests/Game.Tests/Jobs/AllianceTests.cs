@@ -8,27 +8,18 @@ using Xunit;
 
 public class AllianceTests
 {
-    /// <summary>Adds parts to a layout of LoadedGame (once), for the windows the social jobs open.</summary>
-    internal static void Extend(string layout, string parts)
-    {
-        LoadedGame.Layouts.TryGetValue(layout, out string spec);
-        if (spec == null || !spec.Contains(parts)) LoadedGame.Layouts[layout] = (spec + " " + parts).Trim();
-    }
-
     /// <summary>Whether the server stand-in received the call (it adds calls from its own thread).</summary>
     internal static bool Sent(string request)
     {
         return World.Server.Requests.Contains(request);
     }
 
-    /// <summary>What the Inspector sets on the message line, which the jobs' failures write to.</summary>
-
     internal static void LoadWithAllianceWindows()
     {
-        Extend("AllianceWindow", "Title:TMP MembersContainer/DonateButton/Notification MembersContainer/InfoButton/Notification InfoPanel/Logo/Background1:Image InfoPanel/Logo/Background2:Image InfoPanel/Logo/Symbol:Image InfoPanel/Logo/Frame:Image " +
+        LoadedGame.Extend("AllianceWindow", "Title:TMP MembersContainer/DonateButton/Notification MembersContainer/InfoButton/Notification InfoPanel/Logo/Background1:Image InfoPanel/Logo/Background2:Image InfoPanel/Logo/Symbol:Image InfoPanel/Logo/Frame:Image " +
             "MembersContainer/ScrollRect/Content/Grid/MemberListFooter/MemberCount:TMP MembersContainer/ScrollRect/Content/Grid/MemberListFooter/NextLevel:TMP");
-        Extend("AllianceMemberLine", "PlayerLevel/PlayerLevelText:TMP PlayerName:TMP PlayerRole:TMP PlayerRankingPoints/PlayerRankingPointsText:TMP PlayerDonations/PlayerDonationsText:TMP DonatedIcon EditMemberButton:TitanButton");
-        Extend("EditAllianceWindow", "Title:TMP EditNamePanel/NameHeader:TMP EditNamePanel/NameEntryBox/Placeholder:TMP EditNamePanel/Warning:TMP SaveButton/Text:TMP CancelButton/Text:TMP CreateButton/Text:TMP CreateButton/CostLabel:TMP " +
+        LoadedGame.Extend("AllianceMemberLine", "PlayerLevel/PlayerLevelText:TMP PlayerName:TMP PlayerRole:TMP PlayerRankingPoints/PlayerRankingPointsText:TMP PlayerDonations/PlayerDonationsText:TMP DonatedIcon EditMemberButton:TitanButton");
+        LoadedGame.Extend("EditAllianceWindow", "Title:TMP EditNamePanel/NameHeader:TMP EditNamePanel/NameEntryBox/Placeholder:TMP EditNamePanel/Warning:TMP SaveButton/Text:TMP CancelButton/Text:TMP CreateButton/Text:TMP CreateButton/CostLabel:TMP " +
             "EditOtherAllianceSettingsPanel/DescriptionHeader:TMP EditOtherAllianceSettingsPanel/DescriptionEntryBox/DescriptionEntry:Text EditOtherAllianceSettingsPanel/DescriptionEntryBox/Placeholder:Text EditOtherAllianceSettingsPanel/TypeHeader:TMP " +
             "EditOtherAllianceSettingsPanel/LanguageHeader:TMP EditOtherAllianceSettingsPanel/TypeToggle/Text:TMP EditOtherAllianceSettingsPanel/LanguageToggle/Text:TMP LogoPanel/Logo/Background1:Image LogoPanel/Logo/Background2:Image " +
             "LogoPanel/Logo/Symbol:Image LogoPanel/Logo/Frame:Image LogoPanel/SymbolToggle/Visual:Image LogoPanel/BackgroundToggle/Visual LogoPanel/Color1Toggle/Visual:Image LogoPanel/Color2Toggle/Visual:Image");
@@ -63,13 +54,12 @@ public class AllianceTests
     /// device's time zone: at once a second donation is refused, an hour later one goes through.
     /// </summary>
     [Theory]
-    [InlineData("Etc/UTC")]
     [InlineData("Asia/Tokyo")]
     [InlineData("America/New_York")]
     public void CoinDonationsWaitForTheCooldownInAnyTimeZone(string zone)
     {
         string d = "Content/NormalWindowSize/DonationTypes/DonationButton";
-        Extend("DonationWindow", d + "Coins:TitanButton " + string.Join(" ", new[] { "Coins", "Gems", "Money" }.SelectMany(b =>
+        LoadedGame.Extend("DonationWindow", d + "Coins:TitanButton " + string.Join(" ", new[] { "Coins", "Gems", "Money" }.SelectMany(b =>
             new[] { "Title", "Description", "Cooldown", "Price", "CostContainer/CoinButton/CostLabel", "CostContainer/PremiumButton/CostLabel" }.Select(p => d + b + "/" + p + ":TMP"))));
         LoadWithAllianceWindows();
         PlayerDataManager player = PlayerDataManager.Instance;

@@ -12,10 +12,10 @@ public class AllianceWarTests
     {
         // The war scene: a background locator and the controller (saved inactive so the test can
         // give it its wave backgrounds, an array that layouts cannot hold, before it wakes).
-        AllianceTests.Extend("alliancewar", "BackgroundLocator Fleets@AllianceWar");
-        AllianceTests.Extend("AllianceWar", "- .:AllianceWarContoller EnemyShips FriendlyShips maxRowsPerFleet=3 shipPositionsDeltaX=10 shipPositionsDeltaY=4");
-        AllianceTests.Extend("WarLocation", ".:AllianceWarLocation");
-        AllianceTests.Extend("LocationFloater", "Encounter/Name:TMP Encounter/Level:TMP Encounter/Image:Image");
+        LoadedGame.Extend("alliancewar", "BackgroundLocator Fleets@AllianceWar");
+        LoadedGame.Extend("AllianceWar", "- .:AllianceWarContoller EnemyShips FriendlyShips maxRowsPerFleet=3 shipPositionsDeltaX=10 shipPositionsDeltaY=4");
+        LoadedGame.Extend("WarLocation", ".:AllianceWarLocation");
+        LoadedGame.Extend("LocationFloater", "Encounter/Name:TMP Encounter/Level:TMP Encounter/Image:Image");
         World.Reset();
         LoadedGame.Load();
         // Nothing in the game fetches the war state yet; it holds what the server would send.

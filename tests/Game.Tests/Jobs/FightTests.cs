@@ -1,6 +1,7 @@
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static LoadedGame;
 
 public class FightTests
 {
@@ -9,24 +10,24 @@ public class FightTests
     // line), the destroyed rooms' models and the effects the laser and the turret load by path.
     static FightTests()
     {
-        Layout("fight", "Controller:FightController");
-        Layout("Common", "PlayerShip:Animator EnemyShip:Animator,FightAi EnemyShip/FightAi.enabled=false UiCanvas/OverlayFadeOut:CanvasGroup UiCanvas/rewardSource=UiCanvas");
-        Layout("FightUi", ".:CanvasGroup FightWorldInput:FightWorldInput RetreatButton:Image RetreatButton/targetGraphic=RetreatButton");
-        Layout("FightHeroSelectionUI", ".:ScoutWorldInput");
-        Layout("EndgamePanel", ".:AudioSource endGameSource=. Animation.clip=Victory VictoryHeader:Animation");
-        Layout("Room", "FightRoom.bridgeDestrutionEffect=@Explosion FightRoom.roomDestrutionEffect=@Explosion");
-        Layout("RevivePanel", "Cost:TMP costLabel=Cost");
-        Layout("VideoAdPanel", ".:VideoAdPanel Container/Text:TMP Container/Button:TitanButton Container/Button/CostLabel:TMP");
-        Layout("Explosion", ".:ParticleSystem,MeshRenderer");
-        Layout("BasicShield", ".:Shield,MeshRenderer,AudioSource");
-        Layout("StatsBubble", "UpgradeValues Text:TMP");
-        Layout("CombatSlot", ".:TitanButton Visual:Image CostIcon:Image CostText:TMP Requirement:TMP");
-        Layout("AbilityButton", ".:Image AbilityIcon:Image Elite:Image AbilityIconCharging:Image AbilityButtonCharging:Image Charge:TMP DisabledEffect WalkingEffect DestroyedEffect HealthBar/Slider:Slider");
-        Layout("PremiumAbilityButton", ".:Image AbilityIcon:Image CostPanel/CostLabel:TMP ChargePanel/ChargeLabel:TMP AbilityIconDisabled:Image AbilityButtonDisabled:Image");
+        Extend("fight", "Controller:FightController");
+        Extend("Common", "PlayerShip:Animator EnemyShip:Animator,FightAi EnemyShip/FightAi.enabled=false UiCanvas/OverlayFadeOut:CanvasGroup UiCanvas/rewardSource=UiCanvas");
+        Extend("FightUi", ".:CanvasGroup FightWorldInput:FightWorldInput RetreatButton:Image RetreatButton/targetGraphic=RetreatButton");
+        Extend("FightHeroSelectionUI", ".:ScoutWorldInput");
+        Extend("EndgamePanel", ".:AudioSource endGameSource=. Animation.clip=Victory VictoryHeader:Animation");
+        Extend("Room", "FightRoom.bridgeDestrutionEffect=@Explosion FightRoom.roomDestrutionEffect=@Explosion");
+        Extend("RevivePanel", "Cost:TMP costLabel=Cost");
+        Extend("VideoAdPanel", ".:VideoAdPanel Container/Text:TMP Container/Button:TitanButton Container/Button/CostLabel:TMP");
+        Extend("Explosion", ".:ParticleSystem,MeshRenderer");
+        Extend("BasicShield", ".:Shield,MeshRenderer,AudioSource");
+        Extend("StatsBubble", "UpgradeValues Text:TMP");
+        Extend("CombatSlot", ".:TitanButton Visual:Image CostIcon:Image CostText:TMP Requirement:TMP");
+        Extend("AbilityButton", ".:Image AbilityIcon:Image Elite:Image AbilityIconCharging:Image AbilityButtonCharging:Image Charge:TMP DisabledEffect WalkingEffect DestroyedEffect HealthBar/Slider:Slider");
+        Extend("PremiumAbilityButton", ".:Image AbilityIcon:Image CostPanel/CostLabel:TMP ChargePanel/ChargeLabel:TMP AbilityIconDisabled:Image AbilityButtonDisabled:Image");
         World.Child<Transform>(Resources.Load<GameObject>("Ships/Prefabs/PrefabGunship"), "WeaponsC/Laser_1");
         for (int doors = 2; doors <= 3; doors++)
         {
-            for (int door = 1; door <= 2; door++) LoadedGame.Build(Resources.Load<GameObject>(string.Format("Rooms/Prefabs/Destroyed_{0}x{0}/Destroyed_{0}x{0}_lvl01_d0{1}_A", doors, door)), "Model");
+            for (int door = 1; door <= 2; door++) Build(Resources.Load<GameObject>(string.Format("Rooms/Prefabs/Destroyed_{0}x{0}/Destroyed_{0}x{0}_lvl01_d0{1}_A", doors, door)), "Model");
         }
         foreach (string effect in new[] { "Laser/", "Turret/" })
         {
@@ -36,17 +37,11 @@ public class FightTests
         }
     }
 
-    // Adds to a layout, so that what other tests add stays.
-    static void Layout(string name, string spec)
-    {
-        LoadedGame.Layouts[name] = LoadedGame.Layouts.TryGetValue(name, out string old) ? old + " " + spec : spec;
-    }
-
     /// <summary>The game loaded, with the Inspector's battle length and fight backgrounds.</summary>
     internal static void LoadGame()
     {
         World.Reset();
-        LoadedGame.Load();
+        Load();
         Properties.instance.maxGameLength = 180;
         CameraControl.Instance.fightBackgrounds = new[] { new GameObject("Nebula") };
     }

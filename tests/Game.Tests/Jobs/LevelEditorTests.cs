@@ -71,6 +71,20 @@ public class LevelEditorTests
         return ship;
     }
 
+    /// <summary>
+    /// The scout in the level editor scene: the bridge (8..10, 8..10) opens south at (9, 7) unless
+    /// given another door; lasers at (4, 4) and (13, 12) open at (6, 5) and (14, 14).
+    /// </summary>
+    internal static Ship Scout(int bridgeDoor = 7)
+    {
+        Ship ship = EditorScene();
+        ship.LoadFromData(JsonConvert.DeserializeObject<ShipData>(@"{shipType:'SCOUT',rooms:[
+            {roomType:'BRIDGE',gridX:8,gridY:8,doorPlacement:" + bridgeDoor + @",upgradeLevel:1,buildFinished:true},
+            {roomId:'L1',roomType:'LASER',gridX:4,gridY:4,doorPlacement:2,upgradeLevel:1,buildFinished:true},
+            {roomId:'L2',roomType:'LASER',gridX:13,gridY:12,doorPlacement:1,upgradeLevel:1,buildFinished:true}]}"));
+        return ship;
+    }
+
     [Fact]
     public void ConvertTurnsAnOldDoorAndRefitsARoomOutsideTheHull()
     {

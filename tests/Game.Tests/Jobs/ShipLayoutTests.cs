@@ -1,5 +1,4 @@
 using System.Linq;
-using Newtonsoft.Json;
 using UnityEngine;
 using Xunit;
 
@@ -8,11 +7,7 @@ public class ShipLayoutTests
     [Fact]
     public void LoadedShipLaysOutRoomsJoinsTheirDoorsByCorridorsAndFindsTheCrewAPath()
     {
-        Ship ship = LevelEditorTests.EditorScene();
-        ship.LoadFromData(JsonConvert.DeserializeObject<ShipData>(@"{shipType:'SCOUT',rooms:[
-            {roomType:'BRIDGE',gridX:8,gridY:8,doorPlacement:7,upgradeLevel:1,buildFinished:true},
-            {roomId:'L2',roomType:'LASER',gridX:13,gridY:12,doorPlacement:1,upgradeLevel:1,buildFinished:true},
-            {roomId:'L1',roomType:'LASER',gridX:4,gridY:4,doorPlacement:2,upgradeLevel:1,buildFinished:true}]}"));
+        Ship ship = LevelEditorTests.Scout();
 
         Room laser = ship.GetRoomAtPosition(new IntVector2(5, 5));
         Assert.Equal(RoomType.BRIDGE, ship.GetRoomAtPosition(new IntVector2(10, 10)).data.roomType);

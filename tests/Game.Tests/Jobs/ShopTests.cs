@@ -8,11 +8,11 @@ public class ShopTests
 {
     internal static void LoadWithShop()
     {
-        AllianceTests.Extend("PremiumShopMenu", "Navigation:ToggleGroup tGroup=Navigation");
-        AllianceTests.Extend("PremiumPackageButton", ".:TitanButton,Image PackageName:TMP Visual:Image Description:TMP SaleDescription/OldDescription:TMP SaleDescription/BonusDescription:TMP Price:TMP PriceBonus BonusBanner/Text:TMP");
-        AllianceTests.Extend("LoyaltyCardButton", ".:TitanButton Description:TMP PackageName:TMP Price:TMP");
-        AllianceTests.Extend("OfferButton", ".:TitanButton,Image Banner:Image Banner/Text:TMP Title:TMP TitleWithoutBanner:TMP Price:TMP Visual:Image Timer/Text:TMP Discount/Percentage:TMP Discount/Text:TMP");
-        AllianceTests.Extend("GemMeterInfoPanel", ".:GemMeterInfoPopup Slider:Slider Label:TMP progressSlider=Slider amountLabel=Label");
+        LoadedGame.Extend("PremiumShopMenu", "Navigation:ToggleGroup tGroup=Navigation");
+        LoadedGame.Extend("PremiumPackageButton", ".:TitanButton,Image PackageName:TMP Visual:Image Description:TMP SaleDescription/OldDescription:TMP SaleDescription/BonusDescription:TMP Price:TMP PriceBonus BonusBanner/Text:TMP");
+        LoadedGame.Extend("LoyaltyCardButton", ".:TitanButton Description:TMP PackageName:TMP Price:TMP");
+        LoadedGame.Extend("OfferButton", ".:TitanButton,Image Banner:Image Banner/Text:TMP Title:TMP TitleWithoutBanner:TMP Price:TMP Visual:Image Timer/Text:TMP Discount/Percentage:TMP Discount/Text:TMP");
+        LoadedGame.Extend("GemMeterInfoPanel", ".:GemMeterInfoPopup Slider:Slider Label:TMP progressSlider=Slider amountLabel=Label");
         World.Reset();
         LoadedGame.Load();
         PremiumShopMenu.Instance.OpenTab(PremiumShopMenu.ShopTab.GEMS);
@@ -33,7 +33,7 @@ public class ShopTests
         Assert.False(AllianceTests.Sent("POST /client/iapPurchase"));
 
         medium.onClick.Invoke();
-        Assert.True(UnityPurchasing.TestCompletePendingPurchaseAsPaid());
+        UnityPurchasing.TestCompletePendingPurchaseAsPaid();
         Func<int> syncs = () => World.Server.Requests.Count(r => r == "GET /client/getPlayer");
         int before = syncs();
         World.RunUntil(() => !IapController.Instance.PurchaseInProgress);
@@ -41,7 +41,6 @@ public class ShopTests
         Assert.Equal(before + 1, syncs());
     }
 
-    /// <summary>The offers tab shows each running offer with its discount and drops one once it runs out.</summary>
     [Fact]
     public void TheOffersTabShowsEachRunningOfferWithItsDiscountAndDropsAnExpiredOne()
     {

@@ -1,4 +1,3 @@
-using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
 
@@ -35,4 +34,3 @@ public class StartTests
         Assert.Equal("6000", ResourcesPanel.Instance.transform.Find("VerticalAlignment/BasicResources/CoinsPanel/Text").GetComponent<TMPro.TextMeshProUGUI>().text);
     }
 }
-

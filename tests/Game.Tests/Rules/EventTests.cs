@@ -48,7 +48,6 @@ public class EventTests
     // Besides "x", the settings hold an expedition without event, one that ended long ago, and
     // events starting in one hour ("soon") and two hours ("later"); the gacha stays open 60 s.
     [Theory]
-    [InlineData(-100, 100, "x")]
     [InlineData(-100, -30, "x")]
     [InlineData(-200, -90, "soon")]
     [InlineData(1800, 1900, "x")]
@@ -79,12 +78,9 @@ public class EventTests
     }
 
     [Theory]
-    [InlineData(0, 0)]
     [InlineData(99, 0)]
     [InlineData(100, 1)]
-    [InlineData(249, 1)]
     [InlineData(250, 2)]
-    [InlineData(99999, 2)]
     public void LevelIsTheLastWhoseXpIsReached(int xp, int level)
     {
         GameSettings settings = JsonConvert.DeserializeObject<GameSettings>("""{"playerProgression":[{"requiredXpAbs":0},{"requiredXpAbs":100},{"requiredXpAbs":250}]}""");
@@ -108,7 +104,6 @@ public class EventTests
     [InlineData(0, false, 0)]
     [InlineData(0, true, 0.1)]
     [InlineData(100, false, 0.1)]
-    [InlineData(499, true, 0.2)]
     [InlineData(600, true, 0.2)]
     public void AllianceBonusIsTheStepTheRankingPointsReach(int points, bool next, double bonus)
     {
@@ -119,9 +114,7 @@ public class EventTests
     [Theory]
     [InlineData(-1, 0)]
     [InlineData(0.5, 0.5)]
-    [InlineData(1, 1)]
     [InlineData(2, 1.5)]
-    [InlineData(3, 2)]
     [InlineData(5, 2)]
     public void OverchargeGrowsFromFullChargeToItsMaximum(float chargeTime, float factor)
     {

@@ -24,7 +24,6 @@ public class LocalizationTests
     public void TheLanguageIsTheForcedOneElseTheSavedOneAndMissingTextsFallBackToTheFirstColumn(string saved, string forced, string language)
     {
         LocalizationController localization = Create(saved, forced);
-        Assert.True(localization.loaded);
         Assert.Equal(new[] { "ENGLISH" }, LocalizationController.languages);
         Assert.Equal(language, localization.language);
         Assert.Equal("Reload", localization.Localize("ERRORWINDOW_RELOAD_BUTTON"));

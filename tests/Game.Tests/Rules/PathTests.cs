@@ -1,8 +1,7 @@
 using System.Collections.Generic;
-using System.Linq;
-using Newtonsoft.Json;
 using Pathfinding;
 using Xunit;
+using static LevelEditorTests;
 
 /// <summary>
 /// Paths over the grid that CorridorPathfinder and CrewPathfinder build from the scout's floor plan
@@ -10,20 +9,6 @@ using Xunit;
 /// </summary>
 public class PathTests
 {
-    /// <summary>
-    /// The scout in the level editor scene: the bridge (8..10, 8..10) opens south at (9, 7) unless
-    /// given another door; lasers at (4, 4) and (13, 12) open at (6, 5) and (14, 14).
-    /// </summary>
-    private static Ship Scout(int bridgeDoor = 7)
-    {
-        Ship ship = LevelEditorTests.EditorScene();
-        ship.LoadFromData(JsonConvert.DeserializeObject<ShipData>(@"{shipType:'SCOUT',rooms:[
-            {roomType:'BRIDGE',gridX:8,gridY:8,doorPlacement:" + bridgeDoor + @",upgradeLevel:1,buildFinished:true},
-            {roomId:'L1',roomType:'LASER',gridX:4,gridY:4,doorPlacement:2,upgradeLevel:1,buildFinished:true},
-            {roomId:'L2',roomType:'LASER',gridX:13,gridY:12,doorPlacement:1,upgradeLevel:1,buildFinished:true}]}"));
-        return ship;
-    }
-
     private static Room Build(Ship ship, RoomType type, int x, int y, int door)
     {
         return ship.BuildNewRoom(new RoomData { roomType = type, gridX = x, gridY = y, doorPlacement = door, upgradeLevel = 1, buildFinished = true });

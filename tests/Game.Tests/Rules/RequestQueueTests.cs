@@ -1,7 +1,5 @@
 using System;
-using System.IO;
 using System.Linq;
-using Newtonsoft.Json;
 using TMPro;
 using UnityEngine;
 using Xunit;
@@ -14,23 +12,10 @@ public class RequestQueueTests : IDisposable
 {
     private readonly Answers answers = new Answers();
 
-    /// <summary>The Common objects the queue works with, as the scene holds them, and the error window prefab's texts.</summary>
+    /// <summary>The Common objects the queue works with and the error window prefab's texts.</summary>
     public RequestQueueTests()
     {
-        World.Reset();
-        GameObject common = new GameObject("Common");
-        common.SetActive(false);
-        Properties properties = common.AddComponent<Properties>();
-        properties.LIVE_BUILD = true;
-        properties.AppVersion = 1f;
-        properties.urls = JsonConvert.DeserializeObject<Properties.ServerRequests>(File.ReadAllText(Path.Combine(GameServer.Server.DataDirectory, "urls.json")));
-        properties.urls.serverAddress = answers.Address;
-        common.AddComponent<LocalizationController>();
-        common.AddComponent<PlayerDataManager>();
-        common.AddComponent<CommunicationUtils>();
-        common.AddComponent<FacebookManager>();
-        common.AddComponent<ErrorCanvas>();
-        common.SetActive(true);
+        Rig.Communication(answers.Address);
         GameObject errorWindow = Resources.Load<GameObject>("Error/ErrorWindow");
         foreach (string text in new[] { "Window/Text", "Window/Title", "Window/Button/Text" }) World.Child<TextMeshProUGUI>(errorWindow, text);
     }

@@ -1,4 +1,6 @@
 using System.Collections;
+using System.IO;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
@@ -29,6 +31,21 @@ public static class Rig
         Run(GameSettingsManager.Instance.Load());
         Run(PlayerDataManager.Instance.Load());
         return answers;
+    }
+
+    /// <summary>The Common objects that the request queue works with, as the scene holds them, on that server.</summary>
+    public static void Communication(string address)
+    {
+        World.Reset();
+        GameObject common = new GameObject("Common");
+        common.SetActive(false);
+        Properties properties = common.AddComponent<Properties>();
+        properties.LIVE_BUILD = true;
+        properties.AppVersion = 1f;
+        properties.urls = JsonConvert.DeserializeObject<Properties.ServerRequests>(File.ReadAllText(Path.Combine(GameServer.Server.DataDirectory, "urls.json")));
+        properties.urls.serverAddress = address;
+        foreach (System.Type type in new[] { typeof(LocalizationController), typeof(PlayerDataManager), typeof(CommunicationUtils), typeof(FacebookManager), typeof(GooglePlayManager), typeof(ErrorCanvas) }) common.AddComponent(type);
+        common.SetActive(true);
     }
 
     /// <summary>Runs the coroutine to its end on the scene controller.</summary>

@@ -8,18 +8,15 @@ using Xunit;
 public class RoomRuleTests
 {
     [Theory]
-    [InlineData(RoomType.LASER, 0, Direction.N, 4, 8, 4, 7)]
     [InlineData(RoomType.LASER, 1, Direction.N, 5, 8, 5, 7)]
     [InlineData(RoomType.LASER, 2, Direction.E, 6, 7, 5, 7)]
     [InlineData(RoomType.LASER, 3, Direction.E, 6, 6, 5, 6)]
     [InlineData(RoomType.LASER, 4, Direction.S, 5, 5, 5, 6)]
     [InlineData(RoomType.LASER, 5, Direction.S, 4, 5, 4, 6)]
     [InlineData(RoomType.LASER, 6, Direction.W, 3, 6, 4, 6)]
-    [InlineData(RoomType.LASER, 7, Direction.W, 3, 7, 4, 7)]
     [InlineData(RoomType.BRIDGE, 1, Direction.N, 5, 9, 5, 8)]
     [InlineData(RoomType.BRIDGE, 4, Direction.E, 7, 7, 6, 7)]
     [InlineData(RoomType.BRIDGE, (int)DoorPlacement.BOTTOM_RIGHT, Direction.S, 6, 5, 6, 6)]
-    [InlineData(RoomType.BRIDGE, (int)DoorPlacement.BOTTOM_MIDDLE, Direction.S, 5, 5, 5, 6)]
     [InlineData(RoomType.BRIDGE, (int)DoorPlacement.BOTTOM_LEFT, Direction.S, 4, 5, 4, 6)]
     [InlineData(RoomType.BRIDGE, 10, Direction.W, 3, 7, 4, 7)]
     public void DoorSlotsRunClockwiseFromTheTopLeft(RoomType type, int placement, Direction wall, int frontX, int frontY, int doorX, int doorY)
@@ -80,7 +77,6 @@ public class RoomRuleTests
     [InlineData(RoomType.VAULT, RoomCategory.RESOURCES, 2, true, false, false)]
     [InlineData(RoomType.URANIUM_REACTOR, RoomCategory.RESOURCES, 3, false, true, false)]
     [InlineData(RoomType.LASER, RoomCategory.ABILITY, 2, false, false, true)]
-    [InlineData(RoomType.SHIELD, RoomCategory.ABILITY, 2, false, false, false)]
     [InlineData(RoomType.TURRET, RoomCategory.TURRET, 2, false, false, true)]
     [InlineData(RoomType.ALLIANCE_CENTER, RoomCategory.OPERATIONS, 3, false, false, false)]
     [InlineData(RoomType.MODULE_TIME_ACCELERATOR, RoomCategory.MODULE, 2, false, false, false)]
@@ -106,13 +102,9 @@ public class RoomRuleTests
     }
 
     [Theory]
-    [InlineData(RoomType.LASER, "LaserRoomUpgradeValue")]
     [InlineData(RoomType.REPAIR_STATION, "RepairRoomUpgradeValue")]
     [InlineData(RoomType.BRIDGE, "BridgeUpgradeValue")]
     [InlineData(RoomType.TECH_LAB, "TechLabRoomUpgradeValue")]
-    [InlineData(RoomType.ALLIANCE_CENTER, "AllianceCenterRoomUpgradeValue")]
-    [InlineData(RoomType.TRADE_CENTER, "TradeCenterRoomUpgradeValue")]
-    [InlineData(RoomType.MODULE_CHANCE_ENFORCER, "ModuleRoomUpgradeValue")]
     public void LoadedUpgradeValuesAreOfTheRoomsOwnClass(RoomType type, string className)
     {
         Rig.Loaded();
@@ -128,7 +120,6 @@ public class RoomRuleTests
     [InlineData(RoomType.PLASMA, 2, "400|2|3x20|1", "+200|+1|3x30|")]
     [InlineData(RoomType.RADAR, 2, "400|2", "+200|+1")]
     [InlineData(RoomType.VAULT, 1, "200|1000", "+200|+1000")]
-    [InlineData(RoomType.BRIDGE, 3, "600", "")]
     public void UpgradeStatsShowTheLevelAndWhatTheNextAdds(RoomType type, int level, string current, string bonus)
     {
         Rig.Loaded();

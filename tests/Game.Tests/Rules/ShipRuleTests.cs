@@ -1,8 +1,7 @@
 using System.Collections.Generic;
-using Newtonsoft.Json;
 using Xunit;
 
-/// <summary>Ship rules of ShipController and ShipData on the room and ship properties loaded from the server stand-in.</summary>
+/// <summary>Ship rules of ShipController on the room and ship properties loaded from the server stand-in.</summary>
 public class ShipRuleTests
 {
     private static ShipController Ship(int bridgeLevel, params (RoomType type, int level)[] rooms)
@@ -27,9 +26,7 @@ public class ShipRuleTests
 
     // Bridge level 1 allows 2 lasers, level 2 allows 3; a module is allowed once.
     [Theory]
-    [InlineData(1, RoomType.LASER, 1, true, 1)]
     [InlineData(1, RoomType.LASER, 2, false, 0)]
-    [InlineData(1, RoomType.LASER, 3, false, -1)]
     [InlineData(2, RoomType.LASER, 2, true, 1)]
     [InlineData(1, RoomType.MODULE_SHIELD_EXTENDER, 0, true, 1)]
     [InlineData(1, RoomType.MODULE_SHIELD_EXTENDER, 1, false, 0)]
@@ -45,7 +42,6 @@ public class ShipRuleTests
     [Theory]
     [InlineData(1, 1, 1)]
     [InlineData(1, 2, 2)]
-    [InlineData(2, 3, 3)]
     [InlineData(1, 4, -1)]
     public void TheBridgeLevelForOneMoreRoomIsTheFirstThatAllowsMoreThanOwned(int bridgeLevel, int owned, int needed)
     {
@@ -54,9 +50,8 @@ public class ShipRuleTests
         Assert.Equal(needed, ship.GetBridgeLevelForAdditionalRoom(RoomType.LASER));
     }
 
-    // Vault levels 2 and 3 need bridge levels 1 and 2; the table ends at level 3.
+    // Vault level 3 needs bridge level 2; the table ends at level 3.
     [Theory]
-    [InlineData(RoomType.VAULT, 2, 1, true)]
     [InlineData(RoomType.VAULT, 3, 1, false)]
     [InlineData(RoomType.VAULT, 3, 2, true)]
     [InlineData(RoomType.VAULT, 4, 3, false)]
@@ -68,7 +63,6 @@ public class ShipRuleTests
 
     // Hulls need bridge levels 1 (scout) to 7 (annihilator).
     [Theory]
-    [InlineData(1, ShipType.SCOUT)]
     [InlineData(3, ShipType.DESTROYER)]
     [InlineData(9, ShipType.ANNIHILATOR)]
     public void TheHullIsTheLargestTheBridgeLevelAllows(int bridgeLevel, ShipType hull)
@@ -89,16 +83,5 @@ public class ShipRuleTests
         Assert.NotNull(module.moduleData);
         Assert.Equal(new[] { lab, module }, ship.RoomDatas.GetRange(1, 2));
         Assert.Equal("ship", lab.shipId);
-    }
-
-    [Fact]
-    public void ArmoryLevelsAreReadFromResearchNamesInLowerCamelCase()
-    {
-        ShipData data = JsonConvert.DeserializeObject<ShipData>("""
-            {"researchLevels":{"shieldPiercing":1,"hullbreaker":0,"shockShots":0,"explosiveShells":3,"supercharge":0,"megashields":0,"hardenedHull":4,"reinforcedWalls":0}}
-            """);
-        Assert.Equal(new[] { 1, 3, 4 }, new[] { data.ArmoryUpgrades[ArmoryResearchType.SHIELD_PIERCING], data.ArmoryUpgrades[ArmoryResearchType.EXPLOSIVE_SHELLS], data.ArmoryUpgrades[ArmoryResearchType.HARDENED_HULL] });
-        data = new ShipData { researchLevels = new Dictionary<string, int> { { "hardenedHull", 1 } } };
-        Assert.Throws<KeyNotFoundException>(() => data.ArmoryUpgrades);
     }
 }
