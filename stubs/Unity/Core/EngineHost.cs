@@ -24,7 +24,7 @@ namespace UnityEngine
         private static readonly List<Coroutine> coroutines = new List<Coroutine>();
         private static readonly List<KeyValuePair<Object, float>> pendingDestroy = new List<KeyValuePair<Object, float>>();
         private static readonly List<Action> frameStartActions = new List<Action>();
-        private static readonly Dictionary<string, MethodInfo> methodCache = new Dictionary<string, MethodInfo>();
+        private static readonly Dictionary<(Type, string, int), MethodInfo> methodCache = new Dictionary<(Type, string, int), MethodInfo>();
         private static bool endOfFramePhase;
         private static bool inFrame;
 
@@ -230,7 +230,7 @@ namespace UnityEngine
 
         internal static MethodInfo FindMethod(Type type, string name, int parameterCount)
         {
-            string key = type.FullName + "." + name + "/" + parameterCount;
+            (Type, string, int) key = (type, name, parameterCount);
             if (methodCache.TryGetValue(key, out MethodInfo cached)) return cached;
             MethodInfo found = null;
             for (Type t = type; t != null && t != typeof(MonoBehaviour) && found == null; t = t.BaseType)
