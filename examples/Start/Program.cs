@@ -55,15 +55,7 @@ public static class StartExample
         GameObject common = new GameObject("Common");
         common.SetActive(false);
 
-        Properties properties = common.AddComponent<Properties>();
-        properties.LIVE_BUILD = true;
-        properties.AppVersion = 1f;
-        string urls = File.ReadAllText(Path.Combine(GameServer.Server.DataDirectory, "urls.json"));
-        properties.urls = JsonConvert.DeserializeObject<Properties.ServerRequests>(urls);
-        properties.urls.serverAddress = serverAddress;
-        properties.urls.analyticsServerAddress = serverAddress + "/analytics/";
-        properties.characters = new Properties.Characters();
-
+        AddProperties(common, serverAddress);
         common.AddComponent<LocalizationController>();
         common.AddComponent<PlayerDataManager>();
         common.AddComponent<CommunicationUtils>();
@@ -78,9 +70,7 @@ public static class StartExample
         GameObject camera = new GameObject("Main Camera");
         camera.transform.SetParent(common.transform);
         CameraControl cameraControl = camera.AddComponent<CameraControl>();
-        cameraControl.sceneParameters = new CameraControl.SceneParametersHolder { scenes = new Scene[0], sceneParameters = new CameraControl.SceneParameters[0] };
         cameraControl.background = new GameObject("Background");
-        cameraControl.fightBackgrounds = new GameObject[0];
         cameraControl.background.transform.SetParent(common.transform);
         new GameObject("Camera", typeof(Camera)).transform.SetParent(camera.transform);
         GameObject motionEffect = new GameObject("Motion Effect");
@@ -92,6 +82,19 @@ public static class StartExample
         addMore?.Invoke(common);
         common.SetActive(true);
         return common;
+    }
+
+    /// <summary>Properties as the Inspector sets it: a live build whose server is at serverAddress.</summary>
+    public static Properties AddProperties(GameObject common, string serverAddress)
+    {
+        Properties properties = common.AddComponent<Properties>();
+        properties.LIVE_BUILD = true;
+        properties.AppVersion = 1f;
+        string urls = File.ReadAllText(Path.Combine(GameServer.Server.DataDirectory, "urls.json"));
+        properties.urls = JsonConvert.DeserializeObject<Properties.ServerRequests>(urls);
+        properties.urls.serverAddress = serverAddress;
+        properties.urls.analyticsServerAddress = serverAddress + "/analytics/";
+        return properties;
     }
 
     public static int FreePort()

@@ -1,6 +1,4 @@
 using System.Collections;
-using System.IO;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
@@ -39,11 +37,7 @@ public static class Rig
         World.Reset();
         GameObject common = new GameObject("Common");
         common.SetActive(false);
-        Properties properties = common.AddComponent<Properties>();
-        properties.LIVE_BUILD = true;
-        properties.AppVersion = 1f;
-        properties.urls = JsonConvert.DeserializeObject<Properties.ServerRequests>(File.ReadAllText(Path.Combine(GameServer.Server.DataDirectory, "urls.json")));
-        properties.urls.serverAddress = address;
+        StartExample.AddProperties(common, address);
         foreach (System.Type type in new[] { typeof(LocalizationController), typeof(PlayerDataManager), typeof(CommunicationUtils), typeof(FacebookManager), typeof(GooglePlayManager), typeof(ErrorCanvas) }) common.AddComponent(type);
         common.SetActive(true);
     }
