@@ -1,5 +1,6 @@
 // Stand-in for the game's server: an HTTP server on 127.0.0.1 that answers each request path from
-// a JSON file under Data/answers (the path without the version prefix, plus ".json"). Sessions are
+// a JSON file under Data/answers (the path without the version prefix, plus ".json"; the query is
+// not read, but for client/rooms/getRoom, answered from getRoom/<roomId>.json). Sessions are
 // real: every call but authentication and the asset bundle downloads (paths under /bundles/, the
 // bundle store's) needs the cookie that authentication handed out, or it gets 401 as from the real
 // server. In a data file, {{ADDRESS}} stands for the server's address, and {{NOW}} and
@@ -19,6 +20,7 @@ namespace GameServer
     {
         public const string VersionPrefix = "/v2";
         public const string AuthenticatePath = "/client/authenticate";
+        public const string GetRoomPath = "/client/rooms/getRoom";
 
         private readonly HttpListener listener = new HttpListener();
         private readonly HashSet<string> sessions = new HashSet<string>();
@@ -106,6 +108,7 @@ namespace GameServer
                 Write(context.Response, 401, Error("not authenticated", 401));
                 return;
             }
+            if (path == GetRoomPath) path += "/" + request.QueryString["roomId"];
             string answer = Read(path);
             if (answer == null) Write(context.Response, 404, Error("no data for " + path, 404));
             else Write(context.Response, 200, answer);

@@ -36,7 +36,7 @@ public class AllianceTests
         window.Open(true);
         window.transform.Find("EditNamePanel/NameEntryBox").GetComponent<InputField>().text = " Star Guild ";
         window.CreateClicked();
-        World.RunUntil(() => Sent("GET /client/alliance/getPendingAllianeRequests"));
+        World.RunUntil(() => Sent("GET /client/alliance/getPendingAllianeRequests?allianceId=alliance-1"));
         World.Frames(5);
 
         Assert.True(Sent("POST /client/alliance/createAlliance"));

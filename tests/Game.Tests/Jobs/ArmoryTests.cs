@@ -42,7 +42,7 @@ public class ArmoryTests
 
         Assert.Equal(coins - 200, PlayerDataManager.Instance.Coins);
         Assert.Equal(ArmoryResearchType.HULLBREAKER, PlayerDataManager.Instance.CurrentResearchType);
-        World.RunUntil(() => World.Server.Requests.Skip(sentBefore).Contains("GET /client/research/startResearch"));
+        World.RunUntil(() => World.Server.Requests.Skip(sentBefore).Contains("GET /client/research/startResearch?research=hullbreaker"));
         TitanTime.SetServerTime(DateTime.UtcNow.AddSeconds(121));
         World.Frames(2, 1f);
         Assert.Null(PlayerDataManager.Instance.CurrentResearchType);
@@ -72,7 +72,7 @@ public class ArmoryTests
         window.StartResearchNormalClicked();
         if (coins < 200) ConfirmPremiumPanel.Instance.PayPremiumClicked();
         Assert.Equal(Math.Max(coins - 200, 0), player.Coins);
-        World.RunUntil(() => World.Server.Requests.Skip(sentBefore).Contains("GET /client/research/" + request));
+        World.RunUntil(() => World.Server.Requests.Skip(sentBefore).Contains("GET /client/research/" + request + "?research=hullbreaker"));
         EditRoomPanel.Instance.CancelClicked();
 
         Assert.Null(player.CurrentResearchType);

@@ -43,7 +43,7 @@ public class BuildingTests
         EditRoomPanel.Instance.UpgradeClicked();
         UnityEngine.Object.FindObjectOfType<RoomInfoPanel>().UpgradeNormalClicked();
         Assert.Equal((coins - 500, titanium - 150, false), (player.Coins, player.Titanium, room.data.buildFinished));
-        World.RunUntil(() => World.Server.Requests.Skip(sentBefore).Contains("GET /client/rooms/upgradeRoom"));
+        World.RunUntil(() => World.Server.Requests.Skip(sentBefore).Contains("GET /client/rooms/upgradeRoom?roomId=room-10"));
     }
 
     // Short of coins, the build pays the rest in gems; cancelling gives back what was paid.

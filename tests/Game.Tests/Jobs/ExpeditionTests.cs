@@ -41,7 +41,7 @@ public class ExpeditionTests
         ExpeditionUi.Instance.OpenChestButtonClicked();
         World.RunUntil(() => ChestsRewardWindow.Instance.gameObject.activeSelf);
 
-        Assert.Contains("GET /client/expeditions/expeditionCollectReward", World.Server.Requests);
+        Assert.Contains("GET /client/expeditions/expeditionCollectReward?expeditionId=nebula", World.Server.Requests);
         Assert.Equal(stardust + 2, PlayerDataManager.Instance.CurrencyBag.stardust);
         Assert.Equal(3, PlayerDataManager.Instance.ExpeditionState["nebula"].stage);
     }

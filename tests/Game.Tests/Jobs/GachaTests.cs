@@ -30,7 +30,7 @@ public class GachaTests
         // The player taps through the reveal until the preview window is back.
         World.RunUntil(() => preview.activeSelf || Tap());
 
-        Assert.Contains("GET /client/gacha", World.Server.Requests);
+        Assert.Contains("GET /client/gacha?type=premium&multi=single&payment=gems", World.Server.Requests);
         Assert.Equal(gems - 100, PlayerDataManager.Instance.CurrencyBag.gems);
         Assert.Contains(HeroSelectionLine.Instance.HeroInventory, h => h.GetHeroId() == "hero-won");
     }

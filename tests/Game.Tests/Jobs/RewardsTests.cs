@@ -16,7 +16,7 @@ public class RewardsTests
         World.RunUntil(() => PlayerDataManager.Instance.Uranium != 300);
         World.Frames(200);
 
-        Assert.True(AllianceTests.Sent("GET /client/calenderRequests/collectCalendar"));
+        Assert.True(AllianceTests.Sent("GET /client/calenderRequests/collectCalendar?playerId=player-1"));
         Assert.Equal(350, PlayerDataManager.Instance.Uranium);
         Assert.True(calendar.calenderData.weeklyRewards[2].claimed);
         Assert.Equal(3, calendar.calenderData.numberOfLogins);

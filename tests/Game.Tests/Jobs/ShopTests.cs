@@ -34,7 +34,7 @@ public class ShopTests
 
         medium.onClick.Invoke();
         UnityPurchasing.TestCompletePendingPurchaseAsPaid();
-        Func<int> syncs = () => World.Server.Requests.Count(r => r == "GET /client/getPlayer");
+        Func<int> syncs = () => World.Server.Requests.Count(r => r.StartsWith("GET /client/getPlayer?"));
         int before = syncs();
         World.RunUntil(() => !IapController.Instance.PurchaseInProgress);
         Assert.True(AllianceTests.Sent("POST /client/iapPurchase"));

@@ -31,10 +31,10 @@ public class TutorialTests
         Transform map = BuildUi.Instance.transform.Find("MapButton");
         World.RunUntil(() => map.GetComponent<TutoClickListener>() != null);
         Assert.False(BuildUi.Instance.transform.Find("GachaButton").GetComponent<TitanButton>().interactable);
-        int saves = World.Server.Requests.Count(r => r == "GET /client/setTutorialState");
+        int saves = World.Server.Requests.Count(r => r == "GET /client/setTutorialState?stage=2");
         World.Frames(60); // a tap comes after the loading screen has gone and scene switches reopened
         foreach (IPointerClickHandler handler in map.GetComponents<IPointerClickHandler>()) handler.OnPointerClick(new PointerEventData(EventSystem.current));
-        World.RunUntil(() => World.Server.Requests.Count(r => r == "GET /client/setTutorialState") > saves && SceneController.Instance.CurrentScene == Scene.STARMAP && !home.interactable);
+        World.RunUntil(() => World.Server.Requests.Count(r => r == "GET /client/setTutorialState?stage=2") > saves && SceneController.Instance.CurrentScene == Scene.STARMAP && !home.interactable);
 
         Assert.Equal(TutorialController.TutorialState.SECOND_FIGHT, tutorial.CurrentState);
         Assert.Equal(TutorialController.TutorialState.SECOND_FIGHT, PlayerDataManager.Instance.TutorialState);
