@@ -60,7 +60,7 @@ public class JoinAllianceWindow : MonoBehaviour
     private IEnumerator LoadAlliances(string url)
     {
         TitanWWW www = new TitanWWW(url);
-        yield return SceneController.Instance.StartCoroutine(CommunicationUtils.Instance.WaitForRequest(www, true));
+        yield return SceneController.Instance.StartCoroutine(CommunicationUtils.Instance.WaitForRequest(www));
         if (!www.answer.isSuccess)
         {
             MessageSystem.Instance.Message(LocalizationController.instance.Localize("MsgSystem_Fail_Get_Alliances"));
@@ -136,7 +136,7 @@ public class JoinAllianceWindow : MonoBehaviour
     private IEnumerator JoinInternal(AllianceData alliance)
     {
         TitanWWW www = new TitanWWW(string.Format(Properties.instance.urls.client.alliance.tryJoinAlliance, alliance.allianceId));
-        yield return SceneController.Instance.StartCoroutine(CommunicationUtils.Instance.WaitForRequest(www, true));
+        yield return SceneController.Instance.StartCoroutine(CommunicationUtils.Instance.WaitForRequest(www));
         if (!www.answer.isSuccess)
         {
             MessageSystem.Instance.Message(LocalizationController.instance.Localize("MsgSystem_Fail_Join_Alliance"));
@@ -155,7 +155,7 @@ public class JoinAllianceWindow : MonoBehaviour
     private IEnumerator ApplyInternal(AllianceData alliance)
     {
         TitanWWW www = new TitanWWW(string.Format(Properties.instance.urls.client.alliance.tryToApplyForAlliance, alliance.allianceId));
-        yield return SceneController.Instance.StartCoroutine(CommunicationUtils.Instance.WaitForRequest(www, true));
+        yield return SceneController.Instance.StartCoroutine(CommunicationUtils.Instance.WaitForRequest(www));
         if (!www.answer.isSuccess)
         {
             PlayerDataManager.Instance.AllianceRequests.Remove(alliance.allianceId);

@@ -49,6 +49,29 @@ public class AllianceTests
         Assert.Equal(new[] { "Captain Vega", "Nova", "Rook" }, grid.Cast<Transform>().Where(t => t.Find("PlayerName")).Select(t => t.Find("PlayerName").GetComponent<TextMeshProUGUI>().text));
     }
 
+    [Fact]
+    public void TheJoinWindowListsTheSuggestedAlliancesAndJoiningOneOpensItsAllianceWindow()
+    {
+        LoadedGame.Extend("AllianceLine", "AllianceName:TMP Members:TMP AllianceLogo/Background1:Image AllianceLogo/Background2:Image AllianceLogo/Symbol:Image AllianceLogo/Frame:Image ActionButton:TitanButton ActionButton/Text:TMP");
+        LoadWithAllianceWindows();
+        SceneController.Instance.PlayerShip.BuildNewRoom(new RoomData { roomType = RoomType.ALLIANCE_CENTER, upgradeLevel = 1, buildFinished = true });
+        AllianceButtons.Instance.AllianceInfoClicked();
+        Transform grid = JoinAllianceWindow.Instance.transform.Find("ScrollRect/Content/Grid");
+        World.RunUntil(() => grid.childCount > 0, 5f);
+
+        Assert.Equal(new[] { "Star Guild", "Iron Comets" }, grid.Cast<Transform>().Select(t => t.Find("AllianceName").GetComponent<TextMeshProUGUI>().text));
+        Assert.Equal("2/15", grid.GetChild(0).Find("Members").GetComponent<TextMeshProUGUI>().text);
+        TitanButton join = grid.GetChild(0).Find("ActionButton").GetComponent<TitanButton>();
+        Assert.True(join.interactable);
+        join.onClick.Invoke();
+        World.RunUntil(() => AllianceWindow.Instance.gameObject.activeSelf, 5f);
+
+        Assert.True(Sent("GET /client/alliance/tryJoinAlliance?allianceId=alliance-1"));
+        Assert.Equal(AllianceMemberType.MEMBER, PlayerDataManager.Instance.AllianceRole);
+        Assert.Equal("alliance-1", PlayerDataManager.Instance.Alliance.allianceId);
+        Assert.False(JoinAllianceWindow.Instance.gameObject.activeSelf);
+    }
+
     /// <summary>
     /// A coin donation waits out the cooldown from the time the client stored, whatever the
     /// device's time zone: at once a second donation is refused, an hour later one goes through.
