@@ -72,16 +72,16 @@ public class LevelEditorTests
     }
 
     /// <summary>
-    /// The scout in the level editor scene: the bridge (8..10, 8..10) opens south at (9, 7) unless
-    /// given another door; lasers at (4, 4) and (13, 12) open at (6, 5) and (14, 14).
+    /// The scout in the level editor scene: the bridge (14..16, 14..16) opens south at (15, 13) unless
+    /// given another door; lasers at (10, 10) and (19, 18) open at (12, 11) and (20, 20).
     /// </summary>
     internal static Ship Scout(int bridgeDoor = 7)
     {
         Ship ship = EditorScene();
         ship.LoadFromData(JsonConvert.DeserializeObject<ShipData>(@"{shipType:'SCOUT',rooms:[
-            {roomType:'BRIDGE',gridX:8,gridY:8,doorPlacement:" + bridgeDoor + @",upgradeLevel:1,buildFinished:true},
-            {roomId:'L1',roomType:'LASER',gridX:4,gridY:4,doorPlacement:2,upgradeLevel:1,buildFinished:true},
-            {roomId:'L2',roomType:'LASER',gridX:13,gridY:12,doorPlacement:1,upgradeLevel:1,buildFinished:true}]}"));
+            {roomType:'BRIDGE',gridX:14,gridY:14,doorPlacement:" + bridgeDoor + @",upgradeLevel:1,buildFinished:true},
+            {roomId:'L1',roomType:'LASER',gridX:10,gridY:10,doorPlacement:2,upgradeLevel:1,buildFinished:true},
+            {roomId:'L2',roomType:'LASER',gridX:19,gridY:18,doorPlacement:1,upgradeLevel:1,buildFinished:true}]}"));
         return ship;
     }
 
@@ -90,17 +90,17 @@ public class LevelEditorTests
     {
         Ship ship = EditorScene();
         ship.LoadFromData(JsonConvert.DeserializeObject<ShipData>(@"{shipType:'SCOUT',rooms:[
-            {roomType:'BRIDGE',gridX:16,gridY:13,doorPlacement:7,upgradeLevel:1,buildFinished:true},
-            {roomType:'TRADE_CENTER',gridX:4,gridY:12,doorPlacement:0,upgradeLevel:1,buildFinished:true},
-            {roomType:'LASER',gridX:18,gridY:5,doorPlacement:2,upgradeLevel:1,buildFinished:true}]}"));
+            {roomType:'BRIDGE',gridX:22,gridY:19,doorPlacement:7,upgradeLevel:1,buildFinished:true},
+            {roomType:'TRADE_CENTER',gridX:10,gridY:18,doorPlacement:0,upgradeLevel:1,buildFinished:true},
+            {roomType:'LASER',gridX:24,gridY:11,doorPlacement:2,upgradeLevel:1,buildFinished:true}]}"));
 
         Assert.Equal(LevelEditorUi.FixType.EASY, ship.GetComponent<LevelEditorShip>().Convert());
 
-        // The laser reached past the hull (column 19) and is fitted at the first valid cell; door 0 is
+        // The laser reached past the hull (column 25) and is fitted at the first valid cell; door 0 is
         // no bottom slot, so it went to BOTTOM_LEFT (8) and then turned to the next valid one (W, 10).
         Assert.True(ship.ValidateAllRooms(false, true, false));
         RoomData laser = ship.ShipController.RoomDatas[2];
-        Assert.Equal(new[] { 0, 0 }, new[] { laser.gridX, laser.gridY });
+        Assert.Equal(new[] { 6, 6 }, new[] { laser.gridX, laser.gridY });
         Assert.Equal(10, ship.ShipController.RoomDatas[1].doorPlacement);
     }
 }

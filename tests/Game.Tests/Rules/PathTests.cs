@@ -5,7 +5,7 @@ using static LevelEditorTests;
 
 /// <summary>
 /// Paths over the grid that CorridorPathfinder and CrewPathfinder build from the scout's floor plan
-/// (hull columns 0 to 18) and the rooms, and the level editor's room validation on them.
+/// (hull columns 6 to 24, rows 6 to 25) and the rooms, and the level editor's room validation on them.
 /// </summary>
 public class PathTests
 {
@@ -21,23 +21,23 @@ public class PathTests
     {
         Ship ship = Scout();
         CorridorPathfinder paths = ship.CorridorPathfinder;
-        List<GraphNode> around = paths.Search(new IntVector2(7, 9), new IntVector2(11, 9));
+        List<GraphNode> around = paths.Search(new IntVector2(13, 15), new IntVector2(17, 15));
         Assert.Equal(8, around.Count);
         Assert.DoesNotContain(around, n => ship.GetRoomAtPosition(new IntVector2(n.x, n.y)) != null);
-        Assert.Null(paths.Search(new IntVector2(7, 9), new IntVector2(19, 5)));
-        Assert.True(Blocked(paths, 9, 9) && Blocked(paths, 19, 0) && Blocked(paths, -1, 0));
-        Assert.False(Blocked(paths, 0, 0) || paths.InRange(new IntVector2(20, 0)));
+        Assert.Null(paths.Search(new IntVector2(13, 15), new IntVector2(25, 11)));
+        Assert.True(Blocked(paths, 15, 15) && Blocked(paths, 25, 6) && Blocked(paths, -1, 0));
+        Assert.False(Blocked(paths, 6, 6) || paths.InRange(new IntVector2(32, 0)));
     }
 
     [Fact]
     public void ARoomBuiltOnThePathMakesTheCorridorGoAroundIt()
     {
         Ship ship = Scout();
-        Assert.Equal(5, ship.CorridorPathfinder.Search(new IntVector2(0, 0), new IntVector2(5, 0)).Count);
-        Build(ship, RoomType.LASER, 2, 0, 0);
-        List<GraphNode> path = ship.CorridorPathfinder.Search(new IntVector2(0, 0), new IntVector2(5, 0));
+        Assert.Equal(5, ship.CorridorPathfinder.Search(new IntVector2(6, 6), new IntVector2(11, 6)).Count);
+        Build(ship, RoomType.LASER, 8, 6, 0);
+        List<GraphNode> path = ship.CorridorPathfinder.Search(new IntVector2(6, 6), new IntVector2(11, 6));
         Assert.Equal(9, path.Count);
-        Assert.DoesNotContain(path, n => n.x >= 2 && n.x <= 3 && n.y <= 1);
+        Assert.DoesNotContain(path, n => n.x >= 8 && n.x <= 9 && n.y <= 7);
     }
 
     [Fact]
@@ -46,19 +46,19 @@ public class PathTests
         Ship ship = Scout();
         CrewPathfinder crew = new CrewPathfinder(ship);
         Dictionary<IntVector2, GraphNode> corridors = ship.GetCorridorTiles(false);
-        Assert.All(crew.Search(new IntVector2(14, 14), new IntVector2(6, 5)), n => Assert.True(corridors.ContainsKey(new IntVector2(n.x, n.y))));
-        Assert.True(Blocked(crew, 0, 19));
-        Assert.False(Blocked(ship.CorridorPathfinder, 0, 19));
-        Assert.Null(crew.Search(new IntVector2(9, 7), new IntVector2(0, 19)));
-        Assert.Equal(13, crew.GetClosestAbilityRoomOfAnyType(new IntVector2(14, 14), false).Key.data.gridX);
-        Assert.Null(crew.GetClosestRoomOfType(new IntVector2(9, 7), RoomType.ROCKET, false).Key);
+        Assert.All(crew.Search(new IntVector2(20, 20), new IntVector2(12, 11)), n => Assert.True(corridors.ContainsKey(new IntVector2(n.x, n.y))));
+        Assert.True(Blocked(crew, 6, 25));
+        Assert.False(Blocked(ship.CorridorPathfinder, 6, 25));
+        Assert.Null(crew.Search(new IntVector2(15, 13), new IntVector2(6, 25)));
+        Assert.Equal(19, crew.GetClosestAbilityRoomOfAnyType(new IntVector2(20, 20), false).Key.data.gridX);
+        Assert.Null(crew.GetClosestRoomOfType(new IntVector2(15, 13), RoomType.ROCKET, false).Key);
     }
 
     [Theory]
-    [InlineData(14, 4, 4, true)]
-    [InlineData(9, 9, 4, false)]
-    [InlineData(18, 4, 4, false)]
-    [InlineData(17, 4, 2, false)]
+    [InlineData(20, 10, 4, true)]
+    [InlineData(15, 15, 4, false)]
+    [InlineData(24, 10, 4, false)]
+    [InlineData(23, 10, 2, false)]
     public void EditorRoomsMustSitInTheHullAloneWithADoorReachableFromTheBridge(int x, int y, int door, bool valid)
     {
         Ship ship = Scout();
