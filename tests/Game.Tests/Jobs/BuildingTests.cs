@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using UnityEngine;
 using Xunit;
 
 public class BuildingTests
@@ -32,7 +33,7 @@ public class BuildingTests
         Room room = Build(RoomType.TECH_LAB);
         Assert.Equal(new[] { coins - 100, titanium - 50 }, new[] { player.Coins, player.Titanium });
         World.RunUntil(() => room.data.roomId != null);
-        Assert.Equal("room-10", room.data.roomId);
+        Assert.Equal("room-11", room.data.roomId);
         Assert.Contains(room, ship.Rooms);
         Assert.Equal((RoomType.TECH_LAB, 0, false), (room.data.roomType, room.data.upgradeLevel, room.data.buildFinished));
 
@@ -43,7 +44,7 @@ public class BuildingTests
         EditRoomPanel.Instance.UpgradeClicked();
         UnityEngine.Object.FindObjectOfType<RoomInfoPanel>().UpgradeNormalClicked();
         Assert.Equal((coins - 500, titanium - 150, false), (player.Coins, player.Titanium, room.data.buildFinished));
-        World.RunUntil(() => World.Server.Requests.Skip(sentBefore).Contains("GET /client/rooms/upgradeRoom?roomId=room-10"));
+        World.RunUntil(() => World.Server.Requests.Skip(sentBefore).Contains("GET /client/rooms/upgradeRoom?roomId=room-11"));
     }
 
     // Short of coins, the build pays the rest in gems; cancelling gives back what was paid.
@@ -85,5 +86,29 @@ public class BuildingTests
         }
         else EditRoomPanel.Instance.FinishClicked();
         Assert.Equal((1, true, gems), (room.data.upgradeLevel, room.data.buildFinished, player.Premium));
+    }
+
+    // Level 3 brings the next hull: its floor plan has the first one's size, so the corridors are laid
+    // again on the same grid, and the server's copy of the bridge agrees with the client's.
+    [Fact]
+    public void BridgeUpgradeFinishingBringsTheNextHull()
+    {
+        LoadedGame.Extend("NewRoomIcon", ".:TitanClickable Text:TMP Image:Image");
+        Load();
+        LoadedGame.Build(Resources.Load<GameObject>("Ships/Prefabs/PrefabDestroyer"), "ShipModel");
+        Ship ship = SceneController.Instance.PlayerShip;
+        RoomData bridge = ship.Bridge.data;
+        BuildUi.Instance.WorldInput.SetSelected(ship.Bridge.BuildRoom, true);
+        EditRoomPanel.Instance.UpgradeClicked();
+        UnityEngine.Object.FindObjectOfType<RoomInfoPanel>().UpgradeNormalClicked();
+        World.RunUntil(() => !ship.Bridge.requestPending);
+
+        bool answered = false;
+        Application.logMessageReceived += (text, stack, type) => answered |= text.Contains("getRoom?roomId=room-1 status 200");
+        TitanTime.SetServerTime(DateTime.UtcNow.AddDays(1));
+        World.RunUntil(() => answered);
+        World.Frames(2);
+        Assert.Equal((ShipType.DESTROYER, "PrefabDestroyer", 3), (ship.ShipController.ShipType, ship.currentShipPrefab.name, bridge.upgradeLevel));
+        Assert.Same(bridge, ship.Bridge.data);
     }
 }
