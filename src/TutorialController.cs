@@ -238,7 +238,7 @@ public class TutorialController : MonoBehaviour {
   }
   FightHeroSelectionUI.Instance.transform.Find("AttackButton").GetComponent<TitanButton>().SetInteractable(true);
   FightHeroSelectionUI.Instance.transform.Find("StarmapButton").GetComponent<TitanButton>().SetInteractable(true);
-  ((ScoutWorldInput)FightHeroSelectionUI.Instance.GetComponentInChildren(typeof(ScoutWorldInput))).enabled = true;
+  ((ScoutWorldInput)FightHeroSelectionUI.Instance.GetComponentInChildren(typeof(ScoutWorldInput), true)).enabled = true;
 
   var heroCards =HeroSelectionLine.Instance.GetComponentsInChildren<HeroCard>(true);
   foreach (var card in heroCards) {

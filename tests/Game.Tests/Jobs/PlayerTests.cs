@@ -1,8 +1,28 @@
+using System.Linq;
 using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 public class PlayerTests
 {
+    /// <summary>The name entry window's prefab (CommonUi.nameEntryWindowPrefab) as the editor holds it.</summary>
+    internal const string NameEntryWindow = ".:NameEntryWindow Title:TMP NameEntryBox:InputField NameEntryBox/Placeholder:TMP ConfirmButton:TitanButton ConfirmButton/Text:TMP";
+
+    /// <summary>Types the name into the open name entry window and confirms it.</summary>
+    internal static void EnterName(string name)
+    {
+        Transform window = CommonUi.Instance.OverlayContainer.GetComponentInChildren<NameEntryWindow>().transform;
+        window.Find("NameEntryBox").GetComponent<InputField>().text = name;
+        window.Find("ConfirmButton").GetComponent<TitanButton>().OnPointerClick(null);
+    }
+
+    /// <summary>How often the server stand-in has received the call (it keeps the calls of every test).</summary>
+    internal static int Count(string request)
+    {
+        return World.Server.Requests.Count(r => r == request);
+    }
+
     [Fact]
     public void PayingAndEarningStayWithinStorageShowOnThePanelAndASyncRestoresTheServersBalance()
     {
@@ -24,5 +44,24 @@ public class PlayerTests
         player.StartCoroutine(player.SyncWithServer());
         World.RunUntil(() => !player.IsSyncing);
         Assert.Equal(6000, player.Coins);
+    }
+
+    [Fact]
+    public void APlayerWithoutANameEntersOneThatTheAvatarShowsAndTheServerGets()
+    {
+        World.Reset();
+        LoadedGame.Extend("NameEntryWindow", NameEntryWindow);
+        LoadedGame.Load();
+        GameObject window = CommonUi.Instance.ShowNameEntryWindow(); // as the start does for a player without a name
+        Assert.Equal("Choose your name", window.transform.Find("Title").GetComponent<TextMeshProUGUI>().text);
+
+        int renames = Count("POST /client/renamePlayer");
+        EnterName(" Orion ");
+        World.RunUntil(() => Count("POST /client/renamePlayer") > renames);
+        World.Frames(5);
+
+        Assert.False(window.activeSelf);
+        Assert.Equal("Orion", PlayerDataManager.Instance.PlayerName);
+        Assert.Equal("Orion", PlayerAvatar.Instance.transform.Find("Name").GetComponent<TextMeshProUGUI>().text);
     }
 }

@@ -6,27 +6,39 @@ using Xunit;
 
 public class TutorialTests
 {
-    [Fact]
-    public void ResumedFirstBuildSendsThePlayerToTheStarmapAndSavesTheSecondFightStage()
+    /// <summary>The tutorial as the scene holds it, resumed at the saved stage.</summary>
+    private static TutorialController ResumeTutorial(TutorialController.TutorialState stage)
     {
-        World.Reset();
-        LoadedGame.Load();
-        PlayerDataManager.Instance.SetTutorialStage(TutorialController.TutorialState.FIRST_BUILD);
+        PlayerDataManager.Instance.SetTutorialStage(stage);
         // The buttons the tutorial locks and unlocks, as the scene's prefabs hold them.
         foreach (string path in new[] { "VerticalAlignment/Premium/PremiumPanel", "VerticalAlignment/BasicResources/BuilderPanel", "VerticalAlignment/ShopButton" }) World.Child<TitanButton>(ResourcesPanel.Instance.gameObject, path);
         foreach (string path in new[] { "MapButton", "CommanderButton", "GachaButton", "BuildButton" }) World.Child<TitanButton>(BuildUi.Instance.gameObject, path);
         foreach (Transform button in EditRoomPanel.Instance.transform.Find("Buttons")) World.Child<TitanButton>(EditRoomPanel.Instance.gameObject, "Buttons/" + button.name);
-        TitanButton home = World.Child<TitanButton>(StarmapUi.Instance.gameObject, "HomeButton");
+        World.Child<TitanButton>(StarmapUi.Instance.gameObject, "HomeButton");
         GameObject ui = new GameObject("TutorialUi");
         World.Child<TextMeshProUGUI>(ui, "Bar/Text");
         GameObject holder = new GameObject("Tutorial");
         World.Child<TutoArrowTwean>(holder, "Arrow");
         TutorialController tutorial = holder.AddComponent<TutorialController>();
         tutorial.tutorialUiPrefab = ui.transform;
+        Assert.Equal(stage, tutorial.Init());
+        return tutorial;
+    }
 
+    private static void WaitForDialog(string text)
+    {
+        World.RunUntil(() => DialogController.Instance.transform.Find("BubbleLeft/Text").GetComponent<TextMeshProUGUI>().text == text);
+    }
+
+    [Fact]
+    public void ResumedFirstBuildSendsThePlayerToTheStarmapAndSavesTheSecondFightStage()
+    {
+        World.Reset();
+        LoadedGame.Load();
         // Three heroes: the free draw is done, so the tutorial resumes after the gacha with the hunt dialog.
-        Assert.Equal(TutorialController.TutorialState.FIRST_BUILD, tutorial.Init());
-        World.RunUntil(() => DialogController.Instance.transform.Find("BubbleLeft/Text").GetComponent<TextMeshProUGUI>().text == "Time to hunt: open the starmap.");
+        TutorialController tutorial = ResumeTutorial(TutorialController.TutorialState.FIRST_BUILD);
+        TitanButton home = StarmapUi.Instance.transform.Find("HomeButton").GetComponent<TitanButton>();
+        WaitForDialog("Time to hunt: open the starmap.");
         DialogController.Instance.Clicked();
         Transform map = BuildUi.Instance.transform.Find("MapButton");
         World.RunUntil(() => map.GetComponent<TutoClickListener>() != null);
@@ -38,6 +50,36 @@ public class TutorialTests
 
         Assert.Equal(TutorialController.TutorialState.SECOND_FIGHT, tutorial.CurrentState);
         Assert.Equal(TutorialController.TutorialState.SECOND_FIGHT, PlayerDataManager.Instance.TutorialState);
+    }
+
+    [Fact]
+    public void TheSecondBuildEndsOnceThePlayerHasEnteredAName()
+    {
+        World.Reset();
+        LoadedGame.Extend("NameEntryWindow", PlayerTests.NameEntryWindow);
+        // What the prefabs hold that the tutorial's teardown unlocks.
+        LoadedGame.Extend("FightUi", "RetreatButton:Image");
+        LoadedGame.Extend("RoomInfoPanel", "Window/Common/CloseButton");
+        LoadedGame.Extend("BuildMenu", "TabLayout/AbilityTab:Toggle TabLayout/OperationsTab:Toggle TabLayout/ResourcesTab:Toggle");
+        LoadedGame.Extend("GachaUi", "HomeButton:TitanButton");
+        LoadedGame.Extend("FightHeroSelectionUI", "StarmapButton:TitanButton World:ScoutWorldInput");
+        LoadedGame.Load();
+        // The bridge is already upgraded, so the tutorial resumes at the name step.
+        TutorialController tutorial = ResumeTutorial(TutorialController.TutorialState.SECOND_BUILD);
+        WaitForDialog("Well done! Now tell me your name, captain.");
+        DialogController.Instance.Clicked();
+        World.RunUntil(() => CommonUi.Instance.OverlayContainer.GetComponentInChildren<NameEntryWindow>() != null);
+
+        int renames = PlayerTests.Count("POST /client/renamePlayer"), saves = PlayerTests.Count("GET /client/setTutorialState?stage=4"), maps = PlayerTests.Count("GET /client/getStarmap");
+        PlayerTests.EnterName("Orion");
+        WaitForDialog("Welcome aboard, captain!");
+        DialogController.Instance.Clicked();
+        // The tutorial's teardown ends by reloading the map that it had trimmed.
+        World.RunUntil(() => PlayerTests.Count("GET /client/setTutorialState?stage=4") > saves && PlayerTests.Count("GET /client/getStarmap") > maps);
+
+        Assert.Equal(renames + 1, PlayerTests.Count("POST /client/renamePlayer"));
+        Assert.Equal(TutorialController.TutorialState.DONE, tutorial.CurrentState);
+        Assert.Equal(TutorialController.TutorialState.DONE, PlayerDataManager.Instance.TutorialState);
     }
 
     [Theory]
