@@ -7,7 +7,7 @@ using Xunit;
 public class PlayerTests
 {
     /// <summary>The name entry window's prefab (CommonUi.nameEntryWindowPrefab) as the editor holds it.</summary>
-    internal const string NameEntryWindow = ".:NameEntryWindow Title:TMP NameEntryBox:InputField NameEntryBox/Placeholder:TMP ConfirmButton:TitanButton ConfirmButton/Text:TMP";
+    internal const string NameEntryLayout = ".:NameEntryWindow Title:TMP NameEntryBox:InputField NameEntryBox/Placeholder:TMP ConfirmButton:TitanButton ConfirmButton/Text:TMP";
 
     /// <summary>Types the name into the open name entry window and confirms it.</summary>
     internal static void EnterName(string name)
@@ -50,7 +50,7 @@ public class PlayerTests
     public void APlayerWithoutANameEntersOneThatTheAvatarShowsAndTheServerGets()
     {
         World.Reset();
-        LoadedGame.Extend("NameEntryWindow", NameEntryWindow);
+        LoadedGame.Extend("NameEntryWindow", NameEntryLayout);
         LoadedGame.Load();
         GameObject window = CommonUi.Instance.ShowNameEntryWindow(); // as the start does for a player without a name
         Assert.Equal("Choose your name", window.transform.Find("Title").GetComponent<TextMeshProUGUI>().text);
@@ -58,7 +58,6 @@ public class PlayerTests
         int renames = Count("POST /client/renamePlayer");
         EnterName(" Orion ");
         World.RunUntil(() => Count("POST /client/renamePlayer") > renames);
-        World.Frames(5);
 
         Assert.False(window.activeSelf);
         Assert.Equal("Orion", PlayerDataManager.Instance.PlayerName);
