@@ -6,9 +6,6 @@ using Xunit;
 
 public class PlayerTests
 {
-    /// <summary>The name entry window's prefab (CommonUi.nameEntryWindowPrefab) as the editor holds it.</summary>
-    internal const string NameEntryLayout = ".:NameEntryWindow Title:TMP NameEntryBox:InputField NameEntryBox/Placeholder:TMP ConfirmButton:TitanButton ConfirmButton/Text:TMP";
-
     /// <summary>Types the name into the open name entry window and confirms it.</summary>
     internal static void EnterName(string name)
     {
@@ -50,7 +47,6 @@ public class PlayerTests
     public void APlayerWithoutANameEntersOneThatTheAvatarShowsAndTheServerGets()
     {
         World.Reset();
-        LoadedGame.Extend("NameEntryWindow", NameEntryLayout);
         LoadedGame.Load();
         GameObject window = CommonUi.Instance.ShowNameEntryWindow(); // as the start does for a player without a name
         Assert.Equal("Choose your name", window.transform.Find("Title").GetComponent<TextMeshProUGUI>().text);

@@ -56,7 +56,6 @@ public class TutorialTests
     public void TheSecondBuildEndsOnceThePlayerHasEnteredAName()
     {
         World.Reset();
-        LoadedGame.Extend("NameEntryWindow", PlayerTests.NameEntryLayout);
         // What the prefabs hold that the tutorial's teardown unlocks.
         LoadedGame.Extend("FightUi", "RetreatButton:Image");
         LoadedGame.Extend("RoomInfoPanel", "Window/Common/CloseButton");
