@@ -1456,9 +1456,7 @@ public class PlayerDataManager : MonoBehaviour {
     }
 
     private IEnumerator claimLoyaltyCardRewardInternal() {
-        // The card object itself, not its id, is formatted into the url, so the request path
-        // depends on the card's ToString.
-        string url = string.Format( Properties.instance.urls.client.claimLoyaltyCardReward, CurrentLoyaltyCard );
+        string url = string.Format( Properties.instance.urls.client.claimLoyaltyCardReward, CurrentLoyaltyCard.titanId );
 
         var request = new TitanWWW( url );
         yield return CommunicationUtils.Instance.WaitForRequest( request );
