@@ -36,7 +36,7 @@ namespace UnityEngine
             Time.unscaledDeltaTime = deltaTime;
             Time.unscaledTime += deltaTime;
             Time.deltaTime = deltaTime * Time.timeScale;
-            Time.time += Time.deltaTime;
+            Time.running += Time.deltaTime;
 
             foreach (Action action in frameStartActions.ToArray())
             {

@@ -7,8 +7,10 @@ namespace UnityEngine
     {
         private static readonly Stopwatch clock = Stopwatch.StartNew();
         private static float scale = 1f;
+        // The running game time: a float sum stops moving once a slow-motion frame is below half its step (past ~512 s at 0.001).
+        internal static double running;
 
-        public static float time { get; internal set; }
+        public static float time { get { return (float)running; } }
         public static float deltaTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }

@@ -95,6 +95,8 @@ public class FightTests
     [Fact]
     public void AFallenBridgeOffersARevivePaidInGemsThatHealsEveryRoomByHalfAndCostsDoubleTheNextTime()
     {
+        // Far along in game time, where the slow motion before the panel still moves the clock.
+        World.Frames(1, 1000);
         StartBattle();
         Ship player = SceneController.Instance.PlayerShip;
         FightRoom bridge = player.Bridge.FightRoom, laser = RoomOf(player, RoomType.LASER);
