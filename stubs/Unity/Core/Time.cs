@@ -7,7 +7,8 @@ namespace UnityEngine
     {
         private static readonly Stopwatch clock = Stopwatch.StartNew();
         private static float scale = 1f;
-        // The running game time: a float sum stops moving once a slow-motion frame is below half its step (past ~512 s at 0.001).
+        // The running game time, in a double: a float sum stops moving once a slow-motion frame is
+        // below half its step (past ~512 s at a time scale of 0.001).
         internal static double running;
 
         public static float time { get { return (float)running; } }
