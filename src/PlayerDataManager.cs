@@ -1419,7 +1419,8 @@ public class PlayerDataManager : MonoBehaviour {
     }
 
     private IEnumerator claimLoyaltyCardInternal() {
-        GameSettings.LoyaltyCardParameter loyaltyCardParams = GameSettingsManager.Instance.GameSettings.loyaltyCardSettings[ CurrentLoyaltyCard.titanId ];
+        string titanId = CurrentLoyaltyCard.titanId;
+        GameSettings.LoyaltyCardParameter loyaltyCardParams = GameSettingsManager.Instance.GameSettings.loyaltyCardSettings[ titanId ];
         WinLootLocal( loyaltyCardParams.dailyReward.ConvertToLoot(), CurrencySource.LOYALTY_CARD );
 
         setLoyaltyCardToClaimed();
@@ -1436,7 +1437,7 @@ public class PlayerDataManager : MonoBehaviour {
             setLoyaltyCardToClaimed();
         }
 
-        StartCoroutine( claimLoyaltyCardRewardInternal() );
+        StartCoroutine( claimLoyaltyCardRewardInternal( titanId ) );
     }
 
     private void setLoyaltyCardToClaimed() {
@@ -1455,8 +1456,8 @@ public class PlayerDataManager : MonoBehaviour {
         ResourcesPanel.Instance.UpdateLoyaltyCardButtons();
     }
 
-    private IEnumerator claimLoyaltyCardRewardInternal() {
-        string url = string.Format( Properties.instance.urls.client.claimLoyaltyCardReward, CurrentLoyaltyCard.titanId );
+    private IEnumerator claimLoyaltyCardRewardInternal( string titanId ) {
+        string url = string.Format( Properties.instance.urls.client.claimLoyaltyCardReward, titanId );
 
         var request = new TitanWWW( url );
         yield return CommunicationUtils.Instance.WaitForRequest( request );
