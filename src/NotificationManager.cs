@@ -153,6 +153,10 @@ public class NotificationManager : TimedScript
 
 	public void SetFreeNormalGachaRollNotification()
 	{
+		var availableAt = PlayerDataManager.Instance.LatestNormalGachaRoll.AddSeconds(GameSettingsManager.Instance.GameSettings.gacha.normalFreeRollCooldown);
+		var message = LocalizationController.instance.Localize("NOTIFICATION_FREE_STANDARD_GACHA_ROLL_AVAILABLE");
+
+		FireNotification(message, notificationTitle, availableAt.ToLocalTime(), NotificationType.FREE_STANDARD_GACHA_ROLL_AVAILABLE);
 	}
 
 	/// <summary>

@@ -1,3 +1,4 @@
+using Area730.Notifications;
 using UnityEngine;
 using Xunit;
 
@@ -33,6 +34,26 @@ public class GachaTests
         Assert.Contains("GET /client/gacha?type=premium&multi=single&payment=gems", World.Server.Requests);
         Assert.Equal(gems - 100, PlayerDataManager.Instance.CurrencyBag.gems);
         Assert.Contains(HeroSelectionLine.Instance.HeroInventory, h => h.GetHeroId() == "hero-won");
+    }
+
+    [Fact]
+    public void AFreeNormalDrawSchedulesTheNoticeOfTheNextFreeOneAtTheCooldownsEnd()
+    {
+        World.Reset();
+        LoadedGame.Load();
+        // The start's last free normal draw was an hour ago: a day later the next is free.
+        TitanTime.SetServerTime(System.DateTime.UtcNow.AddDays(1));
+        SceneController.Instance.SwitchToGachaScene();
+        World.RunUntil(() => !SceneController.Instance.LoadingScene);
+
+        GachaUi.Instance.GachaSelectionInstance.NormalGachaClicked();
+        GachaUi.Instance.GachaPreviewInstance.SingleClicked();
+        World.RunUntil(() => PlayerPrefs.HasKey("FREE_STANDARD_GACHA_ROLL_AVAILABLE-ID"));
+
+        Assert.Contains("GET /client/gacha?type=normal&multi=single&payment=free", World.Server.Requests);
+        Notification notice = AndroidNotifications.Scheduled[PlayerPrefs.GetInt("FREE_STANDARD_GACHA_ROLL_AVAILABLE-ID")];
+        Assert.InRange(notice.delay, 86400000 + 29000, 86400000 + 30000);
+        Assert.Equal(LocalizationController.instance.Localize("NOTIFICATION_FREE_STANDARD_GACHA_ROLL_AVAILABLE"), notice.body);
     }
 
     [Theory]
