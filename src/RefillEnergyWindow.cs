@@ -59,8 +59,11 @@ public class RefillEnergyWindow : MonoBehaviour
         var missingEnergy = SceneController.Instance.PlayerShip.BuildShip.GetTotalStorageCapacity(RoomType.URANIUM_STORAGE) - PlayerDataManager.Instance.Uranium;
         var missingEnergyInPremium = GameSettingsManager.Instance.ConvertUraniumToPremium(missingEnergy);
 
+        if (!PlayerDataManager.Instance.PayLocal(new CurrencyBag { gems = missingEnergyInPremium }, CurrencySink.BATTLE_ENERGY_REFILL))
+        {
+            return;
+        }
         PlayerDataManager.Instance.WinResourcesLocal(new CurrencyBag { uranium = missingEnergy }, CurrencySource.BATTLE_ENERGY_REFILL);
-        PlayerDataManager.Instance.PayLocal(new CurrencyBag { gems = missingEnergyInPremium }, CurrencySink.BATTLE_ENERGY_REFILL);
 
         if (SceneController.Instance.CurrentLocation != null && SceneController.Instance.CurrentLocation.IsExpedition())
         {

@@ -28,4 +28,18 @@ public class AdTests
         Assert.False(watched);
         Assert.False(AdManager.Instance.AdInProgress);
     }
+
+    [Fact]
+    public void RefillingEnergyWithTooFewGemsRefillsNothingAndKeepsTheGems()
+    {
+        World.Reset();
+        LoadedGame.Load();
+        PlayerDataManager.Instance.CurrencyBag.gems = 1;
+        int uranium = PlayerDataManager.Instance.Uranium;
+        Assert.True(GameSettingsManager.Instance.ConvertUraniumToPremium(SceneController.Instance.PlayerShip.BuildShip.GetTotalStorageCapacity(RoomType.URANIUM_STORAGE) - uranium) > 1);
+
+        RefillEnergyWindow.Instance.RefillWithGemsClicked();
+
+        Assert.Equal(new[] { 1, uranium }, new[] { PlayerDataManager.Instance.CurrencyBag.gems, PlayerDataManager.Instance.Uranium });
+    }
 }
