@@ -84,6 +84,12 @@ public class IapController : MonoBehaviour, IStoreListener
         // Set before the loading wheel closes the shop, so the shop keeps its purchase callback.
         PurchaseInProgress = true;
         CommonUi.Instance.ToggleServerRequestLoadingWheel(true, true, true);
+        // The debug menu's "Fail All Purchases" ends each purchase as failed before the store.
+        if (DebugMenu.failAllPurchases)
+        {
+            OnPurchaseFailed(null, PurchaseFailureReason.PaymentDeclined);
+            return;
+        }
         storeController.InitiatePurchase(productIds[titanId]);
     }
 

@@ -1,6 +1,7 @@
-// Stand-in for Unity IAP (UnityEngine.Purchasing): the store initializes, but every purchase answers unpaid (failed) at the next frame; only a test's call to UnityPurchasing.TestCompletePendingPurchaseAsPaid makes one paid.
+// Stand-in for Unity IAP (UnityEngine.Purchasing): the store initializes with each product priced in US dollars by its order of registration (0.99, 1.99, 2.99, ...), but every purchase answers unpaid (failed) at the next frame; only a test's call to UnityPurchasing.TestCompletePendingPurchaseAsPaid makes one paid.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace UnityEngine.Purchasing
@@ -27,17 +28,27 @@ namespace UnityEngine.Purchasing
 
     public class ProductMetadata
     {
-        public string localizedPriceString { get; } = "";
-        public string isoCurrencyCode { get; } = "";
+        internal ProductMetadata(decimal price)
+        {
+            localizedPrice = price;
+            localizedPriceString = "$" + price.ToString("0.00", CultureInfo.InvariantCulture);
+        }
+
+        public string localizedPriceString { get; }
+        public string isoCurrencyCode { get; } = "USD";
         public decimal localizedPrice { get; }
     }
 
     public class Product
     {
-        internal Product(ProductDefinition definition) { this.definition = definition; }
+        internal Product(ProductDefinition definition, decimal price)
+        {
+            this.definition = definition;
+            metadata = new ProductMetadata(price);
+        }
 
         public ProductDefinition definition { get; }
-        public ProductMetadata metadata { get; } = new ProductMetadata();
+        public ProductMetadata metadata { get; }
         public string transactionID { get; internal set; }
         public string receipt { get; internal set; }
         public bool hasReceipt { get { return receipt != null; } }
@@ -105,7 +116,7 @@ namespace UnityEngine.Purchasing
         {
             listener = storeListener;
             pending = null;
-            var store = new Store(new ProductCollection(builder.definitions.Select(d => new Product(d)).ToArray()));
+            var store = new Store(new ProductCollection(builder.definitions.Select((d, i) => new Product(d, 0.99m + i)).ToArray()));
             EngineHost.AtNextFrameStart(() => listener.OnInitialized(store, store));
         }
 

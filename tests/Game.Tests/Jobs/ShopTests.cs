@@ -24,6 +24,8 @@ public class ShopTests
     {
         LoadWithShop();
         TitanButton medium = PremiumShopMenu.Instance.transform.Find("Content/Gems/gems_medium").GetComponent<TitanButton>();
+        // The billing store's price of the second product registered.
+        Assert.Equal("$1.99", medium.transform.Find("Price").GetComponent<TMPro.TextMeshProUGUI>().text);
 
         medium.onClick.Invoke();
         Assert.True(IapController.Instance.PurchaseInProgress);
@@ -39,6 +41,24 @@ public class ShopTests
         World.RunUntil(() => !IapController.Instance.PurchaseInProgress);
         Assert.True(AllianceTests.Sent("POST /client/iapPurchase"));
         Assert.Equal(before + 1, syncs());
+    }
+
+    [Fact]
+    public void WhileTheDebugMenuFailsAllPurchasesAPackEndsFailedBeforeTheStore()
+    {
+        LoadWithShop();
+        DebugMenu.failAllPurchases = true;
+        try
+        {
+            PremiumShopMenu.Instance.transform.Find("Content/Gems/gems_small").GetComponent<TitanButton>().onClick.Invoke();
+            Assert.False(IapController.Instance.PurchaseInProgress);
+            Assert.False(UnityPurchasing.TestCompletePendingPurchaseAsPaid());
+        }
+        finally
+        {
+            DebugMenu.failAllPurchases = false;
+        }
+        Assert.Equal(500, PlayerDataManager.Instance.Premium);
     }
 
     [Fact]
