@@ -889,12 +889,13 @@ public class PlayerDataManager : MonoBehaviour {
 
     /// <summary>Pays the current special offer price locally and buys the offer on the server.</summary>
     public void BuyCurrentSpecialOffer() {
-        // Only the gem part of the offer price is charged locally. The payment result is not
-        // checked before the server purchase starts.
+        // Only the gem part of the offer price is charged locally; the server purchase starts only
+        // once it is paid.
         var cost = new CurrencyBag { gems = playerData.specialOffer.cost.gems };
 
-        PayLocal( cost, CurrencySink.PURCHASEPACK );
-        StartCoroutine( BuyCurrentSpecialOfferInternal( cost ) );
+        if( PayLocal( cost, CurrencySink.PURCHASEPACK ) ) {
+            StartCoroutine( BuyCurrentSpecialOfferInternal( cost ) );
+        }
     }
     
     /// <summary>Trigger the actual buy offer method on the server.</summary>

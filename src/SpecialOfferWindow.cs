@@ -165,6 +165,13 @@ public class SpecialOfferWindow : TimedScript
             CommonUi.Instance.CloseAllOverlays();
             PremiumShopMenu.Instance.OpenTab(PremiumShopMenu.ShopTab.GEMS, "organic", null);
         }
+        // A pack priced in gems is no store product: the player pays the gems and the server
+        // grants it.
+        else if (this.offer.offerCategory == OfferCategory.NON_MONEY_PACK)
+        {
+            PlayerDataManager.Instance.BuyCurrentSpecialOffer();
+            this.CloseClicked();
+        }
         else
             IapController.Instance.Purchase(this.offer.titanId, null);
     }

@@ -44,6 +44,24 @@ public class ShopTests
     }
 
     [Fact]
+    public void AGemPricedOfferIsPaidInGemsAndBoughtFromTheServerWhichGrantsItsHero()
+    {
+        LoadedGame.Extend("SpecialOfferWindow", "PackName:TMP Description:TMP Title/Text:TMP TimeLeftPanel/Label:TMP Badge/OldPrice:TMP Badge/Amount:TMP Badge/DiscountLabel:TMP BuyButton/Text:TMP");
+        LoadedGame.Extend("SpecialOfferLabel", ".:TMP Bonus");
+        World.Reset();
+        LoadedGame.Load();
+        SceneController.Instance.TriggerSpecialOfferEvent();
+        World.RunUntil(() => SpecialOfferWindow.Instance.gameObject.activeInHierarchy);
+        Assert.Equal("150", SpecialOfferWindow.Instance.transform.Find("BuyButton/Text").GetComponent<TMPro.TextMeshProUGUI>().text);
+
+        SpecialOfferWindow.Instance.PremiumPackageClicked();
+
+        Assert.Equal(350, PlayerDataManager.Instance.Premium);
+        World.RunUntil(() => HeroSelectionLine.Instance.HeroInventory.Exists(h => h.GetHeroId() == "hero-offer"));
+        Assert.True(AllianceTests.Sent("GET /client/buySpecialOffer"));
+    }
+
+    [Fact]
     public void WhileTheDebugMenuFailsAllPurchasesAPackEndsFailedBeforeTheStore()
     {
         LoadWithShop();
