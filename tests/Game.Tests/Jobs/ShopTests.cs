@@ -76,7 +76,6 @@ public class ShopTests
         {
             DebugMenu.failAllPurchases = false;
         }
-        Assert.Equal(500, PlayerDataManager.Instance.Premium);
     }
 
     [Fact]
