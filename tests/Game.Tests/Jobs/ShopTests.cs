@@ -24,6 +24,8 @@ public class ShopTests
     {
         LoadWithShop();
         TitanButton medium = PremiumShopMenu.Instance.transform.Find("Content/Gems/gems_medium").GetComponent<TitanButton>();
+        // The billing store's price of the second product registered.
+        Assert.Equal("$1.99", medium.transform.Find("Price").GetComponent<TMPro.TextMeshProUGUI>().text);
 
         medium.onClick.Invoke();
         Assert.True(IapController.Instance.PurchaseInProgress);
@@ -39,6 +41,41 @@ public class ShopTests
         World.RunUntil(() => !IapController.Instance.PurchaseInProgress);
         Assert.True(AllianceTests.Sent("POST /client/iapPurchase"));
         Assert.Equal(before + 1, syncs());
+    }
+
+    [Fact]
+    public void AGemPricedOfferIsPaidInGemsAndBoughtFromTheServerWhichGrantsItsHero()
+    {
+        LoadedGame.Extend("SpecialOfferWindow", "PackName:TMP Description:TMP Title/Text:TMP TimeLeftPanel/Label:TMP Badge/OldPrice:TMP Badge/Amount:TMP Badge/DiscountLabel:TMP BuyButton/Text:TMP");
+        LoadedGame.Extend("SpecialOfferLabel", ".:TMP Bonus");
+        World.Reset();
+        LoadedGame.Load();
+        SceneController.Instance.TriggerSpecialOfferEvent();
+        World.RunUntil(() => SpecialOfferWindow.Instance.gameObject.activeInHierarchy);
+        Assert.Equal("150", SpecialOfferWindow.Instance.transform.Find("BuyButton/Text").GetComponent<TMPro.TextMeshProUGUI>().text);
+
+        SpecialOfferWindow.Instance.PremiumPackageClicked();
+
+        Assert.Equal(350, PlayerDataManager.Instance.Premium);
+        World.RunUntil(() => HeroSelectionLine.Instance.HeroInventory.Exists(h => h.GetHeroId() == "hero-offer"));
+        Assert.True(AllianceTests.Sent("GET /client/buySpecialOffer"));
+    }
+
+    [Fact]
+    public void WhileTheDebugMenuFailsAllPurchasesAPackEndsFailedBeforeTheStore()
+    {
+        LoadWithShop();
+        DebugMenu.failAllPurchases = true;
+        try
+        {
+            PremiumShopMenu.Instance.transform.Find("Content/Gems/gems_small").GetComponent<TitanButton>().onClick.Invoke();
+            Assert.False(IapController.Instance.PurchaseInProgress);
+            Assert.False(UnityPurchasing.TestCompletePendingPurchaseAsPaid());
+        }
+        finally
+        {
+            DebugMenu.failAllPurchases = false;
+        }
     }
 
     [Fact]
