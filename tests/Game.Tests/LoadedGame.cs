@@ -125,6 +125,7 @@ public static class LoadedGame
         ["GemMeterWindow"] = "-",
         ["HeroSelectionLine"] = ".:ScrollRect Content/Grid/InventoryLimit/SlotsText:TMP Content/Grid/InventoryLimit/AddSlotsButton/Text:TMP Content/Grid/InventoryLimit/CurrencyPanel:CostDisplay Content/Grid/InventoryLimitPlaceholder1 Content/Grid/InventoryLimitPlaceholder2",
         ["SocialHelpWindow"] = "FriendsContainer/ScrollRect/Content/Grid",
+        ["LoyaltyCardInfoWindow"] = "Title:TMP Description:TMP BuyButton:TitanButton BuyButton/Text:TMP",
         ["NameEntryWindow"] = ".:NameEntryWindow Title:TMP NameEntryBox:InputField NameEntryBox/Placeholder:TMP ConfirmButton:TitanButton ConfirmButton/Text:TMP",
     };
 
