@@ -18,21 +18,24 @@ public static class LoadedGame
     /// entry "path:Component,Component" (path "." is the object itself, "~" a space; "path@Name"
     /// adds the layout Name there), "path/field=value" or "path/Component.field=value" for what the
     /// Inspector sets (a number, true/false, an enum name, {json} for a serializable class, @Name for the prefab of that name, else
-    /// a path), and "-" for a prefab saved inactive. Fields named ...Prefab left unset get the
+    /// a path; "a,b" for an array), and "-" for a prefab saved inactive. Fields named ...Prefab left unset get the
     /// prefab named after their type (or, for an engine type, after the field:
     /// weeklyCalendarDayPrefab gets WeeklyCalendarDay); asset fields get Resources' placeholder.
-    /// A scene's layout is named after it in lower case ("build"); add the ones a test needs.
+    /// A scene's layout is named after it in lower case ("build").
     /// </summary>
     public static readonly Dictionary<string, string> Layouts = new Dictionary<string, string>
     {
         ["Common"] = ".:OnScreenLog Camera~UI:Camera ErrorCanvas:ErrorCanvas Managers:StarmapManager,AchievementsDataManager,Analytics,AdManager,NotificationManager,MusicManager,IapController,GooglePlayManager,ObjectPoolManager,MonetizationManager,ShipIconRenderer,Adjust Managers/adjust=Managers " +
-            "UiCanvas:Canvas,CommonUi,AudioSource UiCanvas/OverlayContainer UiCanvas/OverlayFadeOut:TitanButton UiCanvas/FloaterContainer UiCanvas/Messages:MessageSystem UiCanvas/Messages/maxMessages=3 UiCanvas/Messages/durationBeforeFadeOut=3 UiCanvas/Messages/durationFadeOut=1 UiCanvas/Dialog@Dialog " +
+            "UiCanvas:Canvas,CommonUi,AudioSource UiCanvas/OverlayContainer UiCanvas/OverlayFadeOut:TitanButton,CanvasGroup UiCanvas/FloaterContainer UiCanvas/Messages:MessageSystem UiCanvas/Messages/maxMessages=3 UiCanvas/Messages/durationBeforeFadeOut=3 UiCanvas/Messages/durationFadeOut=1 UiCanvas/Dialog@Dialog " +
             "UiCanvas/LoadingScreen:LoadingScreenFade UiCanvas/LoadingScreen/LoadingBar:Slider UiCanvas/LoadingScreen/LoadingBar/Percentage:TMP UiCanvas/LoadingScreen/Tooltip/Text:TMP " +
-            "PlayerShip:Ship,BuildShip,FightShip PlayerShip/isPlayer=true PlayerShip/FightShip.enabled=false EnemyShip:Ship,BuildShip,FightShip EnemyShip/FightShip.enabled=false " +
+            "PlayerShip:Ship,BuildShip,FightShip,Animator PlayerShip/isPlayer=true PlayerShip/FightShip.enabled=false EnemyShip:Ship,BuildShip,FightShip,Animator,FightAi EnemyShip/FightAi.enabled=false EnemyShip/FightShip.enabled=false " +
             "room=@Room corridor=@Corridor crewHero=@CrewHero crewPatroller=@CrewPatroller " +
-            "Managers/eventLocationID=EVENT_LOCATION Managers/eventRegionID=region-deep Managers/leagueFakeRegionID=region-home Managers/allianceWarFakeRegionID=region-home Managers/allianceWarFakeLocationID=WAR_LOCATION",
+            "Managers/eventLocationID=EVENT_LOCATION Managers/eventRegionID=region-deep Managers/leagueFakeRegionID=region-home Managers/allianceWarFakeRegionID=region-home Managers/allianceWarFakeLocationID=WAR_LOCATION " +
+            "UiCanvas/WorldFloaters UiCanvas/worldFloaterContainer=UiCanvas/WorldFloaters UiCanvas/Canvas.worldCamera=Camera~UI UiCanvas/rewardSource=UiCanvas UiCanvas/ConfirmFusionPanel:ConfirmFusionPanel UiCanvas/ConfirmFusionPanel/BubbleLeft/Title:TMP UiCanvas/ConfirmFusionPanel/BubbleLeft/Text:TMP UiCanvas/ConfirmFusionPanel/BubbleLeft/ConfirmButton/Text:TMP UiCanvas/ConfirmFusionPanel/BubbleLeft/CancelButton/Text:TMP " +
+            "Tutorial@Tutorial DebugCanvas/DebugMenu@DebugMenu DebugCanvas/FpsPanel maxGameLength=180 FightBackgrounds/Nebula Main~Camera/fightBackgrounds=FightBackgrounds/Nebula " +
+            "Main~Camera/releasedSpeed=5 Main~Camera/sceneParameters={scenes:['BUILD'],sceneParameters:[{shipTypes:['GUNSHIP'],defaultPositions:[{x:0,y:30,z:-20}],minMaxZoom:{x:10,y:40},rotation:{x:60,y:0,z:0}}]}",
         ["Dialog"] = ".:DialogController,Image,TitanButton CharacterLeft:Image CharacterRight:Image BubbleLeft:Image BubbleLeft/Text:TMP BubbleRight:Image BubbleRight/Text:TMP",
-        ["build"] = "RampPosition CargoContainerCoins:Cargo,AudioSource CargoContainerCoins/CargoContainer CargoContainerCoins/type=COINS",
+        ["build"] = "RampPosition CargoContainerCoins:Cargo,AudioSource CargoContainerCoins/type=COINS CargoContainerCoins/CargoContainer:Animator CargoContainerCoins/collectionAnimation=CargoContainerCoins/CargoContainer",
         ["WorldFloater"] = "TitaniumFloater:Image UraniumFloater:Image CoinFloater:Image Container/Icon:Image Container/Mask/Portrait:Image Container/Elite Container/Legendary Glow:Image",
         ["Worker"] = ".:SkinnedMeshRenderer,Animator",
         ["ErrorWindow"] = ".:ErrorWindow Window/Text:TMP Window/Title:TMP Window/Button/Text:TMP",
@@ -42,7 +45,7 @@ public static class LoadedGame
         ["Model"] = ".:MeshRenderer",
         ["CeilingTile"] = ".:MeshRenderer",
         ["BuildGridTile"] = ".:MeshRenderer",
-        ["Room"] = ".:Room,BuildRoom,FightRoom,AudioSource Model BuildRoom.enabled=false FightRoom.enabled=false BuildRoom.xpEffect2X2=@XpEffect BuildRoom.xpEffect3X3=@XpEffect",
+        ["Room"] = ".:Room,BuildRoom,FightRoom,AudioSource Model BuildRoom.enabled=false FightRoom.enabled=false BuildRoom.xpEffect2X2=@XpEffect BuildRoom.xpEffect3X3=@XpEffect FightRoom.bridgeDestrutionEffect=@Explosion FightRoom.roomDestrutionEffect=@Explosion",
         ["UiFloater"] = "Build/ProgressBar:Slider Build/UpgradeIcon Build/Icon:Image Build/TimerText:TMP Build/TextFloater:TextFloater Build/TextFloater/Text:TMP",
         ["WorldFloaterBuild"] = "UpgradeFloater TitaniumFloater:Image CoinFloater:Image UraniumFloater:Image",
         ["WorldFloaterFight"] = "HealthBar:Slider",
@@ -57,10 +60,10 @@ public static class LoadedGame
             "HeroGameObject=Hero CurrencyGameObject=Currency weaponType=Hero/WeaponType starContainer=Hero/Stars heroPortrait=Hero/Portrait currencyPortrait=Currency/Portrait bottomText=Currency/Bottom topText=Currency/Top elite=Elite legendary=Legendary",
         ["WeeklyCalendarDay"] = "CalendarImage/DayText:TMP TodaysRewardBanner:Image claimed:Image Checkmark_animation",
         ["HealthBar"] = ".:ShipHealthBar FrontSlider:Slider Percentage:TMP PlayerName:TMP",
-        ["BuildUi"] = "- CommanderButton/Notification/Text:TMP MapButton/Notification:TMP GachaButton/TimerText:TMP GachaButton/Notification/Text:TMP BuildButton/Notification/Text:TMP World:BuildWorldInput",
-        ["BuildMenu"] = "Content/Ability Content/Operations Content/Resources TabLayout/AbilityTab/Notification/Text:TMP TabLayout/OperationsTab/Notification/Text:TMP TabLayout/ResourcesTab/Notification/Text:TMP TabLayout/ShopTab",
+        ["BuildUi"] = "- CommanderButton/Notification/Text:TMP MapButton/Notification:TMP GachaButton/TimerText:TMP GachaButton/Notification/Text:TMP BuildButton/Notification/Text:TMP World:BuildWorldInput MapButton:TitanButton CommanderButton:TitanButton GachaButton:TitanButton BuildButton:TitanButton",
+        ["BuildMenu"] = "Content/Ability Content/Operations Content/Resources TabLayout/AbilityTab/Notification/Text:TMP TabLayout/OperationsTab/Notification/Text:TMP TabLayout/ResourcesTab/Notification/Text:TMP TabLayout/ShopTab TabLayout/AbilityTab:Toggle TabLayout/OperationsTab:Toggle TabLayout/ResourcesTab:Toggle",
         ["BuildRoomButton"] = ".:TitanButton Title:TMP Visual:Image BuildTimeText:TMP CostContainer:CostDisplay SizeText:TMP Description:TMP Notification/Text:TMP UpgradeBridgePanel/Text:TMP",
-        ["EditRoomPanel"] = "Text:TMP Buttons/FinishButton/Cost:TMP Buttons/UpgradeButton Buttons/CancelButton Buttons/ArmoryButton Buttons/HeroButton Buttons/TechLabButton Buttons/RotateButton Buttons/StardustButton Buttons/AllianceButton Buttons/SocialHelp Buttons/CollectResourceButton:TitanButton",
+        ["EditRoomPanel"] = "Text:TMP Buttons/FinishButton:TitanButton Buttons/FinishButton/Cost:TMP Buttons/UpgradeButton:TitanButton Buttons/CancelButton:TitanButton Buttons/ArmoryButton:TitanButton Buttons/HeroButton:TitanButton Buttons/TechLabButton:TitanButton Buttons/RotateButton:TitanButton Buttons/StardustButton:TitanButton Buttons/AllianceButton:TitanButton Buttons/SocialHelp:TitanButton Buttons/CollectResourceButton:TitanButton Buttons/HeroButton/Mask/Image:Image Buttons/CollectResourceButton/ImageComplete:Image",
         ["ArmoryWindow"] = "Window/ResearchDetails/Common/Visual:Image Window/ResearchDetails/Common/Level:TMP Window/ResearchDetails/Common/UpgradeValues Window/ResearchDetails/Info/Description:TMP Window/ResearchDetails/Upgrade/UpgradeImpossible/Text:TMP Window/ResearchDetails/Upgrade/UpgradePossible/CoinPanel/Text:TMP Window/ResearchDetails/Upgrade/UpgradePossible/PremiumCurrencyPanel/Text:TMP Window/ResearchDetails/Upgrade/UpgradePossible/UpgradeNormalButton/Text:TMP Window/ResearchGrid/Grid",
         ["ArmoryButton"] = ".:TitanButton Icon:Image InfoButton:TitanButton Background:Image Cost:TMP Requirement:TMP",
         ["UpgradeLine"] = "ValueName:TMP CurrentValue:TMP UpgradeValue:TMP Icon:Image",
@@ -68,7 +71,7 @@ public static class LoadedGame
         ["ModuleButton"] = ".:TitanButton Visual:Image Title:TMP Description:TMP EffectText:TMP EffectText/Icon:Image BuildTimeText:TMP SizeText:TMP CantBuildPanel/Text:TMP CostContainer InfoButton:TitanButton",
         ["TechLabWindow"] = "- Window/MainContainer/GridContainer/Grid Window/FuseContainer/FuseArrowContainer Window/MainContainer/GridContainer:ScrollRect Window/MainContainer/Text:TMP Window/MainContainer/StardustIcon/Amount:TMP Window/DetailsContainer/Description:TMP Window/DetailsContainer/ModuleName:TMP Window/DetailsContainer/Stats Window/DetailsContainer/ModuleIcon:Image",
         ["RoomInfoPanel"] = "Window/Common/RoomType:TMP Window/Common/RoomLevel:TMP Window/Common/Visual:Image Window/Common/ArrowLeft Window/Common/ArrowRight Window/Upgrade/UpgradeValues Window/Upgrade/UpgradePossible/UpgradeNormalButton:TitanButton Window/Upgrade/UpgradePossible/UpgradeInstantButton:TitanButton Window/Upgrade/UpgradePossible/CostContainer:CostDisplay Window/Upgrade/UpgradePossible/InstantCostContainer:CostDisplay Window/Upgrade/UpgradeImpossible/Text:TMP Window/Info/Stats Window/Info/Description:TMP " +
-            "Window/Upgrade/UpgradePossible/UpgradeNormalButton:Image Window/Upgrade/UpgradePossible/UpgradeNormalButton/Text:TMP Window/Upgrade/UpgradePossible/UpgradeInstantButton:Image Window/Upgrade/UpgradePossible/UpgradeInstantButton/Text:TMP Window/Upgrade/UpgradeValues/Bridge/Stats Window/Upgrade/UpgradeValues/Bridge/NewRooms Window/Upgrade/UpgradeValues/Bridge/Text Window/Upgrade/UpgradeValues/Other Window/Upgrade/UpgradeValues/Text",
+            "Window/Upgrade/UpgradePossible/UpgradeNormalButton:Image Window/Upgrade/UpgradePossible/UpgradeNormalButton/Text:TMP Window/Upgrade/UpgradePossible/UpgradeInstantButton:Image Window/Upgrade/UpgradePossible/UpgradeInstantButton/Text:TMP Window/Upgrade/UpgradeValues/Bridge/Stats Window/Upgrade/UpgradeValues/Bridge/NewRooms Window/Upgrade/UpgradeValues/Bridge/Text Window/Upgrade/UpgradeValues/Other Window/Upgrade/UpgradeValues/Text Window/Common/CloseButton Window/Info/Text",
         ["ChestsRewardWindow"] = "Window/GoToStarmapButton/Text:TMP Window/Title:TMP Window/GridContainer/Content/Rewards:LootDisplayContainer",
         ["ConfirmPremiumPanel"] = ".:DialogLikeWindow BubbleLeft/GoToShopButton/Text:TMP BubbleLeft/Title:TMP BubbleLeft/TextContainer/Text:TMP BubbleLeft/PayPremiumButton/Image:Image BubbleLeft/PayPremiumButton/Text:TMP BubbleLeft/TextContainer/MissingResourcesContainer",
         ["BusyBuilderPanel"] = "GoToShopButton/Text:TMP Title:TMP Text:TMP PayPremiumButton/Text:TMP BuyBuilderButton/Text:TMP",
@@ -79,31 +82,35 @@ public static class LoadedGame
             "EvolutionContainer/Grid/MaxHeroLevel/BottomLabel:TMP EvolutionContainer/Grid/MaxHeroLevel/TopLabel:TMP EvolutionContainer/Grid/Strength/BottomLabel:TMP EvolutionContainer/Grid/Strength/TopLabel:TMP EvolutionContainer/Grid/MaxTraitLevel/BottomLabel:TMP EvolutionContainer/Grid/MaxTraitLevel/TopLabel:TMP EvolutionContainer/EvolutionButton:TitanButton EvolutionContainer/EvolutionButton/Text:TMP EvolutionContainer/EvolutionButton/Stars:StarContainer EvolutionContainer/Cost:CostDisplay " +
             "SellContainer/Text:TMP SellContainer/Title:TMP SellContainer/ReturnTitle:TMP SellContainer/SellButton:TitanButton SellContainer/SellButton/Text:TMP SellContainer/RewardPanel/Content/Grid:LootDisplayContainer",
         ["ChestUIWindow"] = "ChestUI/StandardUI/Text:TMP ChestUI/StandardUI/OpenButton/Text:TMP ChestUI/StandardUI/Image/Title:TMP ChestUI/StandardUI/Image/Text:TMP ChestUI/PremiumUI/Text:TMP ChestUI/PremiumUI/Image/Title:TMP ChestUI/PremiumUI/SkipButton/Text:TMP ChestUI/PremiumUI/OpenButtonGems/Content/Text:TMP ChestUI/PremiumUI/OpenButtonGems/Content/Cost/Amount:TMP RewardReveal",
-        ["FightUi"] = "- AbilityPanel PremiumAbilityPanel FightWorldInput PlayerHealthBar@HealthBar EnemyHealthBar@HealthBar PlayerShieldBar@HealthBar EnemyShieldBar@HealthBar TimerPanel:TMP PreparationPhaseCounter:TMP BattleStartsInText:TMP RetreatButton:TitanButton RetreatButton/Text:TMP",
-        ["EndgamePanel"] = ".:Animation VictoryHeader/Text:TMP DefeatTitle:TMP Other:TitanButton Other/RewardPanel/Content:LootDisplayContainer Other/CommanderPanel Other/OpenTreasureButton:TitanButton Other/OpenTreasureButton/Text:TMP Other/OpenTreasureButton/TimerText:TMP Other/OpenTreasureButton/WatchAdText:TMP Other/GoToStarmapButton:TitanButton Other/GoToStarmapButton/Text:TMP",
-        ["DefeatScreen"] = "Window/Title:TMP Window/GoToStarmapButton:TitanButton",
+        ["FightUi"] = "- .:CanvasGroup,AudioSource AbilityPanel PremiumAbilityPanel FightWorldInput:FightWorldInput PlayerHealthBar@HealthBar EnemyHealthBar@HealthBar PlayerShieldBar@HealthBar EnemyShieldBar@HealthBar TimerPanel:TMP PreparationPhaseCounter:TMP BattleStartsInText:TMP RetreatButton:TitanButton,Image RetreatButton/Text:TMP RetreatButton/targetGraphic=RetreatButton defeatSound=.",
+        ["EndgamePanel"] = ".:Animation,AudioSource VictoryHeader:Animation VictoryHeader/Text:TMP DefeatTitle:TMP Other:TitanButton Other/RewardPanel/Content:LootDisplayContainer Other/CommanderPanel Other/OpenTreasureButton:TitanButton Other/OpenTreasureButton/Text:TMP Other/OpenTreasureButton/TimerText:TMP Other/OpenTreasureButton/WatchAdText:TMP Other/GoToStarmapButton:TitanButton Other/GoToStarmapButton/Text:TMP endGameSource=. Animation.clip=Victory",
+        ["DefeatScreen"] = "Window/Title:TMP Window/GoToStarmapButton:TitanButton Window/Tips/Tip@Tip tipPrefab=Window/Tips/Tip",
         ["Tip"] = "Image:Image Title:TMP Text:TMP",
-        ["FightHeroSelectionUI"] = ".:CanvasGroup AttackButton:TitanButton AttackButton/Icon/Price:TMP Player/ExpeditionRulesContainer:ExpeditionRulesContainer Player/HeroGrid:GridLayoutGroup Player/NameText:TMP Player/Level:Image Player/Level/Text:TMP Player/PowerText:TMP Enemy/HeroGrid:GridLayoutGroup Enemy/NameText:TMP Enemy/Level:Image Enemy/Level/Text:TMP Enemy/PowerIcon/PowerText:TMP HomeButton/ShipIcon:RawImage StarmapButton",
-        ["StarmapUi"] = "HomeButton/ShipIcon:RawImage",
-        ["ExpeditionWindow"] = "Window/DefaultPanel Window/InfoPanel/Rules Window/Title:TMP",
+        ["FightHeroSelectionUI"] = ".:CanvasGroup,ScoutWorldInput AttackButton:TitanButton AttackButton/Icon/Price:TMP Player/ExpeditionRulesContainer:ExpeditionRulesContainer Player/HeroGrid:GridLayoutGroup Player/NameText:TMP Player/Level:Image Player/Level/Text:TMP Player/PowerText:TMP Enemy/HeroGrid:GridLayoutGroup Enemy/NameText:TMP Enemy/Level:Image Enemy/Level/Text:TMP Enemy/PowerIcon/PowerText:TMP HomeButton/ShipIcon:RawImage StarmapButton:TitanButton",
+        ["StarmapUi"] = "HomeButton/ShipIcon:RawImage HomeButton:TitanButton",
+        ["ExpeditionWindow"] = "Window/DefaultPanel Window/InfoPanel/Rules Window/Title:TMP " +
+            "Window/DefaultPanel/Description/Description:TMP Window/DefaultPanel/Description/Info~Button Window/DefaultPanel/Sidebar/Image:Image Window/DefaultPanel/Sidebar/Title:TMP " +
+            "Window/DefaultPanel/Sidebar/EnterButton/Text:TMP Window/DefaultPanel/Sidebar/ExpeditionLocked/Lock:TitanClickable Window/DefaultPanel/Sidebar/ExpeditionLocked/Text:TMP " +
+            "Window/DefaultPanel/Modifier/ModifierGrid:ExpeditionRulesContainer Window/DefaultPanel/Drops/DropsGrid:LootDisplayContainer",
         ["Rule"] = "Text:TMP",
-        ["ExpeditionUi"] = "World:StarmapWorldInput FloaterContainer NormalUI/ButtonContainer/ResetButton:TitanButton NormalUI/ButtonContainer/RewindPanel/Text:TMP NormalUI/EventTimer/Text:TMP RewardPanel/RewardContainer EventRewardPanel/Title:TMP EventRewardPanel/TokenSlider/Slider:Slider EventRewardPanel/TokenSlider/Text:TMP",
+        ["ExpeditionUi"] = "World:StarmapWorldInput FloaterContainer NormalUI/ButtonContainer/ResetButton:TitanButton NormalUI/ButtonContainer/RewindPanel/Text:TMP NormalUI/EventTimer/Text:TMP RewardPanel/RewardContainer EventRewardPanel/Title:TMP EventRewardPanel/TokenSlider/Slider:Slider EventRewardPanel/TokenSlider/Text:TMP locationFloaterPrefab=@ExpeditionFloater",
         ["ExpeditionResetWindow"] = "ScrollRect:ScrollRect ScrollRect/Content/Grid",
-        ["EventExpeditionRewardWindow"] = "Window/InfoPanel/Timer/Header:TMP Window/InfoPanel/Timer/TimerPanel/Text:TMP Window/InfoPanel/Description/Character:Image Window/ProgressPanel/Panel:Slider",
+        ["EventExpeditionRewardWindow"] = "Window/InfoPanel/Timer/Header:TMP Window/InfoPanel/Timer/TimerPanel/Text:TMP Window/InfoPanel/Description/Character:Image Window/ProgressPanel/Panel:Slider " +
+            "Window/RewardPanel/Grid/EventRewardTiersBox~(1)/Locked:TMP Window/RewardPanel/Grid/EventRewardTiersBox~(1)/Unlocked Window/RewardPanel/Grid/EventRewardTiersBox~(1)/LootDisplayContainer:LootDisplayContainer Window/RewardPanel/Grid/EventRewardTiersBox~(1)/RewardText:TMP Window/RewardPanel/Grid/EventRewardTiersBox~(1)/ProgressText:TMP Window/RewardPanel/Grid/EventRewardTiersBox~(2)/Locked:TMP Window/RewardPanel/Grid/EventRewardTiersBox~(2)/Unlocked Window/RewardPanel/Grid/EventRewardTiersBox~(2)/LootDisplayContainer:LootDisplayContainer Window/RewardPanel/Grid/EventRewardTiersBox~(2)/RewardText:TMP Window/RewardPanel/Grid/EventRewardTiersBox~(2)/ProgressText:TMP Window/RewardPanel/Grid/EventRewardTiersBox~(3)/Locked:TMP Window/RewardPanel/Grid/EventRewardTiersBox~(3)/Unlocked Window/RewardPanel/Grid/EventRewardTiersBox~(3)/LootDisplayContainer:LootDisplayContainer Window/RewardPanel/Grid/EventRewardTiersBox~(3)/RewardText:TMP Window/RewardPanel/Grid/EventRewardTiersBox~(3)/ProgressText:TMP",
         ["StageIndicator"] = ".:TitanButton ShipIcon:RawImage",
-        ["TreasureModelContainer"] = "TreasureChests:Animation TreasureChests/Lid",
-        ["RewardLine"] = "Icon:Image Value:TMP Bonus:TMP",
+        ["TreasureModelContainer"] = "TreasureChests:Animation,MeshRenderer TreasureChests/Lid:MeshRenderer",
+        ["RewardLine"] = ".:Image,TitanClickable Icon:Image Value:TMP Bonus:TMP",
         ["AllianceWarUi"] = "ScoreView Scoreboard/ScoreButton/ButtonText:TMP HomeButton/ShipIcon:RawImage World:AllianceWarWorldInput",
-        ["GachaUi"] = "PlayerTicketsPanel/NormalTickets/Text:TMP PlayerTicketsPanel/PremiumTickets/Text:TMP PlayerTicketsPanel/EventTickets/Text:TMP PremiumPanel/Text:TMP RewardRecap/Grid RewardRecap/MultiButton:TitanButton RewardRecap/MultiButton/GuaranteedText:TMP RewardRecap/MultiButton/Text:TMP RewardRecap/MultiCostPanel/Text:TMP RewardRecap/MultiCostPanel/Icon:Image AnimatedCard:GachaRewardPreviewCard SkipButton HomeButton/ShipIcon:RawImage HomeButton/Image:Image",
+        ["GachaUi"] = "PlayerTicketsPanel/NormalTickets/Text:TMP PlayerTicketsPanel/PremiumTickets/Text:TMP PlayerTicketsPanel/EventTickets/Text:TMP PremiumPanel/Text:TMP RewardRecap/Grid RewardRecap/MultiButton:TitanButton RewardRecap/MultiButton/GuaranteedText:TMP RewardRecap/MultiButton/Text:TMP RewardRecap/MultiCostPanel/Text:TMP RewardRecap/MultiCostPanel/Icon:Image AnimatedCard@GachaRewardPreviewCard SkipButton HomeButton:TitanButton HomeButton/ShipIcon:RawImage HomeButton/Image:Image .:AudioSource warpSound=. rewardSound=.",
         ["GachaSelection"] = "Grid/Normal/Text:TMP Grid/Normal/FreeGachaText:TMP Grid/Normal/Cost/Text:TMP Grid/Normal/Timer/Text:TMP Grid/Normal/Currency:Image Grid/Normal/Hero:Image Grid/Premium/Text:TMP Grid/Premium/FreeGachaText:TMP Grid/Premium/Cost/Text:TMP Grid/Premium/Cost/Icon:Image Grid/Premium/Timer/Text:TMP Grid/Premium/Currency:Image Grid/Premium/Hero:Image " +
             "Grid/Event:Image,TitanButton Grid/Event/ComingSoon Grid/Event/Text:TMP Grid/Event/Cost/Text:TMP Grid/Event/Cost/Icon:Image Grid/Event/Timer/Text:TMP Grid/Event/Currency:Image Grid/Event/Hero:Image " +
             "Grid/GachaShards/Gacha4/ProgressBar/FrontSlider:Slider Grid/GachaShards/Gacha4/ProgressBar/Percentage:TMP Grid/GachaShards/Gacha4/Stars:StarContainer Grid/GachaShards/Gacha4/claimHeroText:TMP Grid/GachaShards/Gacha4/guaranteedText:TMP Grid/GachaShards/Gacha5/ProgressBar/FrontSlider:Slider Grid/GachaShards/Gacha5/ProgressBar/Percentage:TMP Grid/GachaShards/Gacha5/Stars:StarContainer Grid/GachaShards/Gacha5/claimHeroText:TMP Grid/GachaShards/Gacha5/guaranteedText:TMP",
-        ["GachaPreviewWindow"] = "SingleCostPanel/Text:TMP SingleCostPanel/Icon:Image MultiCostPanel/Text:TMP MultiCostPanel/Icon:Image SingleButton:TitanButton SingleButton/Text:TMP MultiButton:TitanButton MultiButton/Text:TMP MultiButton/GuaranteedText:TMP Featured/StarContainer:StarContainer Featured/Hero:Image Featured/Elite Featured/Legendary Featured/Currency:Image Featured/Text:TMP Featured/Banner/Text:TMP ScrollView:ScrollRect ScrollView/Content/Grid:GridLayoutGroup",
+        ["GachaPreviewWindow"] = "SingleCostPanel/Text:TMP SingleCostPanel/Icon:Image MultiCostPanel/Text:TMP MultiCostPanel/Icon:Image SingleButton:TitanButton SingleButton/Text:TMP MultiButton:TitanButton MultiButton/Text:TMP MultiButton/GuaranteedText:TMP Featured/StarContainer:StarContainer Featured/Hero:Image Featured/Elite Featured/Legendary Featured/Currency:Image Featured/Text:TMP Featured/Banner/Text:TMP ScrollView:ScrollRect ScrollView/Content/Grid:GridLayoutGroup ScrollView/content=ScrollView/Content",
         ["ResourcesPanel"] = ".:AudioSource coinsFillSource=. gemsFillSource=. titaniumFillSource=. uraniumFillSource=. speed=5 loyaltyCardCollectionEffect=@CollectionEffect VerticalAlignment/BasicResources/CoinsPanel:TitanClickable VerticalAlignment/BasicResources/UraniumPanel:TitanClickable VerticalAlignment/BasicResources/TitaniumPanel:TitanClickable VerticalAlignment/BasicResources/CoinsPanel/Text:TMP VerticalAlignment/BasicResources/CoinsPanel/Slider:Slider VerticalAlignment/BasicResources/UraniumPanel/Text:TMP VerticalAlignment/BasicResources/UraniumPanel/TextWithVideoAd:TMP VerticalAlignment/BasicResources/UraniumPanel/VideoAdButton:TitanButton VerticalAlignment/BasicResources/UraniumPanel/Slider:Slider " +
-            "VerticalAlignment/BasicResources/TitaniumPanel/Text:TMP VerticalAlignment/BasicResources/TitaniumPanel/Slider:Slider VerticalAlignment/BasicResources/BuilderPanel/Text:TMP VerticalAlignment/Premium/PremiumPanel/Text:TMP VerticalAlignment/Premium/LoyaltyCardClaimButton/CollectEffectPosition VerticalAlignment/Premium/LoyaltyCardTimer:TitanClickable VerticalAlignment/Premium/LoyaltyCardTimer/Text:TMP VerticalAlignment/SpecialOffer/TimeText:TMP " +
+            "VerticalAlignment/BasicResources/TitaniumPanel/Text:TMP VerticalAlignment/BasicResources/TitaniumPanel/Slider:Slider VerticalAlignment/BasicResources/BuilderPanel:TitanButton VerticalAlignment/BasicResources/BuilderPanel/Text:TMP VerticalAlignment/Premium/PremiumPanel:TitanButton VerticalAlignment/Premium/PremiumPanel/Text:TMP VerticalAlignment/ShopButton:TitanButton VerticalAlignment/Premium/LoyaltyCardClaimButton/CollectEffectPosition VerticalAlignment/Premium/LoyaltyCardTimer:TitanClickable VerticalAlignment/Premium/LoyaltyCardTimer/Text:TMP VerticalAlignment/SpecialOffer/TimeText:TMP " +
             "VerticalAlignment/BasicResources/CoinsPanel/Text/text=0 VerticalAlignment/BasicResources/UraniumPanel/Text/text=0 VerticalAlignment/BasicResources/TitaniumPanel/Text/text=0 VerticalAlignment/BasicResources/BuilderPanel/Text/text=0 VerticalAlignment/Premium/PremiumPanel/Text/text=0",
         ["PlayerAvatar"] = "Name:TMP Level/Text:TMP Score/Text:TMP XpSlider:Slider",
-        ["MiscButtons"] = "AchievementsButton/Notification/Text:TMP CalendarButton/Notification CalendarButton/DayText:TMP RankingButton/Notification/Text:TMP LeagueButton/Notification",
+        ["MiscButtons"] = "AchievementsButton:TitanButton AchievementsButton/Notification/Text:TMP CalendarButton:TitanButton CalendarButton/Notification CalendarButton/DayText:TMP RankingButton:TitanButton RankingButton/Notification/Text:TMP LeagueButton:TitanButton LeagueButton/Notification gemMeterDetailPrefab=@GemMeterDetail",
         ["SettingsWindow"] = "CloseButton:TitanButton LanguageButton/Text:TMP MusicButton:Image MusicButton/Text:TMP SoundButton:Image SoundButton/Text:TMP Facebook:TitanButton Facebook/Text:TMP",
         ["WeeklyCalendar"] = "Title:TMP WeeklyRewards:LootDisplayContainer FeaturedTab/FeaturedText:TMP FeaturedTab/FeaturedRewardContainer:LootDisplayContainer FeaturedTab/DaysLeftText:TMP BonusRewardTab/BonusRewardText:TMP BonusRewardTab/Slider:Slider BonusRewardTab/Slider/DaysLeftText:TMP BonusRewardTab/BonusRewardContainer:LootDisplayContainer CollectButton:TitanButton CollectButton/Text:TMP",
         ["SocialWindow"] = "Tabs/FriendRankingsTab:Toggle Tabs/FriendRankingsTab/Notification/Text:TMP LoadingText:TMP PlayersContainer/HeaderHighscore/Name/PlayerName:TMP PlayersContainer/HeaderHighscore/Name/PlayerAlliance:TMP PlayersContainer/HeaderHighscore/PlayerLevel/PlayerLevelText:TMP PlayersContainer/HeaderHighscore/PlayerRankingPoints/PlayerRankingPointsText:TMP PlayersContainer/HeaderHighscore/PlayerPower/PlayerPowerText:TMP PlayersContainer/HeaderHighscore/AllianceLogo PlayersContainer/ScrollRect/Content/Grid " +
@@ -111,33 +118,114 @@ public static class LoadedGame
         ["LeagueRankingWindow"] = "ScrollRect/Content/Grid Timer/Text:TMP Title:TMP LeagueLogo:Image",
         ["PlayerLine"] = "Rank:TMP Name:TMP Alliance:TMP HonorPoints:TMP Highlight ScoutButton:TitanButton",
         ["LeagueInfoOnLoginWindow"] = "- BottomTextInvitation:TMP LetsGoButton/Text:TMP LeagueLogo:Image Image/Title:TMP TopText:TMP BottomText:TMP Reward/CostLabel:TMP",
-        ["AllianceButtons"] = "AllianceInfoButton/Notification/Text:TMP ChatButton/Notification/Text:TMP AllianceWarButton/Notification/Text:TMP",
-        ["AllianceWindow"] = "MembersContainer/ScrollRect/Content/Grid MembersContainer/EditMemberPanel InfoContainer/DonationBox/ProgressSlider InfoContainer/DonationBox/LevelUpSlider InfoContainer/EditAllianceButton:TitanButton",
-        ["EditAllianceWindow"] = "EditNamePanel/NameEntryBox:InputField EditOtherAllianceSettingsPanel/DescriptionEntryBox:InputField",
+        ["AllianceButtons"] = "AllianceInfoButton:TitanButton AllianceInfoButton/Notification/Text:TMP ChatButton:TitanButton ChatButton/Notification/Text:TMP AllianceWarButton:TitanButton AllianceWarButton/Notification/Text:TMP",
+        ["AllianceWindow"] = "MembersContainer/ScrollRect/Content/Grid MembersContainer/EditMemberPanel MembersContainer/EditMemberPanel/Content/Grid/ScoutButton:TitanButton MembersContainer/EditMemberPanel/Content/Grid/PromoteButton:TitanButton MembersContainer/EditMemberPanel/Content/Grid/DemoteButton:TitanButton MembersContainer/EditMemberPanel/Content/Grid/KickButton:TitanButton InfoContainer/DonationBox/ProgressSlider/Slider:Slider InfoContainer/DonationBox/ProgressSlider/Slider/Text:TMP InfoContainer/DonationBox/LevelUpSlider InfoContainer/EditAllianceButton:TitanButton " +
+            "Title:TMP MembersContainer/DonateButton/Notification MembersContainer/InfoButton/Notification InfoPanel/Logo/Background1:Image InfoPanel/Logo/Background2:Image InfoPanel/Logo/Symbol:Image InfoPanel/Logo/Frame:Image " +
+            "MembersContainer/ScrollRect/Content/Grid/MemberListFooter/MemberCount:TMP MembersContainer/ScrollRect/Content/Grid/MemberListFooter/NextLevel:TMP InfoContainer/Language/Text:TMP InfoContainer/Type/Text:TMP InfoContainer/Description/Text:TMP " +
+            "InfoContainer/MemberListHeader/AllianceRank:TMP InfoContainer/MemberListHeader/MemberCount:TMP InfoContainer/DonationBox/AllianceLevel:TMP InfoContainer/DonationBox/AllPlayerDonations/PlayerDonationsText:TMP InfoContainer/DonationBox/DonateButton/Text:TMP " +
+            "InfoContainer/EditAllianceButton/Text:TMP InfoContainer/ResourceBonusBox/ResourceBonus:TMP InfoContainer/ResourceBonusBox/Text:TMP InfoContainer/ResourceBonusBox/RankingPoints/RankingPointsText:TMP InfoContainer/ResourceBonusBox/Slider:Slider InfoContainer/ResourceBonusBox/Slider/Text:TMP",
+        ["EditAllianceWindow"] = "EditNamePanel/NameEntryBox:InputField EditOtherAllianceSettingsPanel/DescriptionEntryBox:InputField " +
+            "Title:TMP EditNamePanel/NameHeader:TMP EditNamePanel/NameEntryBox/Placeholder:TMP EditNamePanel/Warning:TMP SaveButton/Text:TMP CancelButton/Text:TMP CreateButton/Text:TMP CreateButton/CostLabel:TMP " +
+            "EditOtherAllianceSettingsPanel/DescriptionHeader:TMP EditOtherAllianceSettingsPanel/DescriptionEntryBox/DescriptionEntry:Text EditOtherAllianceSettingsPanel/DescriptionEntryBox/Placeholder:Text EditOtherAllianceSettingsPanel/TypeHeader:TMP " +
+            "EditOtherAllianceSettingsPanel/LanguageHeader:TMP EditOtherAllianceSettingsPanel/TypeToggle/Text:TMP EditOtherAllianceSettingsPanel/LanguageToggle/Text:TMP LogoPanel/Logo/Background1:Image LogoPanel/Logo/Background2:Image " +
+            "LogoPanel/Logo/Symbol:Image LogoPanel/Logo/Frame:Image LogoPanel/SymbolToggle/Visual:Image LogoPanel/BackgroundToggle/Visual LogoPanel/Color1Toggle/Visual:Image LogoPanel/Color2Toggle/Visual:Image",
         ["JoinAllianceWindow"] = "SearchPanel/SearchInput:InputField ScrollRect/Content/Grid",
-        ["DonationWindow"] = "Content/NormalWindowSize Content/LargeWindowSize",
-        ["BoostsWindow"] = "Window/GridContainer/Content/Boosts Window/ResourceBonusBox/ActiveBoostsPanel",
-        ["ChatOverlay"] = "ScrollRect/Grid MessageEntryBox:InputField",
-        ["PremiumShopMenu"] = "Content/Offers Content/Crew Content/Gems Navigation/ConstructionTab Navigation/Gems:Toggle Navigation/Gems/Inactive Navigation/Crew:Toggle Navigation/Crew/Inactive Navigation/Offers:Toggle Navigation/Offers/Inactive gemToggle=Navigation/Gems crewToggle=Navigation/Crew offersToggle=Navigation/Offers",
-        ["SpecialOfferWindow"] = "ScrollView/Content:LootDisplayContainer TimeLeftPanel/TimeLeftText:TMP BigIcon:Image BuyButton/Gems",
-        ["RefillEnergyWindow"] = ".:DialogLikeWindow",
-        ["ConfirmWindow"] = "BubbleLeft/Title:TMP BubbleLeft/Text:TMP",
-        ["GemMeterWindow"] = "-",
+        ["DonationWindow"] = "Content/NormalWindowSize Content/LargeWindowSize Content/NormalWindowSize/DonationTypes/DonationButtonCoins:TitanButton Content/LargeWindowSize/Description:TMP " +
+            "Content/NormalWindowSize/DonationTypes/DonationButtonCoins/Title:TMP Content/NormalWindowSize/DonationTypes/DonationButtonCoins/Description:TMP Content/NormalWindowSize/DonationTypes/DonationButtonCoins/Cooldown:TMP Content/NormalWindowSize/DonationTypes/DonationButtonCoins/Price:TMP Content/NormalWindowSize/DonationTypes/DonationButtonCoins/CostContainer/CoinButton/CostLabel:TMP Content/NormalWindowSize/DonationTypes/DonationButtonCoins/CostContainer/PremiumButton/CostLabel:TMP " +
+            "Content/NormalWindowSize/DonationTypes/DonationButtonGems/Title:TMP Content/NormalWindowSize/DonationTypes/DonationButtonGems/Description:TMP Content/NormalWindowSize/DonationTypes/DonationButtonGems/Cooldown:TMP Content/NormalWindowSize/DonationTypes/DonationButtonGems/Price:TMP Content/NormalWindowSize/DonationTypes/DonationButtonGems/CostContainer/CoinButton/CostLabel:TMP Content/NormalWindowSize/DonationTypes/DonationButtonGems/CostContainer/PremiumButton/CostLabel:TMP " +
+            "Content/NormalWindowSize/DonationTypes/DonationButtonMoney/Title:TMP Content/NormalWindowSize/DonationTypes/DonationButtonMoney/Description:TMP Content/NormalWindowSize/DonationTypes/DonationButtonMoney/Cooldown:TMP Content/NormalWindowSize/DonationTypes/DonationButtonMoney/Price:TMP Content/NormalWindowSize/DonationTypes/DonationButtonMoney/CostContainer/CoinButton/CostLabel:TMP Content/NormalWindowSize/DonationTypes/DonationButtonMoney/CostContainer/PremiumButton/CostLabel:TMP " +
+            "Content/LargeWindowSize/DonationTypes/DonationButtonGems/Title:TMP Content/LargeWindowSize/DonationTypes/DonationButtonGems/Description:TMP Content/LargeWindowSize/DonationTypes/DonationButtonGems/Cooldown:TMP Content/LargeWindowSize/DonationTypes/DonationButtonGems/Price:TMP Content/LargeWindowSize/DonationTypes/DonationButtonGems/CostContainer/CoinButton/CostLabel:TMP Content/LargeWindowSize/DonationTypes/DonationButtonGems/CostContainer/PremiumButton/CostLabel:TMP " +
+            "Content/LargeWindowSize/DonationTypes/DonationButtonMoney/Title:TMP Content/LargeWindowSize/DonationTypes/DonationButtonMoney/Description:TMP Content/LargeWindowSize/DonationTypes/DonationButtonMoney/Cooldown:TMP Content/LargeWindowSize/DonationTypes/DonationButtonMoney/Price:TMP Content/LargeWindowSize/DonationTypes/DonationButtonMoney/CostContainer/CoinButton/CostLabel:TMP Content/LargeWindowSize/DonationTypes/DonationButtonMoney/CostContainer/PremiumButton/CostLabel:TMP",
+        ["BoostsWindow"] = "Window/GridContainer/Content/Boosts Window/ResourceBonusBox/ActiveBoostsPanel Window/Title:TMP Window/Subtitle:TMP AllPlayerDonations/PlayerDonationsText:TMP",
+        ["ChatOverlay"] = "ScrollRect/Grid MessageEntryBox:InputField Title:TMP",
+        ["PremiumShopMenu"] = "Content/Offers Content/Crew Content/Gems Navigation:ToggleGroup Navigation/ConstructionTab Navigation/Gems:Toggle Navigation/Gems/Inactive Navigation/Crew:Toggle Navigation/Crew/Inactive Navigation/Offers:Toggle Navigation/Offers/Inactive gemToggle=Navigation/Gems crewToggle=Navigation/Crew offersToggle=Navigation/Offers tGroup=Navigation shipSkinButton=@ShipSkinButton",
+        ["SpecialOfferWindow"] = "ScrollView/Content:LootDisplayContainer TimeLeftPanel/TimeLeftText:TMP BigIcon:Image BuyButton/Gems PackName:TMP Description:TMP Title/Text:TMP TimeLeftPanel/Label:TMP Badge/OldPrice:TMP Badge/Amount:TMP Badge/DiscountLabel:TMP BuyButton/Text:TMP",
+        ["RefillEnergyWindow"] = ".:DialogLikeWindow BubbleLeft/Options/VideoAd/EnergyPanel/Text:TMP BubbleLeft/Options/VideoAd/EnergyPanel/Slider:Slider BubbleLeft/Options/VideoAd/Button:TitanButton BubbleLeft/Options/VideoAd/Button/Text:TMP BubbleLeft/Options/Gems/EnergyPanel/Text:TMP BubbleLeft/Options/Gems/Button/Text:TMP",
+        ["ConfirmWindow"] = ".:DialogLikeWindow CloseButton:TitanButton CharacterLeft:Image BubbleLeft/Title:TMP BubbleLeft/Text:TMP BubbleLeft/ConfirmButton/Text:TMP BubbleLeft/CancelButton/Text:TMP",
+        ["GemMeterWindow"] = "- Slider:Slider Amount:TMP Level:TMP Info:TMP Grid:LootDisplayContainer progressSlider=Slider amountLabel=Amount levelLabel=Level topInfoLabel=Info GridGameObject=Grid",
         ["HeroSelectionLine"] = ".:ScrollRect Content/Grid/InventoryLimit/SlotsText:TMP Content/Grid/InventoryLimit/AddSlotsButton/Text:TMP Content/Grid/InventoryLimit/CurrencyPanel:CostDisplay Content/Grid/InventoryLimitPlaceholder1 Content/Grid/InventoryLimitPlaceholder2",
         ["SocialHelpWindow"] = "FriendsContainer/ScrollRect/Content/Grid",
         ["LoyaltyCardInfoWindow"] = "Title:TMP Description:TMP BuyButton:TitanButton BuyButton/Text:TMP",
         ["NameEntryWindow"] = ".:NameEntryWindow Title:TMP NameEntryBox:InputField NameEntryBox/Placeholder:TMP ConfirmButton:TitanButton ConfirmButton/Text:TMP",
+        ["Tutorial"] = ".:TutorialController Arrow:TutoArrowTwean fightLocationId=loc-1",
+        ["TutorialUi"] = "Bar/Text:TMP",
+        ["DebugMenu"] = "- .:DebugMenu FacebookID:TMP ButtonContainer/CooldownFactor/Text:TMP ButtonContainer/TogglePurchaseFail/Text:TMP ButtonContainer/PlayerId:InputField",
+        ["fight"] = "Controller:FightController Controller/thermalBeam=@ThermalBeam Controller/thermalBeamDisperse=@Disperse Controller/megaBombProjectile=@Bomb Controller/megaBombExplosion=@Blast",
+        ["ThermalBeam"] = ".:LineRenderer",
+        ["Disperse"] = ".:Impact,ParticleSystem",
+        ["Bomb"] = ".:MeshRenderer",
+        ["Blast"] = ".:ParticleSystem,MeshRenderer Megabomb_Shockwave:ParticleSystem",
+        ["Explosion"] = ".:ParticleSystem,MeshRenderer",
+        ["BasicShield"] = ".:Shield,MeshRenderer,AudioSource",
+        ["RevivePanel"] = "Cost:TMP costLabel=Cost",
+        ["VideoAdPanel"] = ".:VideoAdPanel Container/Text:TMP Container/Button:TitanButton Container/Button/CostLabel:TMP",
+        ["StatsBubble"] = "UpgradeValues Text:TMP",
+        ["CombatSlot"] = ".:TitanButton Visual:Image CostIcon:Image CostText:TMP Requirement:TMP",
+        ["AbilityButton"] = ".:Image AbilityIcon:Image Elite:Image AbilityIconCharging:Image AbilityButtonCharging:Image Charge:TMP DisabledEffect WalkingEffect DestroyedEffect HealthBar/Slider:Slider",
+        ["PremiumAbilityButton"] = ".:Image AbilityIcon:Image CostPanel/CostLabel:TMP ChargePanel/ChargeLabel:TMP AbilityIconDisabled:Image AbilityButtonDisabled:Image",
+        ["Flash"] = ".:ParticleSystem",
+        ["Ready"] = ".:ParticleSystem",
+        ["Impact"] = ".:ParticleSystem,Impact",
+        ["Projectile"] = ".:Projectile speed=50",
+        ["starmap"] = ".:StarmapController Fog:Fog,AudioSource Fog/Plane:MeshRenderer,BoxCollider Fog/fogRenderer=Fog/Plane " +
+            "Fog/Home:StarmapRegion,BoxCollider Fog/Home/data={regionId:'region-home'} Fog/Home/Base:StarmapLocation Fog/Home/Base/data={locationId:'loc-home',locationType:'HOME'} " +
+            "Fog/Home/Raider:StarmapLocation Fog/Home/Raider/Enemy_Ship Fog/Home/Raider/data={locationId:'loc-1'} Fog/Home/Rigel:StarmapLocation Fog/Home/Rigel/Enemy_Ship Fog/Home/Rigel/data={locationId:'loc-2'} " +
+            "Fog/Home/Marauder:StarmapLocation Fog/Home/Marauder/Enemy_Ship Fog/Home/Marauder/data={locationId:'loc-3'} Fog/Home/Stash:LoyaltyRewardLocation,BoxCollider,MeshRenderer Fog/Home/Stash/collectionEffect=@Explosion " +
+            "Fog/Outer:StarmapRegion,BoxCollider Fog/Outer/data={regionId:'region-outer'} Fog/Outer/Nebula:StarmapLocation Fog/Outer/Nebula/Enemy_Ship Fog/Outer/Nebula/data={locationId:'loc-nebula'} " +
+            "Fog/Deep:StarmapRegion,BoxCollider Fog/Deep/data={regionId:'region-deep'} Fog/Deep/Far:StarmapLocation Fog/Deep/Far/data={locationId:'loc-5'} Fog/Deep/Invasion:StarmapLocation Fog/Deep/Invasion/Enemy_Ship Fog/Deep/Invasion/data={locationId:'loc-invasion'} " +
+            "Fog/Deep/Event:StarmapLocation Fog/Deep/Event/Enemy_Ship Fog/Deep/Event/data={locationId:'EVENT_LOCATION',locationType:'EVENT'}",
+        ["LocationFloater"] = "Content/Image:Image Content/Image/ShipIcon:RawImage Content/Image/HeroMask/HeroVisual:Image Content/EventGlow Content/Name:TMP Content/Level:TMP Content/ReplaceNotificationSmall Content/ReplaceNotificationBig Encounter/Name:TMP Encounter/Level:TMP Encounter/Image:Image",
+        ["RegionFloater"] = "Image:Image",
+        ["AttackFloater"] = "Background/Name:TMP Background/Level/Text:TMP Background/Power/Text:TMP Background/Rewards:LootDisplayContainer Background/ReplaceButton",
+        ["ExploreFloater"] = "Background/Cost/Text:TMP",
+        ["expedition"] = ".:ExpeditionController BackgroundLocator " +
+            "S0:ExpeditionLocation S0/locationId=S0 T0:ExpeditionTreasure T0/treasureId=T0 S1:ExpeditionLocation S1/locationId=S1 T1:ExpeditionTreasure T1/treasureId=T1 S2:ExpeditionLocation S2/locationId=S2 T2:ExpeditionTreasure T2/treasureId=T2 " +
+            "S3:ExpeditionLocation S3/locationId=S3 T3:ExpeditionTreasure T3/treasureId=T3 S4:ExpeditionLocation S4/locationId=S4 T4:ExpeditionTreasure T4/treasureId=T4 S5:ExpeditionLocation S5/locationId=S5 T5:ExpeditionTreasure T5/treasureId=T5 " +
+            "S6:ExpeditionLocation S6/locationId=S6 T6:ExpeditionTreasure T6/treasureId=T6 S7:ExpeditionLocation S7/locationId=S7 T7:ExpeditionTreasure T7/treasureId=T7 S8:ExpeditionLocation S8/locationId=S8 T8:ExpeditionTreasure T8/treasureId=T8 " +
+            "S9:ExpeditionLocation S9/locationId=S9 T9:ExpeditionTreasure T9/treasureId=T9",
+        ["ExpeditionFloater"] = "CurrentStage:ParticleSystem Marker:Image Encounter/Image:Image,TitanClickable Encounter/Image/Mask/Hero:Image Encounter/Name:TMP Encounter/Level:TMP",
+        ["Path"] = ".:Image",
+        ["ExpeditionRoomTypeModifier"] = "Roomtype:Image,TitanClickable Roomtype/NotAllowed Text:TMP",
+        ["ExpeditionResetChapterLine"] = "ChapterTitle/ChapterNumber:TMP ChapterTitle/ChapterName:TMP ActionButton:TitanButton ActionButton/Text:TMP",
+        ["alliancewar"] = "BackgroundLocator Fleets@AllianceWar",
+        ["AllianceWar"] = ".:AllianceWarContoller EnemyShips FriendlyShips maxRowsPerFleet=3 shipPositionsDeltaX=10 shipPositionsDeltaY=4 waveBackgrounds=@Wave0,@Wave1",
+        ["WarLocation"] = ".:AllianceWarLocation",
+        ["gacha"] = "Basic_room Premium_room Event_room Warp_Effect_Basic@Warp Warp_Effect_Premium@Warp Warp_Effect_Event@Warp Silouhette_Plane/Char_01:MeshRenderer Color_Plane/Char_01:MeshRenderer",
+        ["Warp"] = ".:ParticleSystem Flash:ParticleSystem",
+        ["GachaRewardPreviewCard"] = ".:GachaRewardPreviewCard,Image,TitanClickable Hero:Image Currency:Image Stars:StarContainer Top:TMP Bottom:TMP Elite Legendary " +
+            "background=. clickable=. hero=Hero currency=Currency starContainer=Stars topLine=Top bottomLine=Bottom elite=Elite legendary=Legendary",
+        ["AllianceMemberLine"] = "PlayerLevel/PlayerLevelText:TMP PlayerName:TMP PlayerRole:TMP PlayerRankingPoints/PlayerRankingPointsText:TMP PlayerDonations/PlayerDonationsText:TMP DonatedIcon EditMemberButton:TitanButton",
+        ["AllianceLine"] = "AllianceName:TMP Members:TMP AllianceLogo/Background1:Image AllianceLogo/Background2:Image AllianceLogo/Symbol:Image AllianceLogo/Frame:Image ActionButton:TitanButton ActionButton/Text:TMP",
+        ["AlliancRequestLine"] = "PlayerLevel/PlayerLevelText:TMP PlayerName:TMP PlayerRankingPoints/PlayerRankingPointsText:TMP AcceptPlayerButton:TitanButton DeclinePlayerButton:TitanButton",
+        ["ChatMessage"] = "Message:TMP Header/Timestamp:TMP Header/PlayerName:TMP Header/PlayerName/PlayerRole:TMP",
+        ["BoostButton"] = ".:TitanButton Title:TMP Description:TMP Visual:Image CostContainer/CostLabel:TMP Time:TMP",
+        ["ActiveBoostIcon"] = "ResourceBonus:TMP Visual:Image",
+        ["CoinCollectEffect"] = ".:ParticleSystem",
+        ["TitaniumCollectEffect"] = ".:ParticleSystem",
+        ["UraniumCollectEffect"] = ".:ParticleSystem",
+        ["NewRoomIcon"] = ".:TitanClickable Text:TMP Image:Image",
+        ["FuseArrow"] = "Part1:TitanClickable Part1/Icon:Image Part1/Text:TMP Part2:TitanClickable Part2/Icon:Image Part2/Text:TMP Part3:TitanClickable Part3/Icon:Image Part3/Text:TMP Fuse1:Image,TitanButton Fuse2:Image,TitanButton",
+        ["PremiumPackageButton"] = ".:TitanButton,Image PackageName:TMP Visual:Image Description:TMP SaleDescription/OldDescription:TMP SaleDescription/BonusDescription:TMP Price:TMP PriceBonus BonusBanner/Text:TMP",
+        ["LoyaltyCardButton"] = ".:TitanButton Description:TMP PackageName:TMP Price:TMP",
+        ["OfferButton"] = ".:TitanButton,Image Banner:Image Banner/Text:TMP Title:TMP TitleWithoutBanner:TMP Price:TMP Visual:Image Timer/Text:TMP Discount/Percentage:TMP Discount/Text:TMP",
+        ["CrewButton"] = ".:TitanButton Title:TMP Description:TMP Visual:Image CostContainer/CoinButton CostContainer/PremiumButton CostContainer/CostLabel:TMP UpgradeBridgePanel/Text:TMP",
+        ["ShipSkinButton"] = ".:TitanButton Visual:RawImage Title:TMP Description:TMP IsActive/Label:TMP IsActive/Background/Image CostContainer/CostLabel:TMP",
+        ["GemMeterInfoPanel"] = ".:GemMeterInfoPopup Slider:Slider Label:TMP progressSlider=Slider amountLabel=Label",
+        ["GemMeterDetail"] = "- .:GemMeterWindow isDetail=true Slider:Slider Amount:TMP Level:TMP Info:TMP progressSlider=Slider amountLabel=Amount levelLabel=Level topInfoLabel=Info",
+        ["SpecialOfferLabel"] = ".:TMP Bonus",
+        ["SpecialOfferPackWindow"] = "Title/Text:TMP Description:TMP BuyButton/Discount/AmountText:TMP BuyButton/Discount/OffText:TMP Availability/Text:TMP BuyButton/Text:TMP Value:TMP ScrollView/Content:LootDisplayContainer",
+        ["AchievementsWindow"] = "ScrollRect:ScrollRect ScrollRect/Content/Grid GooglePlay gpAchievementButton=GooglePlay stars=Stars0,Stars1,Stars2,Stars3",
+        ["Achievement"] = "Title:TMP Description:TMP InProgress/ProgressBackground/RewardValueText:TMP InProgress/ProgressBackground/Slider:Slider InProgress/ProgressBackground/Slider/Text:TMP Stars:Image CollectReady/Button:Button",
+        ["RankingLine"] = "RankNumber:TMP PlayerLevel/PlayerLevelText:TMP Name/PlayerName:TMP Name/PlayerAlliance:TMP PlayerRankingPoints/PlayerRankingPointsText:TMP PlayerPower/PlayerPowerText:TMP ActionButton:TitanButton ActionButton/Text:TMP " +
+            "Background:Image AllianceLogo/Background1:Image AllianceLogo/Background2:Image AllianceLogo/Symbol:Image AllianceLogo/Frame:Image",
+        ["UpdateWindow"] = "Window/Title:TMP Window/Content/Item:TMP Window/Content/Item/Title:TMP Window/Content/Item/Icon/Image:Image,AspectRatioFitter Window/RewardsPanel/Content:LootDisplayContainer patchItemTemplate=Window/Content/Item",
+        ["FeedbackWindow"] = ".:FeedbackWindow Message:InputField",
+        ["CreditsWindow"] = ".:CreditsWindow",
+        ["RulesWindow"] = ".:DialogLikeWindow BubbleLeft/Title:TMP BubbleLeft/Grid/Rule/Text:TMP",
     };
 
     private static readonly Dictionary<string, GameObject> prefabs = new Dictionary<string, GameObject>();
     private static GameObject prefabHolder;
-
-    /// <summary>Adds parts to a layout (once), so that what other tests add stays.</summary>
-    public static void Extend(string layout, string parts)
-    {
-        Layouts.TryGetValue(layout, out string spec);
-        if (spec == null || !spec.Contains(parts)) Layouts[layout] = (spec + " " + parts).Trim();
-    }
 
     /// <summary>
     /// Starts the game as the first scene does (AutoLoad) on the server stand-in's data and
@@ -190,6 +278,17 @@ public static class LoadedGame
     // player's hull, a crew member, the error window, the rooms at each level and door.
     private static void AddAssets()
     {
+        // The next hull, the gunship's laser mount, the destroyed rooms, the laser's and the turret's effects.
+        Build(Resources.Load<GameObject>("Ships/Prefabs/PrefabDestroyer"), "ShipModel");
+        Child(Resources.Load<GameObject>("Ships/Prefabs/PrefabGunship"), "WeaponsC/Laser_1");
+        for (int doors = 2; doors <= 3; doors++)
+        {
+            for (int door = 1; door <= 2; door++) Build(Resources.Load<GameObject>(string.Format("Rooms/Prefabs/Destroyed_{0}x{0}/Destroyed_{0}x{0}_lvl01_d0{1}_A", doors, door)), "Model");
+        }
+        foreach (string effect in new[] { "Laser/", "Turret/" })
+        {
+            foreach (string part in new[] { "Flash", "Ready", "Impact", "Projectile" }) Build(Resources.Load<GameObject>("Effects/Prefabs/" + effect + part), part);
+        }
         Build(Resources.Load<GameObject>("Ships/Prefabs/PrefabGunship"), "ShipModel");
         Build(Resources.Load<GameObject>("Characters/Prefabs/Worker_Male_Rig"), "Worker");
         Build(Resources.Load<GameObject>("Error/ErrorWindow"), "ErrorWindow");
@@ -292,6 +391,13 @@ public static class LoadedGame
     {
         if (type.IsEnum) return Enum.Parse(type, text);
         if (text.StartsWith("{")) return Newtonsoft.Json.JsonConvert.DeserializeObject(text, type);
+        if (type.IsArray)
+        {
+            string[] items = text.Split(',');
+            Array array = Array.CreateInstance(type.GetElementType(), items.Length);
+            for (int i = 0; i < items.Length; i++) array.SetValue(Value(root, type.GetElementType(), items[i]), i);
+            return array;
+        }
         if (type.IsPrimitive || type == typeof(string)) return Convert.ChangeType(text, type, System.Globalization.CultureInfo.InvariantCulture);
         if (type != typeof(GameObject) && !typeof(Component).IsAssignableFrom(type)) return typeof(Resources).GetMethod("Load", new[] { typeof(string) }).MakeGenericMethod(type).Invoke(null, new object[] { text });
         GameObject go = text.StartsWith("@") ? Prefab(text.Substring(1), type) : Child(root, text);

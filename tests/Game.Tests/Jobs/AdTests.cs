@@ -7,23 +7,18 @@ public class AdTests
     [Fact]
     public void NoAdIsAvailableSoTheReviveAdButtonIsOffAndAnAdRequestAnswersFailedAtOnce()
     {
-        World.Reset();
-        LoadedGame.Load();
-        new GameObject("Fight").AddComponent<FightController>();
-        GameObject panel = new GameObject("VideoAdPanel");
-        panel.SetActive(false);
-        World.Child<TextMeshProUGUI>(panel, "Container/Text");
-        TitanButton button = World.Child<TitanButton>(panel, "Container/Button");
-        TextMeshProUGUI label = World.Child<TextMeshProUGUI>(panel, "Container/Button/CostLabel");
-        VideoAdPanel adPanel = panel.AddComponent<VideoAdPanel>();
-        panel.SetActive(true);
+        FightTests.LoadGame();
+        FightTests.EnterFight();
+        // The revive panel, shown when the bridge falls, holds the ad panel.
+        FightUi.Instance.revivePanel.Show(EndGameReason.DEFEAT);
+        VideoAdPanel adPanel = FightUi.Instance.revivePanel.GetComponentInChildren<VideoAdPanel>();
+        TitanButton button = adPanel.transform.Find("Container/Button").GetComponent<TitanButton>();
 
-        adPanel.Init(AdManager.AdType.REVIVE);
         adPanel.WatchAdClicked();
         bool? watched = null;
         AdManager.Instance.ShowVideoAd(AdManager.AdType.ENERGY, success => watched = success);
 
-        Assert.Equal(LocalizationController.instance.Localize("VideoAds_WatchAd"), label.text);
+        Assert.Equal(LocalizationController.instance.Localize("VideoAds_WatchAd"), button.transform.Find("CostLabel").GetComponent<TextMeshProUGUI>().text);
         Assert.False(button.interactable);
         Assert.False(watched);
         Assert.False(AdManager.Instance.AdInProgress);

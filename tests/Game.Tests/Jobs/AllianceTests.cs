@@ -14,23 +14,11 @@ public class AllianceTests
         return World.Server.Requests.Contains(request);
     }
 
-    internal static void LoadWithAllianceWindows()
-    {
-        LoadedGame.Extend("AllianceWindow", "Title:TMP MembersContainer/DonateButton/Notification MembersContainer/InfoButton/Notification InfoPanel/Logo/Background1:Image InfoPanel/Logo/Background2:Image InfoPanel/Logo/Symbol:Image InfoPanel/Logo/Frame:Image " +
-            "MembersContainer/ScrollRect/Content/Grid/MemberListFooter/MemberCount:TMP MembersContainer/ScrollRect/Content/Grid/MemberListFooter/NextLevel:TMP");
-        LoadedGame.Extend("AllianceMemberLine", "PlayerLevel/PlayerLevelText:TMP PlayerName:TMP PlayerRole:TMP PlayerRankingPoints/PlayerRankingPointsText:TMP PlayerDonations/PlayerDonationsText:TMP DonatedIcon EditMemberButton:TitanButton");
-        LoadedGame.Extend("EditAllianceWindow", "Title:TMP EditNamePanel/NameHeader:TMP EditNamePanel/NameEntryBox/Placeholder:TMP EditNamePanel/Warning:TMP SaveButton/Text:TMP CancelButton/Text:TMP CreateButton/Text:TMP CreateButton/CostLabel:TMP " +
-            "EditOtherAllianceSettingsPanel/DescriptionHeader:TMP EditOtherAllianceSettingsPanel/DescriptionEntryBox/DescriptionEntry:Text EditOtherAllianceSettingsPanel/DescriptionEntryBox/Placeholder:Text EditOtherAllianceSettingsPanel/TypeHeader:TMP " +
-            "EditOtherAllianceSettingsPanel/LanguageHeader:TMP EditOtherAllianceSettingsPanel/TypeToggle/Text:TMP EditOtherAllianceSettingsPanel/LanguageToggle/Text:TMP LogoPanel/Logo/Background1:Image LogoPanel/Logo/Background2:Image " +
-            "LogoPanel/Logo/Symbol:Image LogoPanel/Logo/Frame:Image LogoPanel/SymbolToggle/Visual:Image LogoPanel/BackgroundToggle/Visual LogoPanel/Color1Toggle/Visual:Image LogoPanel/Color2Toggle/Visual:Image");
-        World.Reset();
-        LoadedGame.Load();
-    }
-
     [Fact]
     public void CreatingAnAlliancePaysItsCostAndOpensItsMemberListFromTheServer()
     {
-        LoadWithAllianceWindows();
+        World.Reset();
+        LoadedGame.Load();
         int coins = PlayerDataManager.Instance.Coins;
         EditAllianceWindow window = EditAllianceWindow.Instance;
         window.Open(true);
@@ -52,8 +40,8 @@ public class AllianceTests
     [Fact]
     public void TheJoinWindowListsTheSuggestedAlliancesAndJoiningOneOpensItsAllianceWindow()
     {
-        LoadedGame.Extend("AllianceLine", "AllianceName:TMP Members:TMP AllianceLogo/Background1:Image AllianceLogo/Background2:Image AllianceLogo/Symbol:Image AllianceLogo/Frame:Image ActionButton:TitanButton ActionButton/Text:TMP");
-        LoadWithAllianceWindows();
+        World.Reset();
+        LoadedGame.Load();
         SceneController.Instance.PlayerShip.BuildNewRoom(new RoomData { roomType = RoomType.ALLIANCE_CENTER, upgradeLevel = 1, buildFinished = true });
         AllianceButtons.Instance.AllianceInfoClicked();
         Transform grid = JoinAllianceWindow.Instance.transform.Find("ScrollRect/Content/Grid");
@@ -82,9 +70,8 @@ public class AllianceTests
     public void CoinDonationsWaitForTheCooldownInAnyTimeZone(string zone)
     {
         string d = "Content/NormalWindowSize/DonationTypes/DonationButton";
-        LoadedGame.Extend("DonationWindow", d + "Coins:TitanButton " + string.Join(" ", new[] { "Coins", "Gems", "Money" }.SelectMany(b =>
-            new[] { "Title", "Description", "Cooldown", "Price", "CostContainer/CoinButton/CostLabel", "CostContainer/PremiumButton/CostLabel" }.Select(p => d + b + "/" + p + ":TMP"))));
-        LoadWithAllianceWindows();
+        World.Reset();
+        LoadedGame.Load();
         PlayerDataManager player = PlayerDataManager.Instance;
         player.Alliance = JsonConvert.DeserializeObject<AllianceData>("{allianceId:'alliance-1',name:'Star Guild',level:1,treasury:600,members:[{playerId:'player-1',name:'Captain Vega',allianceRole:'LEADER'}]}");
         SceneController.Instance.PlayerShip.BuildNewRoom(new RoomData { roomType = RoomType.ALLIANCE_CENTER, upgradeLevel = 1, buildFinished = true });

@@ -10,12 +10,6 @@ public class AllianceWarTests
     [Fact]
     public void TheWarButtonOpensTheWarSceneWithBothFleetsInStaggeredColumns()
     {
-        // The war scene: a background locator and the controller (saved inactive so the test can
-        // give it its wave backgrounds, an array that layouts cannot hold, before it wakes).
-        LoadedGame.Extend("alliancewar", "BackgroundLocator Fleets@AllianceWar");
-        LoadedGame.Extend("AllianceWar", "- .:AllianceWarContoller EnemyShips FriendlyShips maxRowsPerFleet=3 shipPositionsDeltaX=10 shipPositionsDeltaY=4");
-        LoadedGame.Extend("WarLocation", ".:AllianceWarLocation");
-        LoadedGame.Extend("LocationFloater", "Encounter/Name:TMP Encounter/Level:TMP Encounter/Image:Image");
         World.Reset();
         LoadedGame.Load();
         // Nothing in the game fetches the war state yet; it holds what the server would send.
@@ -25,9 +19,7 @@ public class AllianceWarTests
 
         AllianceButtons.Instance.AllianceWarClicked();
         World.RunUntil(() => SceneController.Instance.CurrentScene == Scene.ALLIANCEWAR && !SceneController.Instance.LoadingScene);
-        AllianceWarContoller war = SceneController.Instance.SceneContainer.GetComponentInChildren<AllianceWarContoller>(true);
-        war.waveBackgrounds = new[] { LoadedGame.Prefab("Wave0"), LoadedGame.Prefab("Wave1") };
-        war.gameObject.SetActive(true);
+        AllianceWarContoller war = AllianceWarContoller.Instance;
         World.Frames(3);
 
         Assert.True(AllianceWarUi.Instance.gameObject.activeSelf);

@@ -93,9 +93,7 @@ public class BuildingTests
     [Fact]
     public void BridgeUpgradeFinishingBringsTheNextHull()
     {
-        LoadedGame.Extend("NewRoomIcon", ".:TitanClickable Text:TMP Image:Image");
         Load();
-        LoadedGame.Build(Resources.Load<GameObject>("Ships/Prefabs/PrefabDestroyer"), "ShipModel");
         Ship ship = SceneController.Instance.PlayerShip;
         RoomData bridge = ship.Bridge.data;
         BuildUi.Instance.WorldInput.SetSelected(ship.Bridge.BuildRoom, true);

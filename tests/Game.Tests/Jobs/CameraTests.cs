@@ -59,18 +59,10 @@ public class CameraTests
         World.Reset();
         LoadedGame.Load();
         CameraControl camera = CameraControl.Instance;
-        camera.sceneParameters.scenes = new[] { Scene.BUILD };
-        camera.sceneParameters.sceneParameters = new[]
-        {
-            new CameraControl.SceneParameters
-            {
-                shipTypes = new[] { ShipType.GUNSHIP }, defaultPositions = new[] { new Vector3(0f, 30f, -20f) },
-                minMaxZoom = new Vector2(10f, 40f), rotation = new Vector3(60f, 0f, 0f)
-            }
-        };
-        camera.releasedSpeed = 5f;
-        camera.SetupForScene(Scene.BUILD);
+        Vector3 start = camera.transform.position;
+        camera.CenterOnPos(new Vector3(5f, 0f, 5f), null, true);
         World.Frames(1);
+        Assert.NotEqual(start, camera.transform.position);
 
         Room room = SceneController.Instance.PlayerShip.Rooms[0];
         Vector3 expected = camera.Camera.WorldToViewportPoint(room.Center);

@@ -8,20 +8,14 @@ public class DebugToolsTests
     public void DebugMenuShowsTheFacebookIdsAndScalesEveryRoomsSpeed()
     {
         World.Reset();
-        World.Common();
-        World.RunUntil(() => SceneController.Instance.Loaded);
+        DebugMenu menu = LoadedGame.Load().GetComponentInChildren<DebugMenu>(true);
         float speed = RoomPropertiesManager.Instance.GetRoomProperties(RoomType.LASER).upgradeValues[1].speed;
 
-        GameObject panel = new GameObject("DebugMenu");
-        panel.SetActive(false);
-        TextMeshProUGUI ids = World.Child<TextMeshProUGUI>(panel, "FacebookID");
-        TextMeshProUGUI factor = World.Child<TextMeshProUGUI>(panel, "ButtonContainer/CooldownFactor/Text");
-        DebugMenu menu = panel.AddComponent<DebugMenu>();
-        panel.SetActive(true);
+        menu.gameObject.SetActive(true); // as its toggle button shows it
         menu.ChangeCooldowns();
 
-        Assert.EndsWith("(DEV)\nFacebook User ID: ", ids.text);
+        Assert.EndsWith("(DEV)\nFacebook User ID: ", menu.transform.Find("FacebookID").GetComponent<TextMeshProUGUI>().text);
         Assert.Equal(speed * 1.2f, RoomPropertiesManager.Instance.GetRoomProperties(RoomType.LASER).upgradeValues[1].speed, 4);
-        Assert.Equal("Cooldown factor 1.2", factor.text);
+        Assert.Equal("Cooldown factor 1.2", menu.transform.Find("ButtonContainer/CooldownFactor/Text").GetComponent<TextMeshProUGUI>().text);
     }
 }

@@ -4,22 +4,6 @@ using Xunit;
 
 public class ExpeditionTests
 {
-    static ExpeditionTests()
-    {
-        // The nebula expedition's ten stages, each followed by its treasure.
-        LoadedGame.Layouts["expedition"] = ".:ExpeditionController BackgroundLocator " + string.Concat(Enumerable.Range(0, 10).Select(i => $"S{i}:ExpeditionLocation S{i}/locationId=S{i} T{i}:ExpeditionTreasure T{i}/treasureId=T{i} "));
-        LoadedGame.Layouts["ExpeditionUi"] += " locationFloaterPrefab=@ExpeditionFloater";
-        LoadedGame.Layouts["ExpeditionFloater"] = "CurrentStage:ParticleSystem Marker:Image Encounter/Image:Image,TitanClickable Encounter/Image/Mask/Hero:Image Encounter/Name:TMP Encounter/Level:TMP";
-        LoadedGame.Layouts["Path"] = ".:Image";
-        LoadedGame.Layouts["RewardLine"] += " .:Image,TitanClickable";
-        LoadedGame.Layouts["TreasureModelContainer"] += " TreasureChests:MeshRenderer TreasureChests/Lid:MeshRenderer";
-        LoadedGame.Layouts["ExpeditionRoomTypeModifier"] = "Roomtype:Image,TitanClickable Roomtype/NotAllowed Text:TMP";
-        LoadedGame.Layouts["ExpeditionResetChapterLine"] = "ChapterTitle/ChapterNumber:TMP ChapterTitle/ChapterName:TMP ActionButton:TitanButton ActionButton/Text:TMP";
-        LoadedGame.Layouts["ExpeditionWindow"] += " Window/DefaultPanel/Description/Description:TMP Window/DefaultPanel/Description/Info~Button Window/DefaultPanel/Sidebar/Image:Image Window/DefaultPanel/Sidebar/Title:TMP " +
-            "Window/DefaultPanel/Sidebar/EnterButton/Text:TMP Window/DefaultPanel/Sidebar/ExpeditionLocked/Lock:TitanClickable Window/DefaultPanel/Sidebar/ExpeditionLocked/Text:TMP " +
-            "Window/DefaultPanel/Modifier/ModifierGrid:ExpeditionRulesContainer Window/DefaultPanel/Drops/DropsGrid:LootDisplayContainer";
-    }
-
     [Fact]
     public void EnteringShowsTheStagesOfTheStateAndTheTreasureSendsCollectAndAppliesItsReward()
     {

@@ -1,49 +1,13 @@
 using System.Linq;
-using UnityEngine;
 using Xunit;
 using static LoadedGame;
 
 public class FightTests
 {
-    // The fight scene and what the editor put on the ships, the fight UI and the prefabs a fight
-    // uses, beyond LoadedGame's layouts; the weapon art on the hull (a laser mount on the centre
-    // line), the destroyed rooms' models and the effects the laser and the turret load by path.
-    static FightTests()
-    {
-        Extend("fight", "Controller:FightController");
-        Extend("Common", "PlayerShip:Animator EnemyShip:Animator,FightAi EnemyShip/FightAi.enabled=false UiCanvas/OverlayFadeOut:CanvasGroup UiCanvas/rewardSource=UiCanvas");
-        Extend("FightUi", ".:CanvasGroup FightWorldInput:FightWorldInput RetreatButton:Image RetreatButton/targetGraphic=RetreatButton");
-        Extend("FightHeroSelectionUI", ".:ScoutWorldInput");
-        Extend("EndgamePanel", ".:AudioSource endGameSource=. Animation.clip=Victory VictoryHeader:Animation");
-        Extend("Room", "FightRoom.bridgeDestrutionEffect=@Explosion FightRoom.roomDestrutionEffect=@Explosion");
-        Extend("RevivePanel", "Cost:TMP costLabel=Cost");
-        Extend("VideoAdPanel", ".:VideoAdPanel Container/Text:TMP Container/Button:TitanButton Container/Button/CostLabel:TMP");
-        Extend("Explosion", ".:ParticleSystem,MeshRenderer");
-        Extend("BasicShield", ".:Shield,MeshRenderer,AudioSource");
-        Extend("StatsBubble", "UpgradeValues Text:TMP");
-        Extend("CombatSlot", ".:TitanButton Visual:Image CostIcon:Image CostText:TMP Requirement:TMP");
-        Extend("AbilityButton", ".:Image AbilityIcon:Image Elite:Image AbilityIconCharging:Image AbilityButtonCharging:Image Charge:TMP DisabledEffect WalkingEffect DestroyedEffect HealthBar/Slider:Slider");
-        Extend("PremiumAbilityButton", ".:Image AbilityIcon:Image CostPanel/CostLabel:TMP ChargePanel/ChargeLabel:TMP AbilityIconDisabled:Image AbilityButtonDisabled:Image");
-        World.Child<Transform>(Resources.Load<GameObject>("Ships/Prefabs/PrefabGunship"), "WeaponsC/Laser_1");
-        for (int doors = 2; doors <= 3; doors++)
-        {
-            for (int door = 1; door <= 2; door++) Build(Resources.Load<GameObject>(string.Format("Rooms/Prefabs/Destroyed_{0}x{0}/Destroyed_{0}x{0}_lvl01_d0{1}_A", doors, door)), "Model");
-        }
-        foreach (string effect in new[] { "Laser/", "Turret/" })
-        {
-            foreach (string part in new[] { "Flash", "Ready", "Impact" }) Resources.Load<GameObject>("Effects/Prefabs/" + effect + part).AddComponent<ParticleSystem>();
-            Resources.Load<GameObject>("Effects/Prefabs/" + effect + "Impact").AddComponent<Impact>();
-            Resources.Load<GameObject>("Effects/Prefabs/" + effect + "Projectile").AddComponent<Projectile>().speed = 50;
-        }
-    }
-
-    /// <summary>The game loaded, with the Inspector's battle length and fight backgrounds.</summary>
     internal static void LoadGame()
     {
         World.Reset();
         Load();
-        Properties.instance.maxGameLength = 180;
-        CameraControl.Instance.fightBackgrounds = new[] { new GameObject("Nebula") };
     }
 
     /// <summary>A fight at the star map's first location, started as its attack floater does; returns once hero selection shows.</summary>

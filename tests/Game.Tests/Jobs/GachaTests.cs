@@ -4,16 +4,6 @@ using Xunit;
 
 public class GachaTests
 {
-    static GachaTests()
-    {
-        LoadedGame.Layouts["gacha"] = "Basic_room Premium_room Event_room Warp_Effect_Basic@Warp Warp_Effect_Premium@Warp Warp_Effect_Event@Warp Silouhette_Plane/Char_01:MeshRenderer Color_Plane/Char_01:MeshRenderer";
-        LoadedGame.Layouts["Warp"] = ".:ParticleSystem Flash:ParticleSystem";
-        LoadedGame.Layouts["GachaRewardPreviewCard"] = ".:GachaRewardPreviewCard,Image,TitanClickable Hero:Image Currency:Image Stars:StarContainer Top:TMP Bottom:TMP Elite Legendary " +
-            "background=. clickable=. hero=Hero currency=Currency starContainer=Stars topLine=Top bottomLine=Bottom elite=Elite legendary=Legendary";
-        LoadedGame.Layouts["GachaUi"] += " AnimatedCard@GachaRewardPreviewCard .:AudioSource warpSound=. rewardSound=.";
-        LoadedGame.Layouts["GachaPreviewWindow"] += " ScrollView/content=ScrollView/Content";
-    }
-
     [Fact]
     public void PremiumDrawPaidWithGemsAsksTheServerPaysRevealsTheWonHeroAndReopensThePreview()
     {

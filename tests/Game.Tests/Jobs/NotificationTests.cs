@@ -8,10 +8,7 @@ public class NotificationTests
     public void RetentionNotificationsAreScheduledOnTheDeviceThreeFourAndSevenDaysAhead()
     {
         World.Reset();
-        World.Common();
-        NotificationManager notifications = new GameObject("Notifications").AddComponent<NotificationManager>();
-
-        notifications.SetRetentionNotifications();
+        LoadedGame.Load(); // the start schedules them
 
         Assert.Equal(3, AndroidNotifications.Scheduled.Count);
         foreach ((NotificationType type, long days) in new[] { (NotificationType.RETENTION_3D, 3L), (NotificationType.RETENTION_4D, 4L), (NotificationType.RETENTION_7D, 7L) })

@@ -8,11 +8,6 @@ public class ShopTests
 {
     internal static void LoadWithShop()
     {
-        LoadedGame.Extend("PremiumShopMenu", "Navigation:ToggleGroup tGroup=Navigation");
-        LoadedGame.Extend("PremiumPackageButton", ".:TitanButton,Image PackageName:TMP Visual:Image Description:TMP SaleDescription/OldDescription:TMP SaleDescription/BonusDescription:TMP Price:TMP PriceBonus BonusBanner/Text:TMP");
-        LoadedGame.Extend("LoyaltyCardButton", ".:TitanButton Description:TMP PackageName:TMP Price:TMP");
-        LoadedGame.Extend("OfferButton", ".:TitanButton,Image Banner:Image Banner/Text:TMP Title:TMP TitleWithoutBanner:TMP Price:TMP Visual:Image Timer/Text:TMP Discount/Percentage:TMP Discount/Text:TMP");
-        LoadedGame.Extend("GemMeterInfoPanel", ".:GemMeterInfoPopup Slider:Slider Label:TMP progressSlider=Slider amountLabel=Label");
         World.Reset();
         LoadedGame.Load();
         PremiumShopMenu.Instance.OpenTab(PremiumShopMenu.ShopTab.GEMS);
@@ -46,8 +41,6 @@ public class ShopTests
     [Fact]
     public void AGemPricedOfferIsPaidInGemsAndBoughtFromTheServerWhichGrantsItsHero()
     {
-        LoadedGame.Extend("SpecialOfferWindow", "PackName:TMP Description:TMP Title/Text:TMP TimeLeftPanel/Label:TMP Badge/OldPrice:TMP Badge/Amount:TMP Badge/DiscountLabel:TMP BuyButton/Text:TMP");
-        LoadedGame.Extend("SpecialOfferLabel", ".:TMP Bonus");
         World.Reset();
         LoadedGame.Load();
         SceneController.Instance.TriggerSpecialOfferEvent();

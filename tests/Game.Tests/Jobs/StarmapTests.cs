@@ -5,17 +5,6 @@ using Xunit;
 
 public class StarmapTests
 {
-    static StarmapTests()
-    {
-        LoadedGame.Layouts["starmap"] = ".:StarmapController Fog:Fog,AudioSource Fog/Plane:MeshRenderer,BoxCollider Fog/fogRenderer=Fog/Plane " +
-            "Fog/Home:StarmapRegion,BoxCollider Fog/Home/data={regionId:'region-home'} Fog/Home/Base:StarmapLocation Fog/Home/Base/data={locationId:'loc-home',locationType:'HOME'} " +
-            "Fog/Home/Raider:StarmapLocation Fog/Home/Raider/Enemy_Ship Fog/Home/Raider/data={locationId:'loc-1'} " +
-            "Fog/Deep:StarmapRegion,BoxCollider Fog/Deep/data={regionId:'region-deep'} Fog/Deep/Far:StarmapLocation Fog/Deep/Far/data={locationId:'loc-5'}";
-        LoadedGame.Layouts["LocationFloater"] = "Content/Image:Image Content/Image/ShipIcon:RawImage Content/Image/HeroMask/HeroVisual:Image Content/EventGlow Content/Name:TMP Content/Level:TMP Content/ReplaceNotificationSmall Content/ReplaceNotificationBig";
-        LoadedGame.Layouts["RegionFloater"] = "Image:Image";
-        LoadedGame.Layouts["AttackFloater"] = "Background/Name:TMP Background/Level/Text:TMP Background/Power/Text:TMP Background/Rewards:LootDisplayContainer Background/ReplaceButton";
-    }
-
     [Fact]
     public void StarmapShowsTheLocationsOfTheMapStateAndALocationClickOpensItsAttackFloater()
     {

@@ -6,21 +6,19 @@ using Xunit;
 
 public class TutorialTests
 {
-    /// <summary>The tutorial as the scene holds it, resumed at the saved stage.</summary>
-    private static TutorialController ResumeTutorial(TutorialController.TutorialState stage)
+    /// <summary>
+    /// The scene's tutorial at the saved stage, as a start at that stage holds it (the sample
+    /// player's start, past the tutorial, tore it down).
+    /// </summary>
+    private static TutorialController Tutorial(TutorialController.TutorialState stage)
     {
         PlayerDataManager.Instance.SetTutorialStage(stage);
-        // The buttons the tutorial locks and unlocks, as the scene's prefabs hold them.
-        foreach (string path in new[] { "VerticalAlignment/Premium/PremiumPanel", "VerticalAlignment/BasicResources/BuilderPanel", "VerticalAlignment/ShopButton" }) World.Child<TitanButton>(ResourcesPanel.Instance.gameObject, path);
-        foreach (string path in new[] { "MapButton", "CommanderButton", "GachaButton", "BuildButton" }) World.Child<TitanButton>(BuildUi.Instance.gameObject, path);
-        foreach (Transform button in EditRoomPanel.Instance.transform.Find("Buttons")) World.Child<TitanButton>(EditRoomPanel.Instance.gameObject, "Buttons/" + button.name);
-        World.Child<TitanButton>(StarmapUi.Instance.gameObject, "HomeButton");
-        GameObject ui = new GameObject("TutorialUi");
-        World.Child<TextMeshProUGUI>(ui, "Bar/Text");
-        GameObject holder = new GameObject("Tutorial");
-        World.Child<TutoArrowTwean>(holder, "Arrow");
-        TutorialController tutorial = holder.AddComponent<TutorialController>();
-        tutorial.tutorialUiPrefab = ui.transform;
+        return Object.Instantiate(LoadedGame.Prefab("Tutorial")).GetComponent<TutorialController>();
+    }
+
+    private static TutorialController ResumeTutorial(TutorialController.TutorialState stage)
+    {
+        TutorialController tutorial = Tutorial(stage);
         Assert.Equal(stage, tutorial.Init());
         return tutorial;
     }
@@ -56,12 +54,6 @@ public class TutorialTests
     public void TheSecondBuildEndsOnceThePlayerHasEnteredAName()
     {
         World.Reset();
-        // What the prefabs hold that the tutorial's teardown unlocks.
-        LoadedGame.Extend("FightUi", "RetreatButton:Image");
-        LoadedGame.Extend("RoomInfoPanel", "Window/Common/CloseButton");
-        LoadedGame.Extend("BuildMenu", "TabLayout/AbilityTab:Toggle TabLayout/OperationsTab:Toggle TabLayout/ResourcesTab:Toggle");
-        LoadedGame.Extend("GachaUi", "HomeButton:TitanButton");
-        LoadedGame.Extend("FightHeroSelectionUI", "StarmapButton:TitanButton World:ScoutWorldInput");
         LoadedGame.Load();
         // The bridge is already upgraded, so the tutorial resumes at the name step.
         TutorialController tutorial = ResumeTutorial(TutorialController.TutorialState.SECOND_BUILD);
@@ -88,8 +80,7 @@ public class TutorialTests
     {
         World.Reset();
         LoadedGame.Load();
-        PlayerDataManager.Instance.SetTutorialStage(stage);
-        new GameObject("Tutorial").AddComponent<TutorialController>().fightLocationId = "loc-1";
+        Tutorial(stage);
         MapState before = PlayerDataManager.Instance.MapState;
         PlayerDataManager.Instance.SyncMapState();
         World.RunUntil(() => PlayerDataManager.Instance.MapState != before);
