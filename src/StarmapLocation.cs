@@ -210,6 +210,7 @@ public class StarmapLocation : MonoBehaviour
             floater.Find("Content/Image/ShipIcon").gameObject.SetActive(true);
 
             // Keeps the home icon in step with ship changes; OnDestroy removes this handler.
+            ShipSkin.UpdatePlayerShipIcons -= UpdatePlayerShipIcon;
             ShipSkin.UpdatePlayerShipIcons += UpdatePlayerShipIcon;
             UpdatePlayerShipIcon();
         }
