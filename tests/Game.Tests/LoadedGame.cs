@@ -18,7 +18,8 @@ public static class LoadedGame
     /// entry "path:Component,Component" (path "." is the object itself, "~" a space; "path@Name"
     /// adds the layout Name there), "path/field=value" or "path/Component.field=value" for what the
     /// Inspector sets (a number, true/false, an enum name, {json} for a serializable class, @Name for the prefab of that name, else
-    /// a path), and "-" for a prefab saved inactive. Fields named ...Prefab left unset get the
+    /// a path; [json] for an array; in json, {} is a blank asset, such as a placeholder material), and
+    /// "-" for a prefab saved inactive. Fields named ...Prefab left unset get the
     /// prefab named after their type (or, for an engine type, after the field:
     /// weeklyCalendarDayPrefab gets WeeklyCalendarDay); asset fields get Resources' placeholder.
     /// A scene's layout is named after it in lower case ("build"); add the ones a test needs.
@@ -38,7 +39,8 @@ public static class LoadedGame
         ["ErrorWindow"] = ".:ErrorWindow Window/Text:TMP Window/Title:TMP Window/Button/Text:TMP",
         ["CrewPatroller"] = "Glow:ParticleSystem,MeshRenderer",
         ["CrewHero"] = "Glow:ParticleSystem,MeshRenderer",
-        ["ShipModel"] = ".:ShipSkin explosion:ParticleSystem Body:MeshRenderer Ship_Top/Roof:MeshRenderer Collision:MeshRenderer,MeshFilter Exhausts/NormalExhaust Exhausts/Exhaust_Damage Exhausts/Warp_grow Exhausts/Warp_Exhaust WeaponsC WeaponsL WeaponsR",
+        ["ShipModel"] = ".:ShipSkin explosion:ParticleSystem Body:MeshRenderer Ship_Top/Roof:MeshRenderer Collision:MeshRenderer,MeshFilter Exhausts/NormalExhaust Exhausts/Exhaust_Damage Exhausts/Warp_grow Exhausts/Warp_Exhaust WeaponsC WeaponsL WeaponsR " +
+            "skins=[{skinMaterials:[{},{},{}],roofMaterials:[{},{},{}],extraMeshes:[]},{skinMaterials:[{},{},{}],roofMaterials:[{},{},{}],extraMeshes:[]},{skinMaterials:[{},{},{}],roofMaterials:[{},{},{}],extraMeshes:[]}]",
         ["Model"] = ".:MeshRenderer",
         ["CeilingTile"] = ".:MeshRenderer",
         ["BuildGridTile"] = ".:MeshRenderer",
@@ -291,7 +293,7 @@ public static class LoadedGame
     private static object Value(GameObject root, Type type, string text)
     {
         if (type.IsEnum) return Enum.Parse(type, text);
-        if (text.StartsWith("{")) return Newtonsoft.Json.JsonConvert.DeserializeObject(text, type);
+        if (text.StartsWith("{") || text.StartsWith("[")) return Newtonsoft.Json.JsonConvert.DeserializeObject(text, type, new Newtonsoft.Json.JsonSerializerSettings { ConstructorHandling = Newtonsoft.Json.ConstructorHandling.AllowNonPublicDefaultConstructor });
         if (type.IsPrimitive || type == typeof(string)) return Convert.ChangeType(text, type, System.Globalization.CultureInfo.InvariantCulture);
         if (type != typeof(GameObject) && !typeof(Component).IsAssignableFrom(type)) return typeof(Resources).GetMethod("Load", new[] { typeof(string) }).MakeGenericMethod(type).Invoke(null, new object[] { text });
         GameObject go = text.StartsWith("@") ? Prefab(text.Substring(1), type) : Child(root, text);

@@ -44,6 +44,24 @@ public class ShopTests
     }
 
     [Fact]
+    public void BuyingASkinPaysItsGemsAndPaintsTheShip()
+    {
+        LoadedGame.Extend("PremiumShopMenu", "shipSkinButton=@ShipSkinButton");
+        LoadedGame.Extend("ShipSkinButton", ".:TitanButton Visual:RawImage Title:TMP Description:TMP IsActive/Label:TMP IsActive/Background/Image CostContainer/CostLabel:TMP");
+        LoadedGame.Extend("CrewButton", ".:TitanButton Title:TMP Description:TMP Visual:Image CostContainer/CoinButton CostContainer/PremiumButton CostContainer/CostLabel:TMP UpgradeBridgePanel/Text:TMP");
+        LoadWithShop();
+        PremiumShopMenu.Instance.OpenTab(PremiumShopMenu.ShopTab.CREW);
+        // The builder's button, then the default skin's and the skins' in their order: tron_orange is the fourth.
+        PremiumShopMenu.Instance.transform.Find("Content/Crew").GetChild(3).GetComponent<TitanButton>().onClick.Invoke();
+        ConfirmPremiumPanel.Instance.PayPremiumClicked();
+
+        GameObject model = SceneController.Instance.PlayerShip.model;
+        Assert.Same(model.GetComponent<ShipSkin>().skins[0].skinMaterials[1], model.transform.Find("Body").GetComponent<Renderer>().material);
+        Assert.Equal(200, PlayerDataManager.Instance.Premium);
+        World.RunUntil(() => AllianceTests.Sent("GET /client/purchaseSkin?skinId=tron_orange"));
+    }
+
+    [Fact]
     public void AGemPricedOfferIsPaidInGemsAndBoughtFromTheServerWhichGrantsItsHero()
     {
         LoadedGame.Extend("SpecialOfferWindow", "PackName:TMP Description:TMP Title/Text:TMP TimeLeftPanel/Label:TMP Badge/OldPrice:TMP Badge/Amount:TMP Badge/DiscountLabel:TMP BuyButton/Text:TMP");
