@@ -28,6 +28,27 @@ public class HeroTests
         Assert.Equal(3, SceneController.Instance.PlayerShip.GetActiveHeroes().Count);
     }
 
+    [Fact]
+    public void AFusionTakesTheTraitLevelsFromTheServerAndBouncesTheIconOfEachRaisedTrait()
+    {
+        World.Reset();
+        LoadedGame.Load();
+        HeroInfoPanel panel = HeroInfoPanel.Instance;
+        panel.Open(HeroSelectionLine.Instance.HeroInventory.Find(h => h.GetHeroId() == "hero-1"), HeroInfoPanel.HeroInfoPanelTab.FUSION);
+        panel.StartFusionClicked();
+        // The shield warden is fused in as if picked (picking it warns of its rarity first).
+        panel.SelectedHeroes.Add(HeroSelectionLine.Instance.HeroInventory.Find(h => h.GetHeroId() == "hero-3"));
+        // Its 6500 coins exceed the player's 6000: gems pay the rest.
+        panel.ConfirmFusionClicked();
+        ConfirmPremiumPanel.Instance.PayPremiumClicked();
+        Transform traits = panel.transform.Find("StatsContainer/Traits/TraitContainer");
+        World.RunUntil(() => LeanTween.isTweening(traits.GetChild(1).Find("Icon").gameObject));
+
+        // The server's answer raises the second trait (2, 1, 1 to 2, 2, 1).
+        Assert.Equal(new[] { 2, 2, 1 }, HeroSelectionLine.Instance.HeroInventory.Find(h => h.GetHeroId() == "hero-1").data.traitLevels);
+        Assert.False(LeanTween.isTweening(traits.GetChild(0).Find("Icon").gameObject) || LeanTween.isTweening(traits.GetChild(2).Find("Icon").gameObject));
+    }
+
     [Theory]
     [InlineData(2, 250, 100, 350, 2)]
     [InlineData(1, 900, 500, 1000, 4)]
