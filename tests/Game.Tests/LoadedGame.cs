@@ -207,6 +207,16 @@ public static class LoadedGame
                 for (int door = 1; door <= 2; door++) Build(Resources.Load<GameObject>(string.Format(folder + "_lvl{1:00}_d{2:00}_A", name, level, door)), "Model");
             }
         }
+        // The expeditions' backgrounds and starmap effects hold one child a tier, from T1: invasion's
+        // up to its maxTier 2, nebula's (no maxTier) three.
+        foreach ((string name, int tiers) in new[] { ("Nebula", 3), ("Invasion", 2) })
+        {
+            for (int tier = 1; tier <= tiers; tier++)
+            {
+                World.Child<Transform>(Resources.Load<GameObject>("Expeditions/Backgrounds/Expeditions/" + name + "Background"), "T" + tier);
+                World.Child<Transform>(Resources.Load<GameObject>("Expeditions/StarmapEffects/Expeditions/" + name + "Effect"), "T" + tier);
+            }
+        }
         ResourceLoader.Instance.ClearCache();
     }
 

@@ -25,7 +25,6 @@ public class ExpeditionTests
     {
         World.Reset();
         LoadedGame.Load();
-        World.Child<Transform>(Resources.Load<GameObject>("Expeditions/Backgrounds/Expeditions/NebulaBackground"), "T0");
         // The stage-2 fight is won: its treasure waits.
         PlayerDataManager.Instance.ExpeditionState["nebula"].encounter = null;
         int stardust = PlayerDataManager.Instance.CurrencyBag.stardust;
@@ -36,6 +35,8 @@ public class ExpeditionTests
         World.RunUntil(() => !SceneController.Instance.LoadingScene);
 
         Assert.True(ExpeditionController.Instance.stageTreasures[2].currentStageIndicator.gameObject.activeSelf);
+        // The background shows the state's tier (1).
+        Assert.True(SceneController.Instance.SceneContainer.transform.Find("BackgroundLocator").GetChild(0).Find("T1").gameObject.activeSelf);
 
         ExpeditionUi.Instance.StageIndicatorClicked();
         ExpeditionUi.Instance.OpenChestButtonClicked();
