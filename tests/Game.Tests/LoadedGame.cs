@@ -9,7 +9,8 @@ using Xunit;
 
 /// <summary>
 /// A game loaded on its normal start (startingScene BUILD, SceneController.FirstLoad) from the game
-/// server stand-in, for the job tests: player data, settings, properties, the player's ship.
+/// server stand-in, for the job tests: player data, settings, properties, the player's ship; or on
+/// the level editor's start (LEVELEDITOR, LevelEditorFirstLoad) with the same Common scene.
 /// </summary>
 public static class LoadedGame
 {
@@ -130,6 +131,19 @@ public static class LoadedGame
         ["SocialHelpWindow"] = "FriendsContainer/ScrollRect/Content/Grid",
         ["LoyaltyCardInfoWindow"] = "Title:TMP Description:TMP BuyButton:TitanButton BuyButton/Text:TMP",
         ["NameEntryWindow"] = ".:NameEntryWindow Title:TMP NameEntryBox:InputField NameEntryBox/Placeholder:TMP ConfirmButton:TitanButton ConfirmButton/Text:TMP",
+        ["Corridor"] = ".:Corridor Corner_SW Corner_NW Corner_NE Corner_SE Wall_S Wall_W Wall_N Wall_E wallDoor=@CorridorDoor " +
+            "cornerEmpty=@CorridorPiece cornerInside=@CorridorPiece cornerOutside=@CorridorPiece cornerWallH=@CorridorPiece cornerWallV=@CorridorPiece wallClosed=@CorridorPiece wallEmpty=@CorridorPiece",
+        ["CorridorDoor"] = ".:MeshFilter,MeshRenderer sharedMesh={vertices:[{}]} sharedMaterial=Door",
+        ["leveleditor"] = "Ship:Ship,FightShip,LevelEditorShip LevelEditorUi@LevelEditorUi LevelEditorUi/editorShip=Ship",
+        ["LevelEditorUi"] = ".:LevelEditorUi Browser/Names:GridLayoutGroup Browser/Levels:GridLayoutGroup Browser/Categories:GridLayoutGroup Build:GridLayoutGroup Category:GridLayoutGroup AiLevel:GridLayoutGroup " +
+            "CategoryToggle:Toggle CategoryToggle/Label:Text AiLevelToggle:Toggle AiLevelToggle/Label:Text ShipName:InputField Difficulty:InputField AiFactor:InputField ShipUuid:InputField FileName:InputField FightPlayerShip:InputField " +
+            "Score:Text Power:Text World:LevelEditorWorldInput RoomText:TMP EditRoomPanel HeroSelectionLine/Content/Grid ArmoryUpgradesPanel/Content/Grid HeroPanel/Content/Grid World/editRoomPanel=EditRoomPanel " +
+            "browser=Browser buildButtonLayout=Build categoryLayout=Category aiLevelLayout=AiLevel categoryToggle=CategoryToggle aiLevelToggle=AiLevelToggle shipNameInput=ShipName difficultyInput=Difficulty aiFactorInput=AiFactor " +
+            "shipUuidInput=ShipUuid fileNameInput=FileName fightPlayerShip=FightPlayerShip scoreText=Score powerText=Power Difficulty/text=0 AiFactor/text=0",
+        ["EmptyButton"] = ".:Button Text:TMP",
+        ["ArmoryResearch"] = "Text:TMP Level:TMP PlusButton:Button MinusButton:Button",
+        ["HeroLine"] = "Text:TMP Portrait:Image WeaponType:Image Level/Text:TMP StarContainer:StarContainer,Button PlusButton:Button MinusButton:Button DeleteButton:Button" +
+            string.Concat(Enumerable.Range(1, 4).Select(i => $" Traits/LevelEditorTrait{i}/Text:TMP Traits/LevelEditorTrait{i}/Level:TMP Traits/LevelEditorTrait{i}/PlusButton:Button Traits/LevelEditorTrait{i}/MinusButton:Button")),
     };
 
     private static readonly Dictionary<string, GameObject> prefabs = new Dictionary<string, GameObject>();
@@ -146,9 +160,10 @@ public static class LoadedGame
     /// Starts the game as the first scene does (AutoLoad) on the server stand-in's data and
     /// returns the Common scene's root once the build scene shows, every answer the start asked for
     /// has arrived and the loading screen has gone (fails with the errors logged on the way). Call
-    /// after World.Reset().
+    /// after World.Reset(). On the level editor's start (LEVELEDITOR) it returns once the game's
+    /// data has loaded and the leveleditor scene shows.
     /// </summary>
-    public static GameObject Load()
+    public static GameObject Load(Scene startingScene = Scene.BUILD)
     {
         new GameObject("AutoLoad").AddComponent<AutoLoad>();
         World.Frames(2);
@@ -161,13 +176,14 @@ public static class LoadedGame
         Application.logMessageReceived += log;
         try
         {
-            GameObject common = StartExample.CreateCommonScene(World.Server.Address, Scene.BUILD, root =>
+            GameObject common = StartExample.CreateCommonScene(World.Server.Address, startingScene, root =>
             {
                 Build(root, "Common");
                 root.AddComponent<SceneFiles>();
                 SetInspectorValues(root);
             });
-            World.RunUntil(() => SceneController.Instance.Loaded && !SceneController.Instance.LoadingScene && Synced() || ErrorWindow.Opened || errors.Count > 0, 30f);
+            SceneController controller = SceneController.Instance;
+            World.RunUntil(() => controller.Loaded && (startingScene == Scene.LEVELEDITOR ? controller.SceneContainer != null : !controller.LoadingScene && Synced()) || ErrorWindow.Opened || errors.Count > 0, 30f);
             World.Frames(10, 0.1f);
             Assert.True(SceneController.Instance.Loaded && errors.Count == 0, string.Join("\n", errors));
             return common;
@@ -190,10 +206,10 @@ public static class LoadedGame
     }
 
     // The prefabs the game loads by path (Resources' placeholders filled as the art would be): the
-    // player's hull, a crew member, the error window, the rooms at each level and door.
+    // ships' hulls, a crew member, the error window, the rooms at each level and door, the expeditions' art.
     private static void AddAssets()
     {
-        Build(Resources.Load<GameObject>("Ships/Prefabs/PrefabGunship"), "ShipModel");
+        foreach (ShipType type in Enum.GetValues(typeof(ShipType))) Build(Resources.Load<GameObject>("Ships/Prefabs/Prefab" + type.ToString().EnumNameToCamelCase()), "ShipModel");
         Build(Resources.Load<GameObject>("Characters/Prefabs/Worker_Male_Rig"), "Worker");
         Build(Resources.Load<GameObject>("Error/ErrorWindow"), "ErrorWindow");
         foreach (RoomType type in Enum.GetValues(typeof(RoomType)))

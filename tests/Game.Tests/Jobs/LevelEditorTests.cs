@@ -1,74 +1,14 @@
-using System;
 using Newtonsoft.Json;
-using TMPro;
-using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 
 public class LevelEditorTests
 {
-    /// <summary>
-    /// The level editor scene on the level-editor start path: the editor's UI and its ship, with the
-    /// prefabs that the ship builds from (templates under an inactive holder, so none wakes) and the
-    /// parts that the loaded models must hold.
-    /// </summary>
+    /// <summary>The level editor's start (startingScene LEVELEDITOR): its scene and the ship it edits.</summary>
     internal static Ship EditorScene()
     {
         World.Reset();
-        World.Common(Scene.LEVELEDITOR);
-        World.RunUntil(() => SceneController.Instance.Loaded);
-        GameObject prefabs = new GameObject("Prefabs");
-        prefabs.SetActive(false);
-        Func<string, Type[], GameObject> prefab = (name, types) =>
-        {
-            GameObject go = new GameObject(name);
-            go.transform.SetParent(prefabs.transform);
-            foreach (Type type in types) go.AddComponent(type);
-            return go;
-        };
-
-        Properties properties = Properties.instance;
-        properties.roomFlashing = new Properties.RoomFlashingParameters();
-        properties.room = prefab("Room", new[] { typeof(Room), typeof(FightRoom), typeof(BuildRoom) });
-        properties.room.GetComponent<FightRoom>().enabled = properties.room.GetComponent<BuildRoom>().enabled = false;
-        properties.room.GetComponent<Room>().TargetCrosshairPrefab = prefab("Crosshair", new Type[0]);
-        World.Child<Transform>(properties.room, "Model");
-        properties.corridor = prefab("Corridor", new[] { typeof(Corridor) });
-        foreach (string part in new[] { "Corner_SW", "Corner_NW", "Corner_NE", "Corner_SE", "Wall_S", "Wall_W", "Wall_N", "Wall_E" })
-            World.Child<Transform>(properties.corridor, part);
-        Corridor corridor = properties.corridor.GetComponent<Corridor>();
-        corridor.cornerEmpty = corridor.cornerInside = corridor.cornerOutside = corridor.cornerWallH = corridor.cornerWallV = corridor.wallClosed = corridor.wallEmpty = prefab("Piece", new Type[0]);
-        corridor.wallDoor = prefab("Door", new[] { typeof(MeshFilter), typeof(MeshRenderer) });
-        corridor.wallDoor.GetComponent<MeshFilter>().sharedMesh = new Mesh { vertices = new[] { Vector3.zero } };
-        corridor.wallDoor.GetComponent<MeshRenderer>().material.name = "Door";
-
-        GameObject model = Resources.Load<GameObject>("Ships/Prefabs/PrefabScout");
-        foreach (string part in new[] { "Body", "Ship_Top/Roof" }) World.Child<MeshRenderer>(model, part);
-        foreach (string part in new[] { "WeaponsC", "WeaponsR", "WeaponsL" }) World.Child<Transform>(model, part);
-        World.Child<ParticleSystem>(model, "explosion");
-        foreach (string path in new[] { "Bridge_3x3/Bridge_3x3_lvl01_d02_A", "Laser_2x2/Laser_2x2_lvl01_d01_A", "Laser_2x2/Laser_2x2_lvl01_d02_A", "TradeCenter_3x3/TradeCenter_3x3_lvl01_d02_A", "Room_icons/Room_Icon_laser" })
-            World.Child<MeshRenderer>(Resources.Load<GameObject>("Rooms/Prefabs/" + path), "Mesh");
-
-        GameObject shipObject = new GameObject("Ship");
-        Ship ship = shipObject.AddComponent<Ship>();
-        ship.ceilingTilePrefab = prefab("Ceiling", new[] { typeof(MeshRenderer) });
-        shipObject.AddComponent<FightShip>();
-
-        GameObject ui = new GameObject("LevelEditorUi");
-        ui.SetActive(false);
-        LevelEditorUi editor = ui.AddComponent<LevelEditorUi>();
-        editor.editorShip = shipObject.AddComponent<LevelEditorShip>();
-        editor.browser = World.Child<Transform>(ui, "Browser").gameObject;
-        foreach (string grid in new[] { "Names", "Levels", "Categories" }) World.Child<GridLayoutGroup>(editor.browser, grid);
-        editor.buildButtonLayout = World.Child<GridLayoutGroup>(ui, "Build");
-        editor.categoryLayout = World.Child<GridLayoutGroup>(ui, "Category");
-        editor.aiLevelLayout = World.Child<GridLayoutGroup>(ui, "AiLevel");
-        editor.emptyButtonPrefab = prefab("Button", new[] { typeof(Button) });
-        World.Child<TextMeshProUGUI>(editor.emptyButtonPrefab, "Text");
-        World.Child<Transform>(ui, "HeroSelectionLine/Content/Grid");
-        ui.SetActive(true);
-        World.Frames();
-        return ship;
+        LoadedGame.Load(Scene.LEVELEDITOR);
+        return LevelEditorUi.Instance.editorShip.Ship;
     }
 
     /// <summary>
