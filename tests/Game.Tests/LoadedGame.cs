@@ -9,7 +9,8 @@ using Xunit;
 
 /// <summary>
 /// A game loaded on its normal start (startingScene BUILD, SceneController.FirstLoad) from the game
-/// server stand-in, for the job tests: player data, settings, properties, the player's ship.
+/// server stand-in, for the job tests: player data, settings, properties, the player's ship; or on
+/// the level editor's start (LEVELEDITOR, LevelEditorFirstLoad) with the same Common scene.
 /// </summary>
 public static class LoadedGame
 {
@@ -18,7 +19,8 @@ public static class LoadedGame
     /// entry "path:Component,Component" (path "." is the object itself, "~" a space; "path@Name"
     /// adds the layout Name there), "path/field=value" or "path/Component.field=value" for what the
     /// Inspector sets (a number, true/false, an enum name, {json} for a serializable class, @Name for the prefab of that name, else
-    /// a path; "a,b" for an array), and "-" for a prefab saved inactive. Fields named ...Prefab left unset get the
+    /// a path; "a,b" for an array, [json] for an array of a serializable class; in json, {} is a blank asset,
+    /// such as a placeholder material), and "-" for a prefab saved inactive. Fields named ...Prefab left unset get the
     /// prefab named after their type (or, for an engine type, after the field:
     /// weeklyCalendarDayPrefab gets WeeklyCalendarDay); asset fields get Resources' placeholder.
     /// A scene's layout is named after it in lower case ("build").
@@ -41,7 +43,8 @@ public static class LoadedGame
         ["ErrorWindow"] = ".:ErrorWindow Window/Text:TMP Window/Title:TMP Window/Button/Text:TMP",
         ["CrewPatroller"] = "Glow:ParticleSystem,MeshRenderer",
         ["CrewHero"] = "Glow:ParticleSystem,MeshRenderer",
-        ["ShipModel"] = ".:ShipSkin explosion:ParticleSystem Body:MeshRenderer Ship_Top/Roof:MeshRenderer Collision:MeshRenderer,MeshFilter Exhausts/NormalExhaust Exhausts/Exhaust_Damage Exhausts/Warp_grow Exhausts/Warp_Exhaust WeaponsC WeaponsL WeaponsR",
+        ["ShipModel"] = ".:ShipSkin explosion:ParticleSystem Body:MeshRenderer Ship_Top/Roof:MeshRenderer Collision:MeshRenderer,MeshFilter Exhausts/NormalExhaust Exhausts/Exhaust_Damage Exhausts/Warp_grow Exhausts/Warp_Exhaust WeaponsC WeaponsL WeaponsR " +
+            "skins=[{skinMaterials:[{},{},{}],roofMaterials:[{},{},{}],extraMeshes:[]},{skinMaterials:[{},{},{}],roofMaterials:[{},{},{}],extraMeshes:[]},{skinMaterials:[{},{},{}],roofMaterials:[{},{},{}],extraMeshes:[]}]",
         ["Model"] = ".:MeshRenderer",
         ["CeilingTile"] = ".:MeshRenderer",
         ["BuildGridTile"] = ".:MeshRenderer",
@@ -77,7 +80,8 @@ public static class LoadedGame
         ["BusyBuilderPanel"] = "GoToShopButton/Text:TMP Title:TMP Text:TMP PayPremiumButton/Text:TMP BuyBuilderButton/Text:TMP",
         ["HeroInfoPanel"] = "HeroName:TMP TabContainer/Info:Toggle TabContainer/Info/Text:TMP TabContainer/Fusion:Toggle,CanvasGroup TabContainer/Fusion/Text:TMP TabContainer/Fusion/Locked:TitanClickable TabContainer/Evolution:Toggle,CanvasGroup TabContainer/Evolution/Text:TMP TabContainer/Evolution/Locked:TitanClickable TabContainer/Sell:Toggle TabContainer/Sell/Text:TMP " +
             "HeroContainer:AudioSource HeroContainer/HeroPortrait:Image HeroContainer/Elite HeroContainer/Legendary HeroContainer/HeroLevelBackground/HeroLevel:TMP HeroContainer/HeroWeaponIcon:Image,TitanClickable HeroContainer/StarContainer:StarContainer DescriptionContainer/Description:TMP DescriptionContainer/Label:TMP " +
-            "StatsContainer/Experience:TitanClickable StatsContainer/Experience/Label:TMP StatsContainer/Experience/SliderBackground/Text:TMP StatsContainer/Experience/SliderBackground/Slider:Slider StatsContainer/Experience/SliderBackground/PlusSlider:Slider StatsContainer/Strength/Label:TMP StatsContainer/Strength/Text:TMP StatsContainer/Strength/Text/PlusValue:TMP StatsContainer/Traits/Label:TMP StatsContainer/Traits/Label/PlusValue:TMP StatsContainer/Traits/TraitContainer " +
+            "StatsContainer/Experience:TitanClickable StatsContainer/Experience/Label:TMP StatsContainer/Experience/SliderBackground/Text:TMP StatsContainer/Experience/SliderBackground/Slider:Slider StatsContainer/Experience/SliderBackground/PlusSlider:Slider StatsContainer/Strength/Label:TMP StatsContainer/Strength/Text:TMP StatsContainer/Strength/Text/PlusValue:TMP StatsContainer/Traits/Label:TMP StatsContainer/Traits/Label/PlusValue:TMP " +
+            "StatsContainer/Traits/TraitContainer/Trait1:Image,TitanClickable StatsContainer/Traits/TraitContainer/Trait1/Icon:Image StatsContainer/Traits/TraitContainer/Trait2:Image,TitanClickable StatsContainer/Traits/TraitContainer/Trait2/Icon:Image StatsContainer/Traits/TraitContainer/Trait3:Image,TitanClickable StatsContainer/Traits/TraitContainer/Trait3/Icon:Image " +
             "FusionContainer:AudioSource FusionContainer/StartFusionButton:TitanButton FusionContainer/StartFusionButton/Text:TMP FusionContainer/CancelFusionButton:TitanButton FusionContainer/CancelFusionButton/Text:TMP FusionContainer/ConfirmFusionButton:TitanButton FusionContainer/ConfirmFusionButton/Text:TMP FusionContainer/ConfirmFusionButton/Cost:TMP FusionContainer/FusionInfoPanel/Text:TMP FusionContainer/CardContainer " +
             "EvolutionContainer/Grid/MaxHeroLevel/BottomLabel:TMP EvolutionContainer/Grid/MaxHeroLevel/TopLabel:TMP EvolutionContainer/Grid/Strength/BottomLabel:TMP EvolutionContainer/Grid/Strength/TopLabel:TMP EvolutionContainer/Grid/MaxTraitLevel/BottomLabel:TMP EvolutionContainer/Grid/MaxTraitLevel/TopLabel:TMP EvolutionContainer/EvolutionButton:TitanButton EvolutionContainer/EvolutionButton/Text:TMP EvolutionContainer/EvolutionButton/Stars:StarContainer EvolutionContainer/Cost:CostDisplay " +
             "SellContainer/Text:TMP SellContainer/Title:TMP SellContainer/ReturnTitle:TMP SellContainer/SellButton:TitanButton SellContainer/SellButton/Text:TMP SellContainer/RewardPanel/Content/Grid:LootDisplayContainer",
@@ -222,6 +226,19 @@ public static class LoadedGame
         ["FeedbackWindow"] = ".:FeedbackWindow Message:InputField",
         ["CreditsWindow"] = ".:CreditsWindow",
         ["RulesWindow"] = ".:DialogLikeWindow BubbleLeft/Title:TMP BubbleLeft/Grid/Rule/Text:TMP",
+        ["Corridor"] = ".:Corridor Corner_SW Corner_NW Corner_NE Corner_SE Wall_S Wall_W Wall_N Wall_E wallDoor=@CorridorDoor " +
+            "cornerEmpty=@CorridorPiece cornerInside=@CorridorPiece cornerOutside=@CorridorPiece cornerWallH=@CorridorPiece cornerWallV=@CorridorPiece wallClosed=@CorridorPiece wallEmpty=@CorridorPiece",
+        ["CorridorDoor"] = ".:MeshFilter,MeshRenderer sharedMesh={vertices:[{}]} sharedMaterial=Door",
+        ["leveleditor"] = "Ship:Ship,FightShip,LevelEditorShip LevelEditorUi@LevelEditorUi LevelEditorUi/editorShip=Ship",
+        ["LevelEditorUi"] = ".:LevelEditorUi Browser/Names:GridLayoutGroup Browser/Levels:GridLayoutGroup Browser/Categories:GridLayoutGroup Build:GridLayoutGroup Category:GridLayoutGroup AiLevel:GridLayoutGroup " +
+            "CategoryToggle:Toggle CategoryToggle/Label:Text AiLevelToggle:Toggle AiLevelToggle/Label:Text ShipName:InputField Difficulty:InputField AiFactor:InputField ShipUuid:InputField FileName:InputField FightPlayerShip:InputField " +
+            "Score:Text Power:Text World:LevelEditorWorldInput RoomText:TMP EditRoomPanel HeroSelectionLine/Content/Grid ArmoryUpgradesPanel/Content/Grid HeroPanel/Content/Grid World/editRoomPanel=EditRoomPanel " +
+            "browser=Browser buildButtonLayout=Build categoryLayout=Category aiLevelLayout=AiLevel categoryToggle=CategoryToggle aiLevelToggle=AiLevelToggle shipNameInput=ShipName difficultyInput=Difficulty aiFactorInput=AiFactor " +
+            "shipUuidInput=ShipUuid fileNameInput=FileName fightPlayerShip=FightPlayerShip scoreText=Score powerText=Power Difficulty/text=0 AiFactor/text=0",
+        ["EmptyButton"] = ".:Button Text:TMP",
+        ["ArmoryResearch"] = "Text:TMP Level:TMP PlusButton:Button MinusButton:Button",
+        ["HeroLine"] = "Text:TMP Portrait:Image WeaponType:Image Level/Text:TMP StarContainer:StarContainer,Button PlusButton:Button MinusButton:Button DeleteButton:Button" +
+            string.Concat(Enumerable.Range(1, 4).Select(i => $" Traits/LevelEditorTrait{i}/Text:TMP Traits/LevelEditorTrait{i}/Level:TMP Traits/LevelEditorTrait{i}/PlusButton:Button Traits/LevelEditorTrait{i}/MinusButton:Button")),
     };
 
     private static readonly Dictionary<string, GameObject> prefabs = new Dictionary<string, GameObject>();
@@ -231,9 +248,10 @@ public static class LoadedGame
     /// Starts the game as the first scene does (AutoLoad) on the server stand-in's data and
     /// returns the Common scene's root once the build scene shows, every answer the start asked for
     /// has arrived and the loading screen has gone (fails with the errors logged on the way). Call
-    /// after World.Reset().
+    /// after World.Reset(). On the level editor's start (LEVELEDITOR) it returns once the game's
+    /// data has loaded and the leveleditor scene shows.
     /// </summary>
-    public static GameObject Load()
+    public static GameObject Load(Scene startingScene = Scene.BUILD)
     {
         new GameObject("AutoLoad").AddComponent<AutoLoad>();
         World.Frames(2);
@@ -246,13 +264,14 @@ public static class LoadedGame
         Application.logMessageReceived += log;
         try
         {
-            GameObject common = StartExample.CreateCommonScene(World.Server.Address, Scene.BUILD, root =>
+            GameObject common = StartExample.CreateCommonScene(World.Server.Address, startingScene, root =>
             {
                 Build(root, "Common");
                 root.AddComponent<SceneFiles>();
                 SetInspectorValues(root);
             });
-            World.RunUntil(() => SceneController.Instance.Loaded && !SceneController.Instance.LoadingScene && Synced() || ErrorWindow.Opened || errors.Count > 0, 30f);
+            SceneController controller = SceneController.Instance;
+            World.RunUntil(() => controller.Loaded && (startingScene == Scene.LEVELEDITOR ? controller.SceneContainer != null : !controller.LoadingScene && Synced()) || ErrorWindow.Opened || errors.Count > 0, 30f);
             World.Frames(10, 0.1f);
             Assert.True(SceneController.Instance.Loaded && errors.Count == 0, string.Join("\n", errors));
             return common;
@@ -275,11 +294,11 @@ public static class LoadedGame
     }
 
     // The prefabs the game loads by path (Resources' placeholders filled as the art would be): the
-    // player's hull, a crew member, the error window, the rooms at each level and door.
+    // ships' hulls, a crew member, the error window, the rooms at each level and door, the expeditions' art.
     private static void AddAssets()
     {
-        // The next hull, the gunship's laser mount, the destroyed rooms, the laser's and the turret's effects.
-        Build(Resources.Load<GameObject>("Ships/Prefabs/PrefabDestroyer"), "ShipModel");
+        foreach (ShipType type in Enum.GetValues(typeof(ShipType))) Build(Resources.Load<GameObject>("Ships/Prefabs/Prefab" + type.ToString().EnumNameToCamelCase()), "ShipModel");
+        // The gunship's laser mount, the destroyed rooms, the laser's and the turret's effects.
         Child(Resources.Load<GameObject>("Ships/Prefabs/PrefabGunship"), "WeaponsC/Laser_1");
         for (int doors = 2; doors <= 3; doors++)
         {
@@ -289,7 +308,6 @@ public static class LoadedGame
         {
             foreach (string part in new[] { "Flash", "Ready", "Impact", "Projectile" }) Build(Resources.Load<GameObject>("Effects/Prefabs/" + effect + part), part);
         }
-        Build(Resources.Load<GameObject>("Ships/Prefabs/PrefabGunship"), "ShipModel");
         Build(Resources.Load<GameObject>("Characters/Prefabs/Worker_Male_Rig"), "Worker");
         Build(Resources.Load<GameObject>("Error/ErrorWindow"), "ErrorWindow");
         foreach (RoomType type in Enum.GetValues(typeof(RoomType)))
@@ -301,6 +319,16 @@ public static class LoadedGame
             for (int level = 1; level <= 3; level++)
             {
                 for (int door = 1; door <= 2; door++) Build(Resources.Load<GameObject>(string.Format(folder + "_lvl{1:00}_d{2:00}_A", name, level, door)), "Model");
+            }
+        }
+        // The expeditions' backgrounds and starmap effects hold one child a tier, from T1: invasion's
+        // up to its maxTier 2, nebula's (no maxTier) three.
+        foreach ((string name, int tiers) in new[] { ("Nebula", 3), ("Invasion", 2) })
+        {
+            for (int tier = 1; tier <= tiers; tier++)
+            {
+                World.Child<Transform>(Resources.Load<GameObject>("Expeditions/Backgrounds/Expeditions/" + name + "Background"), "T" + tier);
+                World.Child<Transform>(Resources.Load<GameObject>("Expeditions/StarmapEffects/Expeditions/" + name + "Effect"), "T" + tier);
             }
         }
         ResourceLoader.Instance.ClearCache();
@@ -390,7 +418,7 @@ public static class LoadedGame
     private static object Value(GameObject root, Type type, string text)
     {
         if (type.IsEnum) return Enum.Parse(type, text);
-        if (text.StartsWith("{")) return Newtonsoft.Json.JsonConvert.DeserializeObject(text, type);
+        if (text.StartsWith("{") || text.StartsWith("[")) return Newtonsoft.Json.JsonConvert.DeserializeObject(text, type, new Newtonsoft.Json.JsonSerializerSettings { ConstructorHandling = Newtonsoft.Json.ConstructorHandling.AllowNonPublicDefaultConstructor });
         if (type.IsArray)
         {
             string[] items = text.Split(',');

@@ -39,6 +39,21 @@ public class ShopTests
     }
 
     [Fact]
+    public void BuyingASkinPaysItsGemsAndPaintsTheShip()
+    {
+        LoadWithShop();
+        PremiumShopMenu.Instance.OpenTab(PremiumShopMenu.ShopTab.CREW);
+        // The builder's button, then the default skin's and the skins' in their order: tron_orange is the fourth.
+        PremiumShopMenu.Instance.transform.Find("Content/Crew").GetChild(3).GetComponent<TitanButton>().onClick.Invoke();
+        ConfirmPremiumPanel.Instance.PayPremiumClicked();
+
+        GameObject model = SceneController.Instance.PlayerShip.model;
+        Assert.Same(model.GetComponent<ShipSkin>().skins[0].skinMaterials[1], model.transform.Find("Body").GetComponent<Renderer>().material);
+        Assert.Equal(200, PlayerDataManager.Instance.Premium);
+        World.RunUntil(() => AllianceTests.Sent("GET /client/purchaseSkin?skinId=tron_orange"));
+    }
+
+    [Fact]
     public void AGemPricedOfferIsPaidInGemsAndBoughtFromTheServerWhichGrantsItsHero()
     {
         World.Reset();
