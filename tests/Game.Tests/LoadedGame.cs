@@ -232,7 +232,7 @@ public static class LoadedGame
         ["leveleditor"] = "Ship:Ship,FightShip,LevelEditorShip LevelEditorUi@LevelEditorUi LevelEditorUi/editorShip=Ship",
         ["LevelEditorUi"] = ".:LevelEditorUi Browser/Names:GridLayoutGroup Browser/Levels:GridLayoutGroup Browser/Categories:GridLayoutGroup Build:GridLayoutGroup Category:GridLayoutGroup AiLevel:GridLayoutGroup " +
             "CategoryToggle:Toggle CategoryToggle/Label:Text AiLevelToggle:Toggle AiLevelToggle/Label:Text ShipName:InputField Difficulty:InputField AiFactor:InputField ShipUuid:InputField FileName:InputField FightPlayerShip:InputField " +
-            "Score:Text Power:Text World:LevelEditorWorldInput RoomText:TMP EditRoomPanel HeroSelectionLine/Content/Grid ArmoryUpgradesPanel/Content/Grid HeroPanel/Content/Grid World/editRoomPanel=EditRoomPanel " +
+            "Score:Text Power:Text World:LevelEditorWorldInput RoomText:TMP EditRoomPanel HeroSelectionLine:HeroSelectionLine HeroSelectionLine/Content/Grid ArmoryUpgradesPanel/Content/Grid HeroPanel/Content/Grid World/editRoomPanel=EditRoomPanel " +
             "browser=Browser buildButtonLayout=Build categoryLayout=Category aiLevelLayout=AiLevel categoryToggle=CategoryToggle aiLevelToggle=AiLevelToggle shipNameInput=ShipName difficultyInput=Difficulty aiFactorInput=AiFactor " +
             "shipUuidInput=ShipUuid fileNameInput=FileName fightPlayerShip=FightPlayerShip scoreText=Score powerText=Power Difficulty/text=0 AiFactor/text=0",
         ["EmptyButton"] = ".:Button Text:TMP",

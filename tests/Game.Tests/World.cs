@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Reflection;
 using System.Threading;
 using UnityEngine;
@@ -62,6 +63,21 @@ public static class World
     public static GameObject Common(Scene startingScene = Scene.LEVELEDITOR)
     {
         return StartExample.CreateCommonScene(Server.Address, startingScene);
+    }
+
+    /// <summary>Runs the action with a tester's admin credentials in the game's Resources, removed after.</summary>
+    public static void AsAdmin(Action run)
+    {
+        string file = Path.Combine(AppContext.BaseDirectory, "Resources", "admincredentials.txt");
+        File.WriteAllText(file, "tester-secret");
+        try
+        {
+            run();
+        }
+        finally
+        {
+            File.Delete(file);
+        }
     }
 
     /// <summary>

@@ -33,8 +33,8 @@ public class BuildingTests
         Room room = Build(RoomType.TECH_LAB);
         Assert.Equal(new[] { coins - 100, titanium - 50 }, new[] { player.Coins, player.Titanium });
         World.RunUntil(() => room.data.roomId != null);
-        Assert.Equal("room-11", room.data.roomId);
-        Assert.Contains(room, ship.Rooms);
+        Assert.StartsWith("room-", room.data.roomId);
+        Assert.DoesNotContain(ship.Rooms, other => other != room && other.data.roomId == room.data.roomId);
         Assert.Equal((RoomType.TECH_LAB, 0, false), (room.data.roomType, room.data.upgradeLevel, room.data.buildFinished));
 
         TitanTime.SetServerTime(DateTime.UtcNow.AddSeconds(61));
@@ -44,7 +44,7 @@ public class BuildingTests
         EditRoomPanel.Instance.UpgradeClicked();
         UnityEngine.Object.FindObjectOfType<RoomInfoPanel>().UpgradeNormalClicked();
         Assert.Equal((coins - 500, titanium - 150, false), (player.Coins, player.Titanium, room.data.buildFinished));
-        World.RunUntil(() => World.Server.Requests.Skip(sentBefore).Contains("GET /client/rooms/upgradeRoom?roomId=room-11"));
+        World.RunUntil(() => World.Server.Requests.Skip(sentBefore).Contains("GET /client/rooms/upgradeRoom?roomId=" + room.data.roomId));
     }
 
     // Short of coins, the build pays the rest in gems; cancelling gives back what was paid.
@@ -66,6 +66,47 @@ public class BuildingTests
 
         Assert.Equal(new[] { before.coins, before.titanium, before.gems }, new[] { player.Coins, player.Titanium, player.Premium });
         Assert.DoesNotContain(room.data, SceneController.Instance.PlayerShip.ShipController.RoomDatas);
+    }
+
+    // Each new room gets an id of its own: cancelling the first of two builds (the second paid partly
+    // in gems) gives back what the first cost, and the second, once built, passes the server's check.
+    [Fact]
+    public void CancellingTheFirstOfTwoNewRoomsRefundsItsCostAndKeepsTheSecond()
+    {
+        PlayerDataManager player = Load();
+        player.CurrencyBag.coins = 140;
+        Room first = Build(RoomType.ARMORY);
+        World.RunUntil(() => first.data.roomId != null);
+        Room second = Build(RoomType.RADAR);
+        ConfirmPremiumPanel.Instance.PayPremiumClicked();
+        World.RunUntil(() => second.data.roomId != null);
+        CurrencyBag paid = new CurrencyBag(player.CurrencyBag);
+
+        BuildUi.Instance.WorldInput.SetSelected(first.BuildRoom, true);
+        EditRoomPanel.Instance.CancelClicked();
+        Assert.Equal(new[] { paid.coins + 100, paid.titanium + 50, paid.gems }, new[] { player.Coins, player.Titanium, player.Premium });
+
+        RoomData built = second.data;
+        TitanTime.SetServerTime(DateTime.UtcNow.AddSeconds(61));
+        World.RunUntil(() => World.Server.Requests.Contains("GET /client/rooms/getRoom?roomId=" + built.roomId) && !second.requestPending);
+        World.Frames(2);
+        Assert.True(built.buildFinished);
+        Assert.Contains(built, SceneController.Instance.PlayerShip.ShipController.RoomDatas);
+    }
+
+    // A full reactor's uranium goes to the player, as the server counts it.
+    [Fact]
+    public void CollectingAReactorAddsItsUranium()
+    {
+        PlayerDataManager player = Load();
+        Room reactor = SceneController.Instance.PlayerShip.Rooms.First(r => r.data.roomType == RoomType.URANIUM_REACTOR);
+        int uranium = player.Uranium;
+        TitanTime.SetServerTime(DateTime.UtcNow.AddDays(50));
+        World.Frames(2, 1f);
+
+        Assert.True(reactor.WorldFloaterBuild.GetComponentInChildren<ResourceFloater>().Clicked());
+        World.RunUntil(() => !reactor.requestPending);
+        Assert.Equal((uranium + 1000, 0f), (player.Uranium, reactor.data.resources));
     }
 
     // Under the threshold the finish is free: from the finish button, and when a build waits

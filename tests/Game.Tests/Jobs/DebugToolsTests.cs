@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Linq;
 using TMPro;
 using UnityEngine;
 using Xunit;
@@ -17,5 +19,23 @@ public class DebugToolsTests
         Assert.EndsWith("(DEV)\nFacebook User ID: ", menu.transform.Find("FacebookID").GetComponent<TextMeshProUGUI>().text);
         Assert.Equal(speed * 1.2f, RoomPropertiesManager.Instance.GetRoomProperties(RoomType.LASER).upgradeValues[1].speed, 4);
         Assert.Equal("Cooldown factor 1.2", menu.transform.Find("ButtonContainer/CooldownFactor/Text").GetComponent<TextMeshProUGUI>().text);
+    }
+
+    // The admin tools sign in with the tester's credentials after the first 401 and reach their path.
+    [Fact]
+    public void GiveResourcesSignsInAsAdminAndSavesTheRaisedCurrencies()
+    {
+        World.Reset();
+        DebugMenu menu = LoadedGame.Load().GetComponentInChildren<DebugMenu>(true);
+        int coins = PlayerDataManager.Instance.Coins;
+        List<string> log = new List<string>();
+        Application.logMessageReceived += (text, stack, type) => log.Add(type + " " + text);
+        menu.gameObject.SetActive(true);
+
+        World.AsAdmin(menu.GiveResourcesClicked);
+        Assert.Equal(new[] { "POST /admin/updatePlayer", "POST /admin/authenticate", "POST /admin/updatePlayer" }, World.Server.Requests.Where(r => r.Contains("/admin/")).TakeLast(3));
+        Assert.Contains(log, l => l.StartsWith("Log admin call") && l.Contains("/admin/updatePlayer") && l.Contains("\"coins\":" + (coins + 100000)));
+        Assert.Contains(log, l => l.StartsWith("Log admin answer") && l.Contains("/admin/updatePlayer : {}"));
+        Assert.DoesNotContain(log, l => l.StartsWith("Error") || l.StartsWith("Exception"));
     }
 }

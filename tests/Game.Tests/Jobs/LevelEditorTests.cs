@@ -1,4 +1,7 @@
+using System.Collections.Generic;
+using System.Linq;
 using Newtonsoft.Json;
+using UnityEngine;
 using Xunit;
 
 public class LevelEditorTests
@@ -42,5 +45,27 @@ public class LevelEditorTests
         RoomData laser = ship.ShipController.RoomDatas[2];
         Assert.Equal(new[] { 6, 6 }, new[] { laser.gridX, laser.gridY });
         Assert.Equal(10, ship.ShipController.RoomDatas[1].doorPlacement);
+    }
+
+    // A ship loaded from the server and saved without its uuid is created through the admin sign-in;
+    // the editor then shows the ship that the answer names, reloaded by its id.
+    [Fact]
+    public void SavingWithoutAUuidCreatesTheEditedShipAndLoadsTheOneTheServerNames()
+    {
+        EditorScene();
+        LevelEditorUi editor = LevelEditorUi.Instance;
+        editor.shipUuidInput.text = "ai-ship-1";
+        editor.LoadServerClicked();
+        World.RunUntil(() => editor.shipNameInput.text == "Raider");
+        List<string> log = new List<string>();
+        Application.logMessageReceived += (text, stack, type) => log.Add(type + " " + text);
+
+        editor.shipUuidInput.text = "";
+        editor.shipNameInput.text = "Edited";
+        World.AsAdmin(editor.SaveServerClicked);
+        Assert.Contains(log, l => l.StartsWith("Log admin call") && l.Contains("/admin/createShip") && l.Contains("\"name\":\"Edited\""));
+        Assert.Equal(("ai-ship-1", "Raider"), (editor.shipUuidInput.text, editor.shipNameInput.text));
+        World.RunUntil(() => World.Server.Requests.Last() == "GET /client/getOtherShip?shipId=ai-ship-1");
+        Assert.DoesNotContain(log, l => l.StartsWith("Error") || l.StartsWith("Exception"));
     }
 }
