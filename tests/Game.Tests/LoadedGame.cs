@@ -35,7 +35,8 @@ public static class LoadedGame
             "Managers/eventLocationID=EVENT_LOCATION Managers/eventRegionID=region-deep Managers/leagueFakeRegionID=region-home Managers/allianceWarFakeRegionID=region-home Managers/allianceWarFakeLocationID=WAR_LOCATION " +
             "UiCanvas/WorldFloaters UiCanvas/worldFloaterContainer=UiCanvas/WorldFloaters UiCanvas/Canvas.worldCamera=Camera~UI UiCanvas/rewardSource=UiCanvas UiCanvas/ConfirmFusionPanel:ConfirmFusionPanel UiCanvas/ConfirmFusionPanel/BubbleLeft/Title:TMP UiCanvas/ConfirmFusionPanel/BubbleLeft/Text:TMP UiCanvas/ConfirmFusionPanel/BubbleLeft/ConfirmButton/Text:TMP UiCanvas/ConfirmFusionPanel/BubbleLeft/CancelButton/Text:TMP " +
             "Tutorial@Tutorial DebugCanvas/DebugMenu@DebugMenu DebugCanvas/FpsPanel maxGameLength=180 FightBackgrounds/Nebula Main~Camera/fightBackgrounds=FightBackgrounds/Nebula " +
-            "Main~Camera/releasedSpeed=5 Main~Camera/sceneParameters={scenes:['BUILD'],sceneParameters:[{shipTypes:['GUNSHIP'],defaultPositions:[{x:0,y:30,z:-20}],minMaxZoom:{x:10,y:40},rotation:{x:60,y:0,z:0}}]}",
+            "Main~Camera/releasedSpeed=5 Main~Camera/sceneParameters={scenes:['BUILD','NONE'],sceneParameters:[{shipTypes:['GUNSHIP'],defaultPositions:[{x:0,y:30,z:-20}],minMaxZoom:{x:10,y:40},rotation:{x:60,y:0,z:0}}," +
+            "{shipTypes:['ANNIHILATOR'],defaultPositions:[{x:2,y:20,z:-3}],minMaxZoom:{x:10,y:40},rotation:{x:90,y:0,z:0},lowerBoundaries:{x:-1,y:-1,width:2,height:2},upperBoundaries:{x:-1,y:-1,width:2,height:2}}]}",
         ["Dialog"] = ".:DialogController,Image,TitanButton CharacterLeft:Image CharacterRight:Image BubbleLeft:Image BubbleLeft/Text:TMP BubbleRight:Image BubbleRight/Text:TMP",
         ["build"] = "RampPosition CargoContainerCoins:Cargo,AudioSource CargoContainerCoins/type=COINS CargoContainerCoins/CargoContainer:Animator CargoContainerCoins/collectionAnimation=CargoContainerCoins/CargoContainer",
         ["WorldFloater"] = "TitaniumFloater:Image UraniumFloater:Image CoinFloater:Image Container/Icon:Image Container/Mask/Portrait:Image Container/Elite Container/Legendary Glow:Image",
@@ -339,7 +340,8 @@ public static class LoadedGame
     {
         common.GetComponent<Properties>().starSprites.prefab = Prefab("Star").GetComponent<Image>();
         MusicManager music = common.GetComponentInChildren<MusicManager>(true);
-        music.battleSequences = music.otherSequences = new[] { new MusicSequence { sequence = new[] { Resources.Load<AudioClip>("Music") } } };
+        music.otherSequences = new[] { new MusicSequence { sequence = new[] { Resources.Load<AudioClip>("Music") } } };
+        music.battleSequences = new[] { new MusicSequence { sequence = new[] { Resources.Load<AudioClip>("BattleMusic") } } };
         music.ambientSounds = new[] { Resources.Load<AudioClip>("Wind") };
     }
 

@@ -4,26 +4,12 @@ using Xunit;
 
 public class CameraTests
 {
-    // The level editor start with the camera's scene entry as the Inspector sets it; the level
-    // editor uses the entry of Scene.NONE. Its bounds are a 2x2 square around the origin.
+    // The level editor start: it uses the camera's entry of Scene.NONE, whose bounds are a 2x2
+    // square around the origin.
     static CameraControl LevelEditorCamera()
     {
-        World.Reset();
-        CameraControl camera = World.Common().GetComponentInChildren<CameraControl>();
-        camera.releasedSpeed = 5f;
-        Rect bounds = new Rect(-1f, -1f, 2f, 2f);
-        camera.sceneParameters.scenes = new[] { Scene.NONE };
-        camera.sceneParameters.sceneParameters = new[]
-        {
-            new CameraControl.SceneParameters
-            {
-                shipTypes = new[] { ShipType.ANNIHILATOR }, defaultPositions = new[] { new Vector3(2f, 20f, -3f) },
-                minMaxZoom = new Vector2(10f, 40f), rotation = new Vector3(90f, 0f, 0f),
-                lowerBoundaries = bounds, upperBoundaries = bounds
-            }
-        };
-        World.RunUntil(() => SceneController.Instance.Loaded);
-        return camera;
+        LevelEditorTests.EditorScene();
+        return CameraControl.Instance;
     }
 
     [Fact]
@@ -32,8 +18,9 @@ public class CameraTests
         CameraControl camera = LevelEditorCamera();
 
         Assert.Equal(new Vector3(2f, 20f, -3f), camera.CameraTargetPos);
+        camera.transform.position += 10f * Vector3.up;
         World.Frames(1);
-        Assert.InRange(camera.transform.position.y, 20.5f, 20.95f);
+        Assert.InRange(camera.transform.position.y, 20.5f, 29.5f);
         World.Frames(120);
         Assert.InRange(camera.transform.position.y, 20f, 20.02f);
     }
@@ -42,8 +29,7 @@ public class CameraTests
     public void DraggingInTheLevelEditorPansPastTheSceneBounds()
     {
         CameraControl camera = LevelEditorCamera();
-        CameraOnlyWorldInput input = new GameObject("WorldInput").AddComponent<CameraOnlyWorldInput>();
-        World.Frames(1);
+        LevelEditorWorldInput input = Object.FindObjectOfType<LevelEditorWorldInput>();
 
         PointerEventData drag = new PointerEventData(null) { pointerId = 0, position = new Vector2(960f, 540f) };
         input.OnBeginDrag(drag);

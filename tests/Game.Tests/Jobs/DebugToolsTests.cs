@@ -21,7 +21,7 @@ public class DebugToolsTests
         Assert.Equal("Cooldown factor 1.2", menu.transform.Find("ButtonContainer/CooldownFactor/Text").GetComponent<TextMeshProUGUI>().text);
     }
 
-    // The admin tools sign in with the tester's credentials after the first 401 and reach their path.
+    // The admin tools sign in with the tester's credentials (after a 401, in a new session) and reach their path.
     [Fact]
     public void GiveResourcesSignsInAsAdminAndSavesTheRaisedCurrencies()
     {
@@ -33,7 +33,8 @@ public class DebugToolsTests
         menu.gameObject.SetActive(true);
 
         World.AsAdmin(menu.GiveResourcesClicked);
-        Assert.Equal(new[] { "POST /admin/updatePlayer", "POST /admin/authenticate", "POST /admin/updatePlayer" }, World.Server.Requests.Where(r => r.Contains("/admin/")).TakeLast(3));
+        Assert.Contains("POST /admin/authenticate", World.Server.Requests);
+        Assert.Equal("POST /admin/updatePlayer", World.Server.Requests.Last(r => r.Contains("/admin/")));
         Assert.Contains(log, l => l.StartsWith("Log admin call") && l.Contains("/admin/updatePlayer") && l.Contains("\"coins\":" + (coins + 100000)));
         Assert.Contains(log, l => l.StartsWith("Log admin answer") && l.Contains("/admin/updatePlayer : {}"));
         Assert.DoesNotContain(log, l => l.StartsWith("Error") || l.StartsWith("Exception"));

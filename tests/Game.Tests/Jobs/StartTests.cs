@@ -7,10 +7,8 @@ public class StartTests
     public void LevelEditorStartLoadsTheGameDataFromTheServer()
     {
         World.Reset();
-        World.Common(Scene.LEVELEDITOR);
-        World.RunUntil(() => SceneController.Instance.Loaded || ErrorWindow.Opened);
+        LoadedGame.Load(Scene.LEVELEDITOR);
 
-        Assert.True(SceneController.Instance.Loaded);
         Assert.Equal(40, RoomPropertiesManager.Instance.GetRoomUpgradeValues<UpgradeValue.LaserRoomUpgradeValue>(RoomType.LASER, 2).damage);
         Assert.Equal(7, ShipPropertiesManager.Instance.GetProperties(ShipType.ANNIHILATOR).requiredBridgeLevel);
         Assert.Contains("POST /client/authenticate", World.Server.Requests);
