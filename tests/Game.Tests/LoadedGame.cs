@@ -328,8 +328,8 @@ public static class LoadedGame
         {
             for (int tier = 1; tier <= tiers; tier++)
             {
-                World.Child<Transform>(Resources.Load<GameObject>("Expeditions/Backgrounds/Expeditions/" + name + "Background"), "T" + tier);
-                World.Child<Transform>(Resources.Load<GameObject>("Expeditions/StarmapEffects/Expeditions/" + name + "Effect"), "T" + tier);
+                Child(Resources.Load<GameObject>("Expeditions/Backgrounds/Expeditions/" + name + "Background"), "T" + tier);
+                Child(Resources.Load<GameObject>("Expeditions/StarmapEffects/Expeditions/" + name + "Effect"), "T" + tier);
             }
         }
         ResourceLoader.Instance.ClearCache();
