@@ -33,12 +33,20 @@ public static class LoadedGame
             "PlayerShip:Ship,BuildShip,FightShip,Animator PlayerShip/isPlayer=true PlayerShip/FightShip.enabled=false EnemyShip:Ship,BuildShip,FightShip,Animator,FightAi EnemyShip/FightAi.enabled=false EnemyShip/FightShip.enabled=false " +
             "room=@Room corridor=@Corridor crewHero=@CrewHero crewPatroller=@CrewPatroller " +
             "Managers/eventLocationID=EVENT_LOCATION Managers/eventRegionID=region-deep Managers/leagueFakeRegionID=region-home Managers/allianceWarFakeRegionID=region-home Managers/allianceWarFakeLocationID=WAR_LOCATION " +
-            "UiCanvas/WorldFloaters UiCanvas/worldFloaterContainer=UiCanvas/WorldFloaters UiCanvas/Canvas.worldCamera=Camera~UI UiCanvas/rewardSource=UiCanvas UiCanvas/ConfirmFusionPanel:ConfirmFusionPanel UiCanvas/ConfirmFusionPanel/BubbleLeft/Title:TMP UiCanvas/ConfirmFusionPanel/BubbleLeft/Text:TMP UiCanvas/ConfirmFusionPanel/BubbleLeft/ConfirmButton/Text:TMP UiCanvas/ConfirmFusionPanel/BubbleLeft/CancelButton/Text:TMP " +
-            "Tutorial@Tutorial DebugCanvas/DebugMenu@DebugMenu DebugCanvas/FpsPanel maxGameLength=180 FightBackgrounds/Nebula Main~Camera/fightBackgrounds=FightBackgrounds/Nebula " +
-            "Main~Camera/releasedSpeed=5 Main~Camera/sceneParameters={scenes:['BUILD','NONE'],sceneParameters:[{shipTypes:['GUNSHIP'],defaultPositions:[{x:0,y:30,z:-20}],minMaxZoom:{x:10,y:40},rotation:{x:60,y:0,z:0}}," +
-            "{shipTypes:['ANNIHILATOR'],defaultPositions:[{x:2,y:20,z:-3}],minMaxZoom:{x:10,y:40},rotation:{x:90,y:0,z:0},lowerBoundaries:{x:-1,y:-1,width:2,height:2},upperBoundaries:{x:-1,y:-1,width:2,height:2}}]}",
+            "UiCanvas/WorldFloaters UiCanvas/worldFloaterContainer=UiCanvas/WorldFloaters UiCanvas/Canvas.worldCamera=Camera~UI UiCanvas/rewardSource=UiCanvas UiCanvas/OverlayContainer/ConfirmFusionPanel:ConfirmFusionPanel,DialogLikeWindow UiCanvas/OverlayContainer/ConfirmFusionPanel/BubbleLeft/Title:TMP UiCanvas/OverlayContainer/ConfirmFusionPanel/BubbleLeft/Text:TMP UiCanvas/OverlayContainer/ConfirmFusionPanel/BubbleLeft/ConfirmButton/Text:TMP UiCanvas/OverlayContainer/ConfirmFusionPanel/BubbleLeft/CancelButton/Text:TMP " +
+            "Tutorial@Tutorial DebugCanvas:CountFrames DebugCanvas/DebugMenu@DebugMenu DebugCanvas/DebugMenuToggleButton:DebugMenuToggleButton,TitanButton,OnlyInDebug DebugCanvas/FpsPanel:OnlyInDebug,FpsCounter,TMP " +
+            "DebugCanvas/TouchCounter:DebugTouchCounter,OnlyInDebug DebugCanvas/TouchCounter/Text:TMP DebugCanvas/OnScreenLog:TMP logText=DebugCanvas/OnScreenLog maxGameLength=180 FightBackgrounds/Nebula Main~Camera/fightBackgrounds=FightBackgrounds/Nebula " +
+            "Main~Camera/releasedSpeed=5 Main~Camera/sceneParameters={scenes:['BUILD','NONE','FIGHT','SCOUT','GACHA','STARMAP','EXPEDITION','ALLIANCEWAR'],sceneParameters:[{shipTypes:['GUNSHIP'],defaultPositions:[{x:0,y:30,z:-20}],minMaxZoom:{x:10,y:40},rotation:{x:60,y:0,z:0}}," +
+            "{shipTypes:['ANNIHILATOR'],defaultPositions:[{x:2,y:20,z:-3}],minMaxZoom:{x:10,y:40},rotation:{x:90,y:0,z:0},lowerBoundaries:{x:-1,y:-1,width:2,height:2},upperBoundaries:{x:-1,y:-1,width:2,height:2}}," +
+            // The fight sees both ships (at z about +-7) from above, as home sees one; the maps are seen from higher up.
+            "{shipTypes:['GUNSHIP'],defaultPositions:[{x:0,y:40,z:-23}],minMaxZoom:{x:20,y:60},rotation:{x:60,y:0,z:0},lowerBoundaries:{x:-20,y:-40,width:40,height:40},upperBoundaries:{x:-20,y:-40,width:40,height:40}}," +
+            "{shipTypes:['GUNSHIP'],defaultPositions:[{x:0,y:30,z:-20}],minMaxZoom:{x:10,y:40},rotation:{x:60,y:0,z:0},lowerBoundaries:{x:-20,y:-40,width:40,height:40},upperBoundaries:{x:-20,y:-40,width:40,height:40}}," +
+            "{shipTypes:['GUNSHIP'],defaultPositions:[{x:0,y:30,z:-20}],minMaxZoom:{x:10,y:40},rotation:{x:60,y:0,z:0}}," +
+            "{defaultPositions:[{x:0,y:50,z:-29}],minMaxZoom:{x:20,y:80},rotation:{x:60,y:0,z:0},lowerBoundaries:{x:-50,y:-80,width:100,height:100},upperBoundaries:{x:-50,y:-80,width:100,height:100}}," +
+            "{shipTypes:['GUNSHIP'],defaultPositions:[{x:0,y:50,z:-29}],minMaxZoom:{x:20,y:80},rotation:{x:60,y:0,z:0},lowerBoundaries:{x:-50,y:-80,width:100,height:100},upperBoundaries:{x:-50,y:-80,width:100,height:100}}," +
+            "{shipTypes:['GUNSHIP'],defaultPositions:[{x:0,y:50,z:-29}],minMaxZoom:{x:20,y:80},rotation:{x:60,y:0,z:0},lowerBoundaries:{x:-50,y:-80,width:100,height:100},upperBoundaries:{x:-50,y:-80,width:100,height:100}}]}",
         ["Dialog"] = ".:DialogController,Image,TitanButton CharacterLeft:Image CharacterRight:Image BubbleLeft:Image BubbleLeft/Text:TMP BubbleRight:Image BubbleRight/Text:TMP",
-        ["build"] = "RampPosition CargoContainerCoins:Cargo,AudioSource CargoContainerCoins/type=COINS CargoContainerCoins/CargoContainer:Animator CargoContainerCoins/collectionAnimation=CargoContainerCoins/CargoContainer",
+        ["build"] = "NewsTicker:NewsTicker,Camera NewsTicker/Text:TMP NewsTicker/tickerText=NewsTicker/Text RampPosition CargoContainerCoins:Cargo,AudioSource CargoContainerCoins/type=COINS CargoContainerCoins/CargoContainer:Animator CargoContainerCoins/collectionAnimation=CargoContainerCoins/CargoContainer",
         ["WorldFloater"] = "TitaniumFloater:Image UraniumFloater:Image CoinFloater:Image Container/Icon:Image Container/Mask/Portrait:Image Container/Elite Container/Legendary Glow:Image",
         ["Worker"] = ".:SkinnedMeshRenderer,Animator",
         ["ErrorWindow"] = ".:ErrorWindow Window/Text:TMP Window/Title:TMP Window/Button/Text:TMP",
@@ -64,7 +72,7 @@ public static class LoadedGame
             "HeroGameObject=Hero CurrencyGameObject=Currency weaponType=Hero/WeaponType starContainer=Hero/Stars heroPortrait=Hero/Portrait currencyPortrait=Currency/Portrait bottomText=Currency/Bottom topText=Currency/Top elite=Elite legendary=Legendary",
         ["WeeklyCalendarDay"] = "CalendarImage/DayText:TMP TodaysRewardBanner:Image claimed:Image Checkmark_animation",
         ["HealthBar"] = ".:ShipHealthBar FrontSlider:Slider Percentage:TMP PlayerName:TMP",
-        ["BuildUi"] = "- CommanderButton/Notification/Text:TMP MapButton/Notification:TMP GachaButton/TimerText:TMP GachaButton/Notification/Text:TMP BuildButton/Notification/Text:TMP World:BuildWorldInput MapButton:TitanButton CommanderButton:TitanButton GachaButton:TitanButton BuildButton:TitanButton",
+        ["BuildUi"] = "- CommanderButton/Notification/Text:TMP MapButton/Notification:TMP GachaButton/TimerText:TMP GachaButton/Notification/Text:TMP BuildButton/Notification/Text:TMP World:BuildWorldInput MapButton:TitanButton CommanderButton:TitanButton GachaButton:TitanButton,GachaTimerScript BuildButton:TitanButton",
         ["BuildMenu"] = "Content/Ability Content/Operations Content/Resources TabLayout/AbilityTab/Notification/Text:TMP TabLayout/OperationsTab/Notification/Text:TMP TabLayout/ResourcesTab/Notification/Text:TMP TabLayout/ShopTab TabLayout/AbilityTab:Toggle TabLayout/OperationsTab:Toggle TabLayout/ResourcesTab:Toggle",
         ["BuildRoomButton"] = ".:TitanButton Title:TMP Visual:Image BuildTimeText:TMP CostContainer:CostDisplay SizeText:TMP Description:TMP Notification/Text:TMP UpgradeBridgePanel/Text:TMP",
         ["EditRoomPanel"] = "Text:TMP Buttons/FinishButton:TitanButton Buttons/FinishButton/Cost:TMP Buttons/UpgradeButton:TitanButton Buttons/CancelButton:TitanButton Buttons/ArmoryButton:TitanButton Buttons/HeroButton:TitanButton Buttons/TechLabButton:TitanButton Buttons/RotateButton:TitanButton Buttons/StardustButton:TitanButton Buttons/AllianceButton:TitanButton Buttons/SocialHelp:TitanButton Buttons/CollectResourceButton:TitanButton Buttons/HeroButton/Mask/Image:Image Buttons/CollectResourceButton/ImageComplete:Image",
@@ -87,7 +95,7 @@ public static class LoadedGame
             "EvolutionContainer/Grid/MaxHeroLevel/BottomLabel:TMP EvolutionContainer/Grid/MaxHeroLevel/TopLabel:TMP EvolutionContainer/Grid/Strength/BottomLabel:TMP EvolutionContainer/Grid/Strength/TopLabel:TMP EvolutionContainer/Grid/MaxTraitLevel/BottomLabel:TMP EvolutionContainer/Grid/MaxTraitLevel/TopLabel:TMP EvolutionContainer/EvolutionButton:TitanButton EvolutionContainer/EvolutionButton/Text:TMP EvolutionContainer/EvolutionButton/Stars:StarContainer EvolutionContainer/Cost:CostDisplay " +
             "SellContainer/Text:TMP SellContainer/Title:TMP SellContainer/ReturnTitle:TMP SellContainer/SellButton:TitanButton SellContainer/SellButton/Text:TMP SellContainer/RewardPanel/Content/Grid:LootDisplayContainer",
         ["ChestUIWindow"] = "ChestUI/StandardUI/Text:TMP ChestUI/StandardUI/OpenButton/Text:TMP ChestUI/StandardUI/Image/Title:TMP ChestUI/StandardUI/Image/Text:TMP ChestUI/PremiumUI/Text:TMP ChestUI/PremiumUI/Image/Title:TMP ChestUI/PremiumUI/SkipButton/Text:TMP ChestUI/PremiumUI/OpenButtonGems/Content/Text:TMP ChestUI/PremiumUI/OpenButtonGems/Content/Cost/Amount:TMP RewardReveal",
-        ["FightUi"] = "- .:CanvasGroup,AudioSource AbilityPanel PremiumAbilityPanel FightWorldInput:FightWorldInput PlayerHealthBar@HealthBar EnemyHealthBar@HealthBar PlayerShieldBar@HealthBar EnemyShieldBar@HealthBar TimerPanel:TMP PreparationPhaseCounter:TMP BattleStartsInText:TMP RetreatButton:TitanButton,Image RetreatButton/Text:TMP RetreatButton/targetGraphic=RetreatButton defeatSound=.",
+        ["FightUi"] = "- .:CanvasGroup,AudioSource AbilityPanel PremiumAbilityPanel FightWorldInput:FightWorldInput PlayerHealthBar@HealthBar EnemyHealthBar@HealthBar PlayerShieldBar@HealthBar EnemyShieldBar@HealthBar TimerPanel:TMP PreparationPhaseCounter:TMP BattleStartsInText:TMP RetreatButton:TitanButton,Image RetreatButton/Text:TMP RetreatButton/targetGraphic=RetreatButton DebugWinButton:TitanButton,OnlyInDebug defeatSound=.",
         ["EndgamePanel"] = ".:Animation,AudioSource VictoryHeader:Animation VictoryHeader/Text:TMP DefeatTitle:TMP Other:TitanButton Other/RewardPanel/Content:LootDisplayContainer Other/CommanderPanel Other/OpenTreasureButton:TitanButton Other/OpenTreasureButton/Text:TMP Other/OpenTreasureButton/TimerText:TMP Other/OpenTreasureButton/WatchAdText:TMP Other/GoToStarmapButton:TitanButton Other/GoToStarmapButton/Text:TMP endGameSource=. Animation.clip=Victory",
         ["DefeatScreen"] = "Window/Title:TMP Window/GoToStarmapButton:TitanButton Window/Tips/Tip@Tip tipPrefab=Window/Tips/Tip",
         ["Tip"] = "Image:Image Title:TMP Text:TMP",
@@ -299,13 +307,14 @@ public static class LoadedGame
     private static void AddAssets()
     {
         foreach (ShipType type in Enum.GetValues(typeof(ShipType))) Build(Resources.Load<GameObject>("Ships/Prefabs/Prefab" + type.ToString().EnumNameToCamelCase()), "ShipModel");
-        // The gunship's laser mount, the destroyed rooms, the laser's and the turret's effects.
+        // The gunship's laser and rocket mounts, the destroyed rooms, the laser's, the rocket's and the turret's effects.
         Child(Resources.Load<GameObject>("Ships/Prefabs/PrefabGunship"), "WeaponsC/Laser_1");
+        Child(Resources.Load<GameObject>("Ships/Prefabs/PrefabGunship"), "WeaponsC/Rocket_1");
         for (int doors = 2; doors <= 3; doors++)
         {
             for (int door = 1; door <= 2; door++) Build(Resources.Load<GameObject>(string.Format("Rooms/Prefabs/Destroyed_{0}x{0}/Destroyed_{0}x{0}_lvl01_d0{1}_A", doors, door)), "Model");
         }
-        foreach (string effect in new[] { "Laser/", "Turret/" })
+        foreach (string effect in new[] { "Laser/", "Rocket/", "Turret/" })
         {
             foreach (string part in new[] { "Flash", "Ready", "Impact", "Projectile" }) Build(Resources.Load<GameObject>("Effects/Prefabs/" + effect + part), part);
         }

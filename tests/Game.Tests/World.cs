@@ -59,6 +59,33 @@ public static class World
         }
     }
 
+    /// <summary>
+    /// Runs the action against a server stand-in of its own, World.Server meanwhile, whose answer at
+    /// path (under Data/answers) is edited: another player's data.
+    /// </summary>
+    public static void WithAnswer(string path, Func<string, string> edit, Action run)
+    {
+        string data = Path.Combine(Path.GetTempPath(), "answers-" + Guid.NewGuid().ToString("N"));
+        foreach (string file in Directory.GetFiles(GameServer.Server.DataDirectory, "*", SearchOption.AllDirectories))
+        {
+            string copy = Path.Combine(data, Path.GetRelativePath(GameServer.Server.DataDirectory, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(copy));
+            File.Copy(file, copy);
+        }
+        string answer = Path.Combine(data, "answers", path);
+        File.WriteAllText(answer, edit(File.ReadAllText(answer)));
+        GameServer.Server shared = server;
+        try
+        {
+            using (server = new GameServer.Server(StartExample.FreePort(), data)) run();
+        }
+        finally
+        {
+            server = shared;
+            Directory.Delete(data, true);
+        }
+    }
+
     /// <summary>The Common scene as the start example builds it, on the server stand-in.</summary>
     public static GameObject Common(Scene startingScene = Scene.LEVELEDITOR)
     {

@@ -25,7 +25,8 @@ public class AllianceTests
         window.transform.Find("EditNamePanel/NameEntryBox").GetComponent<InputField>().text = " Star Guild ";
         window.CreateClicked();
         World.RunUntil(() => Sent("GET /client/alliance/getPendingAllianeRequests?allianceId=alliance-1"));
-        World.Frames(5);
+        Transform grid = AllianceWindow.Instance.transform.Find("MembersContainer/ScrollRect/Content/Grid");
+        World.RunUntil(() => grid.Cast<Transform>().Count(t => t.Find("PlayerName")) == 3, 5f);
 
         Assert.True(Sent("POST /client/alliance/createAlliance"));
         Assert.Equal(coins - 500, PlayerDataManager.Instance.Coins);
@@ -33,7 +34,6 @@ public class AllianceTests
         Assert.Equal(600, PlayerDataManager.Instance.Alliance.treasury);
         Assert.True(AllianceWindow.Instance.gameObject.activeSelf);
         // Leader first, then officers, then members by donations.
-        Transform grid = AllianceWindow.Instance.transform.Find("MembersContainer/ScrollRect/Content/Grid");
         Assert.Equal(new[] { "Captain Vega", "Nova", "Rook" }, grid.Cast<Transform>().Where(t => t.Find("PlayerName")).Select(t => t.Find("PlayerName").GetComponent<TextMeshProUGUI>().text));
     }
 

@@ -21,6 +21,25 @@ public class DebugToolsTests
         Assert.Equal("Cooldown factor 1.2", menu.transform.Find("ButtonContainer/CooldownFactor/Text").GetComponent<TextMeshProUGUI>().text);
     }
 
+    // A live build hides the debug canvas's toggle and counters; with debug on, the menu's FPS panel
+    // and the touch counter count.
+    [Fact]
+    public void ALiveBuildHidesTheDebugCountersWhichCountOnceDebugIsOn()
+    {
+        World.Reset();
+        Transform canvas = LoadedGame.Load().transform.Find("DebugCanvas");
+        GameObject toggle = canvas.Find("DebugMenuToggleButton").gameObject, fps = canvas.Find("FpsPanel").gameObject, touches = canvas.Find("TouchCounter").gameObject;
+        Assert.False(toggle.activeSelf || fps.activeSelf || touches.activeSelf);
+
+        Properties.instance.debugEnabled = true;
+        canvas.GetComponentInChildren<DebugMenu>(true).SetFpsPanel(true);
+        touches.SetActive(true);
+        World.Frames(40);
+
+        Assert.Equal("60 FPS", fps.GetComponent<TextMeshProUGUI>().text);
+        Assert.Equal("Touches :\n0", touches.GetComponentInChildren<TextMeshProUGUI>().text);
+    }
+
     // The admin tools sign in with the tester's credentials (after a 401, in a new session) and reach their path.
     [Fact]
     public void GiveResourcesSignsInAsAdminAndSavesTheRaisedCurrencies()

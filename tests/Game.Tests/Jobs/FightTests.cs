@@ -38,6 +38,8 @@ public class FightTests
         StartBattle();
         Ship enemy = SceneController.Instance.EnemyShip;
         Assert.Equal(new[] { "e-1", "e-2" }, enemy.Rooms.Select(r => r.data.roomId));
+        // A live build's fight UI keeps its debug win button hidden.
+        Assert.False(FightUi.Instance.transform.Find("DebugWinButton").gameObject.activeSelf);
         Assert.Equal("battle-1", SceneController.Instance.CurrentBattleId);
         Assert.Equal(292, PlayerDataManager.Instance.CurrencyBag.uranium);
 

@@ -28,17 +28,25 @@ public class HeroTests
         Assert.Equal(3, SceneController.Instance.PlayerShip.GetActiveHeroes().Count);
     }
 
+    // The three heroes of the start are each needed for the ship's weapon rooms: a fourth, won
+    // rocket ace (up to four stars) is picked as the fusion's material.
     [Fact]
-    public void AFusionTakesTheTraitLevelsFromTheServerAndBouncesTheIconOfEachRaisedTrait()
+    public void AFusionWithARareHeroIsConfirmedPastItsWarningAndTakesTheTraitLevelsFromTheServer()
     {
         World.Reset();
         LoadedGame.Load();
+        Hero.HeroData won = Newtonsoft.Json.JsonConvert.DeserializeObject<Hero.HeroData>(Newtonsoft.Json.JsonConvert.SerializeObject(HeroSelectionLine.Instance.HeroInventory.Find(h => h.GetHeroId() == "hero-2").data));
+        (won.heroId, won.active) = ("hero-4", false);
+        PlayerDataManager.WinHeroLocal(won, CurrencySource.GACHA, "", null);
         HeroInfoPanel panel = HeroInfoPanel.Instance;
         panel.Open(HeroSelectionLine.Instance.HeroInventory.Find(h => h.GetHeroId() == "hero-1"), HeroInfoPanel.HeroInfoPanelTab.FUSION);
         panel.StartFusionClicked();
-        // The shield warden is fused in as if picked (picking it warns of its rarity first).
-        panel.SelectedHeroes.Add(HeroSelectionLine.Instance.HeroInventory.Find(h => h.GetHeroId() == "hero-3"));
-        // Its 6500 coins exceed the player's 6000: gems pay the rest.
+        HeroSelectionLine.Instance.GetComponentsInChildren<HeroCard>().First(c => c.hero.GetHeroId() == "hero-4").GetComponent<TitanButton>().onClick.Invoke();
+        Assert.True(ConfirmFusionPanel.Instance.gameObject.activeSelf && !panel.gameObject.activeSelf);
+        Assert.Equal(LocalizationController.instance.Localize("ConfirmFusion_RARITY_Title"), ConfirmFusionPanel.Instance.transform.Find("BubbleLeft/Title").GetComponent<TextMeshProUGUI>().text);
+        ConfirmFusionPanel.Instance.ConfirmClicked();
+        Assert.Equal(new[] { "hero-4" }, panel.SelectedHeroes.Select(h => h.GetHeroId()));
+        // Its coins exceed the player's 6000: gems pay the rest.
         panel.ConfirmFusionClicked();
         ConfirmPremiumPanel.Instance.PayPremiumClicked();
         Transform traits = panel.transform.Find("StatsContainer/Traits/TraitContainer");

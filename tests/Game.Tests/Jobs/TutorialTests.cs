@@ -28,6 +28,51 @@ public class TutorialTests
         World.RunUntil(() => DialogController.Instance.transform.Find("BubbleLeft/Text").GetComponent<TextMeshProUGUI>().text == text);
     }
 
+    // A newcomer (level 1, tutorial stage 0) starts in the scripted first fight; he wins it by
+    // tapping where the arrow points, leaves for the starmap and goes home from there.
+    [Fact]
+    public void ANewcomerWinsTheFirstFightAndGoingHomeSavesTheFirstBuildStage()
+    {
+        World.WithAnswer("client/getPlayer.json", player => player.Replace("\"level\": 5", "\"level\": 1").Replace("\"tutorialStage\": 4", "\"tutorialStage\": 0"), () =>
+        {
+            World.Reset();
+            LoadedGame.Load();
+            Assert.Equal(Scene.FIGHT, SceneController.Instance.CurrentScene);
+            System.Collections.Generic.List<string> errors = new System.Collections.Generic.List<string>();
+            Application.logMessageReceived += (text, stack, type) => { if (type == LogType.Error || type == LogType.Exception) errors.Add(text); };
+            World.RunUntil(() => PlayerTests.Count("GET /client/setTutorialState?stage=1") > 0 || PlayFirstFight(), 60f);
+
+            Assert.Empty(errors);
+            Assert.True(FightController.Instance.Victory);
+            Assert.Equal(Scene.BUILD, SceneController.Instance.CurrentScene);
+            Assert.Equal(TutorialController.TutorialState.FIRST_BUILD, PlayerDataManager.Instance.TutorialState);
+        });
+    }
+
+    // One move of the player: reads the dialog on, taps the enemy room or the starmap location that
+    // the arrow points at, or leaves the won fight. Always false.
+    private static bool PlayFirstFight()
+    {
+        Transform world = FightUi.Instance.transform.Find("FightWorldInput"), leave = FightUi.Instance.endGamePanel.goToStarmapButton.transform;
+        Room target = SceneController.Instance.EnemyShip.Rooms.FirstOrDefault(r => r.UiFloater.GetComponentInChildren<TutoArrowTwean>() != null);
+        if (DialogController.Instance.gameObject.activeSelf) DialogController.Instance.Clicked();
+        else if (target != null && world.GetComponent<TutoClickListener>() != null) Tap(world, CameraControl.Instance.Camera.WorldToScreenPoint(target.Center));
+        else if (leave.gameObject.activeInHierarchy) Tap(leave, Vector2.zero);
+        else if (SceneController.Instance.CurrentScene == Scene.STARMAP && !SceneController.Instance.LoadingScene)
+        {
+            StarmapUi.Instance.Locations.FirstOrDefault(l => l.Floater != null && l.Floater.GetComponentInChildren<TutoArrowTwean>() != null)?.Floater.GetComponent<LocationFloater>().Clicked();
+        }
+        return false;
+    }
+
+    private static void Tap(Transform target, Vector2 position)
+    {
+        PointerEventData tap = new PointerEventData(EventSystem.current) { position = position };
+        foreach (IPointerDownHandler handler in target.GetComponents<IPointerDownHandler>()) handler.OnPointerDown(tap);
+        foreach (IPointerUpHandler handler in target.GetComponents<IPointerUpHandler>()) handler.OnPointerUp(tap);
+        foreach (IPointerClickHandler handler in target.GetComponents<IPointerClickHandler>()) handler.OnPointerClick(tap);
+    }
+
     [Fact]
     public void ResumedFirstBuildSendsThePlayerToTheStarmapAndSavesTheSecondFightStage()
     {
