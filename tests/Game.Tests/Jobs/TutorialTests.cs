@@ -88,7 +88,7 @@ public class TutorialTests
         Assert.False(BuildUi.Instance.transform.Find("GachaButton").GetComponent<TitanButton>().interactable);
         int saves = World.Server.Requests.Count(r => r == "GET /client/setTutorialState?stage=2");
         World.Frames(60); // a tap comes after the loading screen has gone and scene switches reopened
-        foreach (IPointerClickHandler handler in map.GetComponents<IPointerClickHandler>()) handler.OnPointerClick(new PointerEventData(EventSystem.current));
+        Tap(map, Vector2.zero);
         World.RunUntil(() => World.Server.Requests.Count(r => r == "GET /client/setTutorialState?stage=2") > saves && SceneController.Instance.CurrentScene == Scene.STARMAP && !home.interactable);
 
         Assert.Equal(TutorialController.TutorialState.SECOND_FIGHT, tutorial.CurrentState);
