@@ -61,9 +61,8 @@ public class AchievementsWindow : MonoBehaviour
 	}
 	public void Open()
 	{
-		// The coroutine runs on SceneController, so it only starts when this window is active.
-		if (gameObject.activeSelf)
-			SceneController.Instance.StartCoroutine(OpenInternal());
+		// The coroutine runs on SceneController, so it starts even while this window is inactive.
+		SceneController.Instance.StartCoroutine(OpenInternal());
 		transform.localPosition = Vector3.zero;
 	}
 	private IEnumerator OpenInternal()
@@ -93,7 +92,7 @@ public class AchievementsWindow : MonoBehaviour
 		}
 
 		// NetworkingQualityBugFix: extra paranoia - update player data if not updated by GetLatestData
-		yield return StartCoroutine(PlayerDataManager.Instance.SyncWithServer());
+		yield return SceneController.Instance.StartCoroutine(PlayerDataManager.Instance.SyncWithServer());
 		if (claimCallsRunning == 0)
 		{
 			UpdatePlayerData();
