@@ -195,12 +195,11 @@ public class AdManager : MonoBehaviour
     private IEnumerator WaitForRewardEvent()
     {
         Debug.Log(@"waiting for video reward event to happen");
-        // Up to ten seconds, scaled by timeScale, for the reward event; with timeScale 0 the wait
-        // ends at once and the ad counts as failed.
-        float waitUntil = Time.time + 10f * Time.timeScale;
-        while (!watchedAdSuccessful && Time.time < waitUntil)
+        // Up to ten seconds of real time for the reward event, unaffected by timeScale.
+        float waitUntil = Time.realtimeSinceStartup + 10f;
+        while (!watchedAdSuccessful && Time.realtimeSinceStartup < waitUntil)
         {
-            yield return new WaitForSeconds(0.1f * Time.timeScale);
+            yield return null;
         }
         finishVideo();
 
@@ -247,7 +246,7 @@ public class AdManager : MonoBehaviour
         Debug.Log("RewardedVideoAdRewardedEvent - watchedAdSuccessful = true");
 
         // Only sets the flag; the callback runs later from the close handler or the wait loop.
-        watchedAdSuccessful = true;
+        watchedAdSuccessful = AdInProgress;
 
         Loot rewardLoot = null;
         if (currentVideoAdType == AdType.TREASUREBOX)
