@@ -49,6 +49,15 @@ public class AllianceWarContoller : MonoBehaviour
 		currentBackground = GameObject.Instantiate(warState.friendlyWave >= waveBackgrounds.Length ? waveBackgrounds[waveBackgrounds.Length - 1] : waveBackgrounds[warState.friendlyWave]);
 		currentBackground.transform.SetParent(SceneController.Instance.SceneContainer.transform.Find("BackgroundLocator"), false);
 		
+		if (Locations != null)
+		{
+			foreach (var loc in Locations)
+			{
+				loc.Reset();
+				ObjectPoolManager.Instance.Reset(loc.gameObject);
+			}
+		}
+
 		Locations = new List<AllianceWarLocation>();
 
 		int column = 1;
