@@ -28,6 +28,7 @@ public class AllianceWindow : MonoBehaviour
     private TitanButton editAllianceButton;
 
     private AllianceMemberData editedAllianceMember;
+    private bool retryingRequestSync;
 
     public void Init()
     {
@@ -753,9 +754,14 @@ public class AllianceWindow : MonoBehaviour
             if (!www2.answer.isSuccess)
             {
                 MessageSystem.Instance.Message(LocalizationController.instance.Localize("MsgSystem_Fail_Get_Requests"));
-                // If fetching requests fails, the whole sync runs again recursively. This repeats
-                // for as long as the request keeps failing.
-                yield return SceneController.Instance.StartCoroutine(SyncAllianceData());
+                // If fetching requests fails, the whole sync runs again once. A failure inside
+                // that second sync does not start another one.
+                if (!retryingRequestSync)
+                {
+                    retryingRequestSync = true;
+                    yield return SceneController.Instance.StartCoroutine(SyncAllianceData());
+                    retryingRequestSync = false;
+                }
             }
             else
             {
