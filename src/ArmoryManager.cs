@@ -38,6 +38,7 @@ public class ArmoryManager : MonoBehaviour
 
         var answerText = titanWww.answer.text;
         ArmoryData = JsonConvert.DeserializeObject<ArmoryData>(answerText);
+        IsReady = true;
     }
 
     public static Dictionary<ArmoryResearchType, ArmoryResearchUpgrade[]> GetResearchArmoryData()
