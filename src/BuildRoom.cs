@@ -287,9 +287,12 @@ public class BuildRoom : TimedScript
 	public void StartBuild()
 	{
 		Room.data.buildFinished = false;
-		progressBar.SetActive(true);
-		upgradeIcon.SetActive(true);
-		timerText.gameObject.SetActive(true);
+		if (progressBar != null)
+			progressBar.SetActive(true);
+		if (upgradeIcon != null)
+			upgradeIcon.SetActive(true);
+		if (timerText != null)
+			timerText.gameObject.SetActive(true);
 
 		UpdateProgressSlider();
 		UpdateUpgradeFloater();
