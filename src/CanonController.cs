@@ -146,7 +146,7 @@ public class CanonController : MonoBehaviour
 
     /// <summary>
     /// One instance per locator: FlashLocator, FlashLocator2, FlashLocator3, ... until a number is
-    /// missing. A missing prefab disables this component and returns null.
+    /// missing. A missing prefab disables this component and returns an empty array.
     /// </summary>
     private ParticleSystem[] LoadParticles(string effectType, string effectName)
     {
@@ -156,7 +156,7 @@ public class CanonController : MonoBehaviour
         {
             Debug.LogWarning(effectName + " effect not found for " + effectType);
             enabled = false;
-            return null;
+            return new ParticleSystem[0];
         }
         Transform locator = transform.Find(effectName + "Locator");
         int i = 1;
