@@ -53,6 +53,7 @@ public class Cargo : TimedScript {
     /// </summary>
     public void Init(Ship parentShipIn) {
         this.ParentShip = parentShipIn;
+        this.lastResourceUpdate = Time.time;
 
         var worldFloater = Instantiate(this.worldFloaterPrefab);
         worldFloater.name = "WorldFloater(CargoShip" + this.type + ")";
@@ -157,7 +158,7 @@ public class Cargo : TimedScript {
 	private void UpdateResources() {
 		float currentTime = Time.time; 
 		float elapsedTime = currentTime - this.lastResourceUpdate;
-		// The first call measures from time zero because lastResourceUpdate starts at 0.
+		// The first call measures from the time Init ran.
 		this.lastResourceUpdate = currentTime;
 		
 		this.resources += elapsedTime * this.speed / 3600;
