@@ -93,7 +93,7 @@ public class CrewPatroller : CrewMember
                                 isIdling = false;
                                 animator.SetTrigger("Operate");
                             }
-                            if (!isIdling)
+                            else if (!isIdling && !(CurrentTask.CanWork && !CurrentTask.IsCharged && CurrentTask.Room.data.roomType.IsAbility()))
                             {
                                 isIdling = true;
                                 animator.SetTrigger("Idle");
