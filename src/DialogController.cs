@@ -227,21 +227,22 @@ public class DialogController : MonoBehaviour {
 		
 		GameObject bubble = currentLine.left ? bubbleLeft : bubbleRight;
 		Vector3 targetScale = currentLine.left ? bubbleLeftNormalScale : bubbleRightNormalScale;
+		int index = current;
 
 		// Every line after the first, and the closing step, first shrinks the previous bubble to
 		// half size and fades it with its text before the new one appears.
-		if (dialogueOver || current > 0) {
+		if (dialogueOver || index > 0) {
 			//Scale down old bubble
-			GameObject oldBubble = lines [current - 1].left ? bubbleLeft : bubbleRight;
-			TMPro.TextMeshProUGUI oldText = lines [current - 1].left ? textLeft : textRight;
-			LeanTween.scale(oldBubble, (lines[current - 1].left ? bubbleLeftNormalScale : bubbleRightNormalScale) / 2, bubbleScaleDownTime * Time.timeScale).setEase(LeanTweenType.easeInQuad);
+			GameObject oldBubble = lines [index - 1].left ? bubbleLeft : bubbleRight;
+			TMPro.TextMeshProUGUI oldText = lines [index - 1].left ? textLeft : textRight;
+			LeanTween.scale(oldBubble, (lines[index - 1].left ? bubbleLeftNormalScale : bubbleRightNormalScale) / 2, bubbleScaleDownTime * Time.timeScale).setEase(LeanTweenType.easeInQuad);
 			StartCoroutine(doAlphaFade(oldBubble.GetComponent<Image>(), 1, 0, alphaTime, bubbleScaleDownTime - alphaTime, oldText));
 			yield return new WaitForSeconds (bubbleScaleDownTime * Time.timeScale);
 		}
 
 		//If dialogue is over dont set new text. Otherwise continue to set new text and animate it
 		if (! dialogueOver) {
-			if (current == 0 || currentLine.left != lines[current-1].left || currentLine.character != lines[current-1].character) {
+			if (index == 0 || currentLine.left != lines[index-1].left || currentLine.character != lines[index-1].character) {
 				//Small pause after character change
 				bubble.transform.localScale = Vector3.zero;
 				yield return new WaitForSeconds (bubbleDelayTime * Time.timeScale);
