@@ -243,6 +243,7 @@ public class EndgamePanel : MonoBehaviour
 		{
 			victoryTitle.text = LocalizationController.instance.Localize("Fight_" + message);
 			// This needs at least one Animation under the header, including inactive ones.
+			victoryHeader.SetActive(true);
 			victoryHeader.GetComponentsInChildren<Animation>(true)[0].Play();
 		}
 		else
