@@ -17,7 +17,7 @@ public class EvolutionTutorial : MonoBehaviour {
 
 	private Transform arrow;
 
-	private List<TitanButton> disabledButtons;
+	private List<TitanButton> disabledButtons = new List<TitanButton>();
 
 	private string toEvolveId;
 	#endregion
@@ -303,7 +303,7 @@ public class EvolutionTutorial : MonoBehaviour {
 
 		// Enable toggle on Evolution tab.
 		HeroInfoPanel.Instance.transform.Find("TabContainer/Evolution").GetComponent<Toggle>().interactable = true;
-		// Only the Evolution tab is reopened here; OnDestroy leaves it and Sell as they are.
+		// Only the Evolution tab is reopened here; OnDestroy reopens the remaining tabs.
 		Transform evoTab = HeroInfoPanel.Instance.transform.Find("TabContainer/Evolution");
 		arrow.SetParent(evoTab, false);
 		evoTab.gameObject.AddComponent<TutoClickListener>().Init(string.Empty, EvolutionTabClicked);
@@ -383,6 +383,7 @@ public class EvolutionTutorial : MonoBehaviour {
 
 		HeroInfoPanel.Instance.transform.Find("TabContainer/Info").GetComponent<Toggle>().interactable = true;
 		HeroInfoPanel.Instance.transform.Find("TabContainer/Fusion").GetComponent<Toggle>().interactable = true;
+		HeroInfoPanel.Instance.transform.Find("TabContainer/Sell").GetComponent<Toggle>().interactable = true;
 
 		GachaUi.Instance.enabled = true;
 
