@@ -36,6 +36,10 @@ public class ExpeditionLocation : MonoBehaviour
 	public virtual void Init()
 	{
 		RectTransform prefab = ExpeditionUi.Instance.locationFloaterPrefab;
+		if (floater != null)
+		{
+			Destroy(floater.gameObject);
+		}
 		floater = Instantiate(prefab);
 		ExpeditionUi.Instance.AddOverlay(floater.gameObject);
         currentStageIndicator = floater.transform.Find("CurrentStage").GetComponent<ParticleSystem>();
