@@ -744,7 +744,7 @@ public class ExpeditionUi : MonoBehaviour{
         yield return StartCoroutine(PlayAnimationThenReset());
 		ChestsRewardWindow.Instance.transform.localScale = new Vector3(0.001f, 0.001f, 0.001f);
 		LeanTween.scale(ChestsRewardWindow.Instance.gameObject, Vector3.one, 0.3f);
-		ChestUIWindow.Instance.gameObject.SetActive(true);
+		ChestUIWindow.Instance.gameObject.SetActive(false);
 		treasureModelContainer.SetActive(false);
 		particleAnimation.gameObject.SetActive(false);
 		standardChestUIContainer.SetActive(false);
