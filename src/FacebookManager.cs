@@ -369,8 +369,11 @@ public class FacebookManager : MonoBehaviour {
             }
         }
         else {
-            // On a failed request the callback is never called.
+            // On a failed request the callback is still called.
             Debug.LogError("Can't register facebook player ID on the server");
+            if (callback != null) {
+                callback();
+            }
         }
     }
 
