@@ -210,8 +210,8 @@ public class FightAi : TimedScript
 			powerFactorCache = new Dictionary<string, float>();
 		}
 		
-		// totalTraitLevel is not reset per room, so each room's power also includes the trait
-		// levels of rooms processed before it.
+		// totalTraitLevel is reset per room, so each room's power only counts its own crew's trait
+		// levels.
 		float totalTraitLevel = 0f;
 		
 		highestPowerFactor = 0f;
@@ -225,10 +225,11 @@ public class FightAi : TimedScript
 		foreach (Room room in theMagnificentlySelectedAbilityRoomsSirSoAndSoAreExtractingTheirPowerFactorLevels) {
 			
 			float leaderBonusFactor = 1f;
+			totalTraitLevel = 0f;
 			
 			// Fetching all the trait levels
 			foreach (Trait trait in room.FightRoom.crewHero.Hero.GetTraits()) {
-				if (trait.type != TraitType.HEALTH_PER_SECOND_ROOM && trait.type != TraitType.BONUS_ROOM_HEALTH && trait.type != TraitType.CHANCE_TO_AVOID_EMP) {
+				if (trait.type != TraitType.HEALTH_PER_SECOND_ROOM && trait.type != TraitType.BONUS_ROOM_HEALTH && trait.type != TraitType.CHANCE_TO_AVOID_EMP && trait.type != TraitType.LEADER_HEALTH_PERSECOND_ALL_ROOMS) {
 					totalTraitLevel += room.FightRoom.crewHero.Hero.GetTraitLevels()[trait.GetTraitIndex()];
 				}
 				else if (trait.type == TraitType.LEADER_HEALTH_PERSECOND_ALL_ROOMS) {
