@@ -147,7 +147,7 @@ public class FightHeroSelectionUI : MonoBehaviour, IHeroSelectionLineListener
         // The loop adds 4 to the hero-column count: columns 1 and 2, one spare, and the last
         // column. With 10 player elements and constraintCount 4, 10 / 4 = 2, so keys 1..6 are
         // created.
-        for (int i = 1; i <= 4 + Math.Max(playerElementAmount / playerHeroGrid.constraintCount, enemyElementAmount % enemyHeroGrid.constraintCount); i++)
+        for (int i = 1; i <= 4 + Math.Max(playerElementAmount / playerHeroGrid.constraintCount, Math.Min(enemyElementAmount, enemyHeroGrid.constraintCount)); i++)
         {
             movingElements.Add(i, new List<Transform>());
         }
