@@ -191,7 +191,7 @@ public class FightShip : MonoBehaviour
         rooms[i].FightRoom.Charge = 0.0f;
       }
       else
-        rooms[i].FightRoom.Charge = ChargeTimeBeforeBattleStart / rooms[i].FightRoom.ChargeTime;
+        rooms[i].FightRoom.Charge = Mathf.Min(1.0f, ChargeTimeBeforeBattleStart / rooms[i].FightRoom.ChargeTime);
     }
   }
 
