@@ -20,7 +20,7 @@ public class FusionTutorial : MonoBehaviour
     public Transform arrowPrefab;
 
     private Transform arrow;
-    private List<TitanButton> disabledButtons;
+    private List<TitanButton> disabledButtons = new List<TitanButton>();
     private List<string> startingHeroIds;
     private string fusionDestinationId;
 
@@ -44,7 +44,7 @@ public class FusionTutorial : MonoBehaviour
         TitanWWW www = new TitanWWW(Properties.instance.urls.client.heroes.fusionTutorial);
         yield return SceneController.Instance.StartCoroutine(CommunicationUtils.Instance.WaitForRequest(www));
         // On failure, the exception ends the coroutine before any button is locked.
-        // disabledButtons is then still null.
+        // disabledButtons is then still empty.
         if (!www.answer.isSuccess)
         {
             ErrorWindow.PopError("Error in fusion tutorial");
