@@ -199,9 +199,10 @@ public class GachaPreviewWindow : MonoBehaviour, ConfirmPremiumPanel.IConfirmPre
                 guaranteedText.gameObject.SetActive(true);
 
                 break;
-            // Star gachas only offer a single roll paid in shards. The cost icons keep whatever
-            // sprite the previous Setup call left on them.
+            // Star gachas only offer a single roll paid in shards. The multi cost icon keeps
+            // whatever sprite the previous Setup call left on it.
             case GachaUi.GachaType.GACHA4STAR:
+                singleCostIcon.overrideSprite = GachaUi.GetGachaCost(type, GachaUi.GachaPayment.SHARDS).GetDisplays()[0].icon;
                 singleCostText.color = Color.white;
                 multiCostText.color = Color.white;
 
@@ -215,6 +216,7 @@ public class GachaPreviewWindow : MonoBehaviour, ConfirmPremiumPanel.IConfirmPre
 
                 break;
             case GachaUi.GachaType.GACHA5STAR:
+                singleCostIcon.overrideSprite = GachaUi.GetGachaCost(type, GachaUi.GachaPayment.SHARDS).GetDisplays()[0].icon;
                 singleCostText.color = Color.white;
                 multiCostText.color = Color.white;
 
