@@ -462,8 +462,9 @@ public class GachaUi : MonoBehaviour {
 		animatedCard.UpdateDisplay(rewards[index]);
 
 		swap = false;
+		Coroutine cardAnimation = null;
 		if (!clicked && !skip) {
-			SceneController.Instance.StartCoroutine(animatedCard.Animate());
+			cardAnimation = SceneController.Instance.StartCoroutine(animatedCard.Animate());
 		}
 		else {
 			// A click that cut the reveal short is consumed here so it does not also dismiss the
@@ -487,7 +488,9 @@ public class GachaUi : MonoBehaviour {
 			}
 
 			if (animatedCard.IsAnimated) {
-				SceneController.Instance.StopCoroutine(animatedCard.Animate());
+				if (cardAnimation != null) {
+					SceneController.Instance.StopCoroutine(cardAnimation);
+				}
 				animatedCard.ResetAnimation();
 				clicked = false;
 			}
