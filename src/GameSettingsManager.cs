@@ -115,8 +115,12 @@ public class GameSettingsManager : MonoBehaviour {
 			return 0;
 		}
 		
-		// The 1.005^n term grows exponentially, so very large amounts reach float infinity.
-		return Mathf.CeilToInt(GameSettings.uraniumToGemsFactor * (Mathf.Pow(1.005f, uraniumAmount) + uraniumAmount / 5.4f));
+		// The 1.005^n term grows exponentially, so large amounts are capped at int.MaxValue.
+		float price = GameSettings.uraniumToGemsFactor * (Mathf.Pow(1.005f, uraniumAmount) + uraniumAmount / 5.4f);
+		if (price >= int.MaxValue) {
+			return int.MaxValue;
+		}
+		return Mathf.CeilToInt(price);
 	}
 
 	/// <summary>
