@@ -455,6 +455,7 @@ public class Hero
 
         Analytics.HeroEvolution(GetHeroType().heroTypeId, oldStars: data.currentStars, evolutionCost: GetEvolutionCost());
         data.currentStars++;
+        _power = null;
     }
 
     /// <summary>
