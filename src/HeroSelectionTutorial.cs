@@ -84,11 +84,18 @@ public class HeroSelectionTutorial : MonoBehaviour
             }
         }
 
+        // If no location qualified, lowestPowerLocation is null, so home is unlocked and the
+        // flow stops; MustDoHeroSelectionTutorial only checks for an attackable encounter, not
+        // for a floater.
+        if (lowestPowerLocation == null)
+        {
+            StarmapUi.Instance.transform.Find("HomeButton").GetComponent<TitanButton>().SetInteractable(true);
+            Destroy(arrow.gameObject);
+            yield break;
+        }
+
         foreach (var location in starMapLocations)
         {
-            // If no location qualified, lowestPowerLocation is null and this throws;
-            // MustDoHeroSelectionTutorial only checks for an attackable encounter, not for a
-            // floater.
             if (!location.LocationIDEquals(lowestPowerLocation.data.locationId))
             {
                 // Every other location is hidden, but home stays visible with its floater,
@@ -276,7 +283,7 @@ public class HeroSelectionTutorial : MonoBehaviour
         CommonUi.Instance.SwitchOverlay(FightHeroSelectionUI.Instance.gameObject);
         Transform attackButton = FightHeroSelectionUI.Instance.transform.Find("AttackButton");
         // Removed before the attack button is shown, or enabling it would lock the UI again.
-        Destroy(attackButton.GetComponent<TutoEnableListener>());
+        DestroyImmediate(attackButton.GetComponent<TutoEnableListener>());
 
         arrow.SetParent(null, false);
 
