@@ -158,7 +158,7 @@ public class LevelEditorShip : MonoBehaviour
 				}
 
 				Ship.ShipController.ShipData.rooms.Remove(room.data);
-				DestroyImmediate(room);
+				DestroyImmediate(room.gameObject);
 			}
 			else
 			{
