@@ -13,6 +13,7 @@ public class LevelEditorWorldInput : MonoBehaviour, IDragHandler, IBeginDragHand
     public GameObject editRoomPanel;
     private CameraControl cameraControl;
     private bool isDraggingRoom;
+    private int roomDragPointerId;
     private bool isTap;
     private LevelEditorUi levelEditorUi;
     private Vector3 offsetToSelected;
@@ -32,6 +33,7 @@ public class LevelEditorWorldInput : MonoBehaviour, IDragHandler, IBeginDragHand
         if (Selected != null && Selected == touchedOnGestureStart && touchCount == 1)
         {
             isDraggingRoom = true;
+            roomDragPointerId = eventData.pointerId;
             offsetToSelected = cameraControl.ScreenToWorldPoint(eventData.position) - Selected.transform.position;
         }
 
@@ -45,7 +47,7 @@ public class LevelEditorWorldInput : MonoBehaviour, IDragHandler, IBeginDragHand
 
     public void OnDrag(PointerEventData eventData)
     {
-        if (!isDraggingRoom)
+        if (!isDraggingRoom || eventData.pointerId != roomDragPointerId)
         {
             cameraControl.OnDrag(eventData);
             return;
@@ -73,7 +75,7 @@ public class LevelEditorWorldInput : MonoBehaviour, IDragHandler, IBeginDragHand
 
     public void OnEndDrag(PointerEventData eventData)
     {
-        if (!isDraggingRoom)
+        if (!isDraggingRoom || eventData.pointerId != roomDragPointerId)
         {
             cameraControl.OnEndDrag(eventData);
             return;
