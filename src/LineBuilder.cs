@@ -33,8 +33,8 @@ public static class LineBuilder
 			Vector3 forward = (positions[i + 1] - positions[i]).normalized * width / 2;
 			
 			//Direction of the corners of the line
-			Vector3 widthDirection = new Vector3(-(positions[i + 1] - positions[i]).y, (positions[i + 1] - positions[i]).x).normalized * width / 2;
-			// Turns the in-plane perpendicular by 90 degrees around the y axis so that the quad's
+			Vector3 widthDirection = new Vector3((positions[i + 1] - positions[i]).x, 0, (positions[i + 1] - positions[i]).z).normalized * width / 2;
+			// Turns the line's horizontal direction by 90 degrees around the y axis so that the quad's
 			// width lies sideways in the ground plane.
 			Quaternion rotateAround90 = Quaternion.Euler(0, 90, 0);
 			Vector3 nextVertex1 = positions[i] + rotateAround90 * widthDirection + forward;
