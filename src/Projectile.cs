@@ -349,7 +349,7 @@ public class Projectile : MonoBehaviour
       //start and end are roughly level, pretend they are - simpler solution with less steps
       Vector3 travelDirection = end - start;
       Vector3 result = start + t * travelDirection;
-      result.y += Utils.NumericSin(t) * height;
+      result.y += Utils.NumericSin(t * Mathf.PI) * height;
       return result;
     }
     else
