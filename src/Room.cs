@@ -322,7 +322,7 @@ public class Room : MonoBehaviour
 		{
 			for (int y = 0; y < size.y; ++y)
 			{
-				positions[x * size.x + y] = transform.position + new Vector3(0.5f, 0, 0.5f) + new Vector3(x, 0, y);
+				positions[x * size.y + y] = transform.position + new Vector3(0.5f, 0, 0.5f) + new Vector3(x, 0, y);
 			}
 		}
 
@@ -639,9 +639,9 @@ public class Room : MonoBehaviour
 
 	public void CheckConsistencyWithServer()
 	{
-		// Started on SceneController rather than on this room, and recorded so
+		// Started on this room, and recorded so
 		// StopAllRoomCoroutines can reach it.
-		coroutines.Add(SceneController.Instance.StartCoroutine(CheckConsistencyWithServerInternal()));
+		coroutines.Add(StartCoroutine(CheckConsistencyWithServerInternal()));
 	}
 
 	private IEnumerator CheckConsistencyWithServerInternal()
@@ -687,7 +687,7 @@ public class Room : MonoBehaviour
 		RoomData serverData = JsonConvert.DeserializeObject<RoomData>(www.answer.text);
 		
 		// the server doesn't take care of module save data, take this client only data into account.
-		data.moduleData = serverData.moduleData;
+		serverData.moduleData = data.moduleData;
 
 		// compare, to see if client data is consistent with server's one.
 		
