@@ -199,7 +199,11 @@ public class SceneController : MonoBehaviour {
                         }
                         break;
                     default:
-                        throw new NotImplementedException("No back button behaviour defined for scene " + CurrentScene);
+                        if (CommonUi.Instance.IsOverlayOpen())
+                        {
+                            CommonUi.Instance.CloseAllOverlays();
+                        }
+                        break;
                 }
             }
         }
