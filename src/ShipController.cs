@@ -342,7 +342,7 @@ public class ShipController
 	{
 		// The time is 60 s × the missing health fraction × (2 × bridge level + 1). Example: health
 		// 50 and level 2 give 60 × 0.5 × 5 = 150 s.
-		return (int)(60f * (1f - bridgeData.health / 100f) * (SceneController.Instance.PlayerShip.Bridge.data.upgradeLevel * 2 + 1));
+		return (int)(60f * (1f - BridgeData.health / 100f) * (SceneController.Instance.PlayerShip.Bridge.data.upgradeLevel * 2 + 1));
 
 	}
 
