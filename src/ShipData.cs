@@ -64,11 +64,13 @@ public class ShipData
 		foreach (KeyValuePair<string, int> entry in toCopy.researchLevels) {
 			researchLevels.Add (entry.Key, entry.Value);
 		}
-		armoryUpgrades = new Dictionary<ArmoryResearchType, int> ();
 		// This reads the source's field, not the ArmoryUpgrades property. A source whose cache was
-		// never built has a null field here, and the copy throws.
-		foreach (KeyValuePair<ArmoryResearchType, int> entry in toCopy.armoryUpgrades) {
-			armoryUpgrades.Add (entry.Key, entry.Value);
+		// never built has a null field here, and the copy builds its own cache lazily.
+		if (toCopy.armoryUpgrades != null) {
+			armoryUpgrades = new Dictionary<ArmoryResearchType, int> ();
+			foreach (KeyValuePair<ArmoryResearchType, int> entry in toCopy.armoryUpgrades) {
+				armoryUpgrades.Add (entry.Key, entry.Value);
+			}
 		}
 		rebuildStartedAt = toCopy.rebuildStartedAt;
 		activeHeroes = new Hero.HeroData[toCopy.activeHeroes.Length];
