@@ -204,6 +204,8 @@ public class ShipSkin : MonoBehaviour
 	{
 		// Falls back to the body material of the current colour when the skin has no weapons
 		// material of its own.
+		if (this.activeSkin == null || this.currentColorSchemeIndex == -1)
+			return this.defaultMaterial;
 		if(this.activeSkin.weaponsMaterial == null)
 		{
 			return this.activeSkin.skinMaterials[this.currentColorSchemeIndex];
