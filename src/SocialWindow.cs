@@ -591,12 +591,12 @@ public class SocialWindow : TimedScript
         }
 
         // Reparenting only on a container change keeps the sibling order stable on repeated
-        // refreshes. SetAsLastSibling puts a moved row after the rows already in the target grid,
+        // refreshes. SetSiblingIndex places a moved row at its rank position in the target grid,
         // and the false argument keeps the prefab's local layout instead of its world position.
         if (retVal.parent != container)
         {
             retVal.SetParent(container, false);
-            retVal.SetAsLastSibling();
+            retVal.SetSiblingIndex(rank - 1);
         }
 
         retVal.gameObject.SetActive(true);
