@@ -232,7 +232,7 @@ public class AllianceData
 		rankingPoints = other.rankingPoints;
 		rank = other.rank;
 		language = other.language;
-		members = new List<AllianceMemberData>(other.members).ToArray();
+		members = other.members != null ? new List<AllianceMemberData>(other.members).ToArray() : null;
 	}
 
 	/// <summary>
