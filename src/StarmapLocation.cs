@@ -226,9 +226,12 @@ public class StarmapLocation : MonoBehaviour
                     locationText = LocalizationController.instance.Localize("ExpeditionName_" +
                     GameSettingsManager.Instance.GameSettings.GetExpeditionIdForLocation(data.locationId));
                     ExpeditionState expeditionState = PlayerDataManager.Instance.GetExpeditionState(data.locationId);
-                    // A stage of -1 is shown as the maximum stage, for example 5/5.
-                    int stage = expeditionState.stage == -1 ? expeditionSettings.maxStage : expeditionState.stage;
-                    locationText = string.Format("{0} {1}/{2}", locationText, stage, expeditionSettings.maxStage);
+                    if (expeditionState != null)
+                    {
+                        // A stage of -1 is shown as the maximum stage, for example 5/5.
+                        int stage = expeditionState.stage == -1 ? expeditionSettings.maxStage : expeditionState.stage;
+                        locationText = string.Format("{0} {1}/{2}", locationText, stage, expeditionSettings.maxStage);
+                    }
                     locationText += "\n" + expeditionTimeLeftText;
                 }
             }
@@ -272,7 +275,10 @@ public class StarmapLocation : MonoBehaviour
             if (expeditionSettings.requiredPlayerLevel <= PlayerDataManager.Instance.Level)
             {
                 ExpeditionState expeditionState = PlayerDataManager.Instance.GetExpeditionState(data.locationId);
-                levelText = ExtensionMethods.Utils.ToRoman(expeditionState.tier);
+                if (expeditionState != null)
+                {
+                    levelText = ExtensionMethods.Utils.ToRoman(expeditionState.tier);
+                }
             }
             spriteUrl = !string.IsNullOrEmpty(expeditionSettings.starmapFloater) ? 
                 "Expeditions/StarmapFloaters/" + expeditionSettings.starmapFloater : "WorldMap/Textures/Floater_Worldmap_Type_EventExpedition";
