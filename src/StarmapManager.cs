@@ -89,7 +89,7 @@ public class StarmapManager : MonoBehaviour
         locations.Add(eventLocation.locationId, eventLocation);
 
         // The event, league and war regions must be in the server data, or this indexer throws.
-        var locationList = new List<LocationData>(regions[eventRegionID].locations);
+        var locationList = new List<LocationData>(regions[eventRegionID].locations ?? new LocationData[0]);
         locationList.Add(eventLocation);
         regions[eventRegionID].locations = locationList.ToArray();
 
@@ -117,7 +117,7 @@ public class StarmapManager : MonoBehaviour
         leagueLocation.locationType = StarmapLocationType.PVP;
         locations.Add(leagueLocation.locationId, leagueLocation);
 
-        locationList = new List<LocationData>(regions[leagueFakeRegionID].locations);
+        locationList = new List<LocationData>(regions[leagueFakeRegionID].locations ?? new LocationData[0]);
         locationList.Add(leagueLocation);
         regions[leagueFakeRegionID].locations = locationList.ToArray();
 
@@ -127,7 +127,7 @@ public class StarmapManager : MonoBehaviour
         warLocation.locationType = StarmapLocationType.PVP;
         locations.Add(warLocation.locationId, warLocation);
 
-        locationList = new List<LocationData>(regions[allianceWarFakeRegionID].locations);
+        locationList = new List<LocationData>(regions[allianceWarFakeRegionID].locations ?? new LocationData[0]);
         locationList.Add(warLocation);
         regions[allianceWarFakeRegionID].locations = locationList.ToArray();
         // Set only after every step succeeds; a throw above leaves it false.
