@@ -72,7 +72,8 @@ public class StarmapWorldInput : MonoBehaviour, IDragHandler, IBeginDragHandler,
 			foreach (RaycastResult raycast in uiRaycasts)
 			{
 				// Checking if location button has been clicked
-				LocationFloater locationFloater = raycast.gameObject.transform.parent.parent.GetComponent<LocationFloater>();
+				Transform floaterParent = raycast.gameObject.transform.parent;
+				LocationFloater locationFloater = (floaterParent != null && floaterParent.parent != null) ? floaterParent.parent.GetComponent<LocationFloater>() : null;
 				// Floater images sit two levels below the LocationFloater; a hit on a transparent
 				// pixel falls through to later results.
 				if (locationFloater != null && CheckPixelTransparency(raycast.gameObject, eventData.position))
