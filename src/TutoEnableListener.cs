@@ -8,6 +8,7 @@ public class TutoEnableListener : TutoListener
 {
     internal void OnEnable()
     {
-        callback(this, message);
+        if (callback != null)
+            callback(this, message);
     }
 }
