@@ -167,8 +167,16 @@ public class TutorialController : MonoBehaviour {
   }
   var tabLayout = BuildMenu.Instance.transform.Find("TabLayout");
   for (int i = 0; i < tabLayout.childCount; i++) {
-   // The shop tab is left as it is; only the other build menu tabs are unlocked.
+   // The shop tab may carry a TitanButton, a Toggle or both, so each is unlocked on its own.
    if (tabLayout.GetChild(i).name == "ShopTab" ) {
+    var shopButton = tabLayout.GetChild(i).GetComponent<TitanButton>();
+    if (shopButton != null) {
+     shopButton.interactable = true;
+    }
+    var shopToggle = tabLayout.GetChild(i).GetComponent<Toggle>();
+    if (shopToggle != null) {
+     shopToggle.interactable = true;
+    }
     continue;
    }
    tabLayout.GetChild(i).GetComponent<Toggle>().interactable = true;
