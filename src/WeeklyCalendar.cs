@@ -50,6 +50,7 @@ public class WeeklyCalendar : MonoBehaviour
     private LootDisplayBox featuredReward;
     private LootDisplayBox BonusReward;
     private bool bonusRewardJustClaimed;
+    private Material collectButtonTextMaterial;
 
     public void Init()
     {
@@ -62,6 +63,7 @@ public class WeeklyCalendar : MonoBehaviour
         // Fixed at seven days; setUpDaysInWeek indexes weeklyRewards up to 6, so the server data
         // must hold at least seven entries.
         weeklyCalendarDays = new LootDisplayBox[7];
+        collectButtonTextMaterial = transform.Find("CollectButton/Text").GetComponent<TextMeshProUGUI>().fontSharedMaterial;
     }
 
     private void updateStaticTextInWindow()
@@ -83,8 +85,11 @@ public class WeeklyCalendar : MonoBehaviour
     {
         IsSyncing = true;
         yield return SceneController.Instance.StartCoroutine(GetCalendarDataInternal(PlayerDataManager.Instance.playerUUID));
-        setUpDaysInWeek();
-        SetUpFeaturedAndBonusRewards();
+        if (calenderData != null)
+        {
+            setUpDaysInWeek();
+            SetUpFeaturedAndBonusRewards();
+        }
 
         IsSyncing = false;
     }
@@ -92,6 +97,8 @@ public class WeeklyCalendar : MonoBehaviour
     private void setUpDaysInWeek()
     {
         weeklyRewardsLootDisplayContainer.Clear();
+        transform.Find("CollectButton").GetComponent<TitanButton>().SetInteractable(true);
+        transform.Find("CollectButton/Text").GetComponent<TextMeshProUGUI>().fontSharedMaterial = collectButtonTextMaterial;
         transform.Find("CollectButton/Text").GetComponent<TextMeshProUGUI>().text = LocalizationController.instance.Localize("Calendar_Collect");
 
         // Days before today and today itself are styled; later days keep the prefab's look.
@@ -271,13 +278,14 @@ public class WeeklyCalendar : MonoBehaviour
         string url = string.Format(Properties.instance.urls.client.calenderRequests.collectCalendar, playerId);
         TitanWWW titanWww = new TitanWWW(url);
         yield return SceneController.Instance.StartCoroutine(CommunicationUtils.Instance.WaitForRequest(titanWww));
-        // On failure the player is told, overlays close and player data is synced from the server
-        // before the rest of the method continues.
+        // On failure the player is told, overlays close and player data is synced from the server,
+        // and no loot is granted.
         if (!titanWww.answer.isSuccess)
         {
             MessageSystem.Instance.Message(LocalizationController.instance.Localize("MsgSystem_Fail_Get_Calendar"));
             CommonUi.Instance.CloseAllOverlays();
             yield return SceneController.Instance.StartCoroutine(PlayerDataManager.Instance.SyncWithServer());
+            yield break;
         }
 
         Loot acquiredLoot = JsonConvert.DeserializeObject<Loot>(titanWww.answer.text);
@@ -294,6 +302,7 @@ public class WeeklyCalendar : MonoBehaviour
             MessageSystem.Instance.Message(LocalizationController.instance.Localize("MsgSystem_Fail_Get_Calendar"));
             CommonUi.Instance.CloseAllOverlays();
             yield return SceneController.Instance.StartCoroutine(PlayerDataManager.Instance.SyncWithServer());
+            yield break;
         }
 
         calenderData = JsonConvert.DeserializeObject<CalendarData>(titanWww.answer.text);
