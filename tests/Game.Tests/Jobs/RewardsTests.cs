@@ -22,5 +22,12 @@ public class RewardsTests
         Assert.Equal(3, calendar.calenderData.numberOfLogins);
         Assert.False(MiscButtons.Instance.transform.Find("CalendarButton/Notification").gameObject.activeSelf);
         Assert.False(calendar.transform.Find("CollectButton").GetComponent<TitanButton>().interactable);
+
+        // Two days later the calendar is loaded again, and the new day's reward can be collected.
+        CommonUi.Instance.CloseAllOverlays();
+        TitanTime.SetServerTime(System.DateTime.UtcNow.AddDays(2));
+        MiscButtons.Instance.CalendarClicked();
+        World.RunUntil(() => !calendar.IsSyncing);
+        Assert.True(calendar.transform.Find("CollectButton").GetComponent<TitanButton>().interactable);
     }
 }
