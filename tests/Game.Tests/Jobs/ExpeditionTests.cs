@@ -29,6 +29,13 @@ public class ExpeditionTests
         Assert.Contains("GET /client/expeditions/expeditionCollectReward?expeditionId=nebula", World.Server.Requests);
         Assert.Equal(stardust + 2, PlayerDataManager.Instance.CurrencyBag.stardust);
         Assert.Equal(3, PlayerDataManager.Instance.ExpeditionState["nebula"].stage);
+
+        // The premium chest offered next is bought; once it has opened, only its reward shows.
+        ChestsRewardWindow.Instance.OkayClicked();
+        ExpeditionUi.Instance.PremiumChestOpenClicked();
+        Object.FindObjectOfType<ConfirmPremiumPanel>().PayPremiumClicked();
+        World.RunUntil(() => ChestsRewardWindow.Instance.gameObject.activeSelf);
+        Assert.False(ChestUIWindow.Instance.gameObject.activeSelf);
     }
 
     // Going back to a chapter costs resetCostPerFight (5) for each fight won since its start (10 stages a chapter).
