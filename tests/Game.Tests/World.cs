@@ -61,7 +61,8 @@ public static class World
 
     /// <summary>
     /// Runs the action against a server stand-in of its own, World.Server meanwhile, whose answer at
-    /// path (under Data/answers) is edited: another player's data.
+    /// path (under Data/answers) is edited, or left out where the edit gives null: another player's
+    /// data.
     /// </summary>
     public static void WithAnswer(string path, Func<string, string> edit, Action run)
     {
@@ -73,7 +74,9 @@ public static class World
             File.Copy(file, copy);
         }
         string answer = Path.Combine(data, "answers", path);
-        File.WriteAllText(answer, edit(File.ReadAllText(answer)));
+        string edited = edit(File.ReadAllText(answer));
+        if (edited == null) File.Delete(answer);
+        else File.WriteAllText(answer, edited);
         GameServer.Server shared = server;
         try
         {

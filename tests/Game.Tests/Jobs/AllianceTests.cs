@@ -38,6 +38,27 @@ public class AllianceTests
     }
 
     [Fact]
+    public void ALeaderWhoseJoinRequestsCannotBeLoadedSyncsOnceMoreAndStops()
+    {
+        World.WithAnswer("client/alliance/getPendingAllianeRequests.json", answer => null, () =>
+        {
+            World.Reset();
+            LoadedGame.Load();
+            EditAllianceWindow window = EditAllianceWindow.Instance;
+            window.Open(true);
+            window.transform.Find("EditNamePanel/NameEntryBox").GetComponent<InputField>().text = "Star Guild";
+            window.CreateClicked();
+            World.RunUntil(() => World.Server.Requests.Count(r => r.StartsWith("GET /client/alliance/getPendingAllianeRequests")) == 2);
+            for (int i = 0; i < 30; i++)
+            {
+                World.Frames();
+                System.Threading.Thread.Sleep(10);
+            }
+            Assert.Equal(2, World.Server.Requests.Count(r => r.StartsWith("GET /client/alliance/getPendingAllianeRequests")));
+        });
+    }
+
+    [Fact]
     public void TheJoinWindowListsTheSuggestedAlliancesAndJoiningOneOpensItsAllianceWindow()
     {
         World.Reset();
