@@ -91,7 +91,7 @@ public class AchievementsWindow : MonoBehaviour
 			UpdatePlayerData();
 		}
 
-		// NetworkingQualityBugFix: extra paranoia - update player data if not updated by GetLatestData
+		// Extra paranoia: update player data if not updated by GetLatestData
 		yield return SceneController.Instance.StartCoroutine(PlayerDataManager.Instance.SyncWithServer());
 		if (claimCallsRunning == 0)
 		{
