@@ -279,7 +279,7 @@ public class HeroSelectionTutorial : MonoBehaviour
         StarmapUi.Instance.transform.Find("HomeButton").GetComponent<TitanButton>().SetInteractable(true);
 
         AttackFloater.Instance.transform.Find("Background").gameObject.SetActive(true);
-        FightHeroSelectionUI.Instance.GetComponentInChildren<ScoutWorldInput>().enabled = true;
+        FightHeroSelectionUI.Instance.GetComponentInChildren<ScoutWorldInput>(true).enabled = true;
         CommonUi.Instance.SwitchOverlay(FightHeroSelectionUI.Instance.gameObject);
         Transform attackButton = FightHeroSelectionUI.Instance.transform.Find("AttackButton");
         // Removed before the attack button is shown, or enabling it would lock the UI again.
