@@ -137,6 +137,41 @@ public class TutorialTests
     }
 
     // Player level 5 with three heroes; hero-1 (2 of 3 stars, level 3 of 6) can still grow and evolve.
+    // A second rocket room and an unplaced rocket hero start the hero selection tutorial on the
+    // starmap: the player attacks the weakest target, puts the hero in the marked slot and is left
+    // with the attack button and every slot open.
+    [Fact]
+    public void TheHeroSelectionTutorialEndsWithTheAttackButtonShownAndTheSlotsOpen()
+    {
+        World.Reset();
+        LoadedGame.Load();
+        PlayerDataManager.Instance.HeroSelectionTutorialDone = false;
+        SceneController.Instance.PlayerShip.BuildNewRoom(new RoomData { roomId = "room-rocket-2", roomType = RoomType.ROCKET, upgradeLevel = 1, buildFinished = true });
+        Hero.HeroData won = Newtonsoft.Json.JsonConvert.DeserializeObject<Hero.HeroData>(Newtonsoft.Json.JsonConvert.SerializeObject(HeroSelectionLine.Instance.HeroInventory.Find(h => h.GetHeroId() == "hero-2").data));
+        (won.heroId, won.active) = ("hero-4", false);
+        PlayerDataManager.WinHeroLocal(won, CurrencySource.GACHA, "", null);
+        SceneController.Instance.SwitchToStarmapScene();
+        WaitForDialog("Pick the weakest target on the starmap.");
+        DialogController.Instance.Clicked();
+        World.Frames(60);
+        Assert.True(StarmapUi.Instance.Locations.Single(l => l.gameObject.activeSelf && l.data.locationType == StarmapLocationType.AI).Clicked());
+        WaitForDialog("Put a hero in your team before the fight.");
+        DialogController.Instance.Clicked();
+        World.Frames(60);
+        Transform slots = FightHeroSelectionUI.Instance.transform.Find("Player/HeroGrid");
+        Tap(slots.Cast<Transform>().Single(slot => slot.GetComponent<TutoClickListener>()), Vector2.zero);
+        World.Frames(10);
+        Tap(HeroSelectionLine.Instance.GetComponentsInChildren<HeroCard>(true).Single(card => card.GetComponent<TutoClickListener>()).transform, Vector2.zero);
+        WaitForDialog("Your team is ready. Good hunting!");
+        DialogController.Instance.Clicked();
+        World.Frames(120);
+
+        Assert.Contains("hero-4", SceneController.Instance.PlayerShip.GetActiveHeroes().Select(hero => hero.GetHeroId()));
+        Assert.True(FightHeroSelectionUI.Instance.transform.Find("AttackButton").gameObject.activeSelf);
+        Assert.All(slots.Cast<Transform>(), slot => Assert.True(slot.GetComponent<TitanButton>().interactable));
+        Assert.True(StarmapUi.Instance.transform.Find("HomeButton").GetComponent<TitanButton>().interactable);
+    }
+
     // The fusion tutorial comes first; the evolution tutorial follows once it is done.
     [Theory]
     [InlineData(false, false, 5, 3, "", true, false)] // at the minimum level and the slot limit
