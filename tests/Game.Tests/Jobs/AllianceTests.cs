@@ -48,13 +48,13 @@ public class AllianceTests
             window.Open(true);
             window.transform.Find("EditNamePanel/NameEntryBox").GetComponent<InputField>().text = "Star Guild";
             window.CreateClicked();
-            World.RunUntil(() => World.Server.Requests.Count(r => r.StartsWith("GET /client/alliance/getPendingAllianeRequests")) == 2);
+            World.RunUntil(() => PlayerTests.Count("GET /client/alliance/getPendingAllianeRequests?allianceId=alliance-1") == 2);
             for (int i = 0; i < 30; i++)
             {
                 World.Frames();
                 System.Threading.Thread.Sleep(10);
             }
-            Assert.Equal(2, World.Server.Requests.Count(r => r.StartsWith("GET /client/alliance/getPendingAllianeRequests")));
+            Assert.Equal(2, PlayerTests.Count("GET /client/alliance/getPendingAllianeRequests?allianceId=alliance-1"));
         });
     }
 

@@ -28,6 +28,14 @@ public class HeroTests
         Assert.Equal(3, SceneController.Instance.PlayerShip.GetActiveHeroes().Count);
     }
 
+    /// <summary>The player wins hero-4, a second rocket ace (a copy of hero-2's data), not in the team.</summary>
+    internal static void WinFourthHero()
+    {
+        Hero.HeroData won = Newtonsoft.Json.JsonConvert.DeserializeObject<Hero.HeroData>(Newtonsoft.Json.JsonConvert.SerializeObject(HeroSelectionLine.Instance.HeroInventory.Find(h => h.GetHeroId() == "hero-2").data));
+        (won.heroId, won.active) = ("hero-4", false);
+        PlayerDataManager.WinHeroLocal(won, CurrencySource.GACHA, "", null);
+    }
+
     // The three heroes of the start are each needed for the ship's weapon rooms: a fourth, won
     // rocket ace (up to four stars) is picked as the fusion's material.
     [Fact]
@@ -35,9 +43,7 @@ public class HeroTests
     {
         World.Reset();
         LoadedGame.Load();
-        Hero.HeroData won = Newtonsoft.Json.JsonConvert.DeserializeObject<Hero.HeroData>(Newtonsoft.Json.JsonConvert.SerializeObject(HeroSelectionLine.Instance.HeroInventory.Find(h => h.GetHeroId() == "hero-2").data));
-        (won.heroId, won.active) = ("hero-4", false);
-        PlayerDataManager.WinHeroLocal(won, CurrencySource.GACHA, "", null);
+        WinFourthHero();
         HeroInfoPanel panel = HeroInfoPanel.Instance;
         panel.Open(HeroSelectionLine.Instance.HeroInventory.Find(h => h.GetHeroId() == "hero-1"), HeroInfoPanel.HeroInfoPanelTab.FUSION);
         panel.StartFusionClicked();

@@ -136,7 +136,6 @@ public class TutorialTests
         Assert.Equal(encounters > 1, map.eventState != null);
     }
 
-    // Player level 5 with three heroes; hero-1 (2 of 3 stars, level 3 of 6) can still grow and evolve.
     // A second rocket room and an unplaced rocket hero start the hero selection tutorial on the
     // starmap: the player attacks the weakest target, puts the hero in the marked slot and is left
     // with the attack button and every slot open.
@@ -147,9 +146,7 @@ public class TutorialTests
         LoadedGame.Load();
         PlayerDataManager.Instance.HeroSelectionTutorialDone = false;
         SceneController.Instance.PlayerShip.BuildNewRoom(new RoomData { roomId = "room-rocket-2", roomType = RoomType.ROCKET, upgradeLevel = 1, buildFinished = true });
-        Hero.HeroData won = Newtonsoft.Json.JsonConvert.DeserializeObject<Hero.HeroData>(Newtonsoft.Json.JsonConvert.SerializeObject(HeroSelectionLine.Instance.HeroInventory.Find(h => h.GetHeroId() == "hero-2").data));
-        (won.heroId, won.active) = ("hero-4", false);
-        PlayerDataManager.WinHeroLocal(won, CurrencySource.GACHA, "", null);
+        HeroTests.WinFourthHero();
         SceneController.Instance.SwitchToStarmapScene();
         WaitForDialog("Pick the weakest target on the starmap.");
         DialogController.Instance.Clicked();
@@ -172,6 +169,7 @@ public class TutorialTests
         Assert.True(StarmapUi.Instance.transform.Find("HomeButton").GetComponent<TitanButton>().interactable);
     }
 
+    // Player level 5 with three heroes; hero-1 (2 of 3 stars, level 3 of 6) can still grow and evolve.
     // The fusion tutorial comes first; the evolution tutorial follows once it is done.
     [Theory]
     [InlineData(false, false, 5, 3, "", true, false)] // at the minimum level and the slot limit
