@@ -75,6 +75,10 @@ public class BuildShip : MonoBehaviour
 	{
 		cargoCoins = GameObject.Find("CargoContainerCoins").GetComponent<Cargo>();
 		cargoCoins.Init(Ship);
+		cargoTitanium = GameObject.Find("CargoContainerTitanium").GetComponent<Cargo>();
+		cargoTitanium.Init(Ship);
+		cargoUranium = GameObject.Find("CargoContainerUranium").GetComponent<Cargo>();
+		cargoUranium.Init(Ship);
 
 		ObjectPoolManager.Instance.PreloadPool(coinCollectEffectPrefab, 3);
 		ObjectPoolManager.Instance.PreloadPool(titaniumCollectEffectPrefab, 3);

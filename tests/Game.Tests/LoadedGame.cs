@@ -46,7 +46,9 @@ public static class LoadedGame
             "{shipTypes:['GUNSHIP'],defaultPositions:[{x:0,y:50,z:-29}],minMaxZoom:{x:20,y:80},rotation:{x:60,y:0,z:0},lowerBoundaries:{x:-50,y:-80,width:100,height:100},upperBoundaries:{x:-50,y:-80,width:100,height:100}}," +
             "{shipTypes:['GUNSHIP'],defaultPositions:[{x:0,y:50,z:-29}],minMaxZoom:{x:20,y:80},rotation:{x:60,y:0,z:0},lowerBoundaries:{x:-50,y:-80,width:100,height:100},upperBoundaries:{x:-50,y:-80,width:100,height:100}}]}",
         ["Dialog"] = ".:DialogController,Image,TitanButton CharacterLeft:Image CharacterRight:Image BubbleLeft:Image BubbleLeft/Text:TMP BubbleRight:Image BubbleRight/Text:TMP",
-        ["build"] = "NewsTicker:NewsTicker,Camera NewsTicker/Text:TMP NewsTicker/tickerText=NewsTicker/Text RampPosition CargoContainerCoins:Cargo,AudioSource CargoContainerCoins/type=COINS CargoContainerCoins/CargoContainer:Animator CargoContainerCoins/collectionAnimation=CargoContainerCoins/CargoContainer",
+        ["build"] = "NewsTicker:NewsTicker,Camera NewsTicker/Text:TMP NewsTicker/tickerText=NewsTicker/Text RampPosition CargoContainerCoins:Cargo,AudioSource CargoContainerCoins/type=COINS CargoContainerCoins/CargoContainer:Animator CargoContainerCoins/collectionAnimation=CargoContainerCoins/CargoContainer " +
+            "CargoContainerTitanium:Cargo,AudioSource CargoContainerTitanium/type=TITANIUM CargoContainerTitanium/CargoContainer:Animator CargoContainerTitanium/collectionAnimation=CargoContainerTitanium/CargoContainer " +
+            "CargoContainerUranium:Cargo,AudioSource CargoContainerUranium/type=URANIUM CargoContainerUranium/CargoContainer:Animator CargoContainerUranium/collectionAnimation=CargoContainerUranium/CargoContainer",
         ["WorldFloater"] = "TitaniumFloater:Image UraniumFloater:Image CoinFloater:Image Container/Icon:Image Container/Mask/Portrait:Image Container/Elite Container/Legendary Glow:Image",
         ["Worker"] = ".:SkinnedMeshRenderer,Animator",
         ["ErrorWindow"] = ".:ErrorWindow Window/Text:TMP Window/Title:TMP Window/Button/Text:TMP",

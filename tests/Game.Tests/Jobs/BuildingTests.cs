@@ -109,6 +109,20 @@ public class BuildingTests
         Assert.Equal((uranium + 1000, 0f), (player.Uranium, reactor.data.resources));
     }
 
+    // The home scene's titanium cargo shows what the starmap brought in, and a tap collects it.
+    [Fact]
+    public void TappingTheTitaniumCargoCollectsItsTitanium()
+    {
+        PlayerDataManager player = Load();
+        int titanium = player.Titanium;
+        World.Frames(2, 1f);
+
+        CargoFloater floater = UnityEngine.Object.FindObjectsOfType<CargoFloater>().Single(f => f.name == "TitaniumFloater");
+        Assert.True(floater.Clicked());
+        Assert.Equal(titanium + 800, player.Titanium);
+        World.RunUntil(() => World.Server.Requests.Contains("GET /client/collectCargo?resource=titanium"));
+    }
+
     // Under the threshold the finish is free: from the finish button, and when a build waits
     // for a builder (both of the player's are busy) and the cheapest running build finishes first.
     [Theory]
