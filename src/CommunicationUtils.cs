@@ -261,8 +261,8 @@ public class CommunicationUtils : MonoBehaviour
             // the next Update with the new cookie.
             if (request.Uri.ToString().Contains(Properties.instance.urls.client.authenticate))
             {
-                ReadAuthenticateAnswer(response);
 				currentTitanRequest = null;
+                ReadAuthenticateAnswer(response);
                 return;
             }
 

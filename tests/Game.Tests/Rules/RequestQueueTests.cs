@@ -103,6 +103,16 @@ public class RequestQueueTests : IDisposable
     }
 
     [Fact]
+    public void AnAuthenticationAnswerThatCannotBeReadLetsTheCallAuthenticateAgain()
+    {
+        answers.On("/client/a", 401).On("/client/a", 401).On("/client/a", 200, "A").On("/client/authenticate", 200, "oops").On("/client/authenticate", 200, """{"playerId":"p7","minRequiredVersion":1}""");
+        TitanWWW call = Send(new TitanWWW("/client/a"))[0];
+        World.RunUntil(() => call.done);
+        Assert.Equal(new[] { "/client/a", "/client/authenticate", "/client/a", "/client/authenticate", "/client/a" }, answers.Requests);
+        Assert.Equal("A", call.answer.text);
+    }
+
+    [Fact]
     public void AnAuthenticationAnswerAskingForANewerVersionOpensTheUpdateWindow()
     {
         answers.On("/client/a", 401).On("/client/authenticate", 200, """{"playerId":"p7","minRequiredVersion":2}""");
