@@ -929,7 +929,9 @@ public class PlayerDataManager : MonoBehaviour {
         // confirmation fails, the following sync is skipped.
         StartCoroutine( ClaimUpdateMessageRewardsInternal( message ) );
 
-        WinLootLocal( message.loot, CurrencySource.UPDATE_MESSAGE );
+        if( message.loot != null ) {
+            WinLootLocal( message.loot, CurrencySource.UPDATE_MESSAGE );
+        }
     }
 
     /// <summary>

@@ -85,7 +85,10 @@ public class UpdateWindow : MonoBehaviour
         rewardPanel.Clear();
         // Run on the SceneController so the animation does not depend on this window's own
         // coroutine lifetime.
-        SceneController.Instance.StartCoroutine(rewardPanel.AnimateAllDisplays(message.loot.GetDisplays()));
+        if (message.loot != null)
+        {
+            SceneController.Instance.StartCoroutine(rewardPanel.AnimateAllDisplays(message.loot.GetDisplays()));
+        }
     }
 
     public void ClaimGemsClicked()

@@ -18,4 +18,20 @@ public class NotificationTests
             Assert.Equal(LocalizationController.instance.Localize("NOTIFICATION_" + type), scheduled.body);
         }
     }
+
+    // Patch notes without loot show at the start and are claimed on the server.
+    [Fact]
+    public void AnUpdateMessageWithoutLootIsShownAndClaimed()
+    {
+        World.Reset();
+        World.WithAnswer("client/getPlayer.json", player => player.Replace("\"updateMessages\": []", "\"updateMessages\": [{\"messageId\": \"m1\", \"title\": \"Patch\", \"message\": [{\"title\": \"New\", \"description\": \"Notes\"}]}]"), () =>
+        {
+            LoadedGame.Load();
+            Assert.True(UpdateWindow.Instance.gameObject.activeSelf);
+
+            UpdateWindow.Instance.ClaimGemsClicked();
+            World.RunUntil(() => World.Server.Requests.Contains("GET /client/readUpdateMessage?messageId=m1"));
+            Assert.Empty(PlayerDataManager.Instance.UpdateMessages);
+        });
+    }
 }
